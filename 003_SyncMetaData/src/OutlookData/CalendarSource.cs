@@ -1,0 +1,512 @@
+using Microsoft.Office.Interop.Outlook;
+using SyncMetaData.Metadata;
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace SyncMetaData.OutlookData
+{
+    /// <summary>
+    /// 源数据库类
+    /// </summary>
+    public class CalendarSource : DataBase
+    {
+        private MAPIFolder outlookFolder;
+        private string _tempCalendarPath { set; get; }
+        private string _calendarFTPPath { set; get; }
+        private string _direcotryPath { set; get; }
+
+        private string storeName = "Calendar";
+        private List<string> Id = new List<string>();
+        private object thisLock = new object();
+
+        /// <summary>
+        /// 输出更新信息
+        /// </summary>
+        public UpdateInfo info;
+        public BackgroundWorker localUpdateDataCollWorker;
+        Thread checkMetaThread;
+
+        /// <summary>
+        /// Prepares the metadata, transfer and temporary calendar folders, then builds or refreshes
+        /// the metadata before the export worker is set up.
+        /// </summary>
+        public CalendarSource(string groupName, WatcherType storeName, int deviceId, DateTime lastSyncTime,DateTime lastSyncTimeMax)
+        { 
+            //设置敞口资源
+            Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
+            NameSpace outlookNs = outlookApp.GetNamespace("MAPI");
+            //根据类型选择Folder
+            MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
+            //对data进行赋值
+            data = new PELRAVELMetaDataStore();
+            data._deviceShortID = deviceId;
+            data.m_lastSyncTime = lastSyncTime;
+            data.m_lastSyncTimeMax = lastSyncTimeMax;
+            watchType = storeName;
+            // One metadata folder per group name, so groups keep separate stores.
+            _direcotryPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\MetaData", groupName);
+            if (!Directory.Exists(_direcotryPath))
+            {
+                Directory.CreateDirectory(_direcotryPath);
+            }
+            _calendarFTPPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\Calendar");
+            if (!Directory.Exists(_calendarFTPPath))
+            {
+                Directory.CreateDirectory(_calendarFTPPath);
+            }
+            _tempCalendarPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\TempCalendar");
+            if (!Directory.Exists(_tempCalendarPath))
+            {
+                Directory.CreateDirectory(_tempCalendarPath);
+            }
+            outlookFolder = outlookDefaultFo;
+            //初始化metadata文件
+            CheckMetadata();
+
+            localUpdateDataCollWorker = new BackgroundWorker();
+            localUpdateDataCollWorker.DoWork += localUpdateDataColl;
+            localUpdateDataCollWorker.WorkerSupportsCancellation = true;
+        }
+
+        /// <summary>
+        /// 重载GetUpdateItems方法
+        /// </summary>
+        /// <param name="otherKnowleage"></param>
+        /// <returns></returns>
+        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage)
+        {
+            isError = false;
+            errorMessage = string.Empty;
+            // Emptying both folders happens under the lock, so two callers cannot interleave the
+            // delete and recreate steps.
+            lock (thisLock)
+            {
+                try
+                {
+                    // Both folders are emptied before each export, so only files from the export
+                    // that follows sit in the transfer folder.
+                    if (Directory.Exists(_tempCalendarPath))
+                    {
+                        Directory.Delete(_tempCalendarPath, true);
+                        Directory.CreateDirectory(_tempCalendarPath);
+                    }
+                    else
+                    {
+                        Directory.CreateDirectory(_tempCalendarPath);
+                    }
+                    if (Directory.Exists(_calendarFTPPath))
+                    {
+                        Directory.Delete(_calendarFTPPath, true);
+                        Directory.CreateDirectory(_calendarFTPPath);
+                    }
+                    else
+                    {
+                        Directory.CreateDirectory(_calendarFTPPath);
+                    }
+                }
+                catch (System.Exception )
+                {
+                    isError = true;
+                    errorID = 98;
+                    errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                    Console.WriteLine("Calendar folder delete Fail !");
+                }
+            }
+            return data.GetUpdateItems(otherKnowleage);
+        }
+
+        /// <summary>
+        /// 保存内容到VCS文件
+        /// </summary>
+        /// <param name="sender"></param>
+        /// <param name="e"></param>
+        public void localUpdateDataColl(object sender, DoWorkEventArgs e)
+        {
+            ObservableCollection<MergeDataEntry> updateInfo = e.Argument as ObservableCollection<MergeDataEntry>;
+            int index = 0;
+            // With an empty list the inner loop never runs, so the percentage below never divides
+            // by zero.
+            int sum = updateInfo.Count;
+            e.Result = WatcherType.Calendar;
+            try
+            {
+                //设置敞口资源
+                Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
+                NameSpace outlookNs = outlookApp.GetNamespace("MAPI");
+                //根据类型选择Folder
+                MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
+                outlookFolder = outlookDefaultFo;
+                // Each appointment is compared with every update entry by EntryID, so the work
+                // grows with appointments times entries.
+                foreach (AppointmentItem CItem in outlookDefaultFo.Items)
+                {
+                    foreach (MergeDataEntry Mdata in updateInfo)
+                    {
+                        if (Mdata.itemPath == CItem.EntryID)
+                        {
+                            if (Mdata.FileChangedFlage == WatcherChangeTypes.Deleted)
+                            {
+                                Mdata.detail = "Item deleted!";//将要用于显示在界面的信息字符串
+                            }
+                            else
+                            {
+                                Mdata.detail = CItem.Subject + Environment.NewLine + CItem.StartInStartTimeZone.ToString() + Environment.NewLine + CItem.EndInEndTimeZone.ToString() + Environment.NewLine;   
+                            }
+                            index++;
+                            if (info != null)
+                            {
+                                // Percentage done, for example 3 of 8 entries gives 3 * 100 / 8 =
+                                // 37 with integer division.
+                                info("Calendar " + (index * 100 / sum).ToString() + " %");
+                            }
+                            // The plain file goes to the temporary folder and only the encrypted
+                            // copy to the transfer folder. Both are named after the EntryID, which
+                            // the importing side uses as itemPath.
+                            CItem.SaveAs(_tempCalendarPath + @"\" + CItem.EntryID + ".vcs", OlSaveAsType.olVCal);
+                            SyncNetWork.SymmetricMethod.EncryptData(_tempCalendarPath + @"\" + CItem.EntryID + ".vcs", _calendarFTPPath + @"\" + CItem.EntryID + ".vcs");
+                        }
+                        // Cancellation is checked after every entry comparison, not only after a
+                        // file is written.
+                        if (localUpdateDataCollWorker.CancellationPending)
+                        {
+                            e.Cancel = true;
+                            return;
+                        }
+                    }
+                }
+            }
+            catch 
+            {
+                isError = true;
+                errorID = 98;
+                errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                Console.WriteLine("Calendar SaveAs Fail !");
+                // Any failure ends the export as cancelled and records error 98.
+                e.Cancel = true;
+            }
+        }
+        
+        /// <summary>
+        /// 重载GetUpdateItems方法
+        /// </summary>
+        /// <param name="otherKnowleage"></param>
+        /// <param name="newKnowleage"></param>
+        /// <returns></returns>
+        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage,ref Knowledge newKnowleage)
+        {
+            return data.GetUpdateItems(otherKnowleage, ref newKnowleage);
+        }
+
+        /// <summary>
+        /// 获取这个数据源实例的当前知识信息
+        /// </summary>
+        /// <returns></returns>
+        public override Knowledge GetKnowledge()
+        {
+            // The metadata is compared with Outlook again first, so the knowledge includes edits
+            // made since the last check.
+            ASyncUpdate();
+            return data.GetKnowledge();
+        }
+
+        /// <summary>
+        /// 这个数据模块是否有正在增使用的物理文件 
+        /// </summary>
+        /// <returns></returns>
+        public override bool IsFileInUse()
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// 更新元数据
+        /// </summary>
+        /// <param name="mergeData"></param>
+        public override void UpdateMetadata(MergeDataEntry mergeData)
+        {
+            isError = false;
+            errorMessage = string.Empty;
+            string path=Path.Combine(_tempCalendarPath,mergeData.itemPath+".vcs");
+            string ftpPath = Path.Combine(_calendarFTPPath, mergeData.itemPath + ".vcs");
+            if (mergeData.deviceShortID!=data._deviceShortID)
+            {
+                //查找是否存在
+                Dictionary<ulong, MetaItemEntry> metaS = data.mdBase._MetaDataStore;
+                // The match is by guid. The stored itemPath is the local EntryID of that
+                // appointment.
+                var metaKeyList = metaS.Where(ID => ID.Value._guid == mergeData.guid).Select(ID => ID.Key);
+                if (metaKeyList.Count() != 0)
+                {
+                    ulong _id = metaKeyList.ElementAt(0);
+
+                    string _itemPath = data.mdBase._PhysicDataStore[_id]._itemPath;
+
+                    // Both paths must resolve inside their folders, so an itemPath holding ".."
+                    // cannot read or write elsewhere.
+                    if (mergeData.FileChangedFlage == WatcherChangeTypes.Changed && File.Exists(ftpPath) && IsInsideFolder(_calendarFTPPath, ftpPath) && IsInsideFolder(_tempCalendarPath, path))
+                    {
+                        try
+                        {
+                            Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
+                            NameSpace outlookNs = outlookApp.GetNamespace("MAPI");
+                            //根据类型选择Folder
+                            MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
+                            outlookFolder = outlookDefaultFo;
+                            // A change is applied as delete plus reimport. The reimported item
+                            // gets a new EntryID, so the old metadata is removed and a new entry
+                            // is written with Aitem.EntryID.
+                            AppointmentItem CItem = (AppointmentItem)outlookDefaultFo.Application.Session.GetItemFromID(_itemPath, outlookDefaultFo.StoreID);
+                            CItem.Delete();
+                            data.mdBase._MetaDataStore.Remove(_id);
+                            data.mdBase._PhysicDataStore.Remove(_id);
+                            SyncNetWork.SymmetricMethod.DecryptData(ftpPath, path);
+                            AppointmentItem Aitem = outlookDefaultFo.Application.Session.OpenSharedItem(path) as AppointmentItem;
+                            Aitem.Save();
+                            // Keeps the sender's guid and version counters, but pairs them with
+                            // the local EntryID and Outlook's modification time.
+                            MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.replicaId, Aitem.EntryID, mergeData.FileChangedFlage, Aitem.LastModificationTime, mergeData.deviceShortID);
+                            data.OutlookUpdate(_mergeData);
+                            data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                        }
+                        catch (System.Exception ex)
+                        {
+                            isError = true;
+                            errorID = 98;
+                            errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                            Console.WriteLine(ex.StackTrace);
+                        }
+                        return;
+                    }
+                    else if (mergeData.FileChangedFlage == WatcherChangeTypes.Deleted)
+                    {
+                        try
+                        {
+                            // A deletion keeps its metadata entry, now marked Deleted with the
+                            // local time, so it can pass on to other devices.
+                            Thread.Sleep(100);
+                            //设置敞口资源
+                            Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
+                            NameSpace outlookNs = outlookApp.GetNamespace("MAPI");
+                            //根据类型选择Folder
+                            MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
+                            outlookFolder = outlookDefaultFo;
+                            AppointmentItem CItem = (AppointmentItem)outlookDefaultFo.Application.Session.GetItemFromID(_itemPath, outlookDefaultFo.StoreID);
+                            CItem.Delete();
+                            MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.replicaId, _itemPath, mergeData.FileChangedFlage, DateTime.Now, mergeData.deviceShortID);
+                            data.OutlookUpdate(_mergeData);
+                            data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                        }
+                        catch (System.Exception ex)
+                        {
+                            isError = true;
+                            errorID = 98;
+                            errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                            Console.WriteLine(ex.StackTrace);
+                        }
+                        return;
+                    }
+                    else
+                    {
+                        // Any other change kind for a known guid is imported as a new item; the
+                        // old local item is left in place.
+                        ImportContacts(ftpPath, path, mergeData);
+                    }
+                }
+                else
+                {
+                    // An unknown guid is always imported as a new appointment.
+                    ImportContacts(ftpPath, path, mergeData);
+                }
+            }
+        }
+
+        public override void BeginWatcher()
+        {
+
+        }
+
+        public override void EndWatcher()
+        {
+
+        }
+
+        /// <summary>
+        /// The trailing separator makes a folder named "Calendar2" fail to match the root
+        /// "Calendar". Invalid paths that make GetFullPath throw count as outside.
+        /// </summary>
+        private static bool IsInsideFolder(string folder, string filePath)
+        {
+            try
+            {
+                string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                return Path.GetFullPath(filePath).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+            }
+            catch (System.Exception)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Decrypts a transfer file into the temporary folder, opens it in Outlook, saves it to the
+        /// calendar and records its new EntryID. Any failure only sets error 98.
+        /// </summary>
+        private void ImportContacts(string path,string tempPath,MergeDataEntry oldMergeData)
+        {          
+            if (File.Exists(path) && IsInsideFolder(_calendarFTPPath, path) && IsInsideFolder(_tempCalendarPath, tempPath))
+            {
+                try
+                {
+                    Thread.Sleep(100);
+                    //设置敞口资源
+                    Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
+                    NameSpace outlookNs = outlookApp.GetNamespace("MAPI");
+                    //根据类型选择Folder
+                    MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
+                    outlookFolder = outlookDefaultFo;
+                    SyncNetWork.SymmetricMethod.DecryptData(path, tempPath);
+                    AppointmentItem Aitem = outlookDefaultFo.Application.Session.OpenSharedItem(tempPath) as AppointmentItem;
+                    Aitem.Save();
+                    MergeDataEntry _mergeData = new MergeDataEntry(oldMergeData.guid, oldMergeData.replicaTickes, oldMergeData.replicaId, oldMergeData.createTickes, oldMergeData.replicaId, Aitem.EntryID, oldMergeData.FileChangedFlage, Aitem.LastModificationTime, oldMergeData.deviceShortID);
+                    data.OutlookUpdate(_mergeData);
+                    data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                }
+                catch (System.Exception)
+                {
+                    isError = true;
+                    errorID = 98;
+                    errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                    Console.WriteLine("outlook版本过低,无法完成同步!");
+                }
+            }            
+        }
+
+        /// <summary>
+        /// Removes deletion records older than the last sync time from both stores. Such deletions
+        /// are no longer reported.
+        /// </summary>
+        private void MetaSelfCheck(ref PELRAVELMetaDataStore metaData)
+        {
+            List<ulong> key = metaData.mdBase._PhysicDataStore.Where(c => c.Value.FileChangedFlage == WatcherChangeTypes.Deleted && c.Value._lastModifyTime < data.m_lastSyncTime).Select(c =>c.Key).ToList();
+            foreach (ulong ID in key)
+            {
+                metaData.mdBase._PhysicDataStore.Remove(ID);
+                metaData.mdBase._MetaDataStore.Remove(ID);
+            }
+        }
+
+        /// <summary>
+        /// An existing store is compared with Outlook; otherwise every appointment is recorded from
+        /// scratch.
+        /// </summary>
+        private void CheckMetadata()
+        {
+                 string istorePath = _direcotryPath + "\\" + storeName + ".MetaData";
+                 if (File.Exists(istorePath))
+                 {
+                     ASyncUpdate();
+                 }
+                 else
+                 {
+                     CreateMetaTable();
+                 }
+        }
+
+        /// <summary>
+        /// Records every current appointment as Created and saves the store.
+        /// </summary>
+        private void CreateMetaTable()
+        {
+            Thread.Sleep(100);
+            //设置敞口资源
+            Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
+            NameSpace outlookNs = outlookApp.GetNamespace("MAPI");
+            //根据类型选择Folder
+            MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
+            outlookFolder = outlookDefaultFo;
+            foreach (AppointmentItem contact in outlookDefaultFo.Items)
+            {                
+                if (contact != null)
+                {
+                    PhysicDataEntry p = new PhysicDataEntry(contact.EntryID, WatcherChangeTypes.Created, contact.LastModificationTime);
+                    data.CreateItem(p);
+                }
+            }
+                data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+        }
+
+        /// <summary>
+        /// Compares the stored entries with the calendar by EntryID and last modification time,
+        /// records differences, then saves.
+        /// </summary>
+        private void ASyncUpdate()
+        {
+            Dictionary<string, DateTime> mdData = new Dictionary<string, DateTime>();
+            Dictionary<string, DateTime> outlookContacts = new Dictionary<string, DateTime>();
+            try
+            {
+            data.mdBase = MetaDataBase.ReadStoreFromFile(_direcotryPath, storeName);
+            }
+            catch 
+            {
+                Console.WriteLine("MetaData corrupted ! Here creates new MetaData !");
+                if (Directory.Exists(_direcotryPath + "\\" + storeName.ToString() + ".MetaData"))
+                {
+                    Directory.Delete(_direcotryPath + "\\" + storeName.ToString() + ".MetaData", true);
+                }
+                CreateMetaTable();
+                return;
+            }
+            //判断是否删除了碎片
+            MetaSelfCheck(ref data); 
+
+            foreach (PhysicDataEntry p in data.mdBase._PhysicDataStore.Values)
+            {
+                // Add throws if two stored entries share an itemPath.
+                mdData.Add(p._itemPath, p._lastModifyTime);
+            }
+            //设置敞口资源
+            Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
+            NameSpace outlookNs = outlookApp.GetNamespace("MAPI");
+            //根据类型选择Folder
+            MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
+            outlookFolder = outlookDefaultFo;
+            foreach (AppointmentItem contact in outlookDefaultFo.Items)
+            {
+                outlookContacts.Add(contact.EntryID, contact.LastModificationTime);
+            }
+            // Stored but gone from Outlook is Deleted. Equal times mean unchanged. Different times
+            // mean Changed, with Outlook's time. Matched IDs are removed from outlookContacts, so
+            // what remains afterwards is new.
+            foreach (string ID in mdData.Keys)
+            {
+                if (!outlookContacts.ContainsKey(ID))
+                {
+                    PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Deleted, DateTime.Now);
+                    data.Update(p);
+                }
+                else if (outlookContacts[ID] == mdData[ID])
+                {
+                    outlookContacts.Remove(ID);
+                }
+                else
+                {
+                    PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Changed, outlookContacts[ID]);
+                    data.Update(p);
+                    outlookContacts.Remove(ID);
+                }
+            }
+            // Appointments never matched to stored entries are recorded as Created.
+            foreach(string ID in outlookContacts.Keys){              
+                    PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Created, outlookContacts[ID]);
+                    data.Update(p);
+            }
+            data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using System;
+using SyncModel;
+
+namespace SyncNetWork
+{
+    public class MachineStateEventArgs : BasicEventArgs
+    {
+        public bool IsReady { get; private set; }
+        public bool IsUsedPW { get; private set; }
+        public string Password { get; private set; }
+        public SyncModel.SyncPolicy ContactSyncPolicy { get; set; }
+        public SyncModel.SyncPolicy CalendarSyncPolicy { get; set; }
+        public SyncModel.SyncPolicy MyFavoritiesPolicy { get; set; }
+        public SyncModel.SyncPolicy MusicSyncPolicy { get; set; }
+        public SyncModel.SyncPolicy PhotoSyncPolicy { get; set; }
+        public SyncModel.SyncPolicy VideoyncPolicy { get; set; }
+        public SyncModel.SyncPolicy SyncFolderSyncPolicy { get; set; }
+
+        public MachineStateEventArgs(Guid guid, bool isReady, bool isUsedPW, string passWord, SyncModel.SyncPolicy contactSyncPolicy, SyncModel.SyncPolicy calendarSyncPolicy, SyncModel.SyncPolicy myFavoritiesPolicy, SyncModel.SyncPolicy musicSyncPolicy, SyncModel.SyncPolicy photoSyncPolicy, SyncModel.SyncPolicy videoyncPolicy, SyncModel.SyncPolicy syncFolderSyncPolicy) : base(guid)
+        {
+            this.IsUsedPW = isUsedPW;
+            this.IsReady = isReady;
+            this.Password = passWord;
+            this.ContactSyncPolicy = contactSyncPolicy;
+            this.CalendarSyncPolicy = calendarSyncPolicy;
+            this.MyFavoritiesPolicy = myFavoritiesPolicy;
+            this.MusicSyncPolicy = musicSyncPolicy;
+            this.PhotoSyncPolicy = photoSyncPolicy;
+            this.VideoyncPolicy = videoyncPolicy;
+            this.SyncFolderSyncPolicy = syncFolderSyncPolicy;
+        }
+
+        public MachineStateEventArgs(Guid guid, bool isReady):base(guid)
+        {
+            this.IsReady = isReady;
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using SyncModel.Server;
+using SyncModel;
+using SyncMetaData;
+
+namespace SyncViewModel.Server
+{
+    public enum ServerMatchState { None, InputPinCode, InputGroup, MatchSetting, MatchComplete }
+}
+
+namespace SyncViewModel
+{
+    public enum ChassisTypes { Desktop = 0x3, Portable = 0x8, Notebook = 0xa, All_in_one = 0xd }
+}

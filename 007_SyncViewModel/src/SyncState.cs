@@ -1,0 +1,4 @@
+namespace SyncViewModel
+{
+    public enum SyncState { Idle, Setting, Match, Authenticate, Sync }
+}
