@@ -47,7 +47,9 @@ namespace MultiLanguage
 
             InstallDescription, InstallNote, InstallServer, InstallClient, ServerAlreadyInstalled, ClientAlreadyInstalled, RemoveServerFirst, RemoveClientFirst, InvalidPath,
 
-            None
+            None,
+
+            NeverSynced
         }
 
         /// <summary>

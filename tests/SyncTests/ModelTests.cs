@@ -1,0 +1,106 @@
+using MultiLanguage;
+using SyncLauncherLibrary;
+using SyncModel;
+using SyncModel.Client;
+using SyncModel.Server;
+using System;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace SyncTests
+{
+    public class ModelTests
+    {
+        [Fact]
+        public void TranslatedStringComesFromShippedEnglishFile()
+        {
+            Assert.Equal("Never synced", DataProvider.GetTranslatedStr(DataProvider.QueryData.NeverSynced));
+            Assert.Equal("Cancel", DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle));
+        }
+
+        [Fact]
+        public void ServerGroupAndItsDeviceLoadBackFromXml()
+        {
+            string dir = TestFolders.Make();
+            var model = new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config"));
+            SyncGroup group = SyncGroup.CreateGroup("Family");
+            group.MusicPath = dir;
+            group.PhotoPath = dir;
+            group.VideoPath = dir;
+            group.SyncFolderPath = dir;
+            model.AddGroup(group);
+            Guid deviceID = Guid.NewGuid();
+            SyncDevice device = SyncDevice.CreateDevice(deviceID, PlatformType.NotebookTouch);
+            device.MachineName = "Laptop";
+            device.ComputerName = "LAPTOP-1";
+            group.AddDevice(device);
+            model.SaveBack();
+
+            var loaded = new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config"));
+            SyncGroup back = loaded.Groups["Family"];
+            Assert.Equal(dir, back.MusicPath);
+            SyncDevice backDevice = back.GetDevices().Single();
+            Assert.Equal(deviceID, backDevice.DeviceGUID);
+            Assert.Equal(PlatformType.NotebookTouch, backDevice.PlatformTy);
+            Assert.Equal("Laptop", backDevice.MachineName);
+        }
+
+        [Fact]
+        public void ClientAndItsServerLoadBackFromXml()
+        {
+            string dir = TestFolders.Make();
+            string deviceFile = Path.Combine(dir, "Device.xml"), configFile = Path.Combine(dir, "Config.xml");
+            var client = new ClientModel(deviceFile, configFile);
+            client.MusicPath = dir;
+            client.PhotoPath = dir;
+            client.VideoPath = dir;
+            client.SyncFolderPath = dir;
+            client.GroupName = "Family";
+            client.DeviceName = "Laptop";
+            client.IsContactSync = true;
+            Guid serverID = Guid.NewGuid();
+            client.Server = SyncDevice.CreateDevice(serverID, PlatformType.DoNetServer);
+            client.Server.MachineName = "Desk";
+            client.SaveDeviceInfo();
+            client.SaveConfig();
+
+            var loaded = new ClientModel(deviceFile, configFile);
+            Assert.Equal(serverID, loaded.Server.DeviceGUID);
+            Assert.Equal(PlatformType.DoNetServer, loaded.Server.PlatformTy);
+            Assert.Equal("Family", loaded.GroupName);
+            Assert.Equal(dir, loaded.MusicPath);
+            Assert.True(loaded.IsContactSync);
+        }
+
+        [Fact]
+        public void SettingHelperKeepsIDsAcrossReads()
+        {
+            string old = SettingHelper.GetClientID();
+            try
+            {
+                string id = Guid.NewGuid().ToString();
+                SettingHelper.SetClientID(id);
+                SettingHelper.SetMacAddress("AABBCCDDEEFF");
+                Assert.Equal(id, SettingHelper.GetClientID());
+                SettingHelper.ClearClientID();
+                Assert.Equal(string.Empty, SettingHelper.GetClientID());
+                Assert.Equal("AABBCCDDEEFF", SettingHelper.GetMacAddress());
+            }
+            finally
+            {
+                SettingHelper.SetClientID(old);
+            }
+        }
+    }
+
+    static class TestFolders
+    {
+        public static string Make()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "SyncTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+    }
+}
