@@ -1,3 +1,4 @@
+global using WatcherType = SyncNetWork.ItemType;
 using SyncMetaData.Metadata;
 using System.Collections.ObjectModel;
 

@@ -563,7 +563,7 @@ namespace SyncMetaData
                 GetFiles(msg.FilePath, ref ls);
                 foreach (string path in ls)
                 {
-                    if (((new FileInfo(path)).Attributes & FileAttributes.Hidden) != FileAttributes.Hidden && !msg.FilePath.Contains("Thumbs.db")) { return true; }
+                    if (((new FileInfo(path)).Attributes & FileAttributes.Hidden) != FileAttributes.Hidden && !path.Contains("Thumbs.db")) { return true; }
                 }
             }
             return false;
@@ -721,7 +721,7 @@ namespace SyncMetaData
 
                 foreach (string path in files)
                 {
-                    if (((new FileInfo(path)).Attributes & FileAttributes.Hidden) != FileAttributes.Hidden && !msg.FilePath.Contains("Thumbs.db"))
+                    if (((new FileInfo(path)).Attributes & FileAttributes.Hidden) != FileAttributes.Hidden && !path.Contains("Thumbs.db"))
                     {
                         PhysicDataEntry ent = new PhysicDataEntry(GetRelativePath(path), WatcherChangeTypes.Created, File.GetLastWriteTime(path));
                         // Each file found under the new folder name is mapped back to its old

@@ -5,6 +5,7 @@ namespace SyncNetWork
     public class BasicEventArgs : EventArgs
     {
         public Guid RequestGuid { get; private set; }
+        public Guid guid { get { return RequestGuid; } }
 
         public BasicEventArgs(Guid guid)
         {

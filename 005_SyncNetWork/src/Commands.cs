@@ -180,15 +180,19 @@ namespace SyncNetWork
         Sync = 3
     }
 
+    /// <summary>
+    /// One kind of synced content, also known as WatcherType (003, whose names name the metadata
+    /// files) and SyncTaskItem (007). The values are the index of SyncDevice's sync times.
+    /// </summary>
     public enum ItemType
     {
         Contact = 0,
         Calendar = 1,
         MyFavorite = 2,
         Music = 3,
-        Photo = 4,
+        Picture = 4,
         Video = 5,
-        SyncFolder = 6,
+        Document = 6,
         None = 7
     }
 

@@ -49,8 +49,8 @@ namespace SyncNetWork
                 name = string.Empty;
                 name = account + "4";
                 FtpClient FTPPhoto = new FtpClient(hostname, 21, name, password);
-                clients.Add(ItemType.Photo, FTPPhoto);
-                homePath.Add(ItemType.Photo, rootPath[2]);
+                clients.Add(ItemType.Picture, FTPPhoto);
+                homePath.Add(ItemType.Picture, rootPath[2]);
                 
                 name = string.Empty;
                 name = account + "0";
@@ -77,8 +77,8 @@ namespace SyncNetWork
                 name = string.Empty;
                 name = account + "6";
                 FtpClient FTPSync = new FtpClient(hostname, 21, name, password);
-                clients.Add(ItemType.SyncFolder, FTPSync);
-                homePath.Add(ItemType.SyncFolder, rootPath[4]);             
+                clients.Add(ItemType.Document, FTPSync);
+                homePath.Add(ItemType.Document, rootPath[4]);             
                 name = string.Empty;
             }
             catch(Exception ex)

@@ -5,6 +5,7 @@ namespace SyncNetWork
     public class RecieveSyncRequestEventArgs : EventArgs
     {
         public Guid RequestGuid { get; set; }
+        public Guid guid { get { return RequestGuid; } }
         public bool isReady { get; set; }
         public bool IsContactSync { get; set; }
         public bool IsCalendarSync { get; set; }

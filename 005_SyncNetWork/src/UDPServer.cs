@@ -59,7 +59,7 @@ namespace SyncNetWork
         public UDPServer(int SendPort,int ReceivePort, PackHead broadcast)
         {
             //广播ip
-            localIIP = new IPEndPoint(IPAddress.Broadcast, SendPort);
+            localIIP = new IPEndPoint(SyncLauncherLibrary.NetworkInterfaceHelper.GetBroadcastAddress(), SendPort);
 
             //发送套接字
             UDPBroadcast = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);

@@ -1,4 +1,4 @@
 namespace SyncViewModel
 {
-    public enum SyncState { Idle, Setting, Match, Authenticate, Sync }
+    public enum SyncState { Idle, Setting, Match, Authenticate, Sync, Init = Idle, Initailize = Idle, None = Idle }
 }

@@ -4,11 +4,8 @@ using System.Linq;
 using SyncModel;
 using SyncMetaData;
 using System.Collections.ObjectModel;
-using SyncNetWork.NetData;
 using System.ComponentModel;
 using SyncLauncherLibrary;
-using System.Management;
-using SyncMetaData.Store;
 using System.Threading;
 using SyncMetaData.Metadata;
 using MultiLanguage;
@@ -260,7 +257,7 @@ namespace SyncViewModel
             }
             if (IsMyFavoriteSync)
             {
-                PreSendKnowledgeCol.Add(SyncTaskItem.MyFavorites, LocalKnowledgeCol[SyncTaskItem.MyFavorites]);
+                PreSendKnowledgeCol.Add(SyncTaskItem.MyFavorite, LocalKnowledgeCol[SyncTaskItem.MyFavorite]);
             }
             if (IsSyncFolderSync)
             {
@@ -289,7 +286,7 @@ namespace SyncViewModel
             {
                 case SyncTaskItem.Contact: return IsContactSync;
                 case SyncTaskItem.Calendar: return IsCalendarSync;
-                case SyncTaskItem.MyFavorites: return IsMyFavoriteSync;
+                case SyncTaskItem.MyFavorite: return IsMyFavoriteSync;
                 case SyncTaskItem.Music: return IsMusicSync;
                 case SyncTaskItem.Picture: return IsPhotoSync;
                 case SyncTaskItem.Video: return IsVideoSync;

@@ -460,7 +460,7 @@ namespace SyncMetaData.Metadata
         }
         #region Metadata Funcitons
         /// <summary>
-        /// Outlook format mergeData update,no index!! throw out.
+        /// Outlook format mergeData update, matched by guid; the path index follows the item.
         /// </summary>
         /// <param name="mergeData"></param>
         /// <returns></returns>
@@ -488,8 +488,10 @@ namespace SyncMetaData.Metadata
                             //exsit item: guid =>physicdata,update both meta and physic
 
                             var id = (from n in mdBase._MetaDataStore where n.Value._guid == mergeData.guid select n.Key).ElementAt(0);
-                            // The item is matched by guid here, not by path. _PhysicDataMap is not
-                            // updated, so path lookups do not see items added this way.
+                            // The item is matched by guid here, not by path; the path index follows
+                            // the item's new path, so later local changes find it.
+                            mdBase._PhysicDataMap.Remove(mdBase._PhysicDataStore[id]._itemPath.ToLowerInvariant());
+                            mdBase._PhysicDataMap[mergeData.itemPath.ToLowerInvariant()] = id;
                             mdBase._PhysicDataStore[id] = new PhysicDataEntry(mergeData.itemPath, mergeData.FileChangedFlage, mergeData.lastModifyTime);
                             mdBase._MetaDataStore[id] = new MetaItemEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId);
                         }
@@ -506,6 +508,7 @@ namespace SyncMetaData.Metadata
                             {
                                 //new item  update
                                 mdBase.CurIndex += 1;
+                                mdBase._PhysicDataMap[mergeData.itemPath.ToLowerInvariant()] = mdBase.CurIndex;
                                 mdBase._PhysicDataStore.Add(mdBase.CurIndex, new PhysicDataEntry(mergeData.itemPath, mergeData.FileChangedFlage, mergeData.lastModifyTime));
                                 mdBase._MetaDataStore.Add(mdBase.CurIndex, new MetaItemEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId));
                             }
@@ -515,6 +518,7 @@ namespace SyncMetaData.Metadata
                     {
                         //add first item. if flage = delete . new file,  update
                         mdBase.CurIndex += 1;
+                        mdBase._PhysicDataMap[mergeData.itemPath.ToLowerInvariant()] = mdBase.CurIndex;
                         mdBase._PhysicDataStore.Add(mdBase.CurIndex, new PhysicDataEntry(mergeData.itemPath, mergeData.FileChangedFlage, mergeData.lastModifyTime));
                         mdBase._MetaDataStore.Add(mdBase.CurIndex, new MetaItemEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId));
 

@@ -65,6 +65,9 @@ namespace SyncMetaData.OutlookData
                 Directory.CreateDirectory(_tempCalendarPath);
             }
             outlookFolder = outlookDefaultFo;
+            // The transfer folder's watcher, never started: the sync marks its files through it as
+            // on every other data source.
+            watcher = new Watcher(_calendarFTPPath, data, _direcotryPath, storeName);
             //初始化metadata文件
             CheckMetadata();
 
@@ -113,7 +116,7 @@ namespace SyncMetaData.OutlookData
                 {
                     isError = true;
                     errorID = 98;
-                    errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                    errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CalendarColFail);
                     Console.WriteLine("Calendar folder delete Fail !");
                 }
             }
@@ -184,7 +187,7 @@ namespace SyncMetaData.OutlookData
             {
                 isError = true;
                 errorID = 98;
-                errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CalendarColFail);
                 Console.WriteLine("Calendar SaveAs Fail !");
                 // Any failure ends the export as cancelled and records error 98.
                 e.Cancel = true;
@@ -269,7 +272,7 @@ namespace SyncMetaData.OutlookData
                             Aitem.Save();
                             // Keeps the sender's guid and version counters, but pairs them with
                             // the local EntryID and Outlook's modification time.
-                            MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.replicaId, Aitem.EntryID, mergeData.FileChangedFlage, Aitem.LastModificationTime, mergeData.deviceShortID);
+                            MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, Aitem.EntryID, mergeData.FileChangedFlage, Aitem.LastModificationTime, mergeData.deviceShortID);
                             data.OutlookUpdate(_mergeData);
                             data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
                         }
@@ -277,7 +280,7 @@ namespace SyncMetaData.OutlookData
                         {
                             isError = true;
                             errorID = 98;
-                            errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                            errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CalendarColFail);
                             Console.WriteLine(ex.StackTrace);
                         }
                         return;
@@ -297,7 +300,7 @@ namespace SyncMetaData.OutlookData
                             outlookFolder = outlookDefaultFo;
                             AppointmentItem CItem = (AppointmentItem)outlookDefaultFo.Application.Session.GetItemFromID(_itemPath, outlookDefaultFo.StoreID);
                             CItem.Delete();
-                            MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.replicaId, _itemPath, mergeData.FileChangedFlage, DateTime.Now, mergeData.deviceShortID);
+                            MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, _itemPath, mergeData.FileChangedFlage, DateTime.Now, mergeData.deviceShortID);
                             data.OutlookUpdate(_mergeData);
                             data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
                         }
@@ -305,7 +308,7 @@ namespace SyncMetaData.OutlookData
                         {
                             isError = true;
                             errorID = 98;
-                            errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                            errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CalendarColFail);
                             Console.WriteLine(ex.StackTrace);
                         }
                         return;
@@ -372,7 +375,7 @@ namespace SyncMetaData.OutlookData
                     SyncNetWork.SymmetricMethod.DecryptData(path, tempPath);
                     AppointmentItem Aitem = outlookDefaultFo.Application.Session.OpenSharedItem(tempPath) as AppointmentItem;
                     Aitem.Save();
-                    MergeDataEntry _mergeData = new MergeDataEntry(oldMergeData.guid, oldMergeData.replicaTickes, oldMergeData.replicaId, oldMergeData.createTickes, oldMergeData.replicaId, Aitem.EntryID, oldMergeData.FileChangedFlage, Aitem.LastModificationTime, oldMergeData.deviceShortID);
+                    MergeDataEntry _mergeData = new MergeDataEntry(oldMergeData.guid, oldMergeData.replicaTickes, oldMergeData.replicaId, oldMergeData.createTickes, oldMergeData.createId, Aitem.EntryID, oldMergeData.FileChangedFlage, Aitem.LastModificationTime, oldMergeData.deviceShortID);
                     data.OutlookUpdate(_mergeData);
                     data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
                 }
@@ -380,7 +383,7 @@ namespace SyncMetaData.OutlookData
                 {
                     isError = true;
                     errorID = 98;
-                    errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.C_98);
+                    errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CalendarColFail);
                     Console.WriteLine("outlook版本过低,无法完成同步!");
                 }
             }            

@@ -77,6 +77,9 @@ namespace SyncMetaData.OutlookData
             }
 
             this.outlookFolder = folderContacts;
+            // The transfer folder's watcher, never started: the sync marks its files through it as
+            // on every other data source.
+            watcher = new Watcher(_contactsFTPPath, data, _direcotryPath, storeName);
 
             // With a saved store this diffs it against Outlook. Without one every contact is
             // recorded as Created.
@@ -114,7 +117,7 @@ namespace SyncMetaData.OutlookData
                     // Keeps the incoming guid, ticks and change flag but stores the EntryID
                     // Outlook gave the new item. Later local diffs find the contact by this
                     // EntryID.
-                    Metadata.MergeDataEntry mergeData = new Metadata.MergeDataEntry(oldMergeData.guid, oldMergeData.replicaTickes, oldMergeData.replicaId, oldMergeData.createTickes, oldMergeData.replicaId, contact.EntryID, oldMergeData.FileChangedFlage, contact.LastModificationTime, oldMergeData.deviceShortID);
+                    Metadata.MergeDataEntry mergeData = new Metadata.MergeDataEntry(oldMergeData.guid, oldMergeData.replicaTickes, oldMergeData.replicaId, oldMergeData.createTickes, oldMergeData.createId, contact.EntryID, oldMergeData.FileChangedFlage, contact.LastModificationTime, oldMergeData.deviceShortID);
 
                     this.data.OutlookUpdate(mergeData);
 
@@ -127,7 +130,7 @@ namespace SyncMetaData.OutlookData
                 {
                     this.isError = true;
                     this.errorID = 97;
-                    this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.UpdateFailed);
+                    this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ContactColFail);
 
                     Console.WriteLine(ex.StackTrace);
                 }
@@ -175,7 +178,7 @@ namespace SyncMetaData.OutlookData
                 {
                     this.isError = true;
                     this.errorID = 97;
-                    this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.UpdateFailed);
+                    this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ContactColFail);
 
                     Console.WriteLine("Contact folder delete Fail !");
                 }
@@ -265,7 +268,7 @@ namespace SyncMetaData.OutlookData
             {
                 this.isError = true;
                 this.errorID = 97;
-                this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.UpdateFailed);
+                this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ContactColFail);
 
                 Console.WriteLine("Contact SaveAs Fail !");
 
@@ -314,7 +317,7 @@ namespace SyncMetaData.OutlookData
             {
                 this.isError = true;
                 this.errorID = 97;
-                this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.UpdateFailed);
+                this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ContactColFail);
 
                 Console.WriteLine("Contact path rejected !");
                 return;
@@ -350,9 +353,10 @@ namespace SyncMetaData.OutlookData
 
                                     localDeletedItem.Delete();
 
-                                    // Removing the old key lets OutlookUpdate record the guid
-                                    // again under the new EntryID.
+                                    // Removing the old key from both stores lets OutlookUpdate
+                                    // record the guid again under the new EntryID.
                                     data.mdBase._MetaDataStore.Remove(ID);
+                                    data.mdBase._PhysicDataStore.Remove(ID);
 
                                     SyncNetWork.SymmetricMethod.DecryptData(destinationPath, tempPath);
 
@@ -362,7 +366,7 @@ namespace SyncMetaData.OutlookData
 
 
 
-                                    Metadata.MergeDataEntry updateLocalItem = new Metadata.MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.replicaId, contact.EntryID, mergeData.FileChangedFlage, contact.LastModificationTime, mergeData.deviceShortID);
+                                    Metadata.MergeDataEntry updateLocalItem = new Metadata.MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, contact.EntryID, mergeData.FileChangedFlage, contact.LastModificationTime, mergeData.deviceShortID);
 
                                     data.OutlookUpdate(updateLocalItem);
 
@@ -372,7 +376,7 @@ namespace SyncMetaData.OutlookData
                             {
                                 this.isError = true;
                                 this.errorID = 97;
-                                this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.UpdateFailed);
+                                this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ContactColFail);
 
                                 Console.WriteLine(ex.StackTrace);
                             }
@@ -395,7 +399,7 @@ namespace SyncMetaData.OutlookData
 
                             // The local EntryID is kept for a deletion because no new item exists.
                             // The time is taken as now.
-                            Metadata.MergeDataEntry updateLocalItem = new Metadata.MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.replicaId, itemPath, mergeData.FileChangedFlage, DateTime.Now, mergeData.deviceShortID);
+                            Metadata.MergeDataEntry updateLocalItem = new Metadata.MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, itemPath, mergeData.FileChangedFlage, DateTime.Now, mergeData.deviceShortID);
 
                             data.OutlookUpdate(updateLocalItem);
 
@@ -405,7 +409,7 @@ namespace SyncMetaData.OutlookData
                         {
                             this.isError = true;
                             this.errorID = 97;
-                            this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.UpdateFailed);
+                            this.errorMessage = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ContactColFail);
 
                             Console.WriteLine(ex.StackTrace);
                         }

@@ -144,7 +144,7 @@ namespace SyncNetWork.Client
                 Array.Copy(btArray100, 2, tcpheadlen, 0, tcpheadlen.Length);
                 PackageCoder coder = new PackageCoder(tcpheadlen);
                 PlatformType platform = coder.packHead.platform();
-                if (platform == PlatformType.Android)
+                if (platform == PlatformType.DoNetServer)
                 {
                     Console.WriteLine("receive tcp socket form " + coder.packHead.Guid);
                     if (coder.packHead.PackageID == Commands.ServerAck)
@@ -174,7 +174,7 @@ namespace SyncNetWork.Client
             {
                 return;
             }
-            if (platform == PlatformType.Android)
+            if (platform == PlatformType.DoNetServer)
             {
                 Console.WriteLine("receive broadcast form " + coder.packHead.Guid);
                 if (coder.packHead.PackageID == Commands.ServerInitial)

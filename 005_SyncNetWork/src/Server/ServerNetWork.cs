@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using System.Net.Sockets;
-using SyncEngine;
 using System.Threading;
 using System.Collections.Generic;
 using System.Linq;

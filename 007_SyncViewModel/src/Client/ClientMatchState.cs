@@ -4,5 +4,5 @@ using SyncModel;
 
 namespace SyncViewModel.Client
 {
-    public enum ClientMatchState { MatchInit , Connecting , ShowPinCode , ServerBusy , ShowGroupName , MatchComplete  }
+    public enum ClientMatchState { MatchInit , Connecting , ShowPinCode , ServerBusy , ShowGroupName , MatchComplete, WaitingMatch = MatchInit  }
 }

@@ -13,9 +13,7 @@ using SyncModel.Client;
 using System.Collections.Concurrent;
 using System.Windows;
 using SyncMetaData.Metadata;
-using SyncModel.Migration;
 using MultiLanguage;
-using SyncViewModel.Common;
 
 
 
@@ -925,7 +923,7 @@ namespace SyncViewModel.Client
                 case SyncTaskItem.Calendar:
                     return syncTaskDevice.CalendarPolicy;
 
-                case SyncTaskItem.MyFavorites:
+                case SyncTaskItem.MyFavorite:
                     return syncTaskDevice.MyFavoritePolicy;
 
                 case SyncTaskItem.Music:
@@ -1229,7 +1227,7 @@ namespace SyncViewModel.Client
                     case SyncTaskItem.Calendar:
                         clientModel.CalendarSyncTime = DateTime.Now;
                         break;
-                    case SyncTaskItem.MyFavorites:
+                    case SyncTaskItem.MyFavorite:
                         clientModel.MyFavoriteSyncTime = DateTime.Now;
                         break;
                     case SyncTaskItem.Music:
@@ -1778,7 +1776,7 @@ namespace SyncViewModel.Client
                     return System.IO.Path.Combine(myDocument, @"PELRAVEL//DataSync//Contact");
                 case SyncTaskItem.Calendar:
                     return System.IO.Path.Combine(myDocument, @"PELRAVEL//DataSync//Calendar");
-                case SyncTaskItem.MyFavorites:
+                case SyncTaskItem.MyFavorite:
                     String fv1 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Favorites);
                     return fv1;
 
@@ -1865,7 +1863,7 @@ namespace SyncViewModel.Client
                     case SyncTaskItem.Calendar:
                         clientModel.CalendarSyncTime = DateTime.Now;
                         break;
-                    case SyncTaskItem.MyFavorites:
+                    case SyncTaskItem.MyFavorite:
                         clientModel.MyFavoriteSyncTime = DateTime.Now;
                         break;
                     case SyncTaskItem.Music:

@@ -1,6 +1,4 @@
 using SyncModel;
-using SyncModel.Mac;
-using SyncModel.Windows;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;

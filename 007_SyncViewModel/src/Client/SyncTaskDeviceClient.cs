@@ -4,6 +4,8 @@ using SyncModel;
 using SyncNetWork;
 using System;
 
+using M3M6M13EventArgs = SyncNetWork.ItemCountEventArgs;
+using M5M7M14EventArgs = SyncNetWork.MergeDataEventArgs;
 namespace SyncViewModel.Client {
 	/// <summary>
 	/// Client-side transport for a sync task: the send methods forward state-machine output to the

@@ -1082,7 +1082,7 @@ namespace SyncViewModel.Server
                     return this.CurGroupViewModel.syncGroup.ContactPolicy;
                 case SyncTaskItem.Calendar:
                     return this.CurGroupViewModel.syncGroup.CalendarPolicy;
-                case SyncTaskItem.MyFavorites:
+                case SyncTaskItem.MyFavorite:
                     return this.CurGroupViewModel.syncGroup.MyFavoritePolicy;
                 case SyncTaskItem.Music:
                     return this.CurGroupViewModel.syncGroup.MusicPolicy;

@@ -4,6 +4,8 @@ using SyncLauncherLibrary;
 using SyncMetaData.Metadata;
 using SyncNetWork;
 
+using M3M6M13EventArgs = SyncNetWork.ItemCountEventArgs;
+using M5M7M14EventArgs = SyncNetWork.MergeDataEventArgs;
 namespace SyncViewModel.Server
 {
     /// <summary>

@@ -990,7 +990,7 @@ namespace SyncViewModel.Server
                     return System.IO.Path.Combine(SourcePath, "PELRAVEL//DataSync//Contact");
                 case SyncTaskItem.Calendar:
                     return System.IO.Path.Combine(SourcePath, "PELRAVEL//DataSync//Calendar");
-                case SyncTaskItem.MyFavorites:
+                case SyncTaskItem.MyFavorite:
                     return System.Environment.GetFolderPath(System.Environment.SpecialFolder.Favorites);
                 case SyncTaskItem.Music:
                     return SyGroup.MusicPath;

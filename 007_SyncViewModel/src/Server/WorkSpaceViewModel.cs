@@ -378,7 +378,7 @@ namespace SyncViewModel.Server
             dic.Add(SyncTaskItem.Calendar, calendarPath);
 
             string myFavoritePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Favorites);
-            dic.Add(SyncTaskItem.MyFavorites, myFavoritePath);
+            dic.Add(SyncTaskItem.MyFavorite, myFavoritePath);
 
             dic.Add(SyncTaskItem.Music, this.mainPageViewModel.CurGroupViewModel.syncGroup.MusicPath);
             dic.Add(SyncTaskItem.Picture, this.mainPageViewModel.CurGroupViewModel.syncGroup.PhotoPath);
@@ -403,7 +403,7 @@ namespace SyncViewModel.Server
             dic.Add(SyncTaskItem.Calendar, calendarPath);
 
             string myFavoritePath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Favorites);
-            dic.Add(SyncTaskItem.MyFavorites, myFavoritePath);
+            dic.Add(SyncTaskItem.MyFavorite, myFavoritePath);
 
             dic.Add(SyncTaskItem.Music, this.mainPageViewModel.CurGroupViewModel.syncGroup.MusicPath);
             dic.Add(SyncTaskItem.Picture, this.mainPageViewModel.CurGroupViewModel.syncGroup.PhotoPath);

@@ -1,0 +1,4 @@
+namespace SyncViewModel.Server
+{
+    public enum ServerMatchState { None, InputPinCode, InputGroup, MatchSetting, MatchComplete }
+}
