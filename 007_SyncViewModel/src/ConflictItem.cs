@@ -40,10 +40,9 @@ namespace SyncViewModel
                 }
             }
 
-            // Keeps the IDs between the first and the last. For IDs [1,2,3,4] this gives [2,3].
-            // With fewer than three IDs it stays empty.
+            // Keeps every ID after the first. For IDs [1,2,3,4] this gives [2,3,4].
             List<int> clientIDList = new List<int>();
-            for (int i = 1; i < shortIDList.Count - 1; i++)
+            for (int i = 1; i < shortIDList.Count; i++)
             {
                 clientIDList.Add(shortIDList[i]);
             }
@@ -51,9 +50,8 @@ namespace SyncViewModel
             switch (sp)
             {
                 case SyncPolicy.LocalPriority: 
-                    // TakeWhile stops at the first null or non-matching slot, so a preselection
-                    // happens only when the first slot alone qualifies.
-                    var q1 = MergeDataEntryCol.TakeWhile(c => c != null && c.shortID == shortIDList[0]);
+                    // A preselection happens when exactly one slot qualifies.
+                    var q1 = MergeDataEntryCol.Where(c => c != null && c.shortID == shortIDList[0]);
                     if (q1.Count() == 1)
                     {
                         SelectedEntry = q1.ElementAt(0);
@@ -61,7 +59,7 @@ namespace SyncViewModel
                     }
                     break;
                 case SyncPolicy.ServerPriority:
-                    var q2 = MergeDataEntryCol.TakeWhile(c => c != null && clientIDList.Contains(c.shortID));
+                    var q2 = MergeDataEntryCol.Where(c => c != null && clientIDList.Contains(c.shortID));
                     if (q2.Count() == 1)
                     { 
                         SelectedEntry = q2.ElementAt(0);

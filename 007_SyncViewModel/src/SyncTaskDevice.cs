@@ -228,9 +228,11 @@ namespace SyncViewModel
             switch (taskItem)
             {
                 case SyncTaskItem.Music: return QueryData.Music;
-                case SyncTaskItem.Document: return QueryData.SyncFolder;
+                case SyncTaskItem.Document: return QueryData.Document;
                 case SyncTaskItem.Picture: return QueryData.Picture;
                 case SyncTaskItem.Video: return QueryData.Video;
+                case SyncTaskItem.Calendar: return QueryData.Calendar;
+                case SyncTaskItem.MyFavorite: return QueryData.MyFavorites;
                 default: return QueryData.Contact;
             }
         }
@@ -687,7 +689,7 @@ namespace SyncViewModel
             //UI上文字
             if (null != textUp)
             {
-                textUp(DataProvider.GetTranslatedStr(QueryData.SyncComplete));
+                textUp(DataProvider.GetTranslatedStr(QueryData.Completed));
             }
             // The finished item is removed. Once no items are left, the update tables from the
             // earlier phase are cleared.

@@ -775,7 +775,7 @@ namespace SyncViewModel.Client
         {
 
             CurSyncTaskState = SyncTaskState.SyncComplete;
-            WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.FileChangedForError, ", " + filepath + " " + MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.ExecuteError));
+            WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, ", " + filepath + " " + MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.ExecuteError));
         }
 
         /// <summary>
@@ -1434,12 +1434,12 @@ namespace SyncViewModel.Client
                 if (reason == UpdateItemFailedReason.MoveUpdateItemFailed)
                 {
                     WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID,
-                        (ushort)MultiLanguage.DataProvider.QueryData.FileChangedForError,
+                        (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted,
                         ", " + (String.IsNullOrEmpty(curUpdateItem.detail) ? curUpdateItem.itemPath : curUpdateItem.detail) + MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.ExecuteError));
                 }
                 else
                 {
-                    WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.FileChangedForError, ", " + (String.IsNullOrEmpty(curUpdateItem.detail) ? curUpdateItem.itemPath : curUpdateItem.detail));
+                    WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, ", " + (String.IsNullOrEmpty(curUpdateItem.detail) ? curUpdateItem.itemPath : curUpdateItem.detail));
                 }
                 CurSyncTaskState = SyncTaskState.SyncComplete;
             }
@@ -1476,13 +1476,13 @@ namespace SyncViewModel.Client
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(
                         curUpdateItem.itemPath + ext,
                         Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath + ext)
-                            , curSyncEachItem, SyncNetWork.FileOPMode.Source_Def);
+                            , curSyncEachItem, SyncNetWork.FileOPMode.Upload);
                     }
                     else
                     {
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(curUpdateItem.itemPath
                        , Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath)
-                       , curSyncEachItem, SyncNetWork.FileOPMode.Source_Def);
+                       , curSyncEachItem, SyncNetWork.FileOPMode.Upload);
                     }
                 }
                 if (curUpdateItem.FileChangedFlage == WatcherChangeTypes.Deleted)
@@ -1493,7 +1493,7 @@ namespace SyncViewModel.Client
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(
                         curUpdateItem.itemPath + ext,
                         Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath + ext)
-                            , curSyncEachItem, SyncNetWork.FileOPMode.Source_Del);
+                            , curSyncEachItem, SyncNetWork.FileOPMode.Delete);
                     }
                     else
                     {
@@ -1549,7 +1549,7 @@ namespace SyncViewModel.Client
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(
                         curUpdateItem.itemPath + ext,
                         Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath + ext)
-                            , curSyncEachItem, SyncNetWork.FileOPMode.Dest_Def);
+                            , curSyncEachItem, SyncNetWork.FileOPMode.DownLoad);
                     }
                     else
                     {
@@ -1565,7 +1565,7 @@ namespace SyncViewModel.Client
                         {
                             isSuccess = WorkSpaceViewModel.clientNetWork.SendData(curUpdateItem.itemPath
                         , Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath)
-                        , curSyncEachItem, SyncNetWork.FileOPMode.Dest_Def);
+                        , curSyncEachItem, SyncNetWork.FileOPMode.DownLoad);
                         }
                         else
                         {
@@ -1607,7 +1607,7 @@ namespace SyncViewModel.Client
             if (!IsInsideLocalPath(curSyncEachItem, curUpdateItem.itemPath))
             {
                 CurSyncTaskState = SyncTaskState.SyncComplete;
-                WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.FileChangedForError, (String.IsNullOrEmpty(curUpdateItem.detail) ? curUpdateItem.itemPath : curUpdateItem.detail));
+                WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, (String.IsNullOrEmpty(curUpdateItem.detail) ? curUpdateItem.itemPath : curUpdateItem.detail));
                 return;
             }
             if (curUpdateItem.deviceShortID == LocalSyncMetaData._deviceShortID)
@@ -1620,13 +1620,13 @@ namespace SyncViewModel.Client
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(
                         curUpdateItem.itemPath + ext,
                         Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath + ext)
-                            , curSyncEachItem, SyncNetWork.FileOPMode.Source_Def);
+                            , curSyncEachItem, SyncNetWork.FileOPMode.Upload);
                     }
                     else
                     {
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(curUpdateItem.itemPath
                        , Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath)
-                       , curSyncEachItem, SyncNetWork.FileOPMode.Source_Def);
+                       , curSyncEachItem, SyncNetWork.FileOPMode.Upload);
                     }
                 }
                 if (curUpdateItem.FileChangedFlage == WatcherChangeTypes.Deleted)
@@ -1637,7 +1637,7 @@ namespace SyncViewModel.Client
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(
                         curUpdateItem.itemPath + ext,
                         Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath + ext)
-                            , curSyncEachItem, SyncNetWork.FileOPMode.Source_Del);
+                            , curSyncEachItem, SyncNetWork.FileOPMode.Delete);
                     }
                     else
                     {
@@ -1670,13 +1670,13 @@ namespace SyncViewModel.Client
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(
                         curUpdateItem.itemPath + ext,
                         Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath + ext)
-                            , curSyncEachItem, SyncNetWork.FileOPMode.Dest_Def);
+                            , curSyncEachItem, SyncNetWork.FileOPMode.DownLoad);
                     }
                     else
                     {
                         isSuccess = WorkSpaceViewModel.clientNetWork.SendData(curUpdateItem.itemPath
                        , Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath)
-                       , curSyncEachItem, SyncNetWork.FileOPMode.Dest_Def);
+                       , curSyncEachItem, SyncNetWork.FileOPMode.DownLoad);
                     }
                 }
             }
@@ -1689,7 +1689,7 @@ namespace SyncViewModel.Client
                 CurSyncTaskState = SyncTaskState.SyncComplete;
                 if (!ExceptionOccur)
                 {
-                    WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.FileChangedForError, (String.IsNullOrEmpty(curUpdateItem.detail) ? curUpdateItem.itemPath : curUpdateItem.detail));
+                    WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, (String.IsNullOrEmpty(curUpdateItem.detail) ? curUpdateItem.itemPath : curUpdateItem.detail));
                 }
                 else
                 {
@@ -1908,16 +1908,16 @@ namespace SyncViewModel.Client
                 return;
             }
 
-            SyncNetWork.FileOPMode m = SyncNetWork.FileOPMode.Source_Def;
-            // The sender encodes the operation: null means delete, true means Source_Def and false
-            // means Source_Add.
-            if (sender == null) m = SyncNetWork.FileOPMode.Source_Del;
-            else if ((bool)sender) m = SyncNetWork.FileOPMode.Source_Def;
-            else m = SyncNetWork.FileOPMode.Source_Add;
+            SyncNetWork.FileOPMode m = SyncNetWork.FileOPMode.DownLoad;
+            // The sender encodes the operation: null means a local delete, true (M8) a download of
+            // the server's file and false (M9) an upload.
+            if (sender == null) m = SyncNetWork.FileOPMode.Delete;
+            else if ((bool)sender) m = SyncNetWork.FileOPMode.DownLoad;
+            else m = SyncNetWork.FileOPMode.Upload;
 
             bool ret = false;
             bool e_rev = false;
-            if (m == SyncNetWork.FileOPMode.Source_Del)
+            if (m == SyncNetWork.FileOPMode.Delete)
             {
                 try
                 {
@@ -1980,7 +1980,7 @@ namespace SyncViewModel.Client
                 CurSyncTaskState = SyncTaskState.SyncComplete;
                 if (!e_rev)
                 {
-                    WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.FileChangedForError, (String.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail));
+                    WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, (String.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail));
                     return;
                 }
                 else
@@ -2002,18 +2002,18 @@ namespace SyncViewModel.Client
             if (!IsInsideLocalPath(e.syncTaskItem, e.mergeDataEntry.itemPath))
             {
                 CurSyncTaskState = SyncTaskState.SyncComplete;
-                WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.FileChangedForError, (String.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail));
+                WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, (String.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail));
                 return;
             }
 
-            SyncNetWork.FileOPMode m = SyncNetWork.FileOPMode.Source_Def;
-            if (sender == null) m = SyncNetWork.FileOPMode.Source_Del;
-            else if ((bool)sender) m = SyncNetWork.FileOPMode.Source_Def;
-            else m = SyncNetWork.FileOPMode.Source_Add;
+            SyncNetWork.FileOPMode m = SyncNetWork.FileOPMode.DownLoad;
+            if (sender == null) m = SyncNetWork.FileOPMode.Delete;
+            else if ((bool)sender) m = SyncNetWork.FileOPMode.DownLoad;
+            else m = SyncNetWork.FileOPMode.Upload;
 
             bool ret = false;
             bool e_rev = false;
-            if (m == SyncNetWork.FileOPMode.Source_Del)
+            if (m == SyncNetWork.FileOPMode.Delete)
             {
                 try
                 {
@@ -2049,7 +2049,7 @@ namespace SyncViewModel.Client
                 CurSyncTaskState = SyncTaskState.SyncComplete;
                 if (!e_rev)
                 {
-                    WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.FileChangedForError, (String.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail));
+                    WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, (String.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail));
                     return;
                 }
                 else
@@ -2195,8 +2195,8 @@ namespace SyncViewModel.Client
                     ErrorMsgPair = string.Empty;
                     CurSyncTaskState = SyncTaskState.SyncComplete;
                 }
-                else if (ErrorMsg == MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.SyncFileChanged)
-                    || ErrorMsg == MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.SvrBusy))
+                else if (ErrorMsg == MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.ServerFileChangedSyncInterrupted)
+                    || ErrorMsg == MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.ServerBusy))
                 {
                     ErrorMsg = string.Empty;
                     ErrorMsgPair = string.Empty;
@@ -2232,7 +2232,7 @@ namespace SyncViewModel.Client
         void SyncCancelCMDExecute()
         {
             CurSyncTaskState = SyncTaskState.SyncComplete;
-            WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (UInt16)MultiLanguage.DataProvider.QueryData.UserCancel, String.Empty);
+            WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (UInt16)MultiLanguage.DataProvider.QueryData.SyncCancleByClient, String.Empty);
         }
 
         /// <summary>
@@ -2269,7 +2269,7 @@ namespace SyncViewModel.Client
             else
             {
                 CurSyncServerState = SyncState.Idle;
-                ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.SvrBusy);
+                ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.ServerBusy);
                 IsServerConfFail = true;
             }
 

@@ -355,7 +355,7 @@ namespace SyncViewModel.Client
 
                     if (mainPageViewModel.CurSyncServerState == SyncState.Sync)
                     {
-                        mainPageViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ErrorMsg_C_Time_Out);
+                        mainPageViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.TimeOut);
                         mainPageViewModel.IsServerConfFail = true;
                         clientModel.Server.IsOnline = false;
                     }
@@ -400,7 +400,7 @@ namespace SyncViewModel.Client
                 // during Sync with no server throws.
                 if ((clientModel.Server.DeviceGUID).Equals(e.guid) && (!(e.guid).Equals(Guid.Empty)))
                 {
-                    mainPageViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ErrorMsg_C_Server_Not_Exist);
+                    mainPageViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ServerFailed);
                     mainPageViewModel.IsServerConfFail = true;
                 }
             }

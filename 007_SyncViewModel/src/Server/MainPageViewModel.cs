@@ -509,7 +509,7 @@ namespace SyncViewModel.Server
            
             if (matchViewModel != null && matchViewModel.CurMatchState == ServerMatchState.InputPinCode && matchViewModel.syncDevice != null && matchViewModel.syncDevice.DeviceGUID == e.guid)
             {
-                syncTaskViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.BaseViewModel_MsgClientTimeOut);
+                syncTaskViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ClientTimeOut);
                 IsClientConfFail = true;
                 matchViewModel.CurMatchState = ServerMatchState.None;
             }
@@ -541,7 +541,7 @@ namespace SyncViewModel.Server
                                     }
 
                                 }
-                                syncTaskViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.BaseViewModel_MsgClientTimeOut);
+                                syncTaskViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ClientTimeOut);
                                 IsClientConfFail = true;
                             }
                         }
@@ -558,7 +558,7 @@ namespace SyncViewModel.Server
             if (IsClientConfFail)
             {
                 IsClientConfFail = false;
-                if (syncTaskViewModel.ErrorMsg == @"Client Time Out" || syncTaskViewModel.ErrorMsg == MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.BaseViewModel_MsgClientTimeOut)
+                if (syncTaskViewModel.ErrorMsg == @"Client Time Out" || syncTaskViewModel.ErrorMsg == MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ClientTimeOut)
                  || syncTaskViewModel.ErrorMsg == syncTaskViewModel.ErrorMsgPair)
                 {
                     syncTaskViewModel.ErrorMsg = string.Empty;
@@ -637,7 +637,7 @@ namespace SyncViewModel.Server
             {
                 if (this._serverModel.Groups[groupStr].GetDeviceCount() == 1)
                 {
-                    GroupNameErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SyncPageViewModel_GroupNameHintMsg);
+                    GroupNameErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.GroupNameErr);
                     return false;
                 }
             }
@@ -649,7 +649,7 @@ namespace SyncViewModel.Server
                 }
                 else
                 {
-                    GroupNameErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.BaseViewModel_InvalidPathName);
+                    GroupNameErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.InvalidPath);
                     return false;
                 }
 
@@ -825,7 +825,7 @@ namespace SyncViewModel.Server
             }
             else
             {
-                this.syncTaskViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.BaseViewModel_MsgClientTimeOut);
+                this.syncTaskViewModel.ErrorMsg = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ClientTimeOut);
                 IsClientConfFail = true;
             }
         }

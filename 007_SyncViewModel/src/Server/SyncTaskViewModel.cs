@@ -141,7 +141,7 @@ namespace SyncViewModel.Server
                 }
                 else
                 {
-                    ErrorMsg = DataProvider.GetTranslatedStr(DataProvider.QueryData.A0112E_ERROR_OCCUR_WHILE_SNYC);
+                    ErrorMsg = DataProvider.GetTranslatedStr(DataProvider.QueryData.SyncFailed);
                     mainPageVM.IsClientConfFail = true;
                 }
             }
@@ -150,9 +150,6 @@ namespace SyncViewModel.Server
                 this.mainPageVM.Password = SyGroup.PassWord;
                 this.mainPageVM.IsShowPassword = true;
             }
-            // This runs on both branches. IsShowPassword is set back to false right after the
-            // password branch sets it to true.
-            this.mainPageVM.IsShowPassword = false;
         }
 
         public int ContactNeedSaveCount;
@@ -644,7 +641,7 @@ namespace SyncViewModel.Server
 
             foreach (SyncTaskDeviceServer std in syncDeviceCol)
             {
-                WorkSpaceViewModel.serverNetWork.SendErrorMessage(std.DeviceGUID, (ushort)DataProvider.QueryData.A0000027_SYNC_INTERRUPT, ", " + filepath + " " + DataProvider.GetTranslatedStr(DataProvider.QueryData.A0000053_SOURCE_NOT_EXIST));
+                WorkSpaceViewModel.serverNetWork.SendErrorMessage(std.DeviceGUID, (ushort)DataProvider.QueryData.ServerFileChangedSyncInterrupted, ", " + filepath + " " + DataProvider.GetTranslatedStr(DataProvider.QueryData.A0000053_SOURCE_NOT_EXIST));
             }
             CurSyncTaskState = SyncTaskState.SyncComplete;
         }
@@ -1222,7 +1219,7 @@ namespace SyncViewModel.Server
                     // device instead of overwriting the file.
                     if (!MoveUpdateItemToTmpFile(getLocalPathByTaskItem(e.syncTaskItem), e.mergeDataEntry.itemPath))
                     {
-                        WorkSpaceViewModel.serverNetWork.SendErrorMessage(std1.DeviceGUID, (ushort)DataProvider.QueryData.A0000027_SYNC_INTERRUPT, ", " + (string.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail) + DataProvider.GetTranslatedStr(DataProvider.QueryData.A0000091_TempFile_Fail));
+                        WorkSpaceViewModel.serverNetWork.SendErrorMessage(std1.DeviceGUID, (ushort)DataProvider.QueryData.ServerFileChangedSyncInterrupted, ", " + (string.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail) + DataProvider.GetTranslatedStr(DataProvider.QueryData.A0000091_TempFile_Fail));
                         CurSyncTaskState = SyncTaskState.SyncComplete;
                         return;
                     }
@@ -1283,7 +1280,7 @@ namespace SyncViewModel.Server
             }
             else
             {
-                WorkSpaceViewModel.serverNetWork.SendErrorMessage(std1.DeviceGUID, (ushort)DataProvider.QueryData.A000010_SYNC_FILE_FAILED, string.Empty);
+                WorkSpaceViewModel.serverNetWork.SendErrorMessage(std1.DeviceGUID, (ushort)DataProvider.QueryData.SyncFileFailed, string.Empty);
                  CurSyncTaskState = SyncTaskState.SyncComplete;
             }     
         }
@@ -1410,7 +1407,7 @@ namespace SyncViewModel.Server
             List<Guid> stdDevices = (from s in syncDeviceCol select s.DeviceGUID).ToList();
             foreach (Guid dg in stdDevices)
             {
-                WorkSpaceViewModel.serverNetWork.SendErrorMessage(dg, (ushort)DataProvider.QueryData.A0000012_UI_CANCEL, string.Empty);
+                WorkSpaceViewModel.serverNetWork.SendErrorMessage(dg, (ushort)DataProvider.QueryData.SyncCancleByServer, string.Empty);
             }
             CurSyncTaskState = SyncTaskState.SyncComplete;
         }

@@ -286,7 +286,7 @@ namespace SyncViewModel.Server
                 this.mainPageViewModel.matchViewModel.CurMatchState = ServerMatchState.InputPinCode;
                 tempDevice.IsOnline = true;
 
-                MsgSender.PostMsgToWindow(ApplicationModel.ApplicationName, MsgSender.CmdType.EnterSyncWizard, 0);
+                MsgSender.PostMsgToWindow(ApplicationModel.ApplicationName, (int)MsgSender.CmdType.EnterSyncWizard, 0);
 
                 this.mainPageViewModel.IsSomeClientOnline = true;
                 this.mainPageViewModel.matchViewModel.cancelEvent += new EventHandler(mathViewModel_cancelEvent);
