@@ -51,7 +51,9 @@ namespace MultiLanguage
 
             NeverSynced,
             A000009_NOT_PERSONINFO_BIND, A0000011_NOT_PERSONINFO, A0000053_SOURCE_NOT_EXIST, A0000091_TempFile_Fail,
-            CalendarNotFound, FileChangedForErrorSrc, ExecuteError
+            CalendarNotFound, FileChangedForErrorSrc, ExecuteError,
+
+            CommandContect, SyncCountOver, ClickCheckSyncPath, RemoveMyPCConfirm, Connection, ConflictTableTitle, Background_Operation, Setting
         }
 
         /// <summary>

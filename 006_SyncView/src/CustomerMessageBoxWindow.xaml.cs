@@ -27,8 +27,8 @@ namespace SyncView
         public CustomerMessageBoxWindow()
         {
             InitializeComponent();
-            OkBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.OkBtnContent);
-            CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.CancelBtnContent);
+            OkBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.OK);
+            CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle);
             if (MultiLanguage.DataProvider.isChinesseLanguage)
             {
                 this.FontFamily = new System.Windows.Media.FontFamily("Microsoft JhengHei");

@@ -23,7 +23,7 @@ namespace SyncView.Client
 
             // 初始化名稱
             OkBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.OK);
-            CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CANCEL);
+            CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Cancle);
             TabTitleTb.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ConflictTableTitle);
 
             // 字型更改
@@ -112,7 +112,7 @@ namespace SyncView.Client
             }
             else if (((bool)e.OldValue == false && (bool)e.NewValue == true) && firstDeleteTableEnable == true)
             {
-                DeleteTableDialog wind = new DeleteTableDialog();
+                Server.DeleteTableDialog wind = new Server.DeleteTableDialog();
                 wind.DataContext = this.DataContext;
                 wind.Owner = this;
                 wind.ShowDialog();

@@ -68,9 +68,9 @@ namespace SyncView.Client
         private void MutiLanguageLab()
         {
             
-            PasswordTBK.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.InputPassword);
-            OkBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Ok);
-            CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancel);
+            PasswordTBK.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.InputSyncPassword);
+            OkBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.OK);
+            CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle);
             if (DataProvider.isChinesseLanguage)
                 this.FontFamily = new System.Windows.Media.FontFamily("Microsoft JhengHei");
         }
@@ -100,8 +100,8 @@ namespace SyncView.Client
             if (!PsText.Text.Equals(PsBox.Password))
             {
                 CustomerMessageBoxWindow.Show(Application.Current.MainWindow, 
-                    DataProvider.GetTranslatedStr(DataProvider.QueryData.Error_InvalidPassword), 
-                    DataProvider.GetTranslatedStr(DataProvider.QueryData.ErrorWindowName), 
+                    DataProvider.GetTranslatedStr(DataProvider.QueryData.PasswordError), 
+                    DataProvider.GetTranslatedStr(DataProvider.QueryData.Error), 
                     MessageBoxButton.OK);
                 PsBox.Clear();
                 return;

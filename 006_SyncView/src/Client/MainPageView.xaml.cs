@@ -113,14 +113,14 @@ namespace SyncView.Client
         }
         private void MuliLanguageLab()
         {
-            RemoveBindBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.RemoveMyPC);
+            RemoveBindBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.RemoveBindingAndExit);
             CalendarBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Calendar);
             MusicBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Music);
-            PhotoBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Photo);
+            PhotoBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Picture);
             ContactBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Contact);
-            MyFavoriteBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.MyFavorite);
+            MyFavoriteBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.MyFavorites);
             VideoBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Video);
-            SyncFileBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SyncFile);
+            SyncFileBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Document);
             SyncTbk.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Sync);
             // Chinese UI text switches the whole control to Microsoft JhengHei.
             if (DataProvider.isChinesseLanguage)
@@ -188,7 +188,7 @@ namespace SyncView.Client
             {
                 if (ipd == null)
                 {
-                    MessageBoxResult messageBoxResult = CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.NewConnectionSetting), DataProvider.GetTranslatedStr(DataProvider.QueryData.Connection), MessageBoxButton.YesNo);
+                    MessageBoxResult messageBoxResult = CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.Disconnected), DataProvider.GetTranslatedStr(DataProvider.QueryData.Connection), MessageBoxButton.YesNo);
                     if (messageBoxResult == MessageBoxResult.Yes)
                     {
                         ReconnectBtn.Command.Execute(null);
@@ -201,7 +201,7 @@ namespace SyncView.Client
                 else
                 {
                     ipd.Close();
-                    MessageBoxResult messageBoxResult = CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.NewConnectionSetting), DataProvider.GetTranslatedStr(DataProvider.QueryData.ErrorMsg_Credential), MessageBoxButton.OK);
+                    MessageBoxResult messageBoxResult = CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.Disconnected), DataProvider.GetTranslatedStr(DataProvider.QueryData.PasswordError), MessageBoxButton.OK);
                     if (messageBoxResult == MessageBoxResult.OK)
                     {
                         Application.Current.MainWindow.Close();
@@ -250,7 +250,7 @@ namespace SyncView.Client
                 // restored. OK resets the sync state to None.
                 Application.Current.MainWindow.WindowState = WindowState.Normal;
                 MessageBoxResult messageBoxResult;
-                if (ErrorMsg.Text != DataProvider.GetTranslatedStr(DataProvider.QueryData.ErrorMsg_Credential))
+                if (ErrorMsg.Text != DataProvider.GetTranslatedStr(DataProvider.QueryData.PasswordError))
                 {
                     messageBoxResult = CustomerMessageBoxSelfCloseWindow.Show(Application.Current.MainWindow, "Smart Sync", ErrorMsg.Text, MessageBoxButton.OK);
                 }
@@ -326,7 +326,7 @@ namespace SyncView.Client
             }
             if (!PathValidBtn.Command.CanExecute(null))
             {
-                CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.CANNOT_SYNC), PathValidMsgText.Text + DataProvider.GetTranslatedStr(DataProvider.QueryData.PathWarning), MessageBoxButton.OK);
+                CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.ConfigUncompletedClient), PathValidMsgText.Text + DataProvider.GetTranslatedStr(DataProvider.QueryData.ClickCheckSyncPath), MessageBoxButton.OK);
                 return;
             }
             if (CheckMetaDataUpdating())
@@ -657,7 +657,7 @@ namespace SyncView.Client
                 StopDiscovery();
                 CustomerMessageBoxWindow.Show(Application.Current.MainWindow, 
                     "Smart Sync", 
-                    DataProvider.GetTranslatedStr(DataProvider.QueryData.NotFindServerFromNetwork), 
+                    DataProvider.GetTranslatedStr(DataProvider.QueryData.DiscoveryTimeout), 
                     MessageBoxButton.OK);
             })
             );

@@ -132,7 +132,7 @@ namespace SyncView.Client
 				// backslash, such as a UNC network path.
 				if (Environment.GetLogicalDrives().Contains(dialog.SelectedPath) || specialPath.Contains(dialog.SelectedPath) || dialog.SelectedPath.StartsWith(@"\"))
 				{
-					CustomerMessageBoxWindow.Show(Application.Current.MainWindow, String.Empty, DataProvider.GetTranslatedStr(DataProvider.QueryData.InvalidPathStr), MessageBoxButton.OK);
+					CustomerMessageBoxWindow.Show(Application.Current.MainWindow, String.Empty, DataProvider.GetTranslatedStr(DataProvider.QueryData.InvalidPath), MessageBoxButton.OK);
 					return;
 				}
 
@@ -143,7 +143,7 @@ namespace SyncView.Client
 					var type = btn.Tag.ToString();
 					if (CheckPathExist(type, dialog.SelectedPath) || CheckInvalidPath(dialog.SelectedPath))
 					{
-						CustomerMessageBoxWindow.Show(Application.Current.MainWindow, String.Empty, DataProvider.GetTranslatedStr(DataProvider.QueryData.InvalidPathStr), MessageBoxButton.OK);
+						CustomerMessageBoxWindow.Show(Application.Current.MainWindow, String.Empty, DataProvider.GetTranslatedStr(DataProvider.QueryData.InvalidPath), MessageBoxButton.OK);
 						return;
 					}
 				}
@@ -215,7 +215,7 @@ namespace SyncView.Client
 		{
 			TextBlock tb = sender as TextBlock;
 			VideoTbk = tb;
-			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.backupVideo);
+			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Video);
 
 			RefreshVideoTbk();
 		}
@@ -244,7 +244,7 @@ namespace SyncView.Client
 		private void PhotoTbk_Loaded(object sender, RoutedEventArgs e)
 		{
 			TextBlock tb = sender as TextBlock;
-			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.backupPhoto);
+			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Picture);
 
 			PhotoTbk = tb;
 			RefreshPhotoTbk();
@@ -274,7 +274,7 @@ namespace SyncView.Client
 		{
 			TextBlock tb = sender as TextBlock;
 			MusicTbk = tb;
-			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.backupMusic);
+			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Music);
 
 			RefreshMusicTbk();
 		}
@@ -301,26 +301,26 @@ namespace SyncView.Client
 		private void MyFavoritesTbk_Loaded(object sender, RoutedEventArgs e)
 		{
 			TextBlock tb = sender as TextBlock;
-			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.backupAppData);
+			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.MyFavorites);
 			tb.FontSize = 20 * rateSizeW;
 		}
 
 		private void ContactTbk_Loaded(object sender, RoutedEventArgs e)
 		{
 			TextBlock tb = sender as TextBlock;
-			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.backupContact);
+			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Contact);
 			tb.FontSize = 20 * rateSizeW;
 		}
 		private void CalendarTbk_Loaded(object sender, RoutedEventArgs e)
 		{
 			TextBlock tb = sender as TextBlock;
-			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.backupCalendar);
+			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Calendar);
 			tb.FontSize = 20 * rateSizeW;
 		}
 		private void SyncFileTbk_Loaded(object sender, RoutedEventArgs e)
 		{
 			TextBlock tb = sender as TextBlock;
-			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.backupDocument);
+			tb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Document);
 
 			SyncFileTbk = tb;
 			RefreshSyncFileTbk();
@@ -348,7 +348,7 @@ namespace SyncView.Client
 		private void FolderPathChangeBtn_Loaded(object sender, RoutedEventArgs e)
 		{
 			Button btn = sender as Button;
-			btn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.change);
+			btn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Modify);
 			FolderPathChangeBtn = btn;
 			RefreshFolder();
 		}

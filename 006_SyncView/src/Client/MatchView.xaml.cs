@@ -135,28 +135,28 @@ namespace SyncView.Client
        
         private void MultiLanguageLab()
         {
-            ServerSetting.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MENU_SERVERSETTING);
-            InitializeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MENU_INITIALIZATION);
-            PinCodeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MENU_PINCODE);
-            GroupInfoBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MENU_GROUPINFORMATION);
-            FolderPathBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MENU_SELECTDIRECTORY);
-            SelectServerTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MATCHINGSERVERSETTING);
-            ServerBusyTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ERROR_SERVERBUSYTITLE);
-            PressTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ERROR_QUIT);
-            Confirm.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ERROR_NONETTITLE);
-            NetTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ERROR_NONETREASON);
-            ServerOnTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ERROR_SERVERREASON);
-            ConfirmNet.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Error_SERVERCHECK);
-            busyRetryBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.BUTTON_RETRY);
-            ConnectTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CONNECTTBK);
-            InputPasswordTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.PINCODEMATCHSETTING);
-            intialBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.PINSETTINGTIP);
-            busyCancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.BUTTON_CANCEL);
-            matchCompleted.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ERROR_MATCH_SUCESSTITLE);
-            NotifyTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ERROR_PLEASEINPUTT);
-            GroupNameTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.GROUPTIP);
-            DeviceNameTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CLIENTIP);
-            matchBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SYNCSTART);
+            ServerSetting.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ServerSetting);
+            InitializeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Initialize);
+            PinCodeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.PinCode);
+            GroupInfoBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.GounpInfo);
+            FolderPathBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SyncFolderPath);
+            SelectServerTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NotFoundFileAndSelectServer);
+            ServerBusyTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ServerBusy);
+            PressTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Press);
+            Confirm.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Confirm);
+            NetTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NetConnected);
+            ServerOnTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ServerOn);
+            ConfirmNet.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ConfirmServerStatus);
+            busyRetryBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Retry);
+            ConnectTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Connecting);
+            InputPasswordTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.InputPinCodeClient);
+            intialBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Match);
+            busyCancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Cancle);
+            matchCompleted.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MatchCompleted);
+            NotifyTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ConfirmInfo);
+            GroupNameTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.GounpName);
+            DeviceNameTbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.DeviceName);
+            matchBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Completed);
 
             // The control-wide family is set first so elements not listed here, such as cccBtn,
             // busyRetryBtn and showGroupBtn, inherit it.
@@ -334,7 +334,7 @@ namespace SyncView.Client
             // RefreshUI can resize this text later.
             TxAutoStartup = sender as TextBlock;
             TxAutoStartup.Text = MultiLanguage.DataProvider
-                .GetTranslatedStr(MultiLanguage.DataProvider.QueryData.CLIENTAUTOSTARTUP);
+                .GetTranslatedStr(MultiLanguage.DataProvider.QueryData.AutoStartup);
             TxAutoStartup.FontSize = 20 * rateSizeW;
         }
         #endregion

@@ -15,7 +15,7 @@ namespace SyncView.Client
         public ProgressDialog()
         {
             InitializeComponent();
-            MSTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.IDS_MS_Title);
+            MSTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Syncing);
             RefreshUI();
             Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
         }

@@ -122,7 +122,7 @@ namespace SyncView.Client
         private void VideoTbk_Loaded(object sender, RoutedEventArgs e)
         {
             TextBlock tbk = sender as TextBlock;
-            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.VIDEO);
+            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Video);
             // The field keeps the TextBlock loaded most recently, so RefreshUI can resize it after
             // a screen change.
             VideoTbk = tbk;
@@ -144,7 +144,7 @@ namespace SyncView.Client
         private void PhotoTbk_Loaded(object sender, RoutedEventArgs e)
         {
             TextBlock tbk = sender as TextBlock;
-            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.IMAGE);
+            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Picture);
             PhotoTbk = tbk;
             RefreshPhotoTbk();
         }
@@ -163,7 +163,7 @@ namespace SyncView.Client
         private void MusicTbk_Loaded(object sender, RoutedEventArgs e)
         {
             TextBlock tbk = sender as TextBlock;
-            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MUSIC);
+            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Music);
             MusicTbk = tbk;
             RefreshMusicTbk();
         }
@@ -182,7 +182,7 @@ namespace SyncView.Client
         private void MyFavoritesTbk_Loaded(object sender, RoutedEventArgs e)
         {
             TextBlock tbk = sender as TextBlock;
-            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SYNCITEMS_MY_FAVORITES);
+            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.MyFavorites);
             // This label is sized only when it loads. RefreshUI does not touch it.
             tbk.FontSize = 20.0 * rateSizeW;
         }
@@ -190,21 +190,21 @@ namespace SyncView.Client
         private void ContactTbk_Loaded(object sender, RoutedEventArgs e)
         {
             TextBlock tbk = sender as TextBlock;
-            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SYNCITEMS_CONTACT);
+            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Contact);
             tbk.FontSize = 20.0 * rateSizeW;
         }
 
         private void CalendarTbk_Loaded(object sender, RoutedEventArgs e)
         {
             TextBlock tbk = sender as TextBlock;
-            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SYNCITEMS_CALENDAR);
+            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Calendar);
             tbk.FontSize = 20.0 * rateSizeW;
         }
 
         private void SyncFileTbk_Loaded(object sender, RoutedEventArgs e)
         {
             TextBlock tbk = sender as TextBlock;
-            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SYNCITEMS_SYNCITEMTXT);
+            tbk.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Document);
             SyncFileTbk = tbk;
             RefreshSyncFileTbk();
         }
@@ -223,7 +223,7 @@ namespace SyncView.Client
         private void FolderPathChangeBtn_Loaded(object sender, RoutedEventArgs e)
         {
             Button btn = sender as Button;
-            btn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SYNCITEMS_CHANGE);
+            btn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Modify);
             FolderPathChangeBtn = btn;
             RefreshFolder();
         }

@@ -67,8 +67,8 @@ namespace SyncView.Client
         private void MultiLanguage()
         {
 
-            this.txSyncFolderTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.USER_SYNC_DIRECTORIES);
-            this.syncNotifyBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.ACCOUNT_NOTIFY);
+            this.txSyncFolderTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SyncFolders);
+            this.syncNotifyBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.AccountAndNotify);
 
             //汉字语言测试
             if (DataProvider.isChinesseLanguage)
@@ -148,7 +148,7 @@ namespace SyncView.Client
             // The TextBlock lives inside the CheckBox content template and has no field, so it is
             // kept here for RefreshUI to rescale.
             this.TxAutoStartup = txt;
-            txt.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SETTING_AUTOSTARTUP);
+            txt.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.AutoStartup);
             txt.FontSize = 20 * this.rateSizeW;
         }
 

@@ -25,8 +25,8 @@ namespace SyncView.Client
         public SyncInitDialog()
         {
             InitializeComponent();
-            MSLine.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.ConnectingToMainScreen);
-            CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancel);
+            MSLine.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Connecting);
+            CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle);
             RefreshUI();
             SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
         }

@@ -83,12 +83,12 @@ namespace SyncView.Server
 
         private void MultiLanguageLab()
         {
-            MSTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PSWDB0);
-            psLab1.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PSWDB1);
-            psLab2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PSWDB2 );
-            psLab3.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PSWDB3);
-            OkBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.OkBtnContent);
-            CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.CancelBtnContent);
+            MSTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.ChangePassword);
+            psLab1.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.InputExitPassword);
+            psLab2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.InputNewPassword );
+            psLab3.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.ConfirmPassword);
+            OkBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.OK);
+            CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle);
             if (MultiLanguage.DataProvider.isChinesseLanguage)
             {
                 this.FontFamily = new System.Windows.Media.FontFamily("Microsoft JhengHei");

@@ -25,7 +25,7 @@ namespace SyncView.Server
             InitializeComponent();
 
             OkBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Next);//next
-            CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Cancel);//Cancel
+            CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Cancle);//Cancel
             TabTitleTb.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ConflictTableTitle);
             
             if (MultiLanguage.DataProvider.isChinesseLanguage)

@@ -20,8 +20,8 @@ namespace SyncView.Server
 
             // Add any initialization after the InitializeComponent() call.
             OkBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Next);//next
-            CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Cancel);//Cancel
-            InputPsTb.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ThisFolderIsEncrypted);
+            CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Cancle);//Cancel
+            InputPsTb.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.InputSyncPassword);
 
             if (MultiLanguage.DataProvider.isChinesseLanguage)
             {

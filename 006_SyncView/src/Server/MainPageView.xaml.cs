@@ -25,8 +25,8 @@ namespace SyncView.Server
         public MainPageView()
         {
             InitializeComponent();
-            SyncBtnTb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SyncBtn);
-            pTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.CommandTitle);
+            SyncBtnTb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Sync);
+            pTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.WaitClientConnect);
             PContect.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.CommandContect);
 
             // This font is used only when DataProvider reports a Chinese language.
@@ -186,7 +186,7 @@ namespace SyncView.Server
                 return;
             if (!PathValidBtn.Command.CanExecute(null))
             {
-                CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.ConfigurationNotComplete), PathValidMsgText.Text + DataProvider.GetTranslatedStr(DataProvider.QueryData.ClickCheckSyncPath), MessageBoxButton.OK);
+                CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.ConfigUncompletedServer), PathValidMsgText.Text + DataProvider.GetTranslatedStr(DataProvider.QueryData.ClickCheckSyncPath), MessageBoxButton.OK);
                 return;
             }
 

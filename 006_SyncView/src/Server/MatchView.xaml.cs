@@ -225,29 +225,29 @@ namespace SyncView.Server
         {
             // Called only from the constructor, so the texts reflect the language in effect when
             // the control is created.
-            this.InputPinCodeTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Enter_controlId);
-            this.InputPinCodeTitle2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Please_Indicate_the_Enter_controlId_s_Matching_PIN_Code);
-            this.CancelBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancel);
+            this.InputPinCodeTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.InputPinCodeServer);
+            this.InputPinCodeTitle2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.InputPasswordDisplayOnClient);
+            this.CancelBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle);
             this.MatchBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Match);
-            this.GroupTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Add_this_Device_to_an_Existing_Group);
-            this.GroupNameTb.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.Group_Name);
-            this.DeviceNameTb.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.This_Device_s_Name);
-            this.Cancel2Btn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancel);
+            this.GroupTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.InputGroupAndDeviceName);
+            this.GroupNameTb.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.GounpName);
+            this.DeviceNameTb.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.DeviceName);
+            this.Cancel2Btn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle);
             this.OKBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Next);
-            this.step1Btn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Setting_the_First_Device);
-            this.step2Btn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Setting_the_Second_Device);
-            this.psTitle.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.Please_enter_a_password_to_log_into_SmartSync_Pro);
-            this.isUsePs.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Use_Password);
-            this.isPersonInfoBind.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Bind_Personal_information_into_files_for_Sync_Management_Report_Output);
-            this.ComleteBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Complete);
+            this.step1Btn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.SetFolder);
+            this.step2Btn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.SetPassword);
+            this.psTitle.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.InputNewPassword);
+            this.isUsePs.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.UsePassword);
+            this.isPersonInfoBind.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.PsInfo);
+            this.ComleteBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Completed);
             this.FirstPageNextBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Next);
-            this.psInfo.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.First_use_please_reset_the_SmartSync_auto_sync_management_software);
-            this.SecondDeviceCompleteTb.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.Finish_the_Setting_of_the_Second_Device);
-            this.Comlete2Btn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Complete);
-            this.LastPagePreBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Pre_step);
-            this.UserTBK.Text=DataProvider.GetTranslatedStr(DataProvider.QueryData.User_Login);
+            this.psInfo.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.PreUserSetting);
+            this.SecondDeviceCompleteTb.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.MatchCompleted);
+            this.Comlete2Btn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Completed);
+            this.LastPagePreBtn.Content= DataProvider.GetTranslatedStr(DataProvider.QueryData.Previous);
+            this.UserTBK.Text=DataProvider.GetTranslatedStr(DataProvider.QueryData.UserSetting);
             this.SettingTBK.Text= DataProvider.GetTranslatedStr(DataProvider.QueryData.Setting);
-            this.ps2Title.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Enter_Password_Again);
+            this.ps2Title.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.ConfirmPassword);
 
             // Set on the whole control so every child inherits the font unless it sets its own.
             if (DataProvider.isChinesseLanguage)
@@ -290,7 +290,7 @@ namespace SyncView.Server
             }
             else
             {
-                this.PinCodeErrTb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Error_incorrect_PIN_Code);
+                this.PinCodeErrTb.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PinCodeErr);
                 this.PinCodeInput.Focus();
             }
         }

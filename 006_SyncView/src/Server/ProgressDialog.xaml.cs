@@ -15,7 +15,7 @@ namespace SyncView.Server
         {           
             InitializeComponent();
 
-            this.MSTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Sync_status);
+            this.MSTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Syncing);
             this.CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Background_Operation);
 
             RefreshUI();

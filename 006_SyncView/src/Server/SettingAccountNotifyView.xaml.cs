@@ -142,8 +142,8 @@ namespace SyncView.Server
 
         private void MultiLanguageLab()
         {
-            isUsePsCB.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Account_IsUsePassword);
-            ChangePsWordBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Account_ChangePassword);
+            isUsePsCB.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.UsePassword);
+            ChangePsWordBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ChangePassword);
 
             if (MultiLanguage.DataProvider.isChinesseLanguage)
             {
@@ -155,15 +155,15 @@ namespace SyncView.Server
         {
             var button = sender as CustomerButton;
 
-            button.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Reset_NotSync);
+            button.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Delete);
         }
 
         private void DelButton_Click(object sender, RoutedEventArgs e)
         {
             var button = sender as Button;
 
-            var ppsk = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Group_ResetDialog_DelSureContent);
-            cMsgBoxWnd = CustomerMessageBoxWindow.Create(App.Current.MainWindow, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ProgramName), ppsk, MessageBoxButton.OKCancel);
+            var ppsk = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.DeleteDevice);
+            cMsgBoxWnd = CustomerMessageBoxWindow.Create(App.Current.MainWindow, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Sync), ppsk, MessageBoxButton.OKCancel);
             cMsgBoxWnd.ShowDialog();
             // The result is read before the field is cleared. The delete command runs only on OK
             // and receives the clicked row's DataContext.

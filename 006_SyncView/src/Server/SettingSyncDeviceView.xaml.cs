@@ -46,17 +46,17 @@ namespace SyncView.Server
 
         private void MultiLanguageLab()
         {
-            MusicLable.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NewGroup_Sync_Music);
-            MusicPathChangeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NewGroup_Source_Path);
+            MusicLable.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Music);
+            MusicPathChangeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Modify);
 
-            PhotoLable.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NewGroup_Sync_Picture);
-            PhotoPathChangeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NewGroup_Source_Path);
+            PhotoLable.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Picture);
+            PhotoPathChangeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Modify);
 
-            VideoLable.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NewGroup_Sync_Video);
-            VideoPathChangeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NewGroup_Source_Path);
+            VideoLable.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Video);
+            VideoPathChangeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Modify);
 
-            SyncFileLable.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NewGroup_Sync_File);
-            FolderPathChangeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.NewGroup_Source_Path);
+            SyncFileLable.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Document);
+            FolderPathChangeBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Modify);
 
             if (MultiLanguage.DataProvider.isChinesseLanguage)
             {
@@ -203,7 +203,7 @@ namespace SyncView.Server
                 // are not refused by this check.
                 if (logicalDrivers.Contains(colorDialog.SelectedPath) || specialDirs.Contains(colorDialog.SelectedPath) || colorDialog.SelectedPath.StartsWith("\\"))
                 {
-                    CustomerMessageBoxWindow.Show(App.Current.MainWindow, string.Empty, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Group_Error_PathSelect), MessageBoxButton.OK);
+                    CustomerMessageBoxWindow.Show(App.Current.MainWindow, string.Empty, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.InvalidPath), MessageBoxButton.OK);
                     return;
                 }
 
@@ -217,7 +217,7 @@ namespace SyncView.Server
                     // subfolders cannot be listed.
                     if (CheckPathExist(type, colorDialog.SelectedPath) || CheckInvalidPath(colorDialog.SelectedPath))
                     {
-                        CustomerMessageBoxWindow.Show(App.Current.MainWindow, string.Empty, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Group_Error_PathSelect), MessageBoxButton.OK);
+                        CustomerMessageBoxWindow.Show(App.Current.MainWindow, string.Empty, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.InvalidPath), MessageBoxButton.OK);
                         return;
                     }
                 }

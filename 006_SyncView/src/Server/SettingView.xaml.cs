@@ -45,10 +45,10 @@ namespace SyncView.Server
 
         void MultiLanguageLab()
         {
-            txSyncFolder.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SyncFolder);
+            txSyncFolder.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.SyncFolders);
             txClientManagement.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ClientManagement);
-            txCMDescription.Text = "(" + MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ClientManagementDescription) + ")";
-            txAccount.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ManageAccount);
+            txCMDescription.Text = "(" + MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.ClientManagementDescrip) + ")";
+            txAccount.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Account);
         }
 
         Button _curBtn;

@@ -51,8 +51,8 @@ public partial class SyncInitDialog : System.Windows.Window {
 		public SyncInitDialog()
 		{
 			InitializeComponent();
-			this.CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.DATA_CANCEL);
-			this.MSLine.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.DATA_SyncInit_WaitSync);
+			this.CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Cancle);
+			this.MSLine.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Waiting);
 			if (MultiLanguage.DataProvider.isChinesseLanguage)
 				this.FontFamily = new System.Windows.Media.FontFamily("Microsoft JhengHei");
 			RefreshUI();

@@ -24,14 +24,14 @@ namespace SyncView.Tutorial.View.Page
     private void ApplyMultiLanguage()
     {
       // 제목
-      this.txTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.TutorialSyncView);
+      this.txTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.WhatIsSmartSync);
       // 본문
-      this.txIntro1.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.IntroText1);
-      this.txIntro2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.IntroText2);
-      this.txIntro4.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.IntroText4);
+      this.txIntro1.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Intro1);
+      this.txIntro2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Intro2);
+      this.txIntro4.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Intro4);
       // Both points share one TextBlock, each line prefixed with "- " and split by
       // Environment.NewLine.
-      this.txIntro4_1.Text = "- " + DataProvider.GetTranslatedStr(DataProvider.QueryData.IntroText5) + Environment.NewLine + "- " + DataProvider.GetTranslatedStr(DataProvider.QueryData.IntroText6);
+      this.txIntro4_1.Text = "- " + DataProvider.GetTranslatedStr(DataProvider.QueryData.Intro4_1) + Environment.NewLine + "- " + DataProvider.GetTranslatedStr(DataProvider.QueryData.Intro4_2);
     }
     /// <summary>
     /// Does nothing when no one has subscribed.

@@ -27,17 +27,17 @@ namespace SyncView.Tutorial.View.Page
     private void ApplyMultiLanguage()
     {
       // 제목
-      this.txTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.TutorialPair);
+      this.txTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPair);
       // 본문
 
-      this.txPairServDesc1.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairServDesc1);
-      this.txPairServDesc2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairServDesc2);
-      this.txPairClientDesc1.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairClientDesc1);
-      this.txPairClientDesc2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairClientDesc2);
-      this.txPairClientDesc3.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairClientDesc3);
+      this.txPairServDesc1.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairServDesc1);
+      this.txPairServDesc2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairServDesc2);
+      this.txPairClientDesc1.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairClientDesc1);
+      this.txPairClientDesc2.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairClientDesc2);
+      this.txPairClientDesc3.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairClientDesc3);
 
-      this.txServer.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SettingTabServer);
-      this.txClient.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SettingTabClient);
+      this.txServer.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Server);
+      this.txClient.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Client);
     }
     private void NotifyViewSwitch(ViewType type)
     {

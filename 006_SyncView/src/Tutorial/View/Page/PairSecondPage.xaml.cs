@@ -26,17 +26,17 @@ namespace SyncView.Tutorial.View.Page
     private void ApplyMultiLanguage()
     {
       // 제목
-      this.txTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.TutorialPair);
+      this.txTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPair);
       // 본문
      
-      this.txPairServDesc3.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairServDesc3);
-      this.txPairServDesc4.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairServDesc4);
-      this.txPairServDesc5.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairServDesc5);
-      this.txPairClientDesc4.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairClientDesc4);
-      this.txPairClientDesc5.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.PairClientDesc5);
+      this.txPairServDesc3.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairServDesc3);
+      this.txPairServDesc4.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairServDesc4);
+      this.txPairServDesc5.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairServDesc5);
+      this.txPairClientDesc4.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairClientDesc4);
+      this.txPairClientDesc5.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPairClientDesc5);
 
-      this.txServer.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SettingTabServer);
-      this.txClient.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SettingTabClient);
+      this.txServer.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Server);
+      this.txClient.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Client);
     }
     private void NotifyViewSwitch(ViewType type)
     {

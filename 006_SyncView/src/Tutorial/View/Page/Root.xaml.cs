@@ -23,10 +23,10 @@ namespace SyncView.Tutorial.View.Page
     /// </summary>
     private void ApplyMultiLanguage()
     {
-      BtnIntro.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.TutorialSyncView);
-      BtnPair.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.TutorialPair);
-      BtnSync.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.TutorialSynchronize);
-      BtnWakeOnLAN.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.TutorialWakeOnLan);
+      BtnIntro.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.WhatIsSmartSync);
+      BtnPair.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToPair);
+      BtnSync.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToSync);
+      BtnWakeOnLAN.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.HowToWOL);
     }
     private void NotifyViewSwitch(ViewType type)
     {
