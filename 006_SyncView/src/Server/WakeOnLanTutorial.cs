@@ -3,8 +3,13 @@ namespace SyncView.Server
     /// <summary>
     /// WakeOnLanTutorial.xaml 的互動邏輯
     /// </summary>
-    public partial class WakeOnLanTutorial : System.Windows.Window
+    public partial class WakeOnLanTutorial : System.Windows.Controls.UserControl, SyncView.Tutorial.IView
     {
+        /// <summary>
+        /// Raised with the target page type, and the tutorial's ViewController answers with that page.
+        /// </summary>
+        public event SyncView.Tutorial.dlg_Switch OnViewSwitch;
+
         #region CODE: Global Var
         double rateSizeW = 1.0;
         double rateSizeH = 1.0;
@@ -16,6 +21,7 @@ namespace SyncView.Server
         public WakeOnLanTutorial()
         {
             InitializeComponent();
+            ApplyMultiLanguage();
             RefreshUI();
             Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
         }
@@ -33,6 +39,15 @@ namespace SyncView.Server
             {
             }
 
+        }
+        // Texts from the language file
+        private void ApplyMultiLanguage()
+        {
+            this.TxWolDescription.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.WakeOnLanDescription);
+            this.TxStep1.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Step1);
+            this.TxStep2.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Step2);
+            this.TxStep3.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Step3);
+            this.TxStep4.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Step4);
         }
         // Load default layout settings
         private void RefreshUI()
@@ -56,26 +71,18 @@ namespace SyncView.Server
             this.TxStep4.FontSize *= factor;
             this.BtnClose.FontSize *= factor;
         }
+        private void NotifyViewSwitch(SyncView.Tutorial.ViewType type)
+        {
+            if (OnViewSwitch != null)
+                OnViewSwitch(type);
+        }
+        // Back returns to the tutorial's root menu.
         private void BtnClose_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            this.Close();
+            this.NotifyViewSwitch(SyncView.Tutorial.ViewType.Root);
         }
 
         #endregion
-        private void Window_MouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
-        {
-            try
-            {
-                // DragMove throws unless the left button is still down; that case is ignored.
-                this.DragMove();
-            }
-            catch (System.InvalidOperationException)
-            {
-            }
-            catch (System.Exception)
-            {
-            }
-        }
         #endregion
     }
 }

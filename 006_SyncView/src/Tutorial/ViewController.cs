@@ -1,3 +1,4 @@
+using SyncView.Server;
 using SyncView.Tutorial.View.Page;
 using System.Collections.Generic;
 
@@ -28,6 +29,8 @@ namespace SyncView.Tutorial
       Views.Add(ViewType.Intro, new IntroPage());
       Views.Add(ViewType.PairFirst, new PairFirstPage());
       Views.Add(ViewType.PairSecond, new PairSecondPage());
+      Views.Add(ViewType.Sync, new SyncPage());
+      Views.Add(ViewType.WakeOnLan, new WakeOnLanTutorial());
 
       foreach (IView view in Views.Values)
       {
