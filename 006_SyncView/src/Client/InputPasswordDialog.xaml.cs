@@ -100,8 +100,8 @@ namespace SyncView.Client
             if (!PsText.Text.Equals(PsBox.Password))
             {
                 CustomerMessageBoxWindow.Show(Application.Current.MainWindow, 
-                    DataProvider.GetTranslatedStr(DataProvider.QueryData.PasswordError), 
                     DataProvider.GetTranslatedStr(DataProvider.QueryData.Error), 
+                    DataProvider.GetTranslatedStr(DataProvider.QueryData.PasswordError), 
                     MessageBoxButton.OK);
                 PsBox.Clear();
                 return;

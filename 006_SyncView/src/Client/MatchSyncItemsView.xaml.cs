@@ -85,11 +85,12 @@ namespace SyncView.Client
 		public void IsShowAllChangeBtn(bool isShow)
 		{
 			// The string "false" matches the templates' Tag trigger literal, which collapses
-			// ChangeBtn.
-			MusicCB.Tag = "false";
-			PhotoCB.Tag = "false";
-			VideoCB.Tag = "false";
-			FolderCB.Tag = "false";
+			// ChangeBtn; "true" leaves it shown.
+			string tag = isShow ? "true" : "false";
+			MusicCB.Tag = tag;
+			PhotoCB.Tag = tag;
+			VideoCB.Tag = tag;
+			FolderCB.Tag = tag;
 		}
 		private void ChangePathBtn_Click(object sender, RoutedEventArgs e)
 		{

@@ -294,8 +294,8 @@ namespace SyncView.Client
 
         private void stateChangeBtn_Click(object sender, RoutedEventArgs e)
         {
-            // Both commands come from the bound data context through hidden buttons. CompleteCmd
-            // runs before StateChangeCmd, which gets the data context as its parameter.
+            // Both commands come from the bound data context through hidden buttons. CompleteCMD
+            // runs before stateChangeCMD, which gets SyncState.Idle as its parameter.
             completBtn.Command.Execute(null);
 
             stateChangeBtn.Command.Execute(stateChangeBtn.CommandParameter);

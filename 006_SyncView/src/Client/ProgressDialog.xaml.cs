@@ -16,6 +16,7 @@ namespace SyncView.Client
         {
             InitializeComponent();
             MSTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Syncing);
+            CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.CancleSync);
             RefreshUI();
             Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
         }

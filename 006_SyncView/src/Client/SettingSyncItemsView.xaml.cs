@@ -70,10 +70,11 @@ namespace SyncView.Client
         {
             // The tags are strings, so anything reading them must compare text rather than
             // booleans.
-            MusicCB.Tag = "false";
-            PhotoCB.Tag = "false";
-            VideoCB.Tag = "false";
-            FolderCB.Tag = "false";
+            string tag = isShow ? "true" : "false";
+            MusicCB.Tag = tag;
+            PhotoCB.Tag = tag;
+            VideoCB.Tag = tag;
+            FolderCB.Tag = tag;
         }
 
         private void ChangePathBtn_Click(object sender, RoutedEventArgs e)
