@@ -247,9 +247,9 @@ namespace SyncView
     private bool EnableWallAnimation()
     {
       var result = false;
-      var currentX = this._currentScroller.HorizontalOffset- this._distance;
+      var currentY = this._currentScroller.VerticalOffset - this._distance;
 
-      if (currentX >= this._currentScroller.ScrollableWidth)
+      if (currentY >= this._currentScroller.ScrollableHeight)
       {
         this._currentScroller.ScrollToVerticalOffset(this._currentScroller.ScrollableHeight);
         this.animationTimer.Stop();
@@ -258,7 +258,7 @@ namespace SyncView
         this.wallTimer.Start();
         result = true;
       }
-      else if (currentX <= 0)
+      else if (currentY <= 0)
       {
         this._currentScroller.ScrollToVerticalOffset(0);
         this.animationTimer.Stop();

@@ -130,8 +130,8 @@ namespace SyncView.Server
         }
 
         /// <summary>
-        /// The new password is written to PsWordTx.Text for the caller to read after Close. This
-        /// happens only when the confirmation is full length and matches.
+        /// The new password is written to PsWordTx.Text, whose two-way binding hands it to the
+        /// group's PassWord. This happens only when the confirmation is full length and matches.
         /// </summary>
         private void OkBtn_Click(object sender, RoutedEventArgs e)
         {

@@ -68,8 +68,8 @@ namespace SyncView.Server
             if (!PsText.Text.Equals(PsBox.Password))
             {
                 CustomerMessageBoxWindow.Show(Application.Current.MainWindow,
-                    MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.PasswordError),
                     MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Error),
+                    MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.PasswordError),
                     MessageBoxButton.OK);
                 PsBox.Clear();
                 return;
