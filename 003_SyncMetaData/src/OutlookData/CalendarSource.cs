@@ -326,6 +326,13 @@ namespace SyncMetaData.OutlookData
                     ImportContacts(ftpPath, path, mergeData);
                 }
             }
+            else
+            {
+                // This device's own entry: only the last synced tick moves on, so a later local
+                // delete is kept and sent to the peers.
+                data.UpdateLastSyncMaxTick(mergeData.replicaTickes);
+                data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+            }
         }
 
         public override void BeginWatcher()
@@ -490,8 +497,12 @@ namespace SyncMetaData.OutlookData
             {
                 if (!outlookContacts.ContainsKey(ID))
                 {
-                    PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Deleted, DateTime.Now);
-                    data.Update(p);
+                    // An existing Deleted mark is left as is, so its original time and owner are kept.
+                    if (data.mdBase._PhysicDataStore.Values.First(n => n._itemPath == ID).FileChangedFlage != WatcherChangeTypes.Deleted)
+                    {
+                        PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Deleted, DateTime.Now);
+                        data.Update(p);
+                    }
                 }
                 else if (outlookContacts[ID] == mdData[ID])
                 {

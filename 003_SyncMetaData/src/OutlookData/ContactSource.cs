@@ -300,8 +300,8 @@ namespace SyncMetaData.OutlookData
         }
 
         /// <summary>
-        /// Applies one incoming change. Only entries from another device are applied. An entry
-        /// whose device id equals this device's is ignored.
+        /// Applies one incoming change from another device. An entry whose device id equals this
+        /// device's only records the last synced tick.
         /// </summary>
         public override void UpdateMetadata(Metadata.MergeDataEntry mergeData)
         {
@@ -427,6 +427,13 @@ namespace SyncMetaData.OutlookData
                     ImportContacts(destinationPath, tempPath, mergeData);
                 }
 
+            }
+            else
+            {
+                // This device's own entry: only the last synced tick moves on, so a later local
+                // delete is kept and sent to the peers.
+                data.UpdateLastSyncMaxTick(mergeData.replicaTickes);
+                data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
             }
         }
 
