@@ -15,8 +15,9 @@ namespace SyncViewModel
     /// <summary>
     /// View model for one sync partner. It runs both halves of the message exchange: the source
     /// side (sends M1, receives M2, M3 and M5) and the destination side (receives M1, sends M2, M3
-    /// and M5), then the update (M6 to M12), delete (M13, M14) and finish (M19, M20) phases. The
-    /// sendMx methods do nothing here and are meant to be overridden by a transport subclass.
+    /// and M5), then the delete (M13, M14, M20, answered by M15), update (M6 to M12) and finish
+    /// (M19) phases. The sendMx methods do nothing here and are meant to be overridden by a
+    /// transport subclass.
     /// </summary>
     public class SyncTaskDevice : ViewModelBase
     {
@@ -804,14 +805,18 @@ namespace SyncViewModel
                 isNotifyOk = isDeleteNotify();
 
             }
-            // If the user declines, or no notify delegate is set, no table is recorded and no M4
-            // is sent.
+            // If the user declines, or no notify delegate is set, no table is recorded and M15
+            // answers at once instead of M4.
             if (isNotifyOk)
             {
                 curDeleteTable = new DeleteTable(sti);
                 deleteTableCount = count;
                 DestDeleteTableCol.Add(curDeleteTable);
                 sendM4(); //发送准备完成，开始收取条目
+            }
+            else
+            {
+                SendSourceDeleteOK(false);
             }
         }
 
@@ -833,7 +838,7 @@ namespace SyncViewModel
          **/
         public void RecieveSourceDeleteTableComplete()
         {
-
+            SendSourceDeleteOK(true);
         }
 
         /**
@@ -842,6 +847,7 @@ namespace SyncViewModel
         public void SendSourceDeleteOK(bool isOk)
         {
             IsDeleteOk = isOk;
+            sendM15(isOk);
             if (DestDeleteOkEvent != null)
             {
                 DestDeleteOkEvent(this, new EventArgs());

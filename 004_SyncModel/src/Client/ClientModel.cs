@@ -47,7 +47,7 @@ namespace SyncModel.Client
         {
             SavePath = FilePath;
             ConfigPath = configFilePath;
-            IsPersonInfoBind = false ;
+            IsPersonInfoBind = true;
             // When the device file is missing, only the defaults apply. The config file is not
             // read either, because LoadConfigFile is only reached from inside this branch.
             if (File.Exists(FilePath))

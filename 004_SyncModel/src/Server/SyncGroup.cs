@@ -669,7 +669,7 @@ namespace SyncModel.Server
                         sg.NotifyOnDelete = Convert.ToBoolean(sgElement.Attribute("NotifyOnDelete").Value);
                         sg.UsePassWord = Convert.ToBoolean(sgElement.Attribute("UsePassWord").Value);
                         sg.PassWord = sgElement.Attribute("PassWord").Value;
-                        sg.IsPersonInfoBind = false;
+                        sg.IsPersonInfoBind = Convert.ToBoolean(sgElement.Attribute("IsPersonInfoBind").Value);
 
                         foreach (XElement element in sgElement.Elements("SyncDevice"))
                         {

@@ -754,6 +754,8 @@ namespace SyncViewModel.Client
 
             syncTaskDevice.makeRecieveEventHandler(isSource);
             syncTaskDevice.isDeleteNotify = new SyncTaskDevice.IsDeleteNotify(isDeleteNotifyEventHandler);
+            syncTaskDevice.DestDeleteOkEvent -= new EventHandler(syncTaskDevice_DestDeleteOkEvent);
+            syncTaskDevice.DestDeleteOkEvent += new EventHandler(syncTaskDevice_DestDeleteOkEvent);
             foreach (DataBase db in LocalDataSourceCol)
             {
                 // The handler is removed before it is added, so running this again for the same
@@ -942,7 +944,6 @@ namespace SyncViewModel.Client
         }
         private void ConflictSelectOkCMDExecute()
         {
-            IsShowConflictTable = false;
             foreach (ConflictTable cols in ConflictTableCol)
             {
                 foreach (ConflictItem ci in cols.ConflictItemCol)
@@ -953,6 +954,9 @@ namespace SyncViewModel.Client
                 }
             }
             MakeDeleteTable();
+            // Closed after the delete table is made, so that the conflict dialog can show it
+            // (IsShowDeleteTable) before the deletions go out.
+            IsShowConflictTable = false;
         }
 
         /// <summary>
@@ -1005,9 +1009,22 @@ namespace SyncViewModel.Client
                     }
                 }
             }
-            // This is set last. Entering SyncEachItem as the source starts sending through the
-            // property setter, so the delete tables must already be filled.
-            CurSyncTaskState = SyncTaskState.SyncEachItem;
+            // The deletion step comes last: the server's delete table goes out with M13 and M14,
+            // and SyncEachItem starts when the server answers M15 (syncTaskDevice_DestDeleteOkEvent).
+            IsShowDeleteTable = isDeleteNotifyEventHandler() && LocalDeleteTableCol.Count > 0;
+            if (syncTaskDevice.DestDeleteTableCol.Count > 0)
+                syncTaskDevice.SendDestDeleteTableCount();
+            else
+                CurSyncTaskState = SyncTaskState.SyncEachItem;
+        }
+
+        /// <summary>
+        /// The server's M15 ends the deletion step.
+        /// </summary>
+        private void syncTaskDevice_DestDeleteOkEvent(object sender, EventArgs e)
+        {
+            if (isSource)
+                CurSyncTaskState = SyncTaskState.SyncEachItem;
         }
 
         public void UpdateInitFolder(String str)
@@ -1849,6 +1866,7 @@ namespace SyncViewModel.Client
             // First throws if the category is not among this run's sources.
             DataBase db = this.LocalDataSourceCol.First(c => c.watchType == e.syncTaskItem);
             db.UpdateMetadata(e.mergeDataEntry);
+            db.watcher.ClearSyncingFile();
             SyncTaskDeviceClient syncTaskDevice = this.syncTaskDevice;
             InitFolder = MultiLanguage.DataProvider.GetTranslatedStr(SyncTaskDevice.GetQueryData(e.syncTaskItem));
             InitProgress =
@@ -1917,6 +1935,9 @@ namespace SyncViewModel.Client
 
             bool ret = false;
             bool e_rev = false;
+            // As on the source side, the file is marked as the sync's own, so that the watcher
+            // does not take its delete or download for a user change and interrupt the run.
+            LocalDataSourceCol.First(c => c.watchType == e.syncTaskItem).watcher.SetSyncingFile(Path.Combine(getLocalPathByTaskItem(e.syncTaskItem), e.mergeDataEntry.itemPath));
             if (m == SyncNetWork.FileOPMode.Delete)
             {
                 try
@@ -2170,6 +2191,7 @@ namespace SyncViewModel.Client
                 LocalDataSourceCol.Clear();
             IsShowPassword = false;
             IsShowConflictTable = false;
+            IsShowDeleteTable = false;
         }
 
         void SettingStateChanged(object param)

@@ -988,6 +988,7 @@ namespace SyncViewModel.Server
             }
 
             IsShowConflictTable = false;
+            syncTaskViewModel.IsShowDeleteTable = false;
 
             string debugDir = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
             debugDir = Path.Combine(debugDir, "PELRAVEL//DataSync//Debug");
@@ -1022,7 +1023,6 @@ namespace SyncViewModel.Server
 
         private void ConflictSelectOkCMDExecute()
         {
-            IsShowConflictTable = false;
             foreach (ConflictTable item in ConflictTableCol)
             {
                 foreach (ConflictItem itm in item.ConflictItemCol)
@@ -1031,6 +1031,9 @@ namespace SyncViewModel.Server
                 }
             }
             MakeDeleteTable();
+            // Closed after the delete table is made, so that the conflict dialog can show it
+            // (IsShowDeleteTable) before the deletions go out.
+            IsShowConflictTable = false;
         }
 
         private void MakeDeleteTable()
@@ -1071,7 +1074,7 @@ namespace SyncViewModel.Server
                 }
             }
 
-            this.syncTaskViewModel.CurSyncTaskState = SyncTaskState.SyncEachItem;
+            this.syncTaskViewModel.SendDestDeleteTables();
         }
 
         private SyncPolicy getPolicyByTaskItem(SyncTaskItem sti)

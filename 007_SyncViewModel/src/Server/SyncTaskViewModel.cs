@@ -620,6 +620,8 @@ namespace SyncViewModel.Server
                
                 std.syncCompleteDeleget = this.syncCompleteEventHandler;
                 std.isDeleteNotify = this.isDeleteNotifyEventHandler;
+                if (isSource)
+                    std.DestDeleteOkEvent += new EventHandler(this.std_DestDeleteOkEvent);
             }
             
             Console.WriteLine("Stop watcher");
@@ -863,6 +865,9 @@ namespace SyncViewModel.Server
             }
             else
             {
+                // The sync itself deletes or uploads this file here. It is marked for the watcher,
+                // as on the destination side, so that it does not interrupt the run.
+                LocalDataSourceCol.First(c => c.watchType == curSyncEachItem).watcher.SetSyncingFile(System.IO.Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath));
                 if (curUpdateItem.FileChangedFlage == WatcherChangeTypes.Deleted)
                 {
                     string localFolder = getLocalPathByTaskItem(curSyncEachItem);
@@ -968,6 +973,7 @@ namespace SyncViewModel.Server
                 DataBase dB = LocalDataSourceCol.First(c => c.watchType == curSyncEachItem);
 
                 dB.UpdateMetadata(curUpdateItem);
+                dB.watcher.ClearSyncingFile();
 
                 ++curUpdateItemIndex;
                 this.InitFolder = DataProvider.GetTranslatedStr(SyncTaskDevice.GetQueryData(curSyncEachItem));
@@ -1438,6 +1444,46 @@ namespace SyncViewModel.Server
         private bool isDeleteNotifyEventHandler()
         {
             return SyGroup.NotifyOnDelete;
+        }
+
+        /// <summary>
+        /// The deletion step, between MakeSyncTable and SyncEachItem: each device with a delete
+        /// table gets it (M13, M14, M20), and SyncEachItem starts once every one of them has
+        /// answered M15.
+        /// </summary>
+        public void SendDestDeleteTables()
+        {
+            IsShowDeleteTable = isDeleteNotifyEventHandler() && LocalDeleteTableCol.Count > 0;
+            List<SyncTaskDeviceServer> stdCol = syncDeviceCol.Where(c => c.DestDeleteTableCol.Count > 0).ToList();
+            if (stdCol.Count == 0)
+            {
+                CurSyncTaskState = SyncTaskState.SyncEachItem;
+                return;
+            }
+            PreDestSyncDataDevices.Clear();
+            foreach (SyncTaskDeviceServer std in stdCol)
+            {
+                PreDestSyncDataDevices.Add(std.DeviceGUID);
+            }
+            foreach (SyncTaskDeviceServer std in stdCol)
+            {
+                std.SendDestDeleteTableCount();
+            }
+        }
+
+        /// <summary>
+        /// A device's M15 ends its part of the deletion step.
+        /// </summary>
+        private void std_DestDeleteOkEvent(object sender, EventArgs e)
+        {
+            SyncTaskDeviceServer std = sender as SyncTaskDeviceServer;
+            lock (thisLock)
+            {
+                PreDestSyncDataDevices.Remove(std.DeviceGUID);
+                if (PreDestSyncDataDevices.Count != 0)
+                    return;
+            }
+            CurSyncTaskState = SyncTaskState.SyncEachItem;
         }
         /// <summary>
         /// Returns this hub's changes for one item type, measured against the given knowledge. If
