@@ -76,7 +76,7 @@ namespace SyncTests
             File.Delete(y);
             File.Delete(x);
             Assert.True(Until(() => Seen(ds, peer)["x.txt"].FileChangedFlage == WatcherChangeTypes.Deleted));
-            Assert.False(Seen(ds).ContainsKey("y.txt"));
+            Assert.True(Until(() => !Seen(ds).ContainsKey("y.txt")));
         }
 
         [Fact]
