@@ -16,7 +16,7 @@ namespace SyncLauncherLibrary.SyncClientPeerNofitier
 
         UdpClient udp;
         Thread receiver;
-        IPAddress broadcastIP = IPAddress.Broadcast;
+        IPAddress broadcastIP = NetworkInterfaceHelper.GetBroadcastAddress();
 
         public void Init()
         {
