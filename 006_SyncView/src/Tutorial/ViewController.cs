@@ -6,7 +6,7 @@ namespace SyncView.Tutorial
 {
   /// <summary>
   /// Holds one instance of each tutorial page and hands the page a switch asks for to
-  /// OnViewSwitch. A type without a page is handed on as null.
+  /// OnViewSwitch.
   /// </summary>
   public class ViewController
   {
@@ -48,10 +48,7 @@ namespace SyncView.Tutorial
 
     private IView GetView(ViewType type)
     {
-      IView view;
-      if (Views.TryGetValue(type, out view))
-        return view;
-      return null;
+      return Views[type];
     }
 
     private void View_OnViewSwitch(ViewType type)
