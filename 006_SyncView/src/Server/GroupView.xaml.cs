@@ -192,9 +192,8 @@ namespace SyncView.Server
         {
             ImageBrush TmpBackGroundBrush = this.TryFindResource("RightPanelBg") as ImageBrush;
 
-            // IndexFromContainer returns -1 for an object that is not one of this control's
-            // containers, so neither branch below runs.
-            int index = DevItemsControl.ItemContainerGenerator.IndexFromContainer(VisualTreeHelper.GetParent(VisualTreeHelper.GetParent(sender as UserControl)));
+            // The row is the root of the ItemTemplate, so its parent is the row's container.
+            int index = DevItemsControl.ItemContainerGenerator.IndexFromContainer(VisualTreeHelper.GetParent(sender as UserControl));
 
             // Only the first two positions are handled. With one device the middle line stays
             // hidden; once the second loads, it gets the RightPanelBg brush and the line shows.
