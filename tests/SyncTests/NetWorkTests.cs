@@ -103,6 +103,12 @@ namespace SyncTests
                 Assert.False(intruder.Upload("intruder.mp3", local, ItemType.Music));
                 Assert.False(File.Exists(Path.Combine(serverMusic, "intruder.mp3")));
                 intruder.Stop();
+
+                // The server ends its run by stopping FTP; the client's connection then ends at once.
+                server.FTPStop();
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                client.StopFTP();
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), "StopFTP took " + watch.Elapsed);
             }
             finally
             {

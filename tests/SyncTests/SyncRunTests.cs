@@ -391,6 +391,10 @@ namespace SyncTests
                 FollowConflictHandOver(Server, () => Server.syncTaskViewModel.CurSyncTaskState == SyncTaskState.MakeSyncTable
                     && Server.syncTaskViewModel.FinalConflictTable.Count == Kinds);
                 WaitFor(() => Server.CurSyncServerState == SyncState.Idle && ClientView.CurSyncTaskState == SyncTaskState.SyncComplete, "the end of the run");
+                // The client's Sync is enabled again as soon as its run ends.
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                WaitFor(() => ClientView.CurSyncServerState == SyncState.Idle, "the client's Idle");
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5), "the client was busy for " + watch.Elapsed);
             }
 
             public void RunFromClient()

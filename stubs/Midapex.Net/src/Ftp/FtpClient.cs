@@ -3,6 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.NetworkInformation;
 using FluentFTP;
 using Fluent = FluentFTP;
 
@@ -131,6 +133,7 @@ namespace Midapex.Net.Ftp
                 {
                     try
                     {
+                        SkipQuitWhenClosedByServer(c);
                         c.Disconnect();
                     }
                     catch (Exception ex)
@@ -203,12 +206,40 @@ namespace Midapex.Net.Ftp
             {
                 try
                 {
+                    SkipQuitWhenClosedByServer(c);
                     c.Dispose();
                 }
                 catch (Exception ex)
                 {
                     NetDebuger.PrintErrorMessage(ex.Message);
                 }
+            }
+        }
+
+        /// <summary>
+        /// A control connection that the server has closed gets no reply to QUIT, and FluentFTP would
+        /// wait out its read timeout for one: such a connection is closed without QUIT.
+        /// </summary>
+        private static void SkipQuitWhenClosedByServer(Fluent.FtpClient c)
+        {
+            try
+            {
+                if (!c.IsConnected)
+                    return;
+                IPEndPoint local = c.SocketLocalEndPoint, remote = c.SocketRemoteEndPoint;
+                foreach (TcpConnectionInformation connection in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections())
+                {
+                    if (connection.LocalEndPoint.Equals(local) && connection.RemoteEndPoint.Equals(remote))
+                    {
+                        if (connection.State != TcpState.Established)
+                            c.Config.DisconnectWithQuit = false;
+                        return;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                NetDebuger.PrintErrorMessage(ex.Message);
             }
         }
 
