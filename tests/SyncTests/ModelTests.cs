@@ -35,11 +35,16 @@ namespace SyncTests
             device.MachineName = "Laptop";
             device.ComputerName = "LAPTOP-1";
             group.AddDevice(device);
+            // The sync password, set after the device joined, is saved by the server's exit.
+            group.UsePassWord = true;
+            group.PassWord = "4321";
             model.SaveBack();
 
             var loaded = new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config"));
             SyncGroup back = loaded.Groups["Family"];
             Assert.Equal(dir, back.MusicPath);
+            Assert.True(back.UsePassWord);
+            Assert.Equal("4321", back.PassWord);
             SyncDevice backDevice = back.GetDevices().Single();
             Assert.Equal(deviceID, backDevice.DeviceGUID);
             Assert.Equal(PlatformType.NotebookTouch, backDevice.PlatformTy);

@@ -1,6 +1,10 @@
 using SyncMetaData.Metadata;
+using SyncLauncherLibrary;
 using SyncModel;
+using SyncModel.Client;
+using SyncNetWork.Client;
 using SyncViewModel;
+using SyncViewModel.Client;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -24,6 +28,43 @@ namespace SyncTests
             var table = new ConflictTable(new List<int> { Server, Client }, conflict, policy, SyncNetWork.ItemType.Calendar);
             Assert.Equal("Calendar", table.TaskName);
             return table.ConflictItemCol[0];
+        }
+
+        /// <summary>
+        /// "Remove the pairing and exit": RemoveBindCMD, then the save that the client program
+        /// makes on exit (SyncView.Client.App). The next start finds no server and can pair again.
+        /// </summary>
+        [Fact]
+        public void RemovedPairingIsGoneAtTheNextStart()
+        {
+            string dir = TestFolders.Make();
+            string deviceFile = Path.Combine(dir, "Device.xml"), configFile = Path.Combine(dir, "Config.xml");
+            var paired = new ClientModel(deviceFile, configFile);
+            paired.MusicPath = paired.PhotoPath = paired.VideoPath = paired.SyncFolderPath = dir;
+            paired.GroupName = "Removed" + Guid.NewGuid().ToString("N");
+            paired.DeviceName = "Laptop";
+            paired.Server = SyncDevice.CreateDevice(Guid.NewGuid(), PlatformType.DoNetServer);
+            paired.SaveDeviceInfo();
+            paired.SaveConfig();
+            string clientID = SettingHelper.GetClientID(), mac = SettingHelper.GetMacAddress();
+            WorkSpaceViewModel.clientNetWork = new ClientNetWork(Guid.NewGuid(), (byte)PlatformType.NotebookPBDui, 1);
+            // Started as the program starts it, so that Stop frees its ports.
+            WorkSpaceViewModel.clientNetWork.Start();
+            try
+            {
+                var started = new ClientModel(deviceFile, configFile);
+                new MainPageViewModel(started).RemoveBindCMD.Execute(null);
+                started.SaveBack();
+
+                Assert.Null(new ClientModel(deviceFile, configFile).Server);
+                Assert.False(File.Exists(deviceFile));
+            }
+            finally
+            {
+                WorkSpaceViewModel.clientNetWork.Stop();
+                SettingHelper.SetClientID(clientID);
+                SettingHelper.SetMacAddress(mac);
+            }
         }
 
         [Fact]

@@ -14,7 +14,8 @@ namespace SyncView.Client
         /// <summary>
         /// Loads the paired server and the sync choices from the data folder beside the metadata,
         /// and shows the work space on this (the UI) thread; on exit the metadata is saved and
-        /// released.
+        /// released, then the model is saved: a paired client keeps its choices and sync times, a
+        /// removed pairing deletes its files, metadata folder and stored MAC address.
         /// </summary>
         [STAThread]
         public static void Main()
@@ -28,6 +29,7 @@ namespace SyncView.Client
             {
                 workSpace.SaveMetaData();
                 workSpace.Dispose();
+                clientModel.SaveBack();
             };
             app.Run(new WorkSpaceView { DataContext = workSpace });
         }

@@ -14,7 +14,8 @@ namespace SyncView.Server
     {
         /// <summary>
         /// Loads the groups from the data folder beside the metadata, and shows the work space on
-        /// this (the UI) thread; on exit the metadata is saved and released.
+        /// this (the UI) thread; on exit the metadata is saved and released, then the groups'
+        /// settings (password, policies, sync times) are saved.
         /// </summary>
         [STAThread]
         public static void Main()
@@ -27,6 +28,7 @@ namespace SyncView.Server
             {
                 workSpace.SaveMetaData();
                 workSpace.Dispose();
+                serverModel.SaveBack();
             };
             app.Run(new WorkSpaceView { DataContext = workSpace });
         }
