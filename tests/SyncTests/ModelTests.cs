@@ -38,6 +38,8 @@ namespace SyncTests
             // The sync password, set after the device joined, is saved by the server's exit.
             group.UsePassWord = true;
             group.PassWord = "4321";
+            // The group bound to the server's contacts and calendar is still bound after a restart.
+            group.IsPersonInfoBind = true;
             model.SaveBack();
 
             var loaded = new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config"));
@@ -45,6 +47,8 @@ namespace SyncTests
             Assert.Equal(dir, back.MusicPath);
             Assert.True(back.UsePassWord);
             Assert.Equal("4321", back.PassWord);
+            Assert.True(back.IsPersonInfoBind);
+            Assert.Equal("Family", loaded.PersonInfoBind);
             SyncDevice backDevice = back.GetDevices().Single();
             Assert.Equal(deviceID, backDevice.DeviceGUID);
             Assert.Equal(PlatformType.NotebookTouch, backDevice.PlatformTy);

@@ -113,27 +113,6 @@ namespace SyncTests
             }
         }
 
-        /// <summary>
-        /// The group bound to the server's contacts and calendar is still bound when the server
-        /// program loads its groups again.
-        /// </summary>
-        [Fact]
-        public void ServerGroupStaysBoundToPersonInfoAcrossARestart()
-        {
-            string dir = TestFolders.Make();
-            var model = new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config"));
-            SyncGroup group = SyncGroup.CreateGroup("Family");
-            group.IsPersonInfoBind = true;
-            group.AddDevice(SyncDevice.CreateDevice(Guid.NewGuid(), PlatformType.NotebookPBDui));
-            model.AddGroup(group);
-            model.SaveBack();
-
-            var loaded = new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config"));
-
-            Assert.True(loaded.Groups["Family"].IsPersonInfoBind);
-            Assert.Equal("Family", loaded.PersonInfoBind);
-        }
-
         static void WaitFor(Func<bool> condition, string what)
         {
             DateTime end = DateTime.Now + Patience;
