@@ -41,6 +41,8 @@ namespace SyncTests
             // The group bound to the server's contacts and calendar is still bound after a restart.
             group.IsPersonInfoBind = true;
             model.SaveBack();
+            // The password is not kept in the config file as it was typed.
+            Assert.NotEqual("4321", System.Xml.Linq.XDocument.Load(Path.Combine(dir, "Config", "Family.xml")).Root.Attribute("PassWord").Value);
 
             var loaded = new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config"));
             SyncGroup back = loaded.Groups["Family"];
@@ -80,6 +82,19 @@ namespace SyncTests
             Assert.Equal("Family", loaded.GroupName);
             Assert.Equal(dir, loaded.MusicPath);
             Assert.True(loaded.IsContactSync);
+        }
+
+        [Fact]
+        public void UnpairedClientWithEmptyGroupNameKeepsOtherGroupsMetaData()
+        {
+            // Under Mono CommonDocuments is "", so the metadata root is relative to the test folder.
+            string other = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "PELRAVEL", "DataSync", "MetaData", "Other");
+            Directory.CreateDirectory(other);
+            string dir = TestFolders.Make();
+            var client = new ClientModel(Path.Combine(dir, "Device.xml"), Path.Combine(dir, "Config.xml"));
+            client.GroupName = string.Empty;
+            client.SaveBack();
+            Assert.True(Directory.Exists(other));
         }
 
         [Fact]

@@ -440,9 +440,9 @@ namespace SyncModel.Client
                         // The doubled slashes go into the path unchanged, and Windows treats "//"
                         // the same as a single separator.
                         contentPath = Path.Combine(contentPath, "PELRAVEL//DataSync//MetaData");
-                        // A null GroupName skips the folder delete. An empty name would point
-                        // Path.Combine at the MetaData root itself.
-                        if (GroupName != null)
+                        // A null or empty GroupName skips the folder delete, because an empty
+                        // name would point Path.Combine at the MetaData root itself.
+                        if (!string.IsNullOrEmpty(GroupName))
                             if (Directory.Exists(Path.Combine(contentPath, GroupName)))
                                 Directory.Delete(Path.Combine(contentPath, GroupName), true);
                         SyncLauncherLibrary.SettingHelper.ClearMacAddress();

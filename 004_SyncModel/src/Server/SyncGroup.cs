@@ -4,6 +4,8 @@ namespace SyncModel.Server
     using System.Collections.Generic;
     using System.Collections.ObjectModel;
     using System.IO;
+    using System.Security.Cryptography;
+    using System.Text;
     using System.Xml;
     using System.Xml.Linq;
         
@@ -669,6 +671,15 @@ namespace SyncModel.Server
                         sg.NotifyOnDelete = Convert.ToBoolean(sgElement.Attribute("NotifyOnDelete").Value);
                         sg.UsePassWord = Convert.ToBoolean(sgElement.Attribute("UsePassWord").Value);
                         sg.PassWord = sgElement.Attribute("PassWord").Value;
+                        // SaveGroupConfig encrypts the password for the current user. A plain password
+                        // from a config file saved before does not decrypt and is kept as it is.
+                        try
+                        {
+                            sg.PassWord = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(sg.PassWord), null, DataProtectionScope.CurrentUser));
+                        }
+                        catch (Exception e) when (e is FormatException || e is CryptographicException)
+                        {
+                        }
                         sg.IsPersonInfoBind = Convert.ToBoolean(sgElement.Attribute("IsPersonInfoBind").Value);
 
                         foreach (XElement element in sgElement.Elements("SyncDevice"))
@@ -767,7 +778,7 @@ namespace SyncModel.Server
                         }
                         else
                         {
-                            AppendAttribute(xmlDoc, rootNode, "PassWord", PassWord);
+                            AppendAttribute(xmlDoc, rootNode, "PassWord", Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(PassWord), null, DataProtectionScope.CurrentUser)));
 
                         }
 
