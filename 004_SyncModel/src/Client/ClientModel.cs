@@ -67,6 +67,8 @@ namespace SyncModel.Client
                     stream.Close();
                     return;
                 }
+                // The document is in memory now, so the file is closed whatever its content.
+                stream.Close();
                 XElement xe = xDoc.Element("SyncObj");
                 if (null != xe)
                 {
@@ -91,9 +93,6 @@ namespace SyncModel.Client
                         Server = SyncDevice.CreateDevice(serverGUID, pt);
                         Server.MachineName = item.Attribute("MachineName").Value;
                     }
-                    // The stream is closed only when the root element is SyncObj. With any other
-                    // root it stays open.
-                    stream.Close();
                 }
                 LoadConfigFile(ConfigPath);
             }

@@ -61,6 +61,9 @@ namespace SyncModel.Server
                 foreach (string item in filelist)
                 {
                     SyncGroup group = SyncGroup.CreateGroupFromXML(item, configDirPath);
+                    // A group file that could not be read gives no group.
+                    if (group == null)
+                        continue;
                     // If more than one group is bound, the last file read wins.
                     if (group.IsPersonInfoBind)
                         this.PersonInfoBind = group.GroupName;
