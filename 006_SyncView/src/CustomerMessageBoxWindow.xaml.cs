@@ -45,7 +45,7 @@ namespace SyncView
             // Rescales whenever the user changes display settings. The event can arrive off the UI
             // thread, so the refresh is marshalled through the Dispatcher. Any exception from it
             // is swallowed here.
-            SystemEvents.UserPreferenceChanged += delegate(object sender, UserPreferenceChangedEventArgs e)
+            UserPreferenceChangedEventHandler onPreferenceChanged = delegate(object sender, UserPreferenceChangedEventArgs e)
             {
                 try
                 {
@@ -59,6 +59,9 @@ namespace SyncView
 
                 }
             };
+            SystemEvents.UserPreferenceChanged += onPreferenceChanged;
+            // The static event would keep the closed window alive, so the handler is removed on close.
+            Closed += delegate { SystemEvents.UserPreferenceChanged -= onPreferenceChanged; };
         }
 
         /// <summary>

@@ -34,6 +34,8 @@ namespace SyncView.Client
 
             RefreshUI();
             SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
+            // The static event would keep the closed window alive, so the handler is removed on close.
+            Closed += delegate { SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
         }
         void SystemEvents_UserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e)
         {

@@ -27,7 +27,7 @@ namespace SyncView.Client
             MSLine.Text = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.DiscoveryServer);
             CancelBtn.Content = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Cancle);
             RefreshUI();
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += delegate(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)
+            Microsoft.Win32.UserPreferenceChangedEventHandler onPreferenceChanged = delegate(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)
             {
                 try
                 {
@@ -39,6 +39,9 @@ namespace SyncView.Client
                 catch
                 { }
             };
+            Microsoft.Win32.SystemEvents.UserPreferenceChanged += onPreferenceChanged;
+            // The static event would keep the closed window alive, so the handler is removed on close.
+            Closed += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= onPreferenceChanged; };
         }
 
         private void RefreshUI()

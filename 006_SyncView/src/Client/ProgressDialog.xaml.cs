@@ -19,6 +19,8 @@ namespace SyncView.Client
             CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.CancleSync);
             RefreshUI();
             Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
+            // The static event would keep the closed window alive, so the handler is removed on close.
+            Closed += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
         }
         void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)
         {

@@ -29,6 +29,8 @@ namespace SyncView.Client
             CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle);
             RefreshUI();
             SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
+            // The static event would keep the closed window alive, so the handler is removed on close.
+            Closed += delegate { SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
         }
 
         /// <summary>

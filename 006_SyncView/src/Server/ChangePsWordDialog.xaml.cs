@@ -41,7 +41,7 @@ namespace SyncView.Server
                 OldPsWord.Focus();
             }
             RefreshUI();
-            SystemEvents.UserPreferenceChanged += delegate(object sender, UserPreferenceChangedEventArgs e)
+            UserPreferenceChangedEventHandler onPreferenceChanged = delegate(object sender, UserPreferenceChangedEventArgs e)
             {
                 try
                 {
@@ -55,6 +55,9 @@ namespace SyncView.Server
 
                 }
             };
+            SystemEvents.UserPreferenceChanged += onPreferenceChanged;
+            // The static event would keep the closed window alive, so the handler is removed on close.
+            Closed += delegate { SystemEvents.UserPreferenceChanged -= onPreferenceChanged; };
         }
 
         private void RefreshUI()

@@ -57,13 +57,15 @@ public partial class SyncInitDialog : System.Windows.Window {
 				this.FontFamily = new System.Windows.Media.FontFamily("Microsoft JhengHei");
 			RefreshUI();
 			Microsoft.Win32.SystemEvents.UserPreferenceChanged+=SystemEvents_UserPreferenceChanged;
+			// The static event would keep the closed window alive, so the handler is removed on close.
+			Closed += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
 		}
 		// Applied after resizing
 		private void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e) {
 			try
 			{
 				// UserPreferenceChanged may arrive off the UI thread, so the resize is marshalled
-				// to the dispatcher; any failure, such as after the window has closed, is ignored.
+				// to the dispatcher; any failure is ignored.
 				this.Dispatcher.Invoke(delegate ()
 				{
 					RefreshUI();

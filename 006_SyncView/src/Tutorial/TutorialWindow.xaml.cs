@@ -20,6 +20,8 @@ namespace SyncView.Tutorial
       Initialize();
       RefreshUI();
       SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
+      // The static event would keep the closed window alive, so the handler is removed on close.
+      Closed += delegate { SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
     }
 
     /// <summary>
