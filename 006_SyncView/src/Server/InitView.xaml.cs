@@ -22,7 +22,10 @@ namespace SyncView.Server
             InitializeComponent();
             lastProgressValue = min_progressValue;
             RefreshUI_Init();
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += new Microsoft.Win32.UserPreferenceChangedEventHandler(SystemEvents_UserPreferenceChanged);
+            // The static event would keep this view alive after it leaves the tree, so the handler is
+            // attached only while the view is loaded.
+            Loaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; };
+            Unloaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
         }
 
         void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)

@@ -37,7 +37,10 @@ namespace SyncView.Server
             //視窗大小改變
             this.RefreshUI     ();
             //系統解析度改變
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += new Microsoft.Win32.UserPreferenceChangedEventHandler(SystemEvents_UserPreferenceChanged);
+            // The static event would keep this view alive after it leaves the tree, so the handler is
+            // attached only while the view is loaded.
+            Loaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; };
+            Unloaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
             //系統退出事件
             System.Windows.Application.Current.Exit += new ExitEventHandler(Current_Exit);
 

@@ -83,7 +83,10 @@ namespace SyncView.Server
             this.RefreshUI();
             // This event may be raised on a thread other than the UI thread, so the handler
             // marshals the resize onto the dispatcher.
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += new Microsoft.Win32.UserPreferenceChangedEventHandler(SystemEvents_UserPreferenceChanged);
+            // The static event would keep this view alive after it leaves the tree, so the handler is
+            // attached only while the view is loaded.
+            Loaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; };
+            Unloaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
 
 
             // Starts on the first step, with step1Btn disabled and settingSyncDevice shown.
