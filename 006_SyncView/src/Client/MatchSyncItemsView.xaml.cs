@@ -179,7 +179,7 @@ namespace SyncView.Client
 					// Ordinal substring tests, so nesting in either direction counts as overlap.
 					// For example, "D:\Media" and "D:\Media\Music" clash whichever one is already
 					// assigned.
-					if (path == pathStr || pathStr.Contains(path) || path.Contains(pathStr))
+					if (!String.IsNullOrEmpty(pathStr) && (path == pathStr || pathStr.Contains(path) || path.Contains(pathStr)))
 						return true;
 				}
 			}

@@ -233,8 +233,9 @@ namespace SyncView.Server
 
         private bool CheckPathExist(string type, string path)
         {
-            // The current type is skipped, so picking a type's own folder again passes. Overlap
-            // means equal, or either path containing the other as a substring.
+            // The current type is skipped, so picking a type's own folder again passes, and so is a
+            // type with no folder yet. Overlap means equal, or either path containing the other as a
+            // substring.
             var types = new[] { "Music", "Video", "Photo", "Document" };
 
             foreach (var t in types)
@@ -243,7 +244,7 @@ namespace SyncView.Server
                 {
                     var tPath = GetPathByType(t);
 
-                    if (path == tPath || tPath.Contains(path) || path.Contains(tPath))
+                    if (!string.IsNullOrEmpty(tPath) && (path == tPath || tPath.Contains(path) || path.Contains(tPath)))
                     {
                         return true;
                     }
