@@ -209,8 +209,7 @@ namespace SyncView
           this._currentScroller.ScrollToVerticalOffset(_currentScroller.ScrollableHeight);
           this.wallTimer.Stop();
         }
-
-        if (this._isFirst)
+        else if (this._isFirst)
         {
           this._currentScroller.ScrollToVerticalOffset(this._currentScroller.ScrollableHeight + this._distance);
         }
@@ -226,7 +225,7 @@ namespace SyncView
           this._currentScroller.ScrollToVerticalOffset(0);
           this.wallTimer.Stop();
         }
-        if (this._isFirst)
+        else if (this._isFirst)
         {
           this._currentScroller.ScrollToVerticalOffset(this._distance);
         }

@@ -215,7 +215,7 @@ namespace SyncView.Client
         private void ConnectingView_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             var vv = sender as Grid;
-            if (vv.Visibility == Visibility.Visible)
+            if (vv.IsVisible)
             {
                 StartAnimal();
             }

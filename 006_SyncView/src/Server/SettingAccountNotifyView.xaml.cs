@@ -186,7 +186,7 @@ namespace SyncView.Server
         {
             // search up the visual tree to find the first parent item that matches the requested type
             int MaxNumberOfTimesToRun = 40;
-            for (int i = 0; i < MaxNumberOfTimesToRun; i++)
+            for (int i = 0; obj != null && i < MaxNumberOfTimesToRun; i++)
             {
                 DependencyObject parent = VisualTreeHelper.GetParent(obj);
                 if ((parent != null) && (parent is childItem))
