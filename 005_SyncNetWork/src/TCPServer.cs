@@ -83,7 +83,14 @@ namespace SyncNetWork
                         EventHandler<ReceiveTCPEventArgs> handler = ReceiveTCPEvent;
                         if (handler != null)
                         {
-                            handler(this, new ReceiveTCPEventArgs(socket));
+                            try
+                            {
+                                handler(this, new ReceiveTCPEventArgs(socket));
+                            }
+                            catch (Exception ex)
+                            {
+                                Console.WriteLine(ex.Message);
+                            }
                         }
 
                     }

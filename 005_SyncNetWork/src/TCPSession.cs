@@ -259,6 +259,16 @@ namespace SyncNetWork
                                 Console.WriteLine("Receive " + ex.Message);
                             }
                         }
+                        else if (socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0)
+                        {
+                            //可读而无数据:对方已关闭连接
+                            open = false;
+                            EventHandler<BasicEventArgs> handler = SocketFailEvent;
+                            if (handler != null)
+                            {
+                                handler(this, new BasicEventArgs(remotePackageHead.Guid));
+                            }
+                        }
                         if (!open)
                         {
                             break;
@@ -334,6 +344,7 @@ namespace SyncNetWork
         /// </summary>
         public void Close()
         {
+            open = false;
             StopSync();
             if (lastSendOrReceiveTimer != null)
             {

@@ -5,6 +5,8 @@ using SyncNetWork.Server;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
@@ -114,6 +116,83 @@ namespace SyncTests
             {
                 if (client != null)
                     client.Stop();
+                server.Stop();
+            }
+        }
+
+        /// <summary>
+        /// A session's receive loop on one end of a loopback connection, its exceptions kept.
+        /// </summary>
+        static TCPSession StartSession(TcpListener listener, out Socket peer, out Thread receiver, List<Exception> errors)
+        {
+            var tc = new TcpClient();
+            tc.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            peer = listener.AcceptSocket();
+            var session = new TCPSession(tc.Client, new PackHead(64, Guid.NewGuid(), 0), Commands.ClientInitial);
+            receiver = new Thread(() => { try { session.Receive(); } catch (Exception ex) { errors.Add(ex); } });
+            receiver.IsBackground = true;
+            receiver.Start();
+            return session;
+        }
+
+        [Fact]
+        public void SessionEndsWhenThePeerOrTheSessionCloses()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var errors = new List<Exception>();
+            Socket peer;
+            Thread receiver;
+            try
+            {
+                // The peer closes normally: the session ends at once and reports the failed socket.
+                TCPSession session = StartSession(listener, out peer, out receiver, errors);
+                bool failed = false;
+                session.SocketFailEvent += (s, e) => failed = true;
+                peer.Shutdown(SocketShutdown.Both);
+                peer.Close();
+                Assert.True(receiver.Join(TimeSpan.FromSeconds(5)), "the closed connection went unnoticed");
+                Assert.True(failed);
+
+                // The session is closed while its loop runs: the loop ends without an exception.
+                session = StartSession(listener, out peer, out receiver, errors);
+                Thread.Sleep(200);
+                session.Close();
+                Assert.True(receiver.Join(TimeSpan.FromSeconds(5)));
+                peer.Close();
+                Assert.Empty(errors);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ServerKeepsAcceptingAfterASubscriberThrows()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new TCPServer(port);
+            int calls = 0;
+            var second = new ManualResetEvent(false);
+            server.ReceiveTCPEvent += (s, e) =>
+            {
+                if (Interlocked.Increment(ref calls) == 1)
+                    throw new IOException("the first subscriber call fails");
+                second.Set();
+            };
+            server.Start();
+            try
+            {
+                using (new TcpClient("127.0.0.1", port)) { }
+                using (new TcpClient("127.0.0.1", port))
+                    Assert.True(second.WaitOne(TimeSpan.FromSeconds(5)), "the second connection was not accepted");
+            }
+            finally
+            {
                 server.Stop();
             }
         }
