@@ -10,8 +10,8 @@ namespace SyncNetWork
 {
     /// <summary>
     /// Keeps one FtpClient per content kind, and each logs in as the account name plus a fixed
-    /// digit. Only one kind is kept connected at a time. The operations below stop the previous
-    /// kind's client before starting another, and currentItemType records which kind is live.
+    /// digit. Only one kind is kept connected at a time. The operations below disconnect the
+    /// previous kind's client before starting another, and currentItemType records which kind is live.
     /// </summary>
     public class FTPClients
     {
@@ -97,12 +97,12 @@ namespace SyncNetWork
             FtpClient Client = null;
             try
             {
-                // Switching kinds stops and disposes the previous kind's client first. None means
-                // no kind is live yet.
+                // Switching kinds disconnects the previous kind's client first, which keeps it for
+                // a later switch back. None means no kind is live yet.
                 if (currentItemType != type)
                 {
                     if (currentItemType != ItemType.None)
-                        Stop(currentItemType);
+                        Disconnect(currentItemType);
                     Start(type);
                     currentItemType = type;
                 }
@@ -157,7 +157,7 @@ namespace SyncNetWork
                 if (currentItemType != type)
                 {
                     if (currentItemType != ItemType.None)
-                        Stop(currentItemType);
+                        Disconnect(currentItemType);
                     Start(type);
                     currentItemType = type;
                 }
@@ -204,7 +204,7 @@ namespace SyncNetWork
                 if (currentItemType != type)
                 {
                     if (currentItemType != ItemType.None)
-                        Stop(currentItemType);
+                        Disconnect(currentItemType);
                     Start(type);
                     currentItemType = type;
                 }
@@ -334,7 +334,7 @@ namespace SyncNetWork
             if (currentItemType != type)
             {
                 if (currentItemType != ItemType.None)
-                    Stop(currentItemType);
+                    Disconnect(currentItemType);
                 Start(type);
                 currentItemType = type;
             }

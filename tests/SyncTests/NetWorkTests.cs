@@ -60,7 +60,7 @@ namespace SyncTests
                 server.SendGroupAndDeviceName(e.AuthGuid, "Family", "Laptop", "AABBCCDDEEFF");
                 server.AuthSuccess(e.AuthGuid, true);
             };
-            string serverMusic = TestFolders.Make(), clientMusic = TestFolders.Make();
+            string serverMusic = TestFolders.Make(), clientMusic = TestFolders.Make(), serverPhoto = TestFolders.Make();
             try
             {
                 client = Pair(server, clientID, false, c =>
@@ -80,7 +80,7 @@ namespace SyncTests
                 // A sync that the server starts: S41, C41, then S31 with the FTP account.
                 server.RecieveClientConfEvent += (s, e) =>
                 {
-                    server.CreateFtp(new Dictionary<object, string> { { ItemType.Music, serverMusic } });
+                    server.CreateFtp(new Dictionary<object, string> { { ItemType.Music, serverMusic }, { ItemType.Picture, serverPhoto } });
                     server.FTPStart();
                     server.SendFtpAccountAndPW(e.guid);
                 };
@@ -100,6 +100,12 @@ namespace SyncTests
 
                 Assert.True(client.SendData("other.mp3", null, ItemType.Music, FileOPMode.Delete));
                 Assert.False(File.Exists(Path.Combine(serverMusic, "other.mp3")));
+
+                // Another kind, then the first kind again: its client connects anew.
+                Assert.True(client.SendData("photo.jpg", local, ItemType.Picture, FileOPMode.Upload));
+                Assert.True(File.Exists(Path.Combine(serverPhoto, "photo.jpg")));
+                Assert.True(client.SendData("again.mp3", local, ItemType.Music, FileOPMode.Upload));
+                Assert.True(File.Exists(Path.Combine(serverMusic, "again.mp3")));
 
                 var intruder = new FTPClients("127.0.0.1", server.FTPUserName, "wrong-pass", new[] { clientMusic, clientMusic, clientMusic, clientMusic, clientMusic });
                 Assert.False(intruder.Upload("intruder.mp3", local, ItemType.Music));

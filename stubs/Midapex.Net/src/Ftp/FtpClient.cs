@@ -20,6 +20,7 @@ namespace Midapex.Net.Ftp
         private Fluent.FtpClient client;
         private bool loggedIn;
         private volatile bool cancelRequested;
+        private bool disposed;
 
         public FtpClient(string host, int port, string user, string password)
         {
@@ -40,12 +41,14 @@ namespace Midapex.Net.Ftp
 
         /// <summary>
         /// Opens the control connection and logs in: FluentFTP does both in one step. A client
-        /// that was disposed can connect again, as FTPClients reuses its clients after Stop.
+        /// that was disposed cannot connect again.
         /// </summary>
         public void Connect()
         {
             lock (sync)
             {
+                if (disposed)
+                    throw new ObjectDisposedException(GetType().FullName);
                 if (IsConnected)
                     return;
                 DropClient();
@@ -161,6 +164,7 @@ namespace Midapex.Net.Ftp
             lock (sync)
             {
                 cancelRequested = true;
+                disposed = true;
                 DropClient();
             }
         }
