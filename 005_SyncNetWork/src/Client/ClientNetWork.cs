@@ -70,8 +70,12 @@ namespace SyncNetWork.Client
             {
                 var kv = SessionList.ElementAt(i);
                 TCPSession session = kv.Value;
-                LocalPackHead.PackageID = Commands.Cancel;
-                PackHead send_packageHead = new PackHead(LocalPackHead);
+                PackHead send_packageHead;
+                lock (LocalPackHead)
+                {
+                    LocalPackHead.PackageID = Commands.Cancel;
+                    send_packageHead = new PackHead(LocalPackHead);
+                }
                 session.SendCmd(send_packageHead.ToArrayList(), false);
             }
 
@@ -181,10 +185,14 @@ namespace SyncNetWork.Client
                 {
                     LastTryConnectTimestamp = DateTime.Now;
                     System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient(EventArgs.remoteIP.ToString(), ServerTCPListenPort);
-                    LocalPackHead.PackageID = Commands.ClientAck;
-                    PackageCoder send_coder = new PackageCoder(LocalPackHead);
-                    send_coder.PreloadBody = null;
-                    byte[] bytes = send_coder.ToByteArray();
+                    byte[] bytes;
+                    lock (LocalPackHead)
+                    {
+                        LocalPackHead.PackageID = Commands.ClientAck;
+                        PackageCoder send_coder = new PackageCoder(LocalPackHead);
+                        send_coder.PreloadBody = null;
+                        bytes = send_coder.ToByteArray();
+                    }
                     byte[] tcpBytes = new byte[bytes.Length + 2];
                     BitConverter.GetBytes((Int16)bytes.Length).CopyTo(tcpBytes, 0);                       //take coder.TotalLen.toTheServer(PC) is all we need to send, the number we send to the Server is in "tcpBytes[0] ,tcpBytes[1]",
                     bytes.CopyTo(tcpBytes, 2);                                                                       //take the actual "bytes" copy to "tcpBytes"
@@ -202,10 +210,15 @@ namespace SyncNetWork.Client
             PackageCoder coder = new PackageCoder(EventArgs.command);
             if (ExecuteCMD(coder, ref cmd, ref result))
             {
-                LocalPackHead.PackageID = cmd;
-                PackageCoder send_coder = new PackageCoder(LocalPackHead);
-                send_coder.PreloadBody = result;
-                session.SendCmd(send_coder.ToByteArray(), false);
+                byte[] data;
+                lock (LocalPackHead)
+                {
+                    LocalPackHead.PackageID = cmd;
+                    PackageCoder send_coder = new PackageCoder(LocalPackHead);
+                    send_coder.PreloadBody = result;
+                    data = send_coder.ToByteArray();
+                }
+                session.SendCmd(data, false);
             }
         }
 
@@ -577,15 +590,18 @@ namespace SyncNetWork.Client
                 ServerOffLine(package.packHead.Guid);
             }
             TCPSession session = new TCPSession(socket, coder.packHead, currentState);
-            SessionList.Add(coder.packHead.Guid, session);
-            session.ReceiveCmdEvent += OnReceiveCmdEvent;
-            session.TimeOutEvent += OnTimeOutEvent;
-            session.SocketFailEvent += session_SocketFailEvent;
-            Thread thread = new Thread(session.Receive);
-            thread.IsBackground = true;
-            thread.Start();
-            threadList.Add(coder.packHead.Guid, thread);
-            ipList.Add(coder.packHead.Guid, socket.RemoteEndPoint.ToString().Split(':')[0]);
+            lock (SessionList)
+            {
+                SessionList.Add(coder.packHead.Guid, session);
+                session.ReceiveCmdEvent += OnReceiveCmdEvent;
+                session.TimeOutEvent += OnTimeOutEvent;
+                session.SocketFailEvent += session_SocketFailEvent;
+                Thread thread = new Thread(session.Receive);
+                thread.IsBackground = true;
+                thread.Start();
+                threadList.Add(coder.packHead.Guid, thread);
+                ipList.Add(coder.packHead.Guid, socket.RemoteEndPoint.ToString().Split(':')[0]);
+            }
 
             byte[] result = null;
             Commands cmd = Commands.ServerInitial;
@@ -604,34 +620,53 @@ namespace SyncNetWork.Client
 
         private void RemoveSession(Guid guid)
         {
-            ipList.Remove(guid);
+            lock (SessionList)
+            {
+                ipList.Remove(guid);
+            }
             TCPSession value = null;
             if (SessionList.TryGetValue(guid, out value))
             {
-                LocalPackHead.PackageID = Commands.Cancel;
-                PackHead send_packageHead = new PackHead(LocalPackHead);
+                PackHead send_packageHead;
+                lock (LocalPackHead)
+                {
+                    LocalPackHead.PackageID = Commands.Cancel;
+                    send_packageHead = new PackHead(LocalPackHead);
+                }
                 value.SendCmd(send_packageHead.ToArrayList(), false);
-                SessionList.Remove(guid);
+                lock (SessionList)
+                {
+                    SessionList.Remove(guid);
+                }
             }
 
             Thread thread = null;
             if (threadList.TryGetValue(guid, out thread))
             {
-                threadList.Remove(guid);
+                lock (SessionList)
+                {
+                    threadList.Remove(guid);
+                }
                 thread.Abort();
             }
         }
 
         private void RemoveSessionWithoutAbortThread(Guid guid)
         {
-            ipList.Remove(guid);
+            lock (SessionList)
+            {
+                ipList.Remove(guid);
+            }
             TCPSession value = null;
             if (SessionList.TryGetValue(guid, out value))
             {
                 value.ReceiveCmdEvent -= OnReceiveCmdEvent;
                 value.TimeOutEvent -= OnTimeOutEvent;
                 value.SocketFailEvent -= session_SocketFailEvent;
-                SessionList.Remove(guid);
+                lock (SessionList)
+                {
+                    SessionList.Remove(guid);
+                }
             }
         }
 
@@ -640,7 +675,10 @@ namespace SyncNetWork.Client
             Thread thread = null;
             if (threadList.TryGetValue(guid, out thread))
             {
-                threadList.Remove(guid);
+                lock (SessionList)
+                {
+                    threadList.Remove(guid);
+                }
                 if (thread != null)
                 {
                     thread.Abort();
@@ -650,20 +688,29 @@ namespace SyncNetWork.Client
 
         private void RemoveSessionWithoutSendM18(Guid guid)
         {
-            ipList.Remove(guid);
+            lock (SessionList)
+            {
+                ipList.Remove(guid);
+            }
             TCPSession value = null;
             if (SessionList.TryGetValue(guid, out value))
             {
                 value.ReceiveCmdEvent -= OnReceiveCmdEvent;
                 value.TimeOutEvent -= OnTimeOutEvent;
                 value.SocketFailEvent -= session_SocketFailEvent;
-                SessionList.Remove(guid);
+                lock (SessionList)
+                {
+                    SessionList.Remove(guid);
+                }
             }
 
             Thread thread = null;
             if (threadList.TryGetValue(guid, out thread))
             {
-                threadList.Remove(guid);
+                lock (SessionList)
+                {
+                    threadList.Remove(guid);
+                }
                 if (thread != null)
                 {
                     thread.Abort();
@@ -677,8 +724,12 @@ namespace SyncNetWork.Client
             {
                 var kv = SessionList.ElementAt(i);
                 TCPSession session = kv.Value;
-                LocalPackHead.PackageID = Commands.Cancel;
-                PackHead send_packageHead = new PackHead(LocalPackHead);
+                PackHead send_packageHead;
+                lock (LocalPackHead)
+                {
+                    LocalPackHead.PackageID = Commands.Cancel;
+                    send_packageHead = new PackHead(LocalPackHead);
+                }
                 session.SendCmd(send_packageHead.ToArrayList(), false);
             }
 
@@ -766,10 +817,15 @@ namespace SyncNetWork.Client
             TCPSession session = null;
             if (SessionList.TryGetValue(guid, out session))
             {
-                LocalPackHead.PackageID = cmd;
-                PackageCoder send_coder = new PackageCoder(LocalPackHead);
-                send_coder.PreloadBody = preload;
-                result = session.SendCmd(send_coder.ToByteArray(), false);
+                byte[] data;
+                lock (LocalPackHead)
+                {
+                    LocalPackHead.PackageID = cmd;
+                    PackageCoder send_coder = new PackageCoder(LocalPackHead);
+                    send_coder.PreloadBody = preload;
+                    data = send_coder.ToByteArray();
+                }
+                result = session.SendCmd(data, false);
             }
             return result;
         }

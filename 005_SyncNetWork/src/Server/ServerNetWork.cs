@@ -172,10 +172,15 @@ namespace SyncNetWork.Server
 
             if (ExecuteCMD(package,ref resultCmd,ref resultPreload))
             {              
-                LocalPackHead.PackageID = resultCmd;              
-                PackageCoder resultPackage = new PackageCoder(LocalPackHead);
-                resultPackage.PreloadBody = resultPreload;
-                session.SendCmd(resultPackage.ToByteArray(), false);                                
+                byte[] data;
+                lock (LocalPackHead)
+                {
+                    LocalPackHead.PackageID = resultCmd;              
+                    PackageCoder resultPackage = new PackageCoder(LocalPackHead);
+                    resultPackage.PreloadBody = resultPreload;
+                    data = resultPackage.ToByteArray();
+                }
+                session.SendCmd(data, false);                                
             }         
         }
 
@@ -527,21 +532,29 @@ namespace SyncNetWork.Server
             session.TimeOutEvent += this.OnTimeOutEvent;
             session.SocketFailEvent += this.session_SocketFailEvent;
             session.ReceiveCmdEvent += this.OnReceiveCmdEvent;
-            SessionList.Add(package.packHead.Guid, session);
+            lock (SessionList)
+            {
+                SessionList.Add(package.packHead.Guid, session);
 
-            Thread thread = new Thread(session.Receive);
-            thread.IsBackground = true;
-            thread.Start();
-            threadList.Add(package.packHead.Guid, thread);
+                Thread thread = new Thread(session.Receive);
+                thread.IsBackground = true;
+                thread.Start();
+                threadList.Add(package.packHead.Guid, thread);
+            }
 
             byte[] resultPreload = null;
             Commands resultCmd = Commands.ClientInitial;
             this.ExecuteCMD(package, ref resultCmd, ref resultPreload);
 
-            this.LocalPackHead.PackageID = resultCmd;
-            PackageCoder coder = new PackageCoder(this.LocalPackHead);
-            coder.PreloadBody = resultPreload;
-            session.SendCmd(coder.ToByteArray(), false);
+            byte[] data;
+            lock (LocalPackHead)
+            {
+                this.LocalPackHead.PackageID = resultCmd;
+                PackageCoder coder = new PackageCoder(this.LocalPackHead);
+                coder.PreloadBody = resultPreload;
+                data = coder.ToByteArray();
+            }
+            session.SendCmd(data, false);
             session.UpdateLocalPackageHead(this.LocalPackHead);
             session.StartSync();
         }
@@ -559,13 +572,19 @@ namespace SyncNetWork.Server
                 session.TimeOutEvent -= this.OnTimeOutEvent;
                 session.SocketFailEvent -= this.session_SocketFailEvent;
                 session.ReceiveCmdEvent -= this.OnReceiveCmdEvent;
-                SessionList.Remove(guid);
+                lock (SessionList)
+                {
+                    SessionList.Remove(guid);
+                }
             }
 
             Thread thread = null;
             if (threadList.TryGetValue(guid, out thread))
             {
-                threadList.Remove(guid);
+                lock (SessionList)
+                {
+                    threadList.Remove(guid);
+                }
                 thread.Abort();
             }
         }
@@ -578,7 +597,10 @@ namespace SyncNetWork.Server
                 session.TimeOutEvent -= this.OnTimeOutEvent;
                 session.SocketFailEvent -= this.session_SocketFailEvent;
                 session.ReceiveCmdEvent -= this.OnReceiveCmdEvent;
-                SessionList.Remove(guid);
+                lock (SessionList)
+                {
+                    SessionList.Remove(guid);
+                }
             }
         }
 
@@ -589,7 +611,10 @@ namespace SyncNetWork.Server
             Thread thread = null;
             if (threadList.TryGetValue(guid, out thread))
             {
-                threadList.Remove(guid);
+                lock (SessionList)
+                {
+                    threadList.Remove(guid);
+                }
                 thread.Abort();
             }
 
@@ -601,8 +626,12 @@ namespace SyncNetWork.Server
             {
                 KeyValuePair<Guid, TCPSession> p = SessionList.ElementAt(i);                
                 TCPSession session = p.Value;                                
-                LocalPackHead.PackageID = Commands.Cancel;
-                PackHead newpackHead = new PackHead(LocalPackHead);
+                PackHead newpackHead;
+                lock (LocalPackHead)
+                {
+                    LocalPackHead.PackageID = Commands.Cancel;
+                    newpackHead = new PackHead(LocalPackHead);
+                }
                 session.SendCmd(newpackHead.ToArrayList(), false);
             }
 
@@ -684,10 +713,15 @@ namespace SyncNetWork.Server
             TCPSession session = null;
             if (SessionList.TryGetValue(guid, out session))
             {
-                LocalPackHead.PackageID = cmd;
-                PackageCoder coder = new PackageCoder(LocalPackHead);
-                coder.PreloadBody = preload;
-                ret = session.SendCmd(coder.ToByteArray(), false);
+                byte[] data;
+                lock (LocalPackHead)
+                {
+                    LocalPackHead.PackageID = cmd;
+                    PackageCoder coder = new PackageCoder(LocalPackHead);
+                    coder.PreloadBody = preload;
+                    data = coder.ToByteArray();
+                }
+                ret = session.SendCmd(data, false);
             }
             return ret;
         }
