@@ -103,6 +103,17 @@ namespace SyncTests
         }
 
         [Fact]
+        public void AStoreFileHoldingAnotherTypeIsNotLoadedButRebuiltFromTheFolder()
+        {
+            SyncGroup g = Group(group, Folder("Docs", "a.txt"));
+            string store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), "PELRAVEL", "DataSync", "MetaData", group, "Document.MetaData");
+            using (FileStream f = File.Create(store))
+                new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter().Serialize(f, new System.Collections.ArrayList { "a.txt" });
+
+            Assert.Equal(WatcherChangeTypes.Created, Seen(Start(g, 1).SyncFolderDataSource)["a.txt"].FileChangedFlage);
+        }
+
+        [Fact]
         public void KnowledgeAndUpdateItemsGiveEachDeviceWhatTheOtherLacks()
         {
             DataSource a = Start(Group(group + "A", Folder("A", "a.txt")), 1).SyncFolderDataSource;

@@ -95,6 +95,7 @@ namespace SyncMetaData.Metadata
             MetaDataBase result;
             string StorageFileName = folderPath + @"\" + storeName.ToString() + ".MetaData";
             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+            formatter.Binder = new MetaDataBinder();
 
             if (File.Exists(StorageFileName))
             {
@@ -108,5 +109,33 @@ namespace SyncMetaData.Metadata
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// Admits only the types that a metadata file holds: the metadata classes, the dictionaries,
+    /// pairs and comparers that hold them, and the values inside. Any other type stops the read
+    /// with a SerializationException.
+    /// </summary>
+    sealed class MetaDataBinder : System.Runtime.Serialization.SerializationBinder
+    {
+        static readonly Type[] admitted = { typeof(MetaDataBase), typeof(MetaItemEntry), typeof(PhysicDataEntry), typeof(Dictionary<,>), typeof(KeyValuePair<,>),
+            EqualityComparer<int>.Default.GetType().GetGenericTypeDefinition(), typeof(int), typeof(ulong), typeof(string), typeof(DateTime), typeof(Guid), typeof(WatcherChangeTypes) };
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = Type.GetType(typeName + ", " + assemblyName);
+            if (type == null || !Admits(type))
+                throw new System.Runtime.Serialization.SerializationException("Not a metadata type: " + typeName);
+            return type;
+        }
+
+        static bool Admits(Type type)
+        {
+            if (type.IsArray)
+                return Admits(type.GetElementType());
+            if (type.IsGenericType)
+                return Array.IndexOf(admitted, type.GetGenericTypeDefinition()) >= 0 && Array.TrueForAll(type.GetGenericArguments(), Admits);
+            return Array.IndexOf(admitted, type) >= 0;
+        }
     }
 }
