@@ -258,6 +258,14 @@ namespace SyncTests
             Assert.Equal(1, mine.replicaId);
             Assert.Equal(3, mine.createId);
 
+            // a peer's change whose transfer file cannot be decrypted leaves the local item and its record
+            MergeDataEntry broken = PeerItem(type, "Bob Broken", guid, WatcherChangeTypes.Changed);
+            File.WriteAllText(Path.Combine(Ftp(type), broken.itemPath + Ext(type)), "cut off");
+            source.UpdateMetadata(broken);
+            Assert.True(source.isError);
+            Assert.Single(Named(type, "Bob"));
+            Assert.Equal(oldID, Seen(source).Values.Single(e => e.guid == guid).itemPath);
+
             // the peer changed it too, later: its version replaces the local item
             source.UpdateMetadata(PeerItem(type, "Bob Two", guid, WatcherChangeTypes.Changed));
             Assert.False(source.isError);

@@ -260,16 +260,17 @@ namespace SyncMetaData.OutlookData
                             //根据类型选择Folder
                             MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
                             outlookFolder = outlookDefaultFo;
-                            // A change is applied as delete plus reimport. The reimported item
+                            // A change is applied as reimport plus delete. The reimported item
                             // gets a new EntryID, so the old metadata is removed and a new entry
-                            // is written with Aitem.EntryID.
+                            // is written with Aitem.EntryID. The old item is deleted only after
+                            // the import, so a failed import keeps it.
                             AppointmentItem CItem = (AppointmentItem)outlookDefaultFo.Application.Session.GetItemFromID(_itemPath, outlookDefaultFo.StoreID);
-                            CItem.Delete();
-                            data.mdBase._MetaDataStore.Remove(_id);
-                            data.mdBase._PhysicDataStore.Remove(_id);
                             SyncNetWork.SymmetricMethod.DecryptData(ftpPath, path);
                             AppointmentItem Aitem = outlookDefaultFo.Application.Session.OpenSharedItem(path) as AppointmentItem;
                             Aitem.Save();
+                            CItem.Delete();
+                            data.mdBase._MetaDataStore.Remove(_id);
+                            data.mdBase._PhysicDataStore.Remove(_id);
                             // Keeps the sender's guid and version counters, but pairs them with
                             // the local EntryID and Outlook's modification time.
                             MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, Aitem.EntryID, mergeData.FileChangedFlage, Aitem.LastModificationTime, mergeData.deviceShortID);

@@ -346,10 +346,16 @@ namespace SyncMetaData.OutlookData
                                     MAPIFolder folderContacts = outlookNamespace.GetDefaultFolder(OlDefaultFolders.olFolderContacts);
                                     this.outlookFolder = folderContacts;
 
-                                    // A change replaces the contact. The old local item is deleted
-                                    // and the file is imported as a new item, which gets a new
-                                    // EntryID.
+                                    // A change replaces the contact. The file is imported as a new
+                                    // item, which gets a new EntryID, and only then is the old local
+                                    // item deleted, so a failed import keeps it.
                                     ContactItem localDeletedItem = folderContacts.Application.Session.GetItemFromID(itemPath, folderContacts.StoreID);
+
+                                    SyncNetWork.SymmetricMethod.DecryptData(destinationPath, tempPath);
+
+                                    ContactItem contact = folderContacts.Application.Session.OpenSharedItem(tempPath) as ContactItem;
+
+                                    contact.Save();
 
                                     localDeletedItem.Delete();
 
@@ -357,12 +363,6 @@ namespace SyncMetaData.OutlookData
                                     // record the guid again under the new EntryID.
                                     data.mdBase._MetaDataStore.Remove(ID);
                                     data.mdBase._PhysicDataStore.Remove(ID);
-
-                                    SyncNetWork.SymmetricMethod.DecryptData(destinationPath, tempPath);
-
-                                    ContactItem contact = folderContacts.Application.Session.OpenSharedItem(tempPath) as ContactItem;
-
-                                    contact.Save();
 
 
 
