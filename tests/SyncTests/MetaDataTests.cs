@@ -127,6 +127,10 @@ namespace SyncTests
             Assert.Equal(toB[0].guid, Seen(b)["a.txt"].guid);
             Assert.Empty(a.GetUpdateItems(b.GetKnowledge()));
             Assert.Empty(b.GetUpdateItems(a.GetKnowledge()));
+            // a device behind on both replicas gets each item once
+            var known = new Knowledge();
+            Table toC = a.GetUpdateItems(new Knowledge { { 1, DateTime.MinValue }, { 2, DateTime.MinValue } }, ref known);
+            Assert.Equal(new[] { "a.txt", "b.txt" }, toC.Select(e => e.itemPath).OrderBy(p => p));
 
             // a file new on A since: only it is for B
             File.WriteAllText(Path.Combine(dir, "A", "a2.txt"), "a2");
@@ -164,6 +168,22 @@ namespace SyncTests
             Assert.Single(f.Select(e => e.guid).Distinct());
             Table h = Assert.Single(conflicts, c => c.Any(e => e.itemPath == "h.txt"));
             Assert.Equal(new[] { "H.txt", "h.txt" }, h.Select(e => e.itemPath).OrderBy(p => p, StringComparer.Ordinal));
+        }
+
+        [Fact]
+        public void AnItemKeepsOneRecordThroughARenameByOldPathAndItsTextForm()
+        {
+            var s = new PELRAVELMetaDataStore { _deviceShortID = 1 };
+            DateTime t = DateTime.Now;
+            s.CreateItem(new PhysicDataEntry("a.txt", WatcherChangeTypes.Created, t));
+            Assert.True(s.Update(new PhysicDataEntry("b.txt", WatcherChangeTypes.Changed, t.AddSeconds(1)), "a.txt"));
+            s.Update(new PhysicDataEntry("b.txt", WatcherChangeTypes.Changed, t.AddSeconds(2)));
+            Assert.Equal(new[] { "b.txt" }, s.mdBase._PhysicDataStore.Values.Select(p => p._itemPath));
+            Assert.False(s.ContainItem("a.txt"));
+
+            var e = new PhysicDataEntry(new PhysicDataEntry(@"C:\Docs\a.txt", WatcherChangeTypes.Changed, t).ToString());
+            Assert.Equal(@"C:\Docs\a.txt", e._itemPath);
+            Assert.Equal(WatcherChangeTypes.Changed, e.FileChangedFlage);
         }
 
         [Fact]

@@ -143,10 +143,9 @@ namespace SyncMetaData.Metadata
                     {
                         newKnowleage.Add(replicaID, Knowleage[replicaID]);
 
-                        // This query filters on tick only, not on replica id. Items changed by
-                        // other replicas can therefore be added here as well, and the same item
-                        // can be added once for each replica that qualifies.
-                        var metalist = from t in mdBase._MetaDataStore.Values where t.replicaTickes > otherKnowleage[replicaID] select t;
+                        // Only this replica's items past the peer's tick for it, so each item is
+                        // added once, under the replica that last changed it.
+                        var metalist = from t in mdBase._MetaDataStore.Values where t.replicaId == replicaID && t.replicaTickes > otherKnowleage[replicaID] select t;
                         foreach (var m in metalist)
                         {
                             // Looks the key up again by matching the reference of the metadata
@@ -694,6 +693,10 @@ namespace SyncMetaData.Metadata
                     }
 
                 }
+                // The path index follows the item's new path, so a rename by old path is found by its
+                // new path afterwards.
+                mdBase._PhysicDataMap.Remove(mdBase._PhysicDataStore[id]._itemPath.ToLowerInvariant());
+                mdBase._PhysicDataMap[value._itemPath.ToLowerInvariant()] = id;
                 mdBase._PhysicDataStore[id]._itemPath = value._itemPath;
                 mdBase._PhysicDataStore[id].FileChangedFlage = value.FileChangedFlage;
                 mdBase._PhysicDataStore[id]._lastModifyTime = value._lastModifyTime;
@@ -734,9 +737,8 @@ namespace SyncMetaData.Metadata
         public bool Update(PhysicDataEntry value, string oldRelativePath)
         {
             var tempPaths = from n in mdBase._PhysicDataStore.Values select n._itemPath;
-            // Exact-case Contains is checked first, so an old path that differs only in case
-            // returns false even though the lookup below ignores case.
-            if (tempPaths.Contains(oldRelativePath))
+            // Both the check and the lookup below ignore case, as the path index does.
+            if (tempPaths.Contains(oldRelativePath, StringComparer.InvariantCultureIgnoreCase))
             {
                 var count2 = from n in mdBase._PhysicDataStore where string.Equals(n.Value._itemPath, oldRelativePath, StringComparison.InvariantCultureIgnoreCase) select n.Key;
                 var key = count2.ElementAt(0);

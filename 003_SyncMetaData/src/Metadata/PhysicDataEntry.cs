@@ -42,19 +42,22 @@ namespace SyncMetaData.Metadata
 
         /// <summary>
         /// Parses the text written by ToString, split on ':' into path, change flag, time and
-        /// detail. Any ':' inside a field shifts the fields that follow it.
+        /// detail. A drive letter's ':' stays in the path, and the detail, last, keeps any ':' of
+        /// its own.
         /// </summary>
         public PhysicDataEntry(string dataString)
         {
-            string[] strSplit = dataString.Split(':');
-            _itemPath = strSplit[0];
+            int drive = dataString.Length > 2 && dataString[1] == ':' && dataString[2] == '\\' ? 2 : 0;
+            string[] strSplit = dataString.Substring(drive).Split(new[] { ':' }, 4);
+            _itemPath = dataString.Substring(0, drive) + strSplit[0];
             FileChangedFlage = (WatcherChangeTypes)Convert.ToInt32(strSplit[1]);
             _lastModifyTime = DateTime.FromBinary(Convert.ToInt64(strSplit[2]));
             detail = strSplit[3];        
         }
 
         /// <summary>
-        /// Writes path:flag:ticks:detail, the layout the string constructor reads back.
+        /// Writes path:flag:time:detail, the time in ToBinary form, the layout the string
+        /// constructor reads back.
         /// </summary>
         public override string ToString()
         {
@@ -63,7 +66,7 @@ namespace SyncMetaData.Metadata
             st.Append(":");
             st.Append(((int)FileChangedFlage).ToString());
             st.Append(":");
-            st.Append(_lastModifyTime.Ticks.ToString());
+            st.Append(_lastModifyTime.ToBinary().ToString());
             st.Append(":");
             st.Append(detail);
             return st.ToString();
