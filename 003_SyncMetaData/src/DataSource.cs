@@ -417,7 +417,7 @@ namespace SyncMetaData
         /// <returns></returns>
         private string GetRelativePath(string fullPath)
         {
-            return fullPath.Remove(0, this._directoryPath.Length + 1);
+            return fullPath.Remove(0, this._directoryPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1);
         }
 
         /// <summary>

@@ -790,8 +790,8 @@ namespace SyncMetaData
         {
             // fullPath must start with basePath followed by one separator. For example, with
             // basePath "D:\Share" (8 chars), "D:\Share\a\b.txt" loses 9 chars and becomes
-            // "a\b.txt".
-            return fullPath.Remove(0, basePath.Length + 1);
+            // "a\b.txt". A separator that ends basePath, as in "D:\", is that one separator.
+            return fullPath.Remove(0, basePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Length + 1);
         }
         #endregion
 

@@ -116,7 +116,8 @@ namespace SyncTests
         [Fact]
         public void KnowledgeAndUpdateItemsGiveEachDeviceWhatTheOtherLacks()
         {
-            DataSource a = Start(Group(group + "A", Folder("A", "a.txt")), 1).SyncFolderDataSource;
+            // A's folder is set with a trailing separator, as a drive's root is
+            DataSource a = Start(Group(group + "A", Folder("A", "a.txt") + Path.DirectorySeparatorChar), 1).SyncFolderDataSource;
             DataSource b = Start(Group(group + "B", Folder("B", "b.txt")), 2).SyncFolderDataSource;
 
             Table toB = a.GetUpdateItems(b.GetKnowledge()), toA = b.GetUpdateItems(a.GetKnowledge());
