@@ -193,8 +193,8 @@ namespace SyncMetaData
         }
 
         /// <summary>
-        /// Releases the watchers of the four folder sources only. Sources that were skipped at
-        /// setup are null and are passed over.
+        /// Releases the watchers of the four folder sources and of favorites. Sources that were
+        /// skipped at setup are null and are passed over.
         /// </summary>
         public void Dispose()
         {
@@ -213,6 +213,10 @@ namespace SyncMetaData
             if (null != SyncFolderDataSource)
             {
                 SyncFolderDataSource.watcher.Dispose();
+            }
+            if (null != MyFavoriteDataSource)
+            {
+                MyFavoriteDataSource.watcher.Dispose();
             }
         }
 

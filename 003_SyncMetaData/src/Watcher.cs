@@ -378,10 +378,10 @@ namespace SyncMetaData
                 return;
             }
 
-            // OnSyncInterrupt is raised only in Syncing state, after sync side effects are
-            // filtered out and before the store records the change. The handler runs on the worker
-            // thread.
-            if (State == WatcherState.Syncing && IsInterrupt(msg) && OnSyncInterrupt != null) { OnSyncInterrupt(msg.FilePath); }
+            // OnSyncInterrupt is raised only for an event queued in Syncing state, after sync side
+            // effects are filtered out and before the store records the change. The handler runs
+            // on the worker thread.
+            if (msg.RecvState == WatcherState.Syncing && IsInterrupt(msg) && OnSyncInterrupt != null) { OnSyncInterrupt(msg.FilePath); }
 
             Update(msg);
 
@@ -416,6 +416,9 @@ namespace SyncMetaData
             WatcherMessage Msg = null;
             lock (LockObj)
             {
+                // Raised before the queue shrinks, so IsBusy never sees an empty queue and a
+                // cleared flag while a message is still to be applied.
+                IsUpdating = true;
                 Msg = MessageQueue.Dequeue();
             }
 
