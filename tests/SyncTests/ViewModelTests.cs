@@ -2,6 +2,7 @@ using SyncMetaData.Metadata;
 using SyncLauncherLibrary;
 using SyncModel;
 using SyncModel.Client;
+using SyncNetWork;
 using SyncNetWork.Client;
 using SyncViewModel;
 using SyncViewModel.Client;
@@ -64,6 +65,47 @@ namespace SyncTests
                 WorkSpaceViewModel.clientNetWork.Stop();
                 SettingHelper.SetClientID(clientID);
                 SettingHelper.SetMacAddress(mac);
+            }
+        }
+
+        /// <summary>
+        /// The client's network object is shared: M2, M3, M4 and M5 from another device leave this
+        /// device's session as it was; its server's own are taken.
+        /// </summary>
+        [Fact]
+        public void ClientDeviceTakesOnlyItsServersMessages()
+        {
+            Guid server = Guid.NewGuid(), other = Guid.NewGuid();
+            var net = WorkSpaceViewModel.clientNetWork = new ClientNetWork(Guid.NewGuid(), (byte)PlatformType.NotebookPBDui, 1);
+            var device = new SyncTaskDeviceClient(SyncDevice.CreateDevice(server, PlatformType.DoNetServer));
+            device.makeRecieveEventHandler(true);
+            int accepted = 0;
+            device.DestUpdateTableStateOKEvent += (s, e) => accepted++;
+            device.curSyncTaskState = SyncTaskState.SyncEachItem;
+            device.getLocalUpdateTable = (item, k) => new ObservableCollection<MergeDataEntry>();
+            try
+            {
+                // Started, as the program starts it, so that Stop frees its ports.
+                net.Start();
+                net.RecieveM4Event(net, new BasicEventArgs(other));
+                Assert.Equal(0, accepted);
+                net.RecieveM4Event(net, new BasicEventArgs(server));
+                Assert.Equal(1, accepted);
+
+                net.RecieveM2Event(net, new M1M2EventArgs(other, ItemType.None, new Knowledge().ToByteArray()));
+                net.RecieveM3Event(net, new ItemCountEventArgs(other, ItemType.None, 1));
+                Assert.Empty(device.DestinationKnowledgeCol);
+                Assert.Empty(device.DestinationMergeCol);
+                net.RecieveM3Event(net, new ItemCountEventArgs(server, ItemType.None, 1));
+                net.RecieveM5Event(net, new MergeDataEventArgs(other, Entry(Client, 1).ToByteArray()));
+                Assert.Empty(device.DestinationMergeCol[ItemType.None]);
+                net.RecieveM5Event(net, new MergeDataEventArgs(server, Entry(Client, 1).ToByteArray()));
+                Assert.Single(device.DestinationMergeCol[ItemType.None]);
+            }
+            finally
+            {
+                device.removeRecieveEventHandler(true);
+                net.Stop();
             }
         }
 

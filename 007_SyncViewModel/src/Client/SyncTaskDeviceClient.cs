@@ -233,30 +233,37 @@ namespace SyncViewModel.Client {
 		private void recieveM1(object sender, M1M2EventArgs e) {
 			// M1 carries the source side's knowledge and is only subscribed when this device is
 			// not the source.
-			Knowledge k = new Knowledge(e.Knowledge);
-			Console.WriteLine("recieveM1 " + e.guid + " Type " + e.Type + " knowledge " + k);
-			RecieveSourceKnowledge(e.Type, k);
+			if(DeviceGUID == e.guid) {
+				Knowledge k = new Knowledge(e.Knowledge);
+				Console.WriteLine("recieveM1 " + e.guid + " Type " + e.Type + " knowledge " + k);
+				RecieveSourceKnowledge(e.Type, k);
+			}
 		}
 
 		// 接受到服务器发送过来的knowledge
 		private void recieveM2(object sender, M1M2EventArgs e) {
 			// M2 carries the destination side's knowledge and is only subscribed when this device
 			// is the source.
-			Knowledge k = new Knowledge(e.Knowledge);
-			Console.WriteLine("recieveM2 " + e.guid + " Type " + e.Type + " knowledge " + k);
-			RecieveDestinationKnowledge(e.Type, k);
+			if(DeviceGUID == e.guid) {
+				Knowledge k = new Knowledge(e.Knowledge);
+				Console.WriteLine("recieveM2 " + e.guid + " Type " + e.Type + " knowledge " + k);
+				RecieveDestinationKnowledge(e.Type, k);
+			}
 		}
 
 		// 从服务器接受到M3
 		private void recieveM3(object sender, M3M6M13EventArgs e) {
-			Console.WriteLine("recieve3 " + e.guid + " Count " + e.Count);
-			RecieveDestinationMergeTableCount(e.Type, e.Count);
+			if(DeviceGUID == e.guid) {
+				Console.WriteLine("recieve3 " + e.guid + " Count " + e.Count);
+				RecieveDestinationMergeTableCount(e.Type, e.Count);
+			}
 		}
 
 		// 从服务器端接受到M4
 		private void recieveM4(object sender, BasicEventArgs e) {
-			// Unlike most handlers, this one does not compare e.guid with DeviceGUID, so an M4 for
-			// any device reaches this state check.
+			if(DeviceGUID != e.guid) {
+				return;
+			}
 			Console.WriteLine("recieveM4 " + e.guid + " curSyncTaskState " + curSyncTaskState + " CurSyncTaskCollectDataState " + CurSyncTaskCollectDataState);
 			// M4 is an acknowledgement reused across phases: while collecting destination data it
 			// triggers sending merge entries, in MakeSyncTable it triggers sending delete entries,
@@ -275,9 +282,9 @@ namespace SyncViewModel.Client {
 
 		// 从服务器端接受到M5
 		private void recieveM5(object sender, M5M7M14EventArgs e) {
-			// No guid check is made here, so every M5 on the shared connection is passed to the
-			// state machine.
-			RecieveDestinationMergeDateEntry(new MergeDataEntry(e.btMergeDataEntry));
+			if(DeviceGUID == e.guid) {
+				RecieveDestinationMergeDateEntry(new MergeDataEntry(e.btMergeDataEntry));
+			}
 		}
 
 		private void recieveM15(object sender, M15EventArgs e) {
