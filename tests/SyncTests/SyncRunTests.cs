@@ -98,6 +98,34 @@ namespace SyncTests
         }
 
         /// <summary>
+        /// A request to sync, with or without the group's password, fails when one of the
+        /// devices of the run does not take it, though the last one does.
+        /// </summary>
+        [Fact]
+        public void ServerRunFailsWhenADeviceDoesNotTakeTheRequest()
+        {
+            foreach (bool password in new[] { false, true })
+            {
+                using (var pair = new SyncPair())
+                {
+                    pair.Start();
+                    var sync = pair.Server.syncTaskViewModel;
+                    sync.SyGroup = pair.Group;
+                    sync.syncDeviceCol.Add(new SyncViewModel.Server.SyncTaskDeviceServer(SyncDevice.CreateDevice(Guid.NewGuid(), PlatformType.NotebookPBDui)));
+                    sync.syncDeviceCol.Add(new SyncViewModel.Server.SyncTaskDeviceServer(pair.Group.GetDeviceByGuid(pair.ClientID)));
+
+                    if (password)
+                        pair.Server.PsOkCMD.Execute(null);
+                    else
+                        sync.SendSyncRequest();
+
+                    Assert.True(pair.Server.IsClientConfFail);
+                    Assert.Equal(SyncTaskState.None, sync.CurSyncTaskState);
+                }
+            }
+        }
+
+        /// <summary>
         /// The client's contacts and calendar are its own: its metadata has their sources, which
         /// CreateLocalDataSourceCol needs when they are switched on.
         /// </summary>
@@ -246,7 +274,7 @@ namespace SyncTests
                 ClientData.CreateDataSource(Client);
             }
 
-            void Start()
+            public void Start()
             {
                 Group = SyncGroup.CreateGroup("Family");
                 Group.MusicPath = ServerDir("Music");

@@ -811,11 +811,11 @@ namespace SyncViewModel.Server
         private void PsOkCMDExecute(object param)
         {
             List<SyncTaskDeviceServer> list = syncTaskViewModel.syncDeviceCol.ToList<SyncTaskDeviceServer>();
-            bool masterFlag = false;
+            bool masterFlag = list.Count > 0;
             foreach (SyncTaskDeviceServer std in list)
             {
                 System.Console.WriteLine("Send S41");
-                masterFlag = WorkSpaceViewModel.serverNetWork.BeginSync(std.DeviceGUID, true);
+                masterFlag &= WorkSpaceViewModel.serverNetWork.BeginSync(std.DeviceGUID, true);
             }
             IsShowPassword = false;
             

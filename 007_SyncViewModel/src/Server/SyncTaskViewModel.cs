@@ -125,15 +125,15 @@ namespace SyncViewModel.Server
             if (!SyGroup.UsePassWord)
             {
                 List<SyncTaskDeviceServer> stdCol = syncDeviceCol.ToList();
-                bool sendM13Success = false;
+                bool sendM13Success = stdCol.Count > 0;
                 foreach (SyncTaskDeviceServer std in stdCol)
                 {
                     Console.WriteLine("Send S41 " + std.DeviceGUID);
-                    sendM13Success = WorkSpaceViewModel.serverNetWork.BeginSync(std.DeviceGUID, true);
+                    sendM13Success &= WorkSpaceViewModel.serverNetWork.BeginSync(std.DeviceGUID, true);
                 }
 
-                // This holds only the result for the last device in the loop. Earlier failures are
-                // overwritten, and with no devices it stays false, so the error branch runs.
+                // This holds only when every device took the request. One failure is enough for
+                // the error branch, and with no devices it stays false, so the error branch runs.
                 if (sendM13Success)
                 {
                     CurSyncTaskState = SyncTaskState.CollectDestinationData;
