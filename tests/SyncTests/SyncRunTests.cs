@@ -126,6 +126,28 @@ namespace SyncTests
         }
 
         /// <summary>
+        /// The client asks for its contacts, but the server's group has no person-info binding:
+        /// the server's run fails at its setup and tells the devices nothing more.
+        /// </summary>
+        [Fact]
+        public void ServerRunStopsAtAFailedSetup()
+        {
+            using (var pair = new SyncPair())
+            {
+                pair.Start();
+                pair.Client.IsContactSync = true;
+                var answered = new ManualResetEvent(false);
+                pair.ServerNet.RecieveClientConfEvent += (s, e) => answered.Set();
+
+                pair.Server.SyncCommand.Execute(null);
+
+                Assert.True(answered.WaitOne(Patience), "the client did not answer");
+                Assert.True(pair.Server.IsClientConfFail);
+                Assert.Equal(SyncTaskCollectDataState.Idle, pair.Server.syncTaskViewModel.syncDeviceCol.Single().CurSyncTaskCollectDataState);
+            }
+        }
+
+        /// <summary>
         /// The client's contacts and calendar are its own: its metadata has their sources, which
         /// CreateLocalDataSourceCol needs when they are switched on.
         /// </summary>

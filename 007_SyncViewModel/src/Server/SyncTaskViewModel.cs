@@ -375,7 +375,8 @@ namespace SyncViewModel.Server
             // see allFinish and run the setup twice.
             if (allFinish)
             {
-                CreateLocalDataSourceCol(g);
+                if (!CreateLocalDataSourceCol(g))
+                    return;
                 WorkSpaceViewModel.serverNetWork.FTPStart();
 
                 // When no item type is selected, there is nothing to collect, so every device is
@@ -511,7 +512,7 @@ namespace SyncViewModel.Server
         }
 
 
-        public void CreateLocalDataSourceCol(Guid g)
+        public bool CreateLocalDataSourceCol(Guid g)
         {
             Console.WriteLine("CreateLocalDataSourceCol");
             CurSyncTaskState = SyncTaskState.CollectDestinationData;
@@ -519,7 +520,7 @@ namespace SyncViewModel.Server
             LocalDataSourceCol = new ObservableCollection<DataBase>();
 
             // Without a person-info binding, contact, calendar or favorites sync cannot run. Each
-            // device gets an error, and the method returns before any data source is set up.
+            // device gets an error, and the method returns false before any data source is set up.
             if (!SyGroup.IsPersonInfoBind)
             {
                 if (IsCalendarSync || IsContactSync || IsMyFavoriteSync)
@@ -532,7 +533,7 @@ namespace SyncViewModel.Server
                     ErrorMsgPair = ErrorMsg;
                     mainPageVM.IsClientConfFail = true;
 
-                    return;
+                    return false;
                 }
             }
             else
@@ -549,7 +550,7 @@ namespace SyncViewModel.Server
                     ErrorMsg = DataProvider.GetTranslatedStr(DataProvider.QueryData.A0000011_NOT_PERSONINFO);
                     ErrorMsgPair=ErrorMsg;
                     mainPageVM.IsClientConfFail = true;
-                    return;
+                    return false;
                 }
 
                 if (IsContactSync && LocalSyncMetaData.ContactDataSource != null)
@@ -636,6 +637,7 @@ namespace SyncViewModel.Server
                 // local changes. They are restarted when the sync completes.
                 db.EndWatcher();
             }
+            return true;
         }
 
         public void watcher_OnSyncInterrupt(string filepath)

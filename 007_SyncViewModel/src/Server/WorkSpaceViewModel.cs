@@ -349,7 +349,8 @@ namespace SyncViewModel.Server
                     if (syMetaData != null)
                     {
                         this.mainPageViewModel.syncTaskViewModel.LocalSyncMetaData = syMetaData;
-                        this.mainPageViewModel.syncTaskViewModel.CreateLocalDataSourceCol(e.guid);
+                        if (!this.mainPageViewModel.syncTaskViewModel.CreateLocalDataSourceCol(e.guid))
+                            return;
                         this.CreateFTPWithAccountPassword();
 
                         serverNetWork.SendFtpAccountAndPW(e.guid);
