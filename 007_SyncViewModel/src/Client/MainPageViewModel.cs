@@ -2134,22 +2134,25 @@ namespace SyncViewModel.Client
             {
                 DestinationFTPExecuteBW.CancelAsync();
             }
-            // The Outlook worker handlers are removed only when both contact and calendar sources
-            // exist. If only one exists, its completion handlers stay attached.
-            if (LocalSyncMetaData.ContactDataSource != null && LocalSyncMetaData.CalendarDataSource != null)
+            // The Outlook workers are cancelled and their handlers removed for each of the contact
+            // and calendar sources that exists.
+            if (LocalSyncMetaData.ContactDataSource != null)
             {
                 if (LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.IsBusy)
                 {
                     LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.CancelAsync();
                 }
-                if (LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.IsBusy)
-                {
-                    LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.CancelAsync();
-                }
                 if (isSource)
                     LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(syncTaskDevice.SourceOutLookDataCollCompleted);
                 else
                     LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(syncTaskDevice.DestinationOutLookDataCollCompleted);
+            }
+            if (LocalSyncMetaData.CalendarDataSource != null)
+            {
+                if (LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.IsBusy)
+                {
+                    LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.CancelAsync();
+                }
                 if (isSource)
                     LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(syncTaskDevice.SourceOutLookDataCollCompleted);
                 else

@@ -1355,14 +1355,17 @@ namespace SyncViewModel.Server
         public void SyncEndExecute()
         {
             Console.WriteLine("SyncTaskViewModel SyncEndExecute");
-            // Workers are cancelled only when both the contact and the calendar sources exist.
-            if (LocalSyncMetaData.ContactDataSource != null && LocalSyncMetaData.CalendarDataSource != null)
+            // Each worker is cancelled when its source, contact or calendar, exists.
+            if (LocalSyncMetaData.ContactDataSource != null)
             {
                 if (LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.IsBusy)
                 {
                     LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.CancelAsync();
                 }
+            }
 
+            if (LocalSyncMetaData.CalendarDataSource != null)
+            {
                 if (LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.IsBusy)
                 {
                     LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.CancelAsync();
@@ -1371,14 +1374,16 @@ namespace SyncViewModel.Server
 
             foreach (SyncTaskDeviceServer std in syncDeviceCol)
             {
-                if (LocalSyncMetaData.ContactDataSource != null && LocalSyncMetaData.CalendarDataSource != null)
+                if (LocalSyncMetaData.ContactDataSource != null)
                 {
                     if (isSource)
                         LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerCompleted -= new System.ComponentModel.RunWorkerCompletedEventHandler(std.SourceOutLookDataCollCompleted);
                     else
                         LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerCompleted -= new System.ComponentModel.RunWorkerCompletedEventHandler(std.DestinationOutLookDataCollCompleted);
+                }
 
-
+                if (LocalSyncMetaData.CalendarDataSource != null)
+                {
                     if (isSource)
                         LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerCompleted -= new System.ComponentModel.RunWorkerCompletedEventHandler(std.SourceOutLookDataCollCompleted);
                     else
