@@ -111,15 +111,14 @@ namespace SyncViewModel.Server
             {
                 Monitor.Enter(LockSaveObj, ref lockTaken);
 
-                try
+                foreach (KeyValuePair<string, SyMetaData> pair in this.MetaDataGroup)
                 {
-                    foreach (KeyValuePair<string, SyMetaData> pair in this.MetaDataGroup)
+                    try
                     {
                         pair.Value.SaveMetaData();
                     }
-
+                    catch { }
                 }
-                catch { }
             }
             finally
             {
@@ -356,7 +355,9 @@ namespace SyncViewModel.Server
                         serverNetWork.SendFtpAccountAndPW(e.guid);
                     }
 
+                    syDevice.recieveSourceUpdateTableCountEvent -= new EventHandler(this.mainPageViewModel.syncTaskViewModel.RecieveSourceUpdateTableCountEventHandler);
                     syDevice.recieveSourceUpdateTableCountEvent += new EventHandler(this.mainPageViewModel.syncTaskViewModel.RecieveSourceUpdateTableCountEventHandler);
+                    syDevice.updateMergeEntryEvent -= new EventHandler<UpdateMergeEntryEventArgs>(this.mainPageViewModel.syncTaskViewModel.RecieveUpdateMergeEntryEventHandler);
                     syDevice.updateMergeEntryEvent += new EventHandler<UpdateMergeEntryEventArgs>(this.mainPageViewModel.syncTaskViewModel.RecieveUpdateMergeEntryEventHandler);
                     syDevice.remoteDeleteFileRequest -= new EventHandler<UpdateMergeEntryEventArgs>(this.mainPageViewModel.syncTaskViewModel.RecieveRemoteDeleteFileRequestEventHandler);
                     syDevice.remoteDeleteFileRequest += new EventHandler<UpdateMergeEntryEventArgs>(this.mainPageViewModel.syncTaskViewModel.RecieveRemoteDeleteFileRequestEventHandler);
