@@ -189,6 +189,11 @@ namespace SyncViewModel
 
         void bw_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // The finished run's DoWork handler is detached, so a later BindingMetaData runs only
+            // its own.
+            bw.DoWork -= new DoWorkEventHandler(bw_DoWork);
+            bw.DoWork -= new DoWorkEventHandler(bw_DoWorkClient);
+            bw.DoWork -= new DoWorkEventHandler(bw_DoWorkSignGroup);
             if (ch != null)
                 ch(this, e);
         }

@@ -2,6 +2,8 @@ using SyncMetaData.Metadata;
 using SyncLauncherLibrary;
 using SyncModel;
 using SyncModel.Client;
+using SyncModel.Server;
+using SyncMetaData;
 using SyncNetWork;
 using SyncNetWork.Client;
 using SyncViewModel;
@@ -9,7 +11,9 @@ using SyncViewModel.Client;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace SyncTests
@@ -107,6 +111,29 @@ namespace SyncTests
                 device.removeRecieveEventHandler(true);
                 net.Stop();
             }
+        }
+
+        /// <summary>
+        /// The same InitViewModel binds all the server's groups, then one group: the second run
+        /// does only the one group's work.
+        /// </summary>
+        [Fact]
+        public void SecondBindingRunsOnlyItsOwnWork()
+        {
+            string dir = TestFolders.Make();
+            var init = new InitViewModel();
+            RunWorkerCompletedEventArgs done = null;
+            var completed = new AutoResetEvent(false);
+            init.BindingCompleted += (s, e) => { done = e; completed.Set(); };
+
+            init.BindingMetaData(new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config")));
+            Assert.True(completed.WaitOne(TimeSpan.FromSeconds(30)));
+            Assert.IsType<Dictionary<string, SyMetaData>>(done.Result);
+            init.BindingMetaData(SyncGroup.CreateGroup("Empty"));
+            Assert.True(completed.WaitOne(TimeSpan.FromSeconds(30)));
+
+            Assert.Null(done.Error);
+            Assert.IsType<SyMetaData>(done.Result);
         }
 
         [Fact]
