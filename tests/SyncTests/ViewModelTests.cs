@@ -136,6 +136,30 @@ namespace SyncTests
             Assert.IsType<SyMetaData>(done.Result);
         }
 
+        /// <summary>
+        /// The server's pairing page takes a group name only when it is a folder name, not empty.
+        /// </summary>
+        [Fact]
+        public void PairingTakesOnlyAGroupNameThatNamesAFolder()
+        {
+            string dir = TestFolders.Make();
+            var net = SyncViewModel.Server.WorkSpaceViewModel.serverNetWork = new SyncNetWork.Server.ServerNetWork(Guid.NewGuid(), 64, 0);
+            try
+            {
+                net.Start();
+                var page = new SyncViewModel.Server.MainPageViewModel(new ServerModel(Path.Combine(dir, "Group"), Path.Combine(dir, "Config")));
+                page.matchViewModel.syncDevice = SyncDevice.CreateDevice(Guid.NewGuid(), PlatformType.NotebookPBDui);
+
+                Assert.True(page.SendGroupInfCMD.CanExecute(new object[] { "Family", "Laptop" }));
+                Assert.False(page.SendGroupInfCMD.CanExecute(new object[] { "a:b", "Laptop" }));
+                Assert.False(page.SendGroupInfCMD.CanExecute(new object[] { "", "Laptop" }));
+            }
+            finally
+            {
+                net.Stop();
+            }
+        }
+
         [Fact]
         public void ConflictRowsPreselectTheWinnerOfTheGroupsPolicy()
         {

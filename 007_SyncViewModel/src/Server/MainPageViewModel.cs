@@ -41,7 +41,7 @@ namespace SyncViewModel.Server
         private readonly ServerModel _serverModel;
         
 
-        private static string regextest = @"^[^\\\\?/*|<>:.]*$";
+        private static string regextest = @"^[^\\\\?/*|<>:.]+$";
         private static string[] InvalidPathString = { "aux", "com1", "com2", "prn", "con", "nul" };//Windows系统对名称有限制
 
 
