@@ -164,8 +164,9 @@ namespace SyncViewModel.Client
             {
                 CurMatchState = ClientMatchState.Connecting;
 
-                // The Tick handler is added on every move out of MatchInit, so each retry cycle
-                // adds another subscription to the same timer.
+                // The Tick handler is attached once, however many retry cycles move out of
+                // MatchInit.
+                this.ConnectTimer.Tick -= new EventHandler(ConnectTimer_Tick);
                 this.ConnectTimer.Tick += new EventHandler(ConnectTimer_Tick);
                 this.ConnectTimer.Interval = TimeSpan.FromSeconds(30);
                 this.ConnectTimer.Start();

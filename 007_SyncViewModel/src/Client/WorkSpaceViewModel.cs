@@ -294,8 +294,9 @@ namespace SyncViewModel.Client
                 if (!argsGuid.Equals(clientGuid)) return;
                 if (args.AuthGuid.Equals(Guid.Empty)) return;
 
-                // A handler is added here on each accepted question and removed only once a
-                // completion is handled in Init or Setting.
+                // The handler is attached once, however many questions are accepted, and removed
+                // once a completion is handled in Init or Setting.
+                clientNetWork.AuthCompletedEvent -= new EventHandler<AuthEventArgs>(clientNetWork_AuthCompletedEvent);
                 clientNetWork.AuthCompletedEvent += new EventHandler<AuthEventArgs>(clientNetWork_AuthCompletedEvent);
                 clientNetWork.SendGroupAndDeviceName(args.AuthGuid, clientModel.GroupName, clientModel.DeviceName);
             }
@@ -373,6 +374,7 @@ namespace SyncViewModel.Client
                                 // the binding never holds a removed item.
                                 mainPageViewModel.matchViewModel.SelectedServer = null;
                                 Dispatcher.FromThread(UIThread).Invoke(new DelegateOneArgs(RemoveMatchDevice), new object[] { dev });
+                                break;
                             }
                         }
                     }
