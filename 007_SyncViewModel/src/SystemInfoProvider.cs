@@ -19,8 +19,10 @@ public class SystemInfoProvider
         "SELECT * FROM Win32_ComputerSystem", options);
 
         // Create a collection of managementbaseobjects from the 
-        // current searcher object.
-        foreach (ManagementObject wmi_HD in searcher.Get())
+        // current searcher object; both are released when the method returns.
+        using (searcher)
+        using (ManagementObjectCollection results = searcher.Get())
+        foreach (ManagementObject wmi_HD in results)
             {
             try
                 {
@@ -49,8 +51,10 @@ public class SystemInfoProvider
             "SELECT * FROM Win32_SystemEnclosure", options);
 
             // Create a collection of managementbaseobjects from the 
-            // current searcher object.
-            foreach (ManagementObject wmi_HD in searcher.Get())
+            // current searcher object; both are released when the method returns.
+            using (searcher)
+            using (ManagementObjectCollection results = searcher.Get())
+            foreach (ManagementObject wmi_HD in results)
             {
                 try
                 {

@@ -42,7 +42,7 @@ namespace System.Management
         public ManagementException(string message) : base(message) { }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         readonly List<ManagementObject> objects;
 
@@ -54,6 +54,8 @@ namespace System.Management
         public int Count { get { return objects.Count; } }
 
         public IEnumerator GetEnumerator() { return objects.GetEnumerator(); }
+
+        public void Dispose() { }
     }
 
     public class ManagementClass
@@ -71,7 +73,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         readonly string className;
 
@@ -85,6 +87,8 @@ namespace System.Management
         {
             return new ManagementObjectCollection(ThisMachine.Instances(className));
         }
+
+        public void Dispose() { }
     }
 
     static class ThisMachine
