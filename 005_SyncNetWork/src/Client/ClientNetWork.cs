@@ -70,12 +70,7 @@ namespace SyncNetWork.Client
             {
                 var kv = SessionList.ElementAt(i);
                 TCPSession session = kv.Value;
-                PackHead send_packageHead;
-                lock (LocalPackHead)
-                {
-                    LocalPackHead.PackageID = Commands.Cancel;
-                    send_packageHead = new PackHead(LocalPackHead);
-                }
+                PackHead send_packageHead = new PackHead(LocalPackHead) { PackageID = Commands.Cancel };
                 session.SendCmd(send_packageHead.ToArrayList(), false);
             }
 
@@ -185,14 +180,9 @@ namespace SyncNetWork.Client
                 {
                     LastTryConnectTimestamp = DateTime.Now;
                     System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient(EventArgs.remoteIP.ToString(), ServerTCPListenPort);
-                    byte[] bytes;
-                    lock (LocalPackHead)
-                    {
-                        LocalPackHead.PackageID = Commands.ClientAck;
-                        PackageCoder send_coder = new PackageCoder(LocalPackHead);
-                        send_coder.PreloadBody = null;
-                        bytes = send_coder.ToByteArray();
-                    }
+                    PackageCoder send_coder = new PackageCoder(new PackHead(LocalPackHead) { PackageID = Commands.ClientAck });
+                    send_coder.PreloadBody = null;
+                    byte[] bytes = send_coder.ToByteArray();
                     byte[] tcpBytes = new byte[bytes.Length + 2];
                     BitConverter.GetBytes((Int16)bytes.Length).CopyTo(tcpBytes, 0);                       //take coder.TotalLen.toTheServer(PC) is all we need to send, the number we send to the Server is in "tcpBytes[0] ,tcpBytes[1]",
                     bytes.CopyTo(tcpBytes, 2);                                                                       //take the actual "bytes" copy to "tcpBytes"
@@ -210,15 +200,9 @@ namespace SyncNetWork.Client
             PackageCoder coder = new PackageCoder(EventArgs.command);
             if (ExecuteCMD(coder, ref cmd, ref result))
             {
-                byte[] data;
-                lock (LocalPackHead)
-                {
-                    LocalPackHead.PackageID = cmd;
-                    PackageCoder send_coder = new PackageCoder(LocalPackHead);
-                    send_coder.PreloadBody = result;
-                    data = send_coder.ToByteArray();
-                }
-                session.SendCmd(data, false);
+                PackageCoder send_coder = new PackageCoder(new PackHead(LocalPackHead) { PackageID = cmd });
+                send_coder.PreloadBody = result;
+                session.SendCmd(send_coder.ToByteArray(), false);
             }
         }
 
@@ -627,12 +611,7 @@ namespace SyncNetWork.Client
             TCPSession value = null;
             if (SessionList.TryGetValue(guid, out value))
             {
-                PackHead send_packageHead;
-                lock (LocalPackHead)
-                {
-                    LocalPackHead.PackageID = Commands.Cancel;
-                    send_packageHead = new PackHead(LocalPackHead);
-                }
+                PackHead send_packageHead = new PackHead(LocalPackHead) { PackageID = Commands.Cancel };
                 value.SendCmd(send_packageHead.ToArrayList(), false);
                 lock (SessionList)
                 {
@@ -724,12 +703,7 @@ namespace SyncNetWork.Client
             {
                 var kv = SessionList.ElementAt(i);
                 TCPSession session = kv.Value;
-                PackHead send_packageHead;
-                lock (LocalPackHead)
-                {
-                    LocalPackHead.PackageID = Commands.Cancel;
-                    send_packageHead = new PackHead(LocalPackHead);
-                }
+                PackHead send_packageHead = new PackHead(LocalPackHead) { PackageID = Commands.Cancel };
                 session.SendCmd(send_packageHead.ToArrayList(), false);
             }
 
@@ -817,15 +791,9 @@ namespace SyncNetWork.Client
             TCPSession session = null;
             if (SessionList.TryGetValue(guid, out session))
             {
-                byte[] data;
-                lock (LocalPackHead)
-                {
-                    LocalPackHead.PackageID = cmd;
-                    PackageCoder send_coder = new PackageCoder(LocalPackHead);
-                    send_coder.PreloadBody = preload;
-                    data = send_coder.ToByteArray();
-                }
-                result = session.SendCmd(data, false);
+                PackageCoder send_coder = new PackageCoder(new PackHead(LocalPackHead) { PackageID = cmd });
+                send_coder.PreloadBody = preload;
+                result = session.SendCmd(send_coder.ToByteArray(), false);
             }
             return result;
         }

@@ -172,15 +172,9 @@ namespace SyncNetWork.Server
 
             if (ExecuteCMD(package,ref resultCmd,ref resultPreload))
             {              
-                byte[] data;
-                lock (LocalPackHead)
-                {
-                    LocalPackHead.PackageID = resultCmd;              
-                    PackageCoder resultPackage = new PackageCoder(LocalPackHead);
-                    resultPackage.PreloadBody = resultPreload;
-                    data = resultPackage.ToByteArray();
-                }
-                session.SendCmd(data, false);                                
+                PackageCoder resultPackage = new PackageCoder(new PackHead(LocalPackHead) { PackageID = resultCmd });
+                resultPackage.PreloadBody = resultPreload;
+                session.SendCmd(resultPackage.ToByteArray(), false);                                
             }         
         }
 
@@ -546,15 +540,9 @@ namespace SyncNetWork.Server
             Commands resultCmd = Commands.ClientInitial;
             this.ExecuteCMD(package, ref resultCmd, ref resultPreload);
 
-            byte[] data;
-            lock (LocalPackHead)
-            {
-                this.LocalPackHead.PackageID = resultCmd;
-                PackageCoder coder = new PackageCoder(this.LocalPackHead);
-                coder.PreloadBody = resultPreload;
-                data = coder.ToByteArray();
-            }
-            session.SendCmd(data, false);
+            PackageCoder coder = new PackageCoder(new PackHead(this.LocalPackHead) { PackageID = resultCmd });
+            coder.PreloadBody = resultPreload;
+            session.SendCmd(coder.ToByteArray(), false);
             session.UpdateLocalPackageHead(this.LocalPackHead);
             session.StartSync();
         }
@@ -626,12 +614,7 @@ namespace SyncNetWork.Server
             {
                 KeyValuePair<Guid, TCPSession> p = SessionList.ElementAt(i);                
                 TCPSession session = p.Value;                                
-                PackHead newpackHead;
-                lock (LocalPackHead)
-                {
-                    LocalPackHead.PackageID = Commands.Cancel;
-                    newpackHead = new PackHead(LocalPackHead);
-                }
+                PackHead newpackHead = new PackHead(LocalPackHead) { PackageID = Commands.Cancel };
                 session.SendCmd(newpackHead.ToArrayList(), false);
             }
 
@@ -713,15 +696,9 @@ namespace SyncNetWork.Server
             TCPSession session = null;
             if (SessionList.TryGetValue(guid, out session))
             {
-                byte[] data;
-                lock (LocalPackHead)
-                {
-                    LocalPackHead.PackageID = cmd;
-                    PackageCoder coder = new PackageCoder(LocalPackHead);
-                    coder.PreloadBody = preload;
-                    data = coder.ToByteArray();
-                }
-                ret = session.SendCmd(data, false);
+                PackageCoder coder = new PackageCoder(new PackHead(LocalPackHead) { PackageID = cmd });
+                coder.PreloadBody = preload;
+                ret = session.SendCmd(coder.ToByteArray(), false);
             }
             return ret;
         }
