@@ -1,6 +1,6 @@
 // Plain stand-in for Outlook's interop assembly (Microsoft.Office.Interop.Outlook): Outlook is a
 // host program that is not here, so this holds the default Contacts and Calendar folders' items in
-// memory. Only the members that 003_SyncMetaData calls are provided.
+// memory. Only the members that SyncMetaData calls are provided.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
