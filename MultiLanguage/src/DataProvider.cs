@@ -59,7 +59,7 @@ namespace MultiLanguage
         /// <summary>
         /// The Language folder is resolved next to this assembly, not the working directory.
         /// </summary>
-        static string AppExePath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+        static string AssemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
         static XElement LangXElement;
 
@@ -81,7 +81,7 @@ namespace MultiLanguage
             CultureInfo myCurrent = CultureInfo.CurrentCulture;
             // True for any culture name containing "zh", not only "zh-TW".
             isChinesseLanguage = myCurrent.Name.Equals("zh-TW") || myCurrent.Name.Contains("zh");
-            string path = AppExePath + "\\Language\\";
+            string path = AssemblyFolder + "\\Language\\";
             string currentFileName = path + myCurrent.Name + ".xml";
             CurrentLanguageStr = myCurrent.Name;
             // Lookup order, e.g. for culture "de-AT": Language\de-AT.xml, then Language\de.xml,
@@ -111,7 +111,7 @@ namespace MultiLanguage
         public static string GetTranslatedStr(QueryData qdata)
         {
             string translatedStr = String.Empty;
-            string type = qdata.ToString();
+            string elementName = qdata.ToString();
 
             try
             {
@@ -123,10 +123,10 @@ namespace MultiLanguage
 
                 // The enum member's name is the XML element name, so a key missing from the file
                 // yields an empty string rather than an error.
-                if (LangXElement.Element(type) != null &&
-                    LangXElement.Element(type).Value != null)
+                if (LangXElement.Element(elementName) != null &&
+                    LangXElement.Element(elementName).Value != null)
                 {
-                    translatedStr = LangXElement.Element(type).Value.ToString();
+                    translatedStr = LangXElement.Element(elementName).Value.ToString();
                 }
             }
             catch
