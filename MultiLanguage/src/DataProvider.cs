@@ -126,7 +126,7 @@ namespace MultiLanguage
                 if (LangXElement.Element(elementName) != null &&
                     LangXElement.Element(elementName).Value != null)
                 {
-                    translatedStr = LangXElement.Element(elementName).Value.ToString();
+                    translatedStr = LangXElement.Element(elementName).Value;
                 }
             }
             catch
