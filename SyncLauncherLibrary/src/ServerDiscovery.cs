@@ -162,7 +162,7 @@ namespace SyncLauncherLibrary
         {
             int sleepUnit = 8000;
             int noResponseMax = 120000;
-            // 120000 / 8000 gives 15 requests. With the extra 8 s wait at line 156, the search
+            // 120000 / 8000 gives 15 requests. With the extra 8 s wait before the loop, the search
             // lasts about 128 s before it gives up.
             int maxTimeout = noResponseMax / sleepUnit;
 
