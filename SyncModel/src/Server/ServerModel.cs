@@ -46,18 +46,18 @@ namespace SyncModel.Server
         public string SavePath;
         public string ConfigDirPath;
 
-        public ServerModel(string DirectPath, string configDirPath)
+        public ServerModel(string groupDirPath, string configDirPath)
         {
 
             Groups = new Dictionary<string, SyncGroup>();
 
             ConfigDirPath = configDirPath;
-            if (Directory.Exists(DirectPath))                           //如果工作文件夹已经生成
+            if (Directory.Exists(groupDirPath))                           //如果工作文件夹已经生成
             {
-                SavePath = DirectPath;
+                SavePath = groupDirPath;
                 // Every *.xml file in the folder is loaded as a group. Two files that yield the
                 // same GroupName make Groups.Add throw.
-                string[] filelist = Directory.GetFiles(DirectPath, "*.xml");//则读取文件目录下的所有xml文件
+                string[] filelist = Directory.GetFiles(groupDirPath, "*.xml");//则读取文件目录下的所有xml文件
                 foreach (string item in filelist)
                 {
                     SyncGroup group = SyncGroup.CreateGroupFromXML(item, configDirPath);
@@ -86,8 +86,8 @@ namespace SyncModel.Server
             }
             else
             {
-                Directory.CreateDirectory(DirectPath);
-                SavePath = DirectPath;
+                Directory.CreateDirectory(groupDirPath);
+                SavePath = groupDirPath;
             } 
         }
 

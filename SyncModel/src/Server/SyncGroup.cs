@@ -591,13 +591,13 @@ namespace SyncModel.Server
 
         }
 
-        public static SyncGroup CreateGroupFromXML(string DirectPath, string configDirPath)
+        public static SyncGroup CreateGroupFromXML(string groupFilePath, string configDirPath)
         {
             SyncGroup sg = null;
             string configFilePath = string.Empty;
             try
             {
-                using (FileStream fs = File.OpenRead(DirectPath))
+                using (FileStream fs = File.OpenRead(groupFilePath))
                 {
                     XmlReader xmlReader = new XmlTextReader(fs) { XmlResolver = null };
 
