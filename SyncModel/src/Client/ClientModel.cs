@@ -43,16 +43,16 @@ namespace SyncModel.Client
         /// <summary>
         /// 构造客户端配置类对象
         /// </summary>
-        public ClientModel(string FilePath, string configFilePath)
+        public ClientModel(string deviceFilePath, string configFilePath)
         {
-            SavePath = FilePath;
+            SavePath = deviceFilePath;
             ConfigPath = configFilePath;
             IsPersonInfoBind = true;
             // When the device file is missing, only the defaults apply. The config file is not
             // read either, because LoadConfigFile is only reached from inside this branch.
-            if (File.Exists(FilePath))
+            if (File.Exists(deviceFilePath))
             {
-                FileStream stream = File.OpenRead(FilePath);
+                FileStream stream = File.OpenRead(deviceFilePath);
                 XmlReader reader = new XmlTextReader(stream) { DtdProcessing = DtdProcessing.Prohibit };
                 XDocument xDoc;
                 try
