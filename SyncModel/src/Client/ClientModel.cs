@@ -39,7 +39,7 @@ namespace SyncModel.Client
 
         public string _groupName;
         public string _deviceName;
-        public string _comName;
+        public string _computerName;
         /// <summary>
         /// 构造客户端配置类对象
         /// </summary>
@@ -272,11 +272,11 @@ namespace SyncModel.Client
         {
             get
             {
-                return _comName;
+                return _computerName;
             }
             set
             {
-                _comName = value;
+                _computerName = value;
                 OnPropertyChanged("ComputerName");
             }
         }
