@@ -93,37 +93,37 @@ namespace SyncModel.Server
 
         void sg_DeviceDeleted(object sender, DeviceEventArgs e)
         {
-            SyncGroup sgp = sender as SyncGroup;
+            SyncGroup group = sender as SyncGroup;
             // When the last device leaves, the group is removed and its files and metadata folder
             // are deleted. Otherwise the reduced group is saved again.
-            if (sgp.GetDeviceCount() == 0)
+            if (group.GetDeviceCount() == 0)
             {
                 // The group's event handlers stay attached after removal.
-                this.DeleteGroup(sgp);
+                this.DeleteGroup(group);
                 //删除XML文件
-                if (File.Exists(Path.Combine(SavePath, sgp.GroupName + ".xml")))
-                    File.Delete(Path.Combine(SavePath, sgp.GroupName + ".xml"));
+                if (File.Exists(Path.Combine(SavePath, group.GroupName + ".xml")))
+                    File.Delete(Path.Combine(SavePath, group.GroupName + ".xml"));
                 //删除Config文件
-                if (File.Exists(Path.Combine(ConfigDirPath, sgp.GroupName + ".xml")))
+                if (File.Exists(Path.Combine(ConfigDirPath, group.GroupName + ".xml")))
                     File.Delete(Path.Combine(ConfigDirPath,
-                        sgp.GroupName + ".xml"));
+                        group.GroupName + ".xml"));
                 //删除同步文件夹内的文件以及删除文件夹
                 string contentPath =
                      Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
                 contentPath = Path.Combine(contentPath, "PELRAVEL//DataSync//MetaData");
-                if (Directory.Exists(Path.Combine(contentPath, sgp.GroupName)))
-                    Directory.Delete(Path.Combine(contentPath, sgp.GroupName), true);
+                if (Directory.Exists(Path.Combine(contentPath, group.GroupName)))
+                    Directory.Delete(Path.Combine(contentPath, group.GroupName), true);
             }
             else
             {
-                sgp.SaveGroupToXML(SavePath, ConfigDirPath);
+                group.SaveGroupToXML(SavePath, ConfigDirPath);
             }
         }
 
         void sg_DeviceAdded(object sender, DeviceEventArgs e)
         {
-            SyncGroup sgp = sender as SyncGroup;
-            sgp.SaveGroupToXML(SavePath, ConfigDirPath);
+            SyncGroup group = sender as SyncGroup;
+            group.SaveGroupToXML(SavePath, ConfigDirPath);
         }
 
         public Dictionary<string, SyncGroup> Groups
