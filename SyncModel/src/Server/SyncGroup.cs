@@ -551,11 +551,6 @@ namespace SyncModel.Server
         /// </summary>
         public void CreatePath()
         {
-            if ((Devices != null) && (Devices.Count > 0))
-            {
-                string machieName = Devices[0].MachineName;
-            }
-
             if (!string.IsNullOrEmpty(GroupName) && (!IsValid))
             {
 
