@@ -298,29 +298,29 @@ namespace SyncModel.Client
                     // LoadConfigFile expects the root element to be named "Config" and every
                     // attribute below to be present. Renaming any of them means older files will
                     // no longer load.
-                    XmlNode xmlSyncObj = xmlDoc.CreateElement("Config");
-                    xmlDoc.AppendChild(xmlSyncObj);
+                    XmlNode xmlConfig = xmlDoc.CreateElement("Config");
+                    xmlDoc.AppendChild(xmlConfig);
 
                     //IsContactSync
-                    AppendAttribute(xmlDoc, xmlSyncObj, "IsContactSync", this.IsContactSync.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "IsCalendarSync", this.IsCalendarSync.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "IsMyFavoriteSync", this.IsMyFavoriteSync.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "IsMusicSync", this.IsMusicSync.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "IsPhotoSync", this.IsPhotoSync.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "IsVideoSync", this.IsVideoSync.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "IsSyncFolderSync", this.IsSyncFolderSync.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "IsContactSync", this.IsContactSync.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "IsCalendarSync", this.IsCalendarSync.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "IsMyFavoriteSync", this.IsMyFavoriteSync.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "IsMusicSync", this.IsMusicSync.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "IsPhotoSync", this.IsPhotoSync.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "IsVideoSync", this.IsVideoSync.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "IsSyncFolderSync", this.IsSyncFolderSync.ToString());
 
                     // Times are stored as Ticks and read back with DateTime.FromBinary. For
                     // Unspecified kind the two give the same value, but FromBinary also reads bits
                     // of the number as a kind flag. With a Local or Utc time, the round trip keeps
                     // the ticks and drops the kind.
-                    AppendAttribute(xmlDoc, xmlSyncObj, "ContactSyncTime", this.ContactSyncTime.Ticks.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "CalendarSyncTime", this.CalendarSyncTime.Ticks.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "MyFavoriteSyncTime", this.MyFavoriteSyncTime.Ticks.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "MusicSyncTime", this.MusicSyncTime.Ticks.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "PhotoSyncTime", this.PhotoSyncTime.Ticks.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "VideoSyncTime", this.VideoSyncTime.Ticks.ToString());
-                    AppendAttribute(xmlDoc, xmlSyncObj, "SyncFolderSyncTime", this.SyncFolderSyncTime.Ticks.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "ContactSyncTime", this.ContactSyncTime.Ticks.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "CalendarSyncTime", this.CalendarSyncTime.Ticks.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "MyFavoriteSyncTime", this.MyFavoriteSyncTime.Ticks.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "MusicSyncTime", this.MusicSyncTime.Ticks.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "PhotoSyncTime", this.PhotoSyncTime.Ticks.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "VideoSyncTime", this.VideoSyncTime.Ticks.ToString());
+                    AppendAttribute(xmlDoc, xmlConfig, "SyncFolderSyncTime", this.SyncFolderSyncTime.Ticks.ToString());
 
                     // Any failure while saving is swallowed, so the caller gets no sign that the
                     // file was not written.
