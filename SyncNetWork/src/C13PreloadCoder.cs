@@ -24,7 +24,7 @@ namespace SyncNetWork
             ComputerName = Encoding.UTF8.GetString(btArray, 10, length);
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             ushort length = (ushort)Encoding.UTF8.GetBytes(ComputerName).Length;
             byte[] btArray = new byte[length + sizeof(ulong) + sizeof(ushort)];

@@ -39,7 +39,7 @@ namespace SyncNetWork
             IsSyncFolderSync = e.IsSyncFolderSync;
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             byte[] btArray = new byte[sizeof(bool) * 8];
             BitConverter.GetBytes(IsReady).CopyTo(btArray, 0);

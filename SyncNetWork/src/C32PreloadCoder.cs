@@ -17,7 +17,7 @@ namespace SyncNetWork
             IsOK = isOK;
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             return BitConverter.GetBytes(IsOK);
         }

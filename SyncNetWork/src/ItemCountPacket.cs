@@ -21,7 +21,7 @@ namespace SyncNetWork
             Count = count;
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             byte[] btArray = new byte[1 + sizeof(uint)];
             btArray[0] = (byte)Type;

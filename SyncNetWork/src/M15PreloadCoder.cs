@@ -17,7 +17,7 @@ namespace SyncNetWork
             IsOK = BitConverter.ToBoolean(btArray, 0);
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             return BitConverter.GetBytes(IsOK);
         }

@@ -22,7 +22,7 @@ namespace SyncNetWork
             ErrorID = BitConverter.ToUInt16(bt, 2);
             Message = Encoding.UTF8.GetString(bt, 4, (length-2)); 
         }
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             byte[] btArray = new byte[length + sizeof(ushort)];
             BitConverter.GetBytes(length).CopyTo(btArray, 0);

@@ -25,7 +25,7 @@ namespace SyncNetWork
             Knowledge = btArray;
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             byte[] btArray = new byte[1 + sizeof(ushort) + Knowledge.Length];
             btArray[0] = (byte)Type;

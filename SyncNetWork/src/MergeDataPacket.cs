@@ -24,7 +24,7 @@ namespace SyncNetWork
             }                
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             byte[] btArray = new byte[2 + lenMDE];
             BitConverter.GetBytes(lenMDE).CopyTo(btArray, 0);

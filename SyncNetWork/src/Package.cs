@@ -50,13 +50,13 @@ namespace SyncNetWork
             {
                 len += PreloadBody.Length;
                 body = new byte[len]; 
-                packHead.ToArrayList().CopyTo(body, 0);
+                packHead.ToByteArray().CopyTo(body, 0);
                 PreloadBody.CopyTo(body, 24);
             }
             else
             {
                 body = new byte[24];
-                packHead.ToArrayList().CopyTo(body, 0);
+                packHead.ToByteArray().CopyTo(body, 0);
             }
             return body;
         }
@@ -122,7 +122,7 @@ namespace SyncNetWork
         {
             return "VersionNumber : " + VersionNumber + "\tGuid : " + Guid + "\tMachineType : " + MachineType + "\tPackageID : " + PackageID + "\tPadding : " + Padding;
         }
-        public Byte[] ToArrayList()
+        public Byte[] ToByteArray()
         {
             byte[] buffer = new Byte[24];
             buffer[0] = VersionNumber;

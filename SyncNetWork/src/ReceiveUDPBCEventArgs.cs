@@ -14,7 +14,7 @@ namespace SyncNetWork
             remoteIP = ip;
         }
 
-        internal byte[] ToArrayArray()
+        internal byte[] ToByteArray()
         {
             return btArray;
         }

@@ -30,7 +30,7 @@ namespace SyncNetWork
             IsServerPaired = BitConverter.ToBoolean(btArray, 10 + length);
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             ushort length = (ushort)Encoding.UTF8.GetBytes(ServerName).Length;
             byte[] btArray = new byte[length + sizeof(ulong) + sizeof(ushort) + sizeof(bool)];

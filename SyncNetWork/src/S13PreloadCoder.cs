@@ -21,7 +21,7 @@ namespace SyncNetWork
             PinCode = Encoding.ASCII.GetString(btArray, 1, 4);
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             byte[] btArray = new byte[7];
             BitConverter.GetBytes(IsReady).CopyTo(btArray, 0);

@@ -30,7 +30,7 @@ namespace SyncNetWork
             MACAddress = Encoding.UTF8.GetString(btArray, 7 + length + length2, length3);
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             ushort length = (ushort)Encoding.UTF8.GetBytes(GroupName).Length;
             ushort length2 = (ushort)Encoding.UTF8.GetBytes(DeviceName).Length;

@@ -14,7 +14,7 @@ namespace SyncNetWork
         {
             AuthResult = BitConverter.ToBoolean(btArray, 0);
         }
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             return BitConverter.GetBytes(AuthResult);
         }

@@ -29,7 +29,7 @@ namespace SyncNetWork
 
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             byte[] btArray = new byte[1+24+24];
             BitConverter.GetBytes(PasswordCheckResult).CopyTo(btArray, 0);

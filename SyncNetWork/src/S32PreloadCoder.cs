@@ -48,7 +48,7 @@ namespace SyncNetWork
             SyncFolderSyncPolicy = e.SyncFolderSyncPolicy;
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             byte[] btArray = new byte[1 + 24 + 1 + 7]; // IsReady 1바이트 + PassWord 암호화 -> 24바이트 + 동기화정책 1바이트 * 7개
             BitConverter.GetBytes(IsReady).CopyTo(btArray, 0);

@@ -17,7 +17,7 @@ namespace SyncNetWork
             IsReady = BitConverter.ToBoolean(btArray, 0);
         }
 
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             return BitConverter.GetBytes(IsReady);
         }

@@ -14,7 +14,7 @@ namespace SyncNetWork
         {
             DeviceDeleted = BitConverter.ToBoolean(btArray, 0);
         }
-        public byte[] ToArrayList()
+        public byte[] ToByteArray()
         {
             return BitConverter.GetBytes(DeviceDeleted);
         }

@@ -161,7 +161,7 @@ namespace SyncNetWork
         {
             System.Console.WriteLine("send alive");
             localPackageHead.PackageID = Commands.Alive;
-            SendCmd(localPackageHead.ToArrayList(),true);
+            SendCmd(localPackageHead.ToByteArray(),true);
         }
 
         private void OnTimeOut(object sender, System.Timers.ElapsedEventArgs e)

@@ -89,7 +89,7 @@ namespace SyncNetWork
             if ((th.ThreadState & ThreadState.Unstarted) == ThreadState.Unstarted)
             {
                 th.Start();
-                byte[] bt = broadcast.ToArrayList();
+                byte[] bt = broadcast.ToByteArray();
 
                 IPEndPoint localIIP = this.localIIP;
                 try
@@ -131,7 +131,7 @@ namespace SyncNetWork
         /// </summary>
         public void SendBroadCast()
         {
-            byte[] bt = broadcast.ToArrayList();
+            byte[] bt = broadcast.ToByteArray();
             IPEndPoint localIIP = this.localIIP;
             try
             {

@@ -71,7 +71,7 @@ namespace SyncNetWork.Client
                 var kv = SessionList.ElementAt(i);
                 TCPSession session = kv.Value;
                 PackHead send_packageHead = new PackHead(LocalPackHead) { PackageID = Commands.Cancel };
-                session.SendCmd(send_packageHead.ToArrayList(), false);
+                session.SendCmd(send_packageHead.ToByteArray(), false);
             }
 
             for (int i = SessionList.Count - 1; i >= 0; i--)
@@ -612,7 +612,7 @@ namespace SyncNetWork.Client
             if (SessionList.TryGetValue(guid, out value))
             {
                 PackHead send_packageHead = new PackHead(LocalPackHead) { PackageID = Commands.Cancel };
-                value.SendCmd(send_packageHead.ToArrayList(), false);
+                value.SendCmd(send_packageHead.ToByteArray(), false);
                 lock (SessionList)
                 {
                     SessionList.Remove(guid);
@@ -704,7 +704,7 @@ namespace SyncNetWork.Client
                 var kv = SessionList.ElementAt(i);
                 TCPSession session = kv.Value;
                 PackHead send_packageHead = new PackHead(LocalPackHead) { PackageID = Commands.Cancel };
-                session.SendCmd(send_packageHead.ToArrayList(), false);
+                session.SendCmd(send_packageHead.ToByteArray(), false);
             }
 
             for (int i = SessionList.Count - 1; i >= 0; i--)
@@ -726,7 +726,7 @@ namespace SyncNetWork.Client
         public void PassWordOK(Guid guid, bool isOK)
         {
             C32PreloadCoder S31CC = new C32PreloadCoder(isOK);
-            Send(guid, Commands.ClientRetry, S31CC.ToArrayList());
+            Send(guid, Commands.ClientRetry, S31CC.ToByteArray());
         }
 
         #endregion
@@ -754,7 +754,7 @@ namespace SyncNetWork.Client
         public void SendMachineState(Guid guid, bool isReady, RecieveSyncRequestEventArgs e)
         {
             C41PreloadCoder C41CC = new C41PreloadCoder(isReady, e);
-            Send(guid, Commands.ClientFinal, C41CC.ToArrayList());
+            Send(guid, Commands.ClientFinal, C41CC.ToByteArray());
         }
 
         
@@ -770,14 +770,14 @@ namespace SyncNetWork.Client
         {
             this.machineState = MachineStatesType.Match;
             C13PreloadCoder C13PL = new C13PreloadCoder(guid, computerName);
-            Send(guid, Commands.ClientConfirm, C13PL.ToArrayList());
+            Send(guid, Commands.ClientConfirm, C13PL.ToByteArray());
         }
 
         public bool BeginSync(Guid guid, bool isReady, RecieveSyncRequestEventArgs e)
         {
             this.machineState = MachineStatesType.Sync;
             C31PreloadCoder C31CC = new C31PreloadCoder(isReady, e);
-            return Send(guid, Commands.ClientReady, C31CC.ToArrayList());
+            return Send(guid, Commands.ClientReady, C31CC.ToByteArray());
         }
 
 
@@ -801,18 +801,18 @@ namespace SyncNetWork.Client
         public void SendM1Message(Guid guid, ItemType type, byte[] btArray)
         {
             M1PreloadCoder M1PL = new M1PreloadCoder(type, btArray);
-            Send(guid, Commands.SyncStart, M1PL.ToArrayList());
+            Send(guid, Commands.SyncStart, M1PL.ToByteArray());
         }
         public void SendM2Message(Guid guid, ItemType type, byte[] btArray)
         {
             M2PreloadCoder M2PL = new M2PreloadCoder(type, btArray);
-            Send(guid, Commands.SyncData, M2PL.ToArrayList());
+            Send(guid, Commands.SyncData, M2PL.ToByteArray());
         }
 
         public void SendM3Message(Guid guid, ItemType type, uint count)
         {
             ItemCountPacket M3PL = new ItemCountPacket(type, count);
-            Send(guid, Commands.SyncAck, M3PL.ToArrayList());
+            Send(guid, Commands.SyncAck, M3PL.ToByteArray());
         }
 
         public void SendM4Message(Guid guid)
@@ -823,17 +823,17 @@ namespace SyncNetWork.Client
         public void SendM5Message(Guid guid, byte[] btArray)
         {
             MergeDataPacket M5PL = new MergeDataPacket(btArray, "ENCODING");
-            Send(guid, Commands.SyncPause, M5PL.ToArrayList());
+            Send(guid, Commands.SyncPause, M5PL.ToByteArray());
         }
         public void SendM6Message(Guid guid, ItemType type, uint count)
         {
             ItemCountPacket M6PL = new ItemCountPacket(type, count);
-            Send(guid, Commands.SyncIdle, M6PL.ToArrayList());
+            Send(guid, Commands.SyncIdle, M6PL.ToByteArray());
         }
         public void SendM7Message(Guid guid, byte[] btArray)
         {
             MergeDataPacket M7PL = new MergeDataPacket(btArray, "ENCODING");
-            Send(guid, Commands.SyncUpload, M7PL.ToArrayList());
+            Send(guid, Commands.SyncUpload, M7PL.ToByteArray());
         }
 
         public void SendM11Message(Guid guid)
@@ -849,24 +849,24 @@ namespace SyncNetWork.Client
         public void SendM13Message(Guid guid, ItemType type, uint count)
         {
             ItemCountPacket M13PL = new ItemCountPacket(type, count);
-            Send(guid, Commands.SyncMetadata, M13PL.ToArrayList());
+            Send(guid, Commands.SyncMetadata, M13PL.ToByteArray());
         }
         public void SendM14Message(Guid guid, byte[] btArray)
         {
             MergeDataPacket M14PL = new MergeDataPacket(btArray, "ENCODING");
-            Send(guid, Commands.SyncPreview, M14PL.ToArrayList());
+            Send(guid, Commands.SyncPreview, M14PL.ToByteArray());
         }
 
         public void SendM15Message(Guid guid, bool isOK)
         {
             M15PreloadCoder M15PL = new M15PreloadCoder(isOK);
-            Send(guid, Commands.SyncCommit, M15PL.ToArrayList());
+            Send(guid, Commands.SyncCommit, M15PL.ToByteArray());
         }
 
         public void SendErrorMessage(Guid guid, ushort errorID, string message)
         {
             M16PreloadCoder M16PL = new M16PreloadCoder(errorID, message);
-            Send(guid, Commands.Reset, M16PL.ToArrayList());
+            Send(guid, Commands.Reset, M16PL.ToByteArray());
         }
         public void SendSyncFinishMessage(Guid guid)
         {

@@ -105,7 +105,7 @@ namespace SyncNetWork.Server
         //receive broadcast socket
         private void OnReceiveUDPEvent(object sender, ReceiveUDPBCEventArgs EventArgs)
         {
-            PackageCoder coder = new PackageCoder(EventArgs.ToArrayArray());
+            PackageCoder coder = new PackageCoder(EventArgs.ToByteArray());
             PlatformType platform = coder.packHead.platform();          
             if (SessionList.Keys.Contains(coder.packHead.Guid))//not receive from session socket.
             {
@@ -193,7 +193,7 @@ namespace SyncNetWork.Server
                             isPaired = true;
                         }
                         S12PreloadCoder coder = new S12PreloadCoder(package.packHead.Guid, serverName, isPaired);
-                        result = coder.ToArrayList();
+                        result = coder.ToByteArray();
                         cmd = Commands.ServerAck;
                     }
                     break;
@@ -615,7 +615,7 @@ namespace SyncNetWork.Server
                 KeyValuePair<Guid, TCPSession> p = SessionList.ElementAt(i);                
                 TCPSession session = p.Value;                                
                 PackHead newpackHead = new PackHead(LocalPackHead) { PackageID = Commands.Cancel };
-                session.SendCmd(newpackHead.ToArrayList(), false);
+                session.SendCmd(newpackHead.ToByteArray(), false);
             }
 
             List<Guid> guids = SessionList.Keys.ToList();
@@ -636,7 +636,7 @@ namespace SyncNetWork.Server
         public void SendPinCode(Guid guid, string pinCode)
         {
             S13PreloadCoder preload = new S13PreloadCoder(true, pinCode);
-            Send(guid, Commands.ServerConfirm, preload.ToArrayList());
+            Send(guid, Commands.ServerConfirm, preload.ToByteArray());
         }
 
         public event EventHandler<ReceiveGroupInfoEventArgs> ReceiveGroupInfoEvent;
@@ -646,19 +646,19 @@ namespace SyncNetWork.Server
         {
             machineState = MachineStatesType.Idle;
             S15PreloadCoder preload = new S15PreloadCoder(bl);
-            Send(guid, Commands.ServerSecondPhase, preload.ToArrayList());
+            Send(guid, Commands.ServerSecondPhase, preload.ToByteArray());
         }
 
         public bool SendGroupAndDeviceName(Guid guid, string groupName, string deviceName, string macAddress)
         {
             S14PreloadCoder preload = new S14PreloadCoder(true, groupName, deviceName,macAddress);
-            return Send(guid, Commands.ServerStep, preload.ToArrayList());
+            return Send(guid, Commands.ServerStep, preload.ToByteArray());
         }
 
         public void AuthSuccess(Guid guid,bool result)
         {
             S15PreloadCoder preload = new S15PreloadCoder(result);
-            Send(guid, Commands.ServerSecondPhase, preload.ToArrayList());
+            Send(guid, Commands.ServerSecondPhase, preload.ToByteArray());
         }
         #endregion
 
@@ -667,27 +667,27 @@ namespace SyncNetWork.Server
         public void SendMachineState(Guid guid, MachineStateEventArgs e)
         { 
             S32PreloadCoder preload = new S32PreloadCoder(e);
-            Send(guid, Commands.ServerRetry, preload.ToArrayList());
+            Send(guid, Commands.ServerRetry, preload.ToByteArray());
         }
 
         public void SendFtpAccountAndPW(Guid guid)
         {
             S31PreloadCoder preload = new S31PreloadCoder(true, FTPUserName, FTPPassword);
-            Send(guid, Commands.ServerReady, preload.ToArrayList());
+            Send(guid, Commands.ServerReady, preload.ToByteArray());
         }
 
         public bool BeginSync(Guid guid, bool isReady)
         {
             machineState = MachineStatesType.Sync;
             S41PreloadCoder preload = new S41PreloadCoder(isReady);
-            return Send(guid, Commands.ServerFinal, preload.ToArrayList());
+            return Send(guid, Commands.ServerFinal, preload.ToByteArray());
         }
 
         public void NotifyClientDeleted(Guid guid,bool bl)
         {
             this.machineState = MachineStatesType.Idle;
             S51PreloadCoder preload = new S51PreloadCoder(bl);
-            this.Send(guid, Commands.ServerShutdown, preload.ToArrayList());
+            this.Send(guid, Commands.ServerShutdown, preload.ToByteArray());
         }
 
         private bool Send(Guid guid, Commands cmd, byte[] preload)
@@ -709,19 +709,19 @@ namespace SyncNetWork.Server
         public void SendM1Message(Guid guid, ItemType type, byte[] btArray)
         {
             M1PreloadCoder preload = new M1PreloadCoder(type, btArray);
-            Send(guid, Commands.SyncStart, preload.ToArrayList());
+            Send(guid, Commands.SyncStart, preload.ToByteArray());
         }
 
         public void SendM2Message(Guid guid, ItemType type, byte[] btArray)
         {
             M2PreloadCoder preload = new M2PreloadCoder(type, btArray);
-            Send(guid, Commands.SyncData, preload.ToArrayList());
+            Send(guid, Commands.SyncData, preload.ToByteArray());
         }
 
         public void SendM3Message(Guid guid, ItemType type, uint count)
         {
             ItemCountPacket preload = new ItemCountPacket(type, count);
-            Send(guid, Commands.SyncAck, preload.ToArrayList());
+            Send(guid, Commands.SyncAck, preload.ToByteArray());
         }
 
         public void SendM4Message(Guid guid)
@@ -732,19 +732,19 @@ namespace SyncNetWork.Server
         public void SendM5Message(Guid guid, byte[] btArray)
         {
             MergeDataPacket preload = new MergeDataPacket(btArray,"ENCODING");
-            Send(guid, Commands.SyncPause, preload.ToArrayList());
+            Send(guid, Commands.SyncPause, preload.ToByteArray());
         }
 
         public void SendM6Message(Guid guid, ItemType type, uint count)
         {
             ItemCountPacket preload = new ItemCountPacket(type, count);
-            Send(guid, Commands.SyncIdle, preload.ToArrayList());
+            Send(guid, Commands.SyncIdle, preload.ToByteArray());
         }
 
         public void SendM7Message(Guid guid, byte[] btArray)
         {
             MergeDataPacket preload = new MergeDataPacket(btArray, "ENCODING");
-            Send(guid, Commands.SyncUpload, preload.ToArrayList());
+            Send(guid, Commands.SyncUpload, preload.ToByteArray());
         }
 
         public void SendM8Message(Guid guid)
@@ -775,25 +775,25 @@ namespace SyncNetWork.Server
         public void SendM13Message(Guid guid, ItemType type, uint count)
         {
             ItemCountPacket preload = new ItemCountPacket(type, count);
-            Send(guid, Commands.SyncMetadata, preload.ToArrayList());
+            Send(guid, Commands.SyncMetadata, preload.ToByteArray());
         }
 
         public void SendM14Message(Guid guid, byte[] btArray)
         {
             MergeDataPacket preload = new MergeDataPacket(btArray, "ENCODING");
-            Send(guid, Commands.SyncPreview, preload.ToArrayList());
+            Send(guid, Commands.SyncPreview, preload.ToByteArray());
         }
 
         public void SendM15Message(Guid guid, bool isOK)
         {
             M15PreloadCoder preload = new M15PreloadCoder(isOK);
-            Send(guid, Commands.SyncCommit, preload.ToArrayList());
+            Send(guid, Commands.SyncCommit, preload.ToByteArray());
         }
 
         public void SendErrorMessage(Guid guid, UInt16 errorID, String message)
         {
             M16PreloadCoder preload = new M16PreloadCoder(errorID, message);
-            Send(guid, Commands.Reset, preload.ToArrayList());
+            Send(guid, Commands.Reset, preload.ToByteArray());
         }
 
         public void SendSyncFinishMessage(Guid guid)
