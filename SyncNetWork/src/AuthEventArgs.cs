@@ -4,13 +4,13 @@ namespace SyncNetWork
 {
     public class AuthEventArgs : EventArgs
     {
-        public AuthEventArgs(Guid AuthGuid, byte VersionNumber, bool isServerPaired, short MachineType,string computerNmae)
+        public AuthEventArgs(Guid AuthGuid, byte VersionNumber, bool isServerPaired, short MachineType,string computerName)
         {
             this.AuthGuid = AuthGuid;
             this.VersionNumber = VersionNumber;
             this.MachineType = MachineType;
             this.IsServerPaired = isServerPaired;
-            this.ComputerName = computerNmae;
+            this.ComputerName = computerName;
         }
 
         public AuthEventArgs(Guid AuthGuid, byte VersionNumber, short MachineType, string ServerName, bool isServerPaired)

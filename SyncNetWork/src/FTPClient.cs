@@ -64,8 +64,8 @@ namespace SyncNetWork
 
                 name = string.Empty;
                 name = account + "2";
-                FtpClient FTPFaverite = new FtpClient(hostname, 21, name, password);
-                clients.Add(ItemType.MyFavorite, FTPFaverite);
+                FtpClient FTPFavorite = new FtpClient(hostname, 21, name, password);
+                clients.Add(ItemType.MyFavorite, FTPFavorite);
                 homePath.Add(ItemType.MyFavorite, rootPath[0]);
 
                 name = string.Empty;

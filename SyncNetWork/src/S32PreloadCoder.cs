@@ -11,10 +11,10 @@ namespace SyncNetWork
         public string Password { get; private set; }
         public SyncModel.SyncPolicy ContactSyncPolicy { get; set; }
         public SyncModel.SyncPolicy CalendarSyncPolicy { get; set; }
-        public SyncModel.SyncPolicy MyFavoritiesPolicy { get; set; }
+        public SyncModel.SyncPolicy MyFavoritePolicy { get; set; }
         public SyncModel.SyncPolicy MusicSyncPolicy { get; set; }
         public SyncModel.SyncPolicy PhotoSyncPolicy { get; set; }
-        public SyncModel.SyncPolicy VideoyncPolicy { get; set; }
+        public SyncModel.SyncPolicy VideoSyncPolicy { get; set; }
         public SyncModel.SyncPolicy SyncFolderSyncPolicy { get; set; }
 
         public S32PreloadCoder(byte[] btArray)
@@ -26,10 +26,10 @@ namespace SyncNetWork
             Password = symme.Decrypto(Encoding.ASCII.GetString(btArray, 2, 24));
             ContactSyncPolicy = (SyncModel.SyncPolicy)btArray[26];
             CalendarSyncPolicy = (SyncModel.SyncPolicy)btArray[27];
-            MyFavoritiesPolicy = (SyncModel.SyncPolicy)btArray[28];
+            MyFavoritePolicy = (SyncModel.SyncPolicy)btArray[28];
             MusicSyncPolicy = (SyncModel.SyncPolicy)btArray[29];
             PhotoSyncPolicy = (SyncModel.SyncPolicy)btArray[30];
-            VideoyncPolicy = (SyncModel.SyncPolicy)btArray[31];
+            VideoSyncPolicy = (SyncModel.SyncPolicy)btArray[31];
             SyncFolderSyncPolicy = (SyncModel.SyncPolicy)btArray[32];
         }
 
@@ -41,10 +41,10 @@ namespace SyncNetWork
             Password = symme.Encrypto(e.Password);
             ContactSyncPolicy = e.ContactSyncPolicy;
             CalendarSyncPolicy = e.CalendarSyncPolicy;
-            MyFavoritiesPolicy = e.MyFavoritiesPolicy;
+            MyFavoritePolicy = e.MyFavoritePolicy;
             MusicSyncPolicy = e.MusicSyncPolicy;
             PhotoSyncPolicy = e.PhotoSyncPolicy;
-            VideoyncPolicy = e.VideoyncPolicy;
+            VideoSyncPolicy = e.VideoSyncPolicy;
             SyncFolderSyncPolicy = e.SyncFolderSyncPolicy;
         }
 
@@ -56,10 +56,10 @@ namespace SyncNetWork
             Encoding.ASCII.GetBytes(Password).CopyTo(btArray, 2);
             btArray[26] = (byte)ContactSyncPolicy;
             btArray[27] = (byte)CalendarSyncPolicy;
-            btArray[28] = (byte)MyFavoritiesPolicy;
+            btArray[28] = (byte)MyFavoritePolicy;
             btArray[29] = (byte)MusicSyncPolicy;
             btArray[30] = (byte)PhotoSyncPolicy;
-            btArray[31] = (byte)VideoyncPolicy;
+            btArray[31] = (byte)VideoSyncPolicy;
             btArray[32] = (byte)SyncFolderSyncPolicy;            
             return btArray;
         }

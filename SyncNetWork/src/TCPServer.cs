@@ -40,7 +40,7 @@ namespace SyncNetWork
             open = true;
 
             //监听线程
-            server = new Thread(new ThreadStart(CreateSesionListener));
+            server = new Thread(new ThreadStart(CreateSessionListener));
             server.IsBackground = true;
             Console.WriteLine("TCP server initialization complete, port=" + port);
         }
@@ -69,7 +69,7 @@ namespace SyncNetWork
         /// <summary>
         /// 会话监听器
         /// </summary>
-        public void CreateSesionListener()
+        public void CreateSessionListener()
         {
             try
             {

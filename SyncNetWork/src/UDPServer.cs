@@ -74,7 +74,7 @@ namespace SyncNetWork
             UdpListener.Bind(remote);
             this.remoteIP = remote;
 
-            th = new Thread(new ThreadStart(BCLinstener));
+            th = new Thread(new ThreadStart(BroadcastListener));
             th.IsBackground = true;
 
             this.broadcast = new PackHead(broadcast);
@@ -156,7 +156,7 @@ namespace SyncNetWork
         /// <summary>
         /// 监听线程实现
         /// </summary>
-        public void BCLinstener()
+        public void BroadcastListener()
         {
             byte[] bt = new byte[24];
             while (IsRunning)

@@ -53,7 +53,7 @@ namespace SyncTests
             bool? auth = null;
             var s15 = new ManualResetEvent(false);
             var s31 = new ManualResetEvent(false);
-            server.RevieveAnswerEvent += (s, e) =>
+            server.ReceiveAnswerEvent += (s, e) =>
             {
                 server.SendPinCode(e.AuthGuid, "4321");
                 // The server's user has read the PIN to the client: S14, then S15.
@@ -210,7 +210,7 @@ namespace SyncTests
             ClientNetWork client = null;
             var question = new ManualResetEvent(false);
             var accepted = new ManualResetEvent(false);
-            server.RevieveAnswerEvent += (s, e) => accepted.Set();
+            server.ReceiveAnswerEvent += (s, e) => accepted.Set();
             try
             {
                 client = Pair(server, Guid.NewGuid(), true, c => c.ReceiveQuestion += (s, e) => question.Set());

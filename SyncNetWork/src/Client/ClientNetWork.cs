@@ -287,7 +287,7 @@ namespace SyncNetWork.Client
                     var handler1 = RecieveServerConfEvent;
                     if (handler1 != null)
                     {
-                        handler1(this, new MachineStateEventArgs(package.packHead.Guid,S32PL.IsReady,S32PL.IsUsedPW,S32PL.Password,S32PL.ContactSyncPolicy,S32PL.CalendarSyncPolicy,S32PL.MyFavoritiesPolicy,S32PL.MusicSyncPolicy,S32PL.PhotoSyncPolicy,S32PL.VideoyncPolicy,S32PL.SyncFolderSyncPolicy));
+                        handler1(this, new MachineStateEventArgs(package.packHead.Guid,S32PL.IsReady,S32PL.IsUsedPW,S32PL.Password,S32PL.ContactSyncPolicy,S32PL.CalendarSyncPolicy,S32PL.MyFavoritePolicy,S32PL.MusicSyncPolicy,S32PL.PhotoSyncPolicy,S32PL.VideoSyncPolicy,S32PL.SyncFolderSyncPolicy));
                     }
                     break;
                 case Commands.ServerFinal:
@@ -759,10 +759,10 @@ namespace SyncNetWork.Client
 
         
         public event EventHandler<AuthEventArgs> ReceiveQuestion;
-        public void SendGroupAndDeviceName(Guid guid, string groupName, string deciceName)
+        public void SendGroupAndDeviceName(Guid guid, string groupName, string deviceName)
         {
             this.machineState = MachineStatesType.Authenticate;
-            C23PreloadCoder coder = new C23PreloadCoder(guid, groupName, deciceName);
+            C23PreloadCoder coder = new C23PreloadCoder(guid, groupName, deviceName);
             Send(guid, Commands.ClientSecondPhase, coder.ToByteArray());
         }
 

@@ -208,7 +208,7 @@ namespace SyncNetWork.Server
                     C13PreloadCoder preloadC13 = new C13PreloadCoder(package.packHead.Guid, package.PreloadBody);
                     if (preloadC13.IsOK)
                     {
-                        EventHandler<AuthEventArgs> temp1 = RevieveAnswerEvent;
+                        EventHandler<AuthEventArgs> temp1 = ReceiveAnswerEvent;
                         if (temp1 != null)
                         {
                             temp1(this, new AuthEventArgs(package.packHead.Guid, package.packHead.VersionNumber, isPaired, package.packHead.MachineType,preloadC13.ComputerName));
@@ -631,7 +631,7 @@ namespace SyncNetWork.Server
 
         #region 事件Event
 
-        public event EventHandler<AuthEventArgs> RevieveAnswerEvent;
+        public event EventHandler<AuthEventArgs> ReceiveAnswerEvent;
 
         public void SendPinCode(Guid guid, string pinCode)
         {

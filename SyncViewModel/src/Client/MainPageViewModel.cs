@@ -2317,10 +2317,10 @@ namespace SyncViewModel.Client
             {
                 syncTaskDevice.ContactPolicy = e.ContactSyncPolicy;
                 syncTaskDevice.CalendarPolicy = e.CalendarSyncPolicy;
-                syncTaskDevice.MyFavoritePolicy = e.MyFavoritiesPolicy;
+                syncTaskDevice.MyFavoritePolicy = e.MyFavoritePolicy;
                 syncTaskDevice.MusicPolicy = e.MusicSyncPolicy;
                 syncTaskDevice.PhotoPolicy = e.PhotoSyncPolicy;
-                syncTaskDevice.VideoPolicy = e.VideoyncPolicy;
+                syncTaskDevice.VideoPolicy = e.VideoSyncPolicy;
                 syncTaskDevice.SyncFolderPolicy = e.SyncFolderSyncPolicy;
                 Password = e.Password;
 

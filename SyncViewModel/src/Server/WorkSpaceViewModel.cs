@@ -50,7 +50,7 @@ namespace SyncViewModel.Server
             serverNetWork = new ServerNetWork(Guid.Parse(temp), Convert.ToByte(64), Convert.ToInt16(0));
             serverNetWork.serverName = SystemInfoProvider.GetComputerSystemName();
             serverNetWork.OnCheckPairedClient += new ServerNetWork.dlg_CheckServerPaired(CheckPairedClient);
-            serverNetWork.RevieveAnswerEvent += new EventHandler<AuthEventArgs>(serverNetWork_RevieveAnswerEvent);
+            serverNetWork.ReceiveAnswerEvent += new EventHandler<AuthEventArgs>(serverNetWork_ReceiveAnswerEvent);
             serverNetWork.RecieveClientConfEvent += new EventHandler<RecieveSyncRequestEventArgs>(serverNetWork_RecieveClientConfEvent);
             serverNetWork.RecieveClientStateEvent += new EventHandler<MachineStateEventArgs>(serverNetWork_RecieveClientStateEvent);
         }
@@ -264,7 +264,7 @@ namespace SyncViewModel.Server
         #endregion
 
 
-        private void serverNetWork_RevieveAnswerEvent(object sender, AuthEventArgs e)
+        private void serverNetWork_ReceiveAnswerEvent(object sender, AuthEventArgs e)
         // if client is not online and not finish mathing pin code
         {
             if (this.mainPageViewModel.CurSyncServerState == SyncState.Idle)
