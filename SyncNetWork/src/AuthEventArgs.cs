@@ -22,12 +22,12 @@ namespace SyncNetWork
             this.IsServerPaired = isServerPaired;
         }
 
-        public AuthEventArgs(Guid AuthGuid, byte VersionNumber, short MachineType, bool bl)
+        public AuthEventArgs(Guid AuthGuid, byte VersionNumber, short MachineType, bool authSuccess)
         {
             this.AuthGuid = AuthGuid;
             this.VersionNumber = VersionNumber;
             this.MachineType = MachineType;
-            this.AuthSucces = bl;
+            this.AuthSucces = authSuccess;
         }
 
         public Guid AuthGuid { get; private set; }

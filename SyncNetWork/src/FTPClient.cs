@@ -287,11 +287,11 @@ namespace SyncNetWork
             {
                 try
                 {
-                    FtpClient sendclient = null;
-                    if (clients.TryGetValue(type, out sendclient))
+                    FtpClient ftpClient = null;
+                    if (clients.TryGetValue(type, out ftpClient))
                     {
-                        sendclient.CancelDonwload();
-                        sendclient.Disconnect();
+                        ftpClient.CancelDonwload();
+                        ftpClient.Disconnect();
                     }
                 }
                 catch (Exception ex)
@@ -307,12 +307,12 @@ namespace SyncNetWork
             {
                 try
                 {
-                    FtpClient sendclient = null;
-                    if (clients.TryGetValue(type, out sendclient))
+                    FtpClient ftpClient = null;
+                    if (clients.TryGetValue(type, out ftpClient))
                     {
-                        sendclient.CancelDonwload();
-                        sendclient.Disconnect();
-                        sendclient.Dispose();
+                        ftpClient.CancelDonwload();
+                        ftpClient.Disconnect();
+                        ftpClient.Dispose();
                     }
                 }
                 catch (Exception ex)
@@ -330,7 +330,7 @@ namespace SyncNetWork
         /// </summary>
         public void SyncDir(ItemType type)
         {
-            FtpClient sendclient = null;
+            FtpClient ftpClient = null;
             if (currentItemType != type)
             {
                 if (currentItemType != ItemType.None)
@@ -338,26 +338,26 @@ namespace SyncNetWork
                 Start(type);
                 currentItemType = type;
             }
-            if (clients.TryGetValue(type, out sendclient))
+            if (clients.TryGetValue(type, out ftpClient))
             {
-                if (!sendclient.IsConnected)
+                if (!ftpClient.IsConnected)
                 {
                     Disconnect(type);
                     Start(type);
                 }
-                List<FtpPathItem> FileList;
+                List<FtpPathItem> serverDirs;
                 try
                 {
-                     FileList = sendclient.GetNullFolds();
+                     serverDirs = ftpClient.GetNullFolds();
                 }
                 catch (Exception)
                 {
                     return;
                 }
-                List<String> fileList1 = new List<string>();
-                foreach (FtpPathItem item in FileList)
+                List<String> serverDirNames = new List<string>();
+                foreach (FtpPathItem item in serverDirs)
                 {
-                    fileList1.Add(item.Name);
+                    serverDirNames.Add(item.Name);
                 }
                 IEnumerable<string> AddDirName;
                 IEnumerable<string> DeletedDirName;
@@ -365,35 +365,35 @@ namespace SyncNetWork
                 if(homePath.TryGetValue(type,out homeDir))
                 {
                     var LocalDirList = GetNullDir(homeDir);
-                    AddDirName = fileList1.Except<string>(LocalDirList);
+                    AddDirName = serverDirNames.Except<string>(LocalDirList);
                     foreach (string path in AddDirName)
                     {
                         // Path.GetFullPath in the check below collapses the doubled separator.
-                        string tag = homeDir + "//" + path.ToString();
+                        string localDir = homeDir + "//" + path.ToString();
                         try
                         {
                             // Skips names that resolve outside the home folder, such as ones
                             // containing "..".
-                            if (!IsUnderHomeDir(homeDir, tag))
+                            if (!IsUnderHomeDir(homeDir, localDir))
                                 continue;
-                            Directory.CreateDirectory(tag);
+                            Directory.CreateDirectory(localDir);
                         }
                         catch
                         {
                         }
                     }
-                    DeletedDirName = LocalDirList.Except<string>(fileList1);
+                    DeletedDirName = LocalDirList.Except<string>(serverDirNames);
                     foreach (string path in DeletedDirName)
                     {
                         try
                         {
-                            string tag = homeDir + "//" + path.ToString();
-                            if (!IsUnderHomeDir(homeDir, tag))
+                            string localDir = homeDir + "//" + path.ToString();
+                            if (!IsUnderHomeDir(homeDir, localDir))
                                 continue;
                             // The delete is non-recursive, so a folder that is no longer empty
                             // throws and is left in place. Errors are ignored per folder so the
                             // remaining folders are still processed.
-                            Directory.Delete(tag);
+                            Directory.Delete(localDir);
                         }
                         catch
                         {

@@ -9,15 +9,15 @@ namespace SyncNetWork
         ushort  lenMDE;
         public byte[] MergeDataEntry { get; private set; }
 
-        public MergeDataPacket(byte[] btArray, string str) // lenMDE(ushort), MergeDataEntry(byte[lenMDE])  (ushort = 2byte)
+        public MergeDataPacket(byte[] btArray, string mode) // lenMDE(ushort), MergeDataEntry(byte[lenMDE])  (ushort = 2byte)
         {
-            if (str.Equals("DECODING"))
+            if (mode.Equals("DECODING"))
             {
                 lenMDE = BitConverter.ToUInt16(btArray, 0);
                 MergeDataEntry = new byte[lenMDE];
                 Array.Copy(btArray, 2, MergeDataEntry, 0, lenMDE);
             }                
-            else if (str.Equals("ENCODING"))
+            else if (mode.Equals("ENCODING"))
             {
                 lenMDE = (ushort)btArray.Length;
                 MergeDataEntry = btArray;

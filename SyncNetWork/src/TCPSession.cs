@@ -76,7 +76,7 @@ namespace SyncNetWork
         /// <summary>
         /// 锁
         /// </summary>
-        private object obj;
+        private object stateLock;
         /// <summary>
         /// 初始化
         /// </summary>
@@ -104,7 +104,7 @@ namespace SyncNetWork
             lastSendOrReceiveTimer.Elapsed += new System.Timers.ElapsedEventHandler(OnTimeOut);
             lastSendOrReceiveTimer.Start();
             LastSendOrReceiveTime = DateTime.Now;
-            obj = new object();
+            stateLock = new object();
         }
 
         /// <summary>
@@ -193,13 +193,13 @@ namespace SyncNetWork
                             {
                                 int index = 0;
                                 byte[] headData = new byte[2];
-                                int temp = 0;
+                                int received = 0;
                                 while (index < headData.Length)
                                 {
-                                    temp = socket.Receive(headData, index, headData.Length - index, SocketFlags.None);
-                                    if (temp == 0)
+                                    received = socket.Receive(headData, index, headData.Length - index, SocketFlags.None);
+                                    if (received == 0)
                                         break;
-                                    index += temp;
+                                    index += received;
                                 }
                                 if (index < headData.Length)
                                 {
@@ -214,14 +214,14 @@ namespace SyncNetWork
                                     continue;
                                 }
 
-                                byte[] packeData = new byte[length];
+                                byte[] packageData = new byte[length];
                                 index = 0;
                                 while (index < length)
                                 {
-                                    temp = socket.Receive(packeData, index, length - index, SocketFlags.None);
-                                    if (temp == 0)
+                                    received = socket.Receive(packageData, index, length - index, SocketFlags.None);
+                                    if (received == 0)
                                         break;
-                                    index += temp;
+                                    index += received;
                                 }
                                 if (index < length)
                                 {
@@ -230,10 +230,10 @@ namespace SyncNetWork
                                 }
                                 if (length > 0)
                                 {
-                                    PackHead head = new PackHead(packeData);
+                                    PackHead head = new PackHead(packageData);
                                     bool auth = false;
 
-                                    lock (obj)
+                                    lock (stateLock)
                                     {
                                         auth = States.CompareState(ref CurrentState, head.PackageID);
                                     }
@@ -243,7 +243,7 @@ namespace SyncNetWork
                                         EventHandler<ReceiveCmdEventArgs> handler = ReceiveCmdEvent;
                                         if (handler != null)
                                         {
-                                            handler(this, new ReceiveCmdEventArgs(this, packeData));
+                                            handler(this, new ReceiveCmdEventArgs(this, packageData));
                                         }
                                     }
                                     else
@@ -305,7 +305,7 @@ namespace SyncNetWork
                     PackHead head = new PackHead(bt);
                     bool auth = false;
 
-                    lock (obj)
+                    lock (stateLock)
                     {
                         auth = States.CompareState(ref CurrentState, head.PackageID);
                     }

@@ -27,7 +27,7 @@ namespace SyncNetWork
         /// <summary>
         /// 监听线程
         /// </summary>
-        private Thread th;
+        private Thread listenThread;
 
         /// <summary>
         /// 广播内容
@@ -42,7 +42,7 @@ namespace SyncNetWork
         /// <summary>
         /// 广播地址
         /// </summary>
-        private IPEndPoint localIIP;
+        private IPEndPoint broadcastEndPoint;
 
 
         /// <summary>
@@ -59,7 +59,7 @@ namespace SyncNetWork
         public UDPServer(int SendPort,int ReceivePort, PackHead broadcast)
         {
             //广播ip
-            localIIP = new IPEndPoint(SyncLauncherLibrary.NetworkInterfaceHelper.GetBroadcastAddress(), SendPort);
+            broadcastEndPoint = new IPEndPoint(SyncLauncherLibrary.NetworkInterfaceHelper.GetBroadcastAddress(), SendPort);
 
             //发送套接字
             UDPBroadcast = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
@@ -74,8 +74,8 @@ namespace SyncNetWork
             UdpListener.Bind(remote);
             this.remoteIP = remote;
 
-            th = new Thread(new ThreadStart(BroadcastListener));
-            th.IsBackground = true;
+            listenThread = new Thread(new ThreadStart(BroadcastListener));
+            listenThread.IsBackground = true;
 
             this.broadcast = new PackHead(broadcast);
         }
@@ -86,18 +86,18 @@ namespace SyncNetWork
         public void Start()
         {
             //查看线程是否已经启动
-            if ((th.ThreadState & ThreadState.Unstarted) == ThreadState.Unstarted)
+            if ((listenThread.ThreadState & ThreadState.Unstarted) == ThreadState.Unstarted)
             {
-                th.Start();
+                listenThread.Start();
                 byte[] bt = broadcast.ToByteArray();
 
-                IPEndPoint localIIP = this.localIIP;
+                IPEndPoint endPoint = broadcastEndPoint;
                 try
                 {
                     string broadcastIP = SyncLauncherLibrary.NetworkInterfaceHelper.GetBroadcastIP();
                     if (!string.IsNullOrEmpty(broadcastIP))
                     {
-                        localIIP = new IPEndPoint(IPAddress.Parse(broadcastIP), this.localIIP.Port);
+                        endPoint = new IPEndPoint(IPAddress.Parse(broadcastIP), broadcastEndPoint.Port);
                     }
                 }
                 catch
@@ -106,13 +106,13 @@ namespace SyncNetWork
 
                 try
                 {
-                    UDPBroadcast.SendTo(bt, localIIP);
+                    UDPBroadcast.SendTo(bt, endPoint);
                     Thread.Sleep(500);
-                    UDPBroadcast.SendTo(bt, localIIP);
+                    UDPBroadcast.SendTo(bt, endPoint);
                     Thread.Sleep(500);
-                    UDPBroadcast.SendTo(bt, this.localIIP);
+                    UDPBroadcast.SendTo(bt, broadcastEndPoint);
                     Thread.Sleep(500);
-                    UDPBroadcast.SendTo(bt, this.localIIP);
+                    UDPBroadcast.SendTo(bt, broadcastEndPoint);
                 }
                 catch { }
             }
@@ -132,13 +132,13 @@ namespace SyncNetWork
         public void SendBroadCast()
         {
             byte[] bt = broadcast.ToByteArray();
-            IPEndPoint localIIP = this.localIIP;
+            IPEndPoint endPoint = broadcastEndPoint;
             try
             {
                 string broadcastIP = SyncLauncherLibrary.NetworkInterfaceHelper.GetBroadcastIP();
                 if (!string.IsNullOrEmpty(broadcastIP))
                 {
-                    localIIP = new IPEndPoint(IPAddress.Parse(broadcastIP), this.localIIP.Port);
+                    endPoint = new IPEndPoint(IPAddress.Parse(broadcastIP), broadcastEndPoint.Port);
                 }
             }
             catch
@@ -146,9 +146,9 @@ namespace SyncNetWork
             }
             try
             {
-                UDPBroadcast.SendTo(bt, localIIP);
+                UDPBroadcast.SendTo(bt, endPoint);
                 Thread.Sleep(500);
-                UDPBroadcast.SendTo(bt, this.localIIP);
+                UDPBroadcast.SendTo(bt, broadcastEndPoint);
             }
             catch { }
         }
@@ -194,7 +194,7 @@ namespace SyncNetWork
             UDPBroadcast.Close();
             UdpListener.Close();
 
-            th.Abort();
+            listenThread.Abort();
         }
     }
 }

@@ -130,18 +130,18 @@ namespace SyncNetWork.Client
             udpServer.SendBroadCast();
         }
 
-        private void OnReceiveTCPEvent(object sender, ReceiveTCPEventArgs EventArgs)
+        private void OnReceiveTCPEvent(object sender, ReceiveTCPEventArgs e)
         {
             Console.WriteLine("client current state " + machineState.ToString() + " in OnReceiveTCPEvent");
 
-            Socket socket = EventArgs.socket;
+            Socket socket = e.socket;
             try
             {
-                byte[] btArray100 = new byte[100];
-                socket.Receive(btArray100);
-                byte[] tcpheadlen = new byte[98];
-                Array.Copy(btArray100, 2, tcpheadlen, 0, tcpheadlen.Length);
-                PackageCoder coder = new PackageCoder(tcpheadlen);
+                byte[] received = new byte[100];
+                socket.Receive(received);
+                byte[] packageBytes = new byte[98];
+                Array.Copy(received, 2, packageBytes, 0, packageBytes.Length);
+                PackageCoder coder = new PackageCoder(packageBytes);
                 PlatformType platform = coder.packHead.platform();
                 if (platform == PlatformType.DoNetServer)
                 {
@@ -158,11 +158,11 @@ namespace SyncNetWork.Client
             }
         }
 
-        private void OnReceiveUDPEvent(object sender, ReceiveUDPBCEventArgs EventArgs)
+        private void OnReceiveUDPEvent(object sender, ReceiveUDPBCEventArgs e)
         {
             Console.WriteLine("client current state " + machineState.ToString() + " in OnReceiveUDPEvent ");
 
-            PackageCoder coder = new PackageCoder(EventArgs.btArray);
+            PackageCoder coder = new PackageCoder(e.btArray);
             PlatformType platform = coder.packHead.platform();
             if (SessionList.Keys.Contains(coder.packHead.Guid))
             {
@@ -179,7 +179,7 @@ namespace SyncNetWork.Client
                 if (coder.packHead.PackageID == Commands.ServerInitial)
                 {
                     LastTryConnectTimestamp = DateTime.Now;
-                    System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient(EventArgs.remoteIP.ToString(), ServerTCPListenPort);
+                    System.Net.Sockets.TcpClient client = new System.Net.Sockets.TcpClient(e.remoteIP.ToString(), ServerTCPListenPort);
                     PackageCoder send_coder = new PackageCoder(new PackHead(LocalPackHead) { PackageID = Commands.ClientAck });
                     send_coder.PreloadBody = null;
                     byte[] bytes = send_coder.ToByteArray();
@@ -192,12 +192,12 @@ namespace SyncNetWork.Client
             }
         }
 
-        private void OnReceiveCmdEvent(object sender, ReceiveCmdEventArgs EventArgs)
+        private void OnReceiveCmdEvent(object sender, ReceiveCmdEventArgs e)
         {
-            TCPSession session = EventArgs.session;
+            TCPSession session = e.session;
             byte[] result = null;
             Commands cmd = Commands.ServerInitial;
-            PackageCoder coder = new PackageCoder(EventArgs.command);
+            PackageCoder coder = new PackageCoder(e.command);
             if (ExecuteCMD(coder, ref cmd, ref result))
             {
                 PackageCoder send_coder = new PackageCoder(new PackHead(LocalPackHead) { PackageID = cmd });
@@ -725,8 +725,8 @@ namespace SyncNetWork.Client
 
         public void PassWordOK(Guid guid, bool isOK)
         {
-            C32PreloadCoder S31CC = new C32PreloadCoder(isOK);
-            Send(guid, Commands.ClientRetry, S31CC.ToByteArray());
+            C32PreloadCoder C32CC = new C32PreloadCoder(isOK);
+            Send(guid, Commands.ClientRetry, C32CC.ToByteArray());
         }
 
         #endregion

@@ -63,7 +63,7 @@ namespace SyncNetWork.Server
 
         #region 设置类
 
-        private object thisobj = new object();
+        private object ftpLock = new object();
         #endregion
 
         public ServerNetWork(Guid localGuid,byte platVersion,short MachineType)
@@ -103,9 +103,9 @@ namespace SyncNetWork.Server
 
         #region socket
         //receive broadcast socket
-        private void OnReceiveUDPEvent(object sender, ReceiveUDPBCEventArgs EventArgs)
+        private void OnReceiveUDPEvent(object sender, ReceiveUDPBCEventArgs e)
         {
-            PackageCoder coder = new PackageCoder(EventArgs.ToByteArray());
+            PackageCoder coder = new PackageCoder(e.ToByteArray());
             PlatformType platform = coder.packHead.platform();          
             if (SessionList.Keys.Contains(coder.packHead.Guid))//not receive from session socket.
             {
@@ -122,25 +122,25 @@ namespace SyncNetWork.Server
                 if (coder.packHead.PackageID == Commands.ClientInitial)//The client ask the server to sync
                 {
                     this.LastTryConnectTimestamp = DateTime.Now;
-                    TcpClient tc = new TcpClient(EventArgs.remoteIP.ToString(),ClientTCPListenPort);//tcp first connect server
+                    TcpClient tc = new TcpClient(e.remoteIP.ToString(),ClientTCPListenPort);//tcp first connect server
                     AddSession(coder, tc.Client,Commands.ClientInitial);//session socket connect to client
                 }
             }
         }        
 
         //receive session socket
-        private void OnReceiveTCPEvent(object sender, ReceiveTCPEventArgs EventArgs)
+        private void OnReceiveTCPEvent(object sender, ReceiveTCPEventArgs e)
         {            
-            Socket socket = EventArgs.socket;
+            Socket socket = e.socket;
             try
             {
-                byte[] btArray = new byte[50];
-                socket.Receive(btArray);
+                byte[] received = new byte[50];
+                socket.Receive(received);
 
-                byte[] newbtArray = new byte[40];
-                Array.Copy(btArray, 2, newbtArray, 0, newbtArray.Length);
+                byte[] packageBytes = new byte[40];
+                Array.Copy(received, 2, packageBytes, 0, packageBytes.Length);
 
-                PackageCoder package = new PackageCoder(newbtArray);
+                PackageCoder package = new PackageCoder(packageBytes);
                 PlatformType platform = package.packHead.platform();
                 if (platform != PlatformType.NetworkBackupToMobile)
                 {
@@ -208,10 +208,10 @@ namespace SyncNetWork.Server
                     C13PreloadCoder preloadC13 = new C13PreloadCoder(package.packHead.Guid, package.PreloadBody);
                     if (preloadC13.IsOK)
                     {
-                        EventHandler<AuthEventArgs> temp1 = ReceiveAnswerEvent;
-                        if (temp1 != null)
+                        EventHandler<AuthEventArgs> handler = ReceiveAnswerEvent;
+                        if (handler != null)
                         {
-                            temp1(this, new AuthEventArgs(package.packHead.Guid, package.packHead.VersionNumber, isPaired, package.packHead.MachineType,preloadC13.ComputerName));
+                            handler(this, new AuthEventArgs(package.packHead.Guid, package.packHead.VersionNumber, isPaired, package.packHead.MachineType,preloadC13.ComputerName));
                         }
                     }
                     break;
@@ -642,10 +642,10 @@ namespace SyncNetWork.Server
         public event EventHandler<ReceiveGroupInfoEventArgs> ReceiveGroupInfoEvent;
         #endregion
 
-        public void sendS15(Guid guid, bool bl)
+        public void sendS15(Guid guid, bool authResult)
         {
             machineState = MachineStatesType.Idle;
-            S15PreloadCoder preload = new S15PreloadCoder(bl);
+            S15PreloadCoder preload = new S15PreloadCoder(authResult);
             Send(guid, Commands.ServerSecondPhase, preload.ToByteArray());
         }
 
@@ -683,10 +683,10 @@ namespace SyncNetWork.Server
             return Send(guid, Commands.ServerFinal, preload.ToByteArray());
         }
 
-        public void NotifyClientDeleted(Guid guid,bool bl)
+        public void NotifyClientDeleted(Guid guid,bool deviceDeleted)
         {
             this.machineState = MachineStatesType.Idle;
-            S51PreloadCoder preload = new S51PreloadCoder(bl);
+            S51PreloadCoder preload = new S51PreloadCoder(deviceDeleted);
             this.Send(guid, Commands.ServerShutdown, preload.ToByteArray());
         }
 
@@ -868,7 +868,7 @@ namespace SyncNetWork.Server
         //创建FTP目录
         public void CreateFtp(Dictionary<object, string> dir)
         {
-            lock (thisobj)
+            lock (ftpLock)
             {
                 FTPStop();
                 if (ftp == null)
