@@ -46,40 +46,33 @@ namespace SyncNetWork
                 clients.Add(ItemType.Music, FTPMusic);
                 homePath.Add(ItemType.Music, rootPath[1]);
 
-                name = string.Empty;
                 name = account + "4";
                 FtpClient FTPPhoto = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Picture, FTPPhoto);
                 homePath.Add(ItemType.Picture, rootPath[2]);
                 
-                name = string.Empty;
                 name = account + "0";
                 FtpClient FTPContact = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Contact, FTPContact);
 
-                name = string.Empty;
                 name = account + "1";
                 FtpClient FTPCalendar = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Calendar, FTPCalendar);
 
-                name = string.Empty;
                 name = account + "2";
                 FtpClient FTPFavorite = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.MyFavorite, FTPFavorite);
                 homePath.Add(ItemType.MyFavorite, rootPath[0]);
 
-                name = string.Empty;
                 name = account + "5";
                 FtpClient FTPVideo = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Video, FTPVideo);
                 homePath.Add(ItemType.Video, rootPath[3]);
 
-                name = string.Empty;
                 name = account + "6";
                 FtpClient FTPSync = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Document, FTPSync);
                 homePath.Add(ItemType.Document, rootPath[4]);             
-                name = string.Empty;
             }
             catch(Exception ex)
             {

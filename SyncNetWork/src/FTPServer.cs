@@ -11,13 +11,12 @@ namespace SyncNetWork
         {
             ftpServer = new FtpServer();
             FTPUser ftpUser = null;
-            string acc, pas;
+            string acc;
             foreach (KeyValuePair<object, string> pair in path)
             {
                 acc = account + (int)pair.Key;
-                pas = password;
                 Console.WriteLine("Type : " + pair.Key.ToString() + " Account : " + acc);
-                ftpUser = new FTPUser(acc, pas); // path.key = itemtype
+                ftpUser = new FTPUser(acc, password); // path.key = itemtype
                 ftpUser.HomeDir = pair.Value;
                 ftpUser.MaxConnectionCount = 20;
                 ftpServer.AddUser(ftpUser);

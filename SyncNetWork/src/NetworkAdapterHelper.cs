@@ -30,8 +30,7 @@ namespace SyncNetWork
 
                     string macAddress = mo["MacAddress"].ToString();
                     string description = mo["Description"].ToString();
-                    String macaddress = macAddress.Replace(":", "");
-                    return macaddress;
+                    return macAddress.Replace(":", "");
                 }
             }
             return string.Empty;

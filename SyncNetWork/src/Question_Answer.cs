@@ -132,8 +132,7 @@ namespace SyncNetWork
                     for (int i = 0; i < 500; i++)
                     {
                         Guid guid = Guid.NewGuid();
-                        byte[] btArr = new byte[16];
-                        btArr = guid.ToByteArray();
+                        byte[] btArr = guid.ToByteArray();
                         br.Write(btArr);
                     }
                 }
