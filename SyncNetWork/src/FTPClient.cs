@@ -41,35 +41,35 @@ namespace SyncNetWork
                 string name = string.Empty;
                 // Login suffixes per kind are Contact 0, Calendar 1, MyFavorite 2, Music 3, Photo
                 // 4, Video 5 and SyncFolder 6.
-                name = account + "3";
+                name = account + (int)ItemType.Music;
                 FtpClient FTPMusic = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Music, FTPMusic);
                 homePath.Add(ItemType.Music, rootPath[1]);
 
-                name = account + "4";
+                name = account + (int)ItemType.Picture;
                 FtpClient FTPPhoto = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Picture, FTPPhoto);
                 homePath.Add(ItemType.Picture, rootPath[2]);
                 
-                name = account + "0";
+                name = account + (int)ItemType.Contact;
                 FtpClient FTPContact = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Contact, FTPContact);
 
-                name = account + "1";
+                name = account + (int)ItemType.Calendar;
                 FtpClient FTPCalendar = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Calendar, FTPCalendar);
 
-                name = account + "2";
+                name = account + (int)ItemType.MyFavorite;
                 FtpClient FTPFavorite = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.MyFavorite, FTPFavorite);
                 homePath.Add(ItemType.MyFavorite, rootPath[0]);
 
-                name = account + "5";
+                name = account + (int)ItemType.Video;
                 FtpClient FTPVideo = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Video, FTPVideo);
                 homePath.Add(ItemType.Video, rootPath[3]);
 
-                name = account + "6";
+                name = account + (int)ItemType.Document;
                 FtpClient FTPSync = new FtpClient(hostname, 21, name, password);
                 clients.Add(ItemType.Document, FTPSync);
                 homePath.Add(ItemType.Document, rootPath[4]);             
