@@ -181,8 +181,9 @@ namespace SyncNetWork
     }
 
     /// <summary>
-    /// One kind of synced content, also known as WatcherType (003, whose names name the metadata
-    /// files) and SyncTaskItem (007). The values are the index of SyncDevice's sync times.
+    /// One kind of synced content, also known as WatcherType (SyncMetaData, whose names name the
+    /// metadata files) and SyncTaskItem (SyncViewModel). The values are the index of SyncDevice's
+    /// sync times.
     /// </summary>
     public enum ItemType
     {
