@@ -18,7 +18,7 @@ namespace SyncNetWork
         /// <summary>
         /// 监听线程
         /// </summary>
-        private Thread server;
+        private Thread listenThread;
 
         /// <summary>
         /// 监听器状态
@@ -40,8 +40,8 @@ namespace SyncNetWork
             open = true;
 
             //监听线程
-            server = new Thread(new ThreadStart(CreateSessionListener));
-            server.IsBackground = true;
+            listenThread = new Thread(new ThreadStart(CreateSessionListener));
+            listenThread.IsBackground = true;
             Console.WriteLine("TCP server initialization complete, port=" + port);
         }
 
@@ -51,9 +51,9 @@ namespace SyncNetWork
         public void Start()
         {
             //查看线程是否已经启动
-            if ((server.ThreadState & ThreadState.Unstarted) == ThreadState.Unstarted)
+            if ((listenThread.ThreadState & ThreadState.Unstarted) == ThreadState.Unstarted)
             {
-                server.Start();
+                listenThread.Start();
             }
         }
 
@@ -116,7 +116,7 @@ namespace SyncNetWork
         private void Close()
         {
             Console.WriteLine("TCP server is closing...");
-            if (open && server.IsAlive)
+            if (open && listenThread.IsAlive)
             {
                 open = false;
                 try
@@ -124,7 +124,7 @@ namespace SyncNetWork
                     listener.Stop();
                 }
                 catch { }
-                server.Abort();
+                listenThread.Abort();
             }
             Console.WriteLine("TCP server closed");
         }

@@ -208,7 +208,7 @@ namespace SyncNetWork.Client
 
         private bool ExecuteCMD(PackageCoder package, ref Commands cmd, ref byte[] result)
         {
-            bool anwser = true;
+            bool reply = true;
             switch (package.packHead.PackageID)
             {
                 case Commands.ServerInitial:
@@ -218,7 +218,7 @@ namespace SyncNetWork.Client
 
                 case Commands.ServerAck:
                     {
-                        anwser = false;
+                        reply = false;
                         S12PreloadCoder S12PL = new S12PreloadCoder(package.PreloadBody);
                         QuestionAnswer.AddAnswer(package.packHead.Guid, S12PL.Question);
                         var handler = ReceiveQuestion;
@@ -231,7 +231,7 @@ namespace SyncNetWork.Client
                     }
                 case Commands.ServerConfirm:
                     {
-                        anwser = false;
+                        reply = false;
                         S13PreloadCoder S13PL = new S13PreloadCoder(package.PreloadBody);
                         var handler = ReceivePinCodeEvent;
                         if (handler != null)
@@ -242,7 +242,7 @@ namespace SyncNetWork.Client
                     }
                 case Commands.ServerStep:
                     {
-                        anwser = false;
+                        reply = false;
                         S14PreloadCoder S14PL = new S14PreloadCoder(package.PreloadBody);
                         var handler = ReceiveGroupInfoEvent;
                         if(handler != null)
@@ -253,7 +253,7 @@ namespace SyncNetWork.Client
                     }
                 case Commands.ServerSecondPhase:
                     {
-                        anwser = false;
+                        reply = false;
                         S15PreloadCoder S15PL = new S15PreloadCoder(package.PreloadBody);
                         var handler = AuthCompletedEvent;
                         if (handler != null)
@@ -267,7 +267,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.ServerReady:
-                    anwser = false;
+                    reply = false;
                     S31PreloadCoder S31PL = new S31PreloadCoder(package.PreloadBody);
                     this.FTPUserName = S31PL.FtpAccount;
                     this.FTPPassword = S31PL.FtpPassWord;
@@ -282,7 +282,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.ServerRetry:
-                    anwser = false;
+                    reply = false;
                     S32PreloadCoder S32PL = new S32PreloadCoder(package.PreloadBody);
                     var handler1 = RecieveServerConfEvent;
                     if (handler1 != null)
@@ -291,7 +291,7 @@ namespace SyncNetWork.Client
                     }
                     break;
                 case Commands.ServerFinal:
-                    anwser = false;
+                    reply = false;
                     machineState = MachineStatesType.Sync;
                     {
                         var handler = RecieveServerSyncRequesEvent;
@@ -302,7 +302,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.ServerShutdown:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = ServerRemovedEvent;
                         if (handler != null)
@@ -312,7 +312,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncStart:
-                    anwser = false;
+                    reply = false;
                     M1PreloadCoder M1PL = new M1PreloadCoder(package.PreloadBody);
                     {
                         var handler = RecieveM1Event;
@@ -323,7 +323,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncData:
-                    anwser = false;
+                    reply = false;
                     M1PreloadCoder M2PL = new M1PreloadCoder(package.PreloadBody);
                     {
                         var handler = RecieveM2Event;
@@ -334,7 +334,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncAck:
-                    anwser = false;
+                    reply = false;
                     ItemCountPacket M3PL = new ItemCountPacket(package.PreloadBody);
                     {
                         var handler = RecieveM3Event;
@@ -345,7 +345,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncHub:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM4Event;
                         if (handler != null)
@@ -355,7 +355,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncPause:
-                    anwser = false;
+                    reply = false;
                     MergeDataPacket M5PL = new MergeDataPacket(package.PreloadBody, "DECODING");
                     {
                         var handler = RecieveM5Event;
@@ -366,7 +366,7 @@ namespace SyncNetWork.Client
                     } 
                     break;
                 case Commands.SyncIdle:
-                    anwser = false;
+                    reply = false;
                     ItemCountPacket M6PL = new ItemCountPacket(package.PreloadBody);
                     {
                         var handler = RecieveM6Event;
@@ -377,7 +377,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncUpload:
-                    anwser = false;
+                    reply = false;
                     MergeDataPacket M7PL = new MergeDataPacket(package.PreloadBody, "DECODING");
                     {
                         var handler = RecieveM7Event;
@@ -388,7 +388,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncUploadChunk:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM8Event;
                         if (handler != null)
@@ -398,7 +398,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncDeleteRequest:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM9Event;
                         if (handler != null)
@@ -408,7 +408,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncDownload:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM10Event;
                         if (handler != null)
@@ -418,7 +418,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncComplete:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM11Event;
                         if (handler != null)
@@ -428,7 +428,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncVerify:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM12Event;
                         if (handler != null)
@@ -438,7 +438,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncMetadata:
-                    anwser = false;
+                    reply = false;
                     ItemCountPacket M13PL = new ItemCountPacket(package.PreloadBody);
                     {
                         var handler = RecieveM13Event;
@@ -449,7 +449,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncPreview:
-                    anwser = false;
+                    reply = false;
                     MergeDataPacket M14PL = new MergeDataPacket(package.PreloadBody, "DECODING");
                     {
                         var handler = RecieveM14Event;
@@ -460,7 +460,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.SyncCommit:
-                    anwser = false;
+                    reply = false;
                     M15PreloadCoder M15PL = new M15PreloadCoder(package.PreloadBody);
                     {
                         var handler = RecieveM15Event;
@@ -471,7 +471,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.Reset:
-                    anwser = false;
+                    reply = false;
                     M16PreloadCoder M16PL = new M16PreloadCoder(package.PreloadBody);
                     {
                         var handler = RecieveM16Event;
@@ -482,17 +482,17 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.Alive:
-                    anwser = false;
+                    reply = false;
                     UpdateSyncTime(package.packHead.Guid);
                     
                     break;
                 case Commands.Cancel:
-                    anwser = false;
+                    reply = false;
                     machineState = MachineStatesType.Idle;
                     ServerOffLine(package.packHead.Guid);
                     break;
                 case Commands.Authenticate:
-                    anwser = false;
+                    reply = false;
                     machineState = MachineStatesType.Idle;
                     {
                         var handler = RecieveM19Event;
@@ -503,7 +503,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.Abort:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM20Event;
                         if (handler != null)
@@ -513,7 +513,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.Finish:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM21Event;
                         if (handler != null)
@@ -523,7 +523,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.Query:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM32Event;
                         if (handler != null)
@@ -533,7 +533,7 @@ namespace SyncNetWork.Client
                         break;
                     }
                 case Commands.ErrorReport:
-                    anwser = false;
+                    reply = false;
                     {
                         var handler = RecieveM34Event;
                         if (handler != null)
@@ -545,7 +545,7 @@ namespace SyncNetWork.Client
                 default:
                     break;
             }
-            return anwser;
+            return reply;
         }
 
         private void ServerOffLine(Guid guid)
