@@ -642,7 +642,7 @@ namespace SyncNetWork.Server
         public event EventHandler<ReceiveGroupInfoEventArgs> ReceiveGroupInfoEvent;
         #endregion
 
-        public void sendS15(Guid guid, bool authResult)
+        public void SendS15(Guid guid, bool authResult)
         {
             machineState = MachineStatesType.Idle;
             S15PreloadCoder preload = new S15PreloadCoder(authResult);

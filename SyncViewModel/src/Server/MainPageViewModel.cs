@@ -722,17 +722,17 @@ namespace SyncViewModel.Server
                     sd.IsOnline = true;
                     this.IsSomeClientOnline = true;
                     System.Console.WriteLine(e.Guid + " On line ");
-                    WorkSpaceViewModel.serverNetWork.sendS15(e.Guid, true);
+                    WorkSpaceViewModel.serverNetWork.SendS15(e.Guid, true);
                     MsgSender.PostMsgToWindow("PELRAVEL Sync Server Launcher", (int)MsgSender.CmdType.SYNC_START, 0);
                 }
                 else
                 {
-                    WorkSpaceViewModel.serverNetWork.sendS15(e.Guid, false);
+                    WorkSpaceViewModel.serverNetWork.SendS15(e.Guid, false);
                 }
             }
             else
             {
-                WorkSpaceViewModel.serverNetWork.sendS15(e.Guid, false);
+                WorkSpaceViewModel.serverNetWork.SendS15(e.Guid, false);
             }
         }
 
