@@ -362,7 +362,7 @@ namespace SyncNetWork
                     foreach (string path in AddDirName)
                     {
                         // Path.GetFullPath in the check below collapses the doubled separator.
-                        string localDir = homeDir + "//" + path.ToString();
+                        string localDir = homeDir + "//" + path;
                         try
                         {
                             // Skips names that resolve outside the home folder, such as ones
@@ -380,7 +380,7 @@ namespace SyncNetWork
                     {
                         try
                         {
-                            string localDir = homeDir + "//" + path.ToString();
+                            string localDir = homeDir + "//" + path;
                             if (!IsUnderHomeDir(homeDir, localDir))
                                 continue;
                             // The delete is non-recursive, so a folder that is no longer empty
