@@ -21,9 +21,9 @@ namespace SyncView
         /// result. When the time runs out, the box closes with OK if OK is its only button, and
         /// with the cautious answer (Cancel, or No for YesNo) otherwise.
         /// </summary>
-        public static MessageBoxResult Show(Window ower, string title, string infomation, MessageBoxButton mbb)
+        public static MessageBoxResult Show(Window owner, string title, string information, MessageBoxButton buttons)
         {
-            CustomerMessageBoxWindow cMSWin = CustomerMessageBoxWindow.Create(ower, title, infomation, mbb);
+            CustomerMessageBoxWindow cMSWin = CustomerMessageBoxWindow.Create(owner, title, information, buttons);
             int restSeconds = CloseSeconds;
             cMSWin.RestTimeTB.Text = RestTimeText(restSeconds);
 
@@ -38,7 +38,7 @@ namespace SyncView
                     return;
                 }
                 closeTimer.Stop();
-                cMSWin.mbr = TimeOutResult(mbb);
+                cMSWin.mbr = TimeOutResult(buttons);
                 cMSWin.Close();
             };
             // The countdown starts once the box is shown, and a button press stops it.
@@ -63,9 +63,9 @@ namespace SyncView
             return DataProvider.GetTranslatedStr(DataProvider.QueryData.WinClosedIn5_1) + restSeconds + DataProvider.GetTranslatedStr(DataProvider.QueryData.WinClosedIn5_2);
         }
 
-        private static MessageBoxResult TimeOutResult(MessageBoxButton mbb)
+        private static MessageBoxResult TimeOutResult(MessageBoxButton buttons)
         {
-            switch (mbb)
+            switch (buttons)
             {
                 case MessageBoxButton.OKCancel:
                 case MessageBoxButton.YesNoCancel:

@@ -108,13 +108,13 @@ namespace SyncView
         /// Builds the window without showing it, so the caller shows it and reads mbr afterwards.
         /// Any button value not listed falls to the default case and shows OK only.
         /// </summary>
-        public static CustomerMessageBoxWindow Create(Window ower, string title, string infomation, MessageBoxButton mbb)
+        public static CustomerMessageBoxWindow Create(Window owner, string title, string information, MessageBoxButton buttons)
         {
             CustomerMessageBoxWindow cMSWin = new CustomerMessageBoxWindow();
-            cMSWin.Owner = ower;
+            cMSWin.Owner = owner;
             cMSWin.MSTitle.Text = title;
-            cMSWin.MSLine.Text = infomation;
-            switch (mbb)
+            cMSWin.MSLine.Text = information;
+            switch (buttons)
             {
                 case MessageBoxButton.OKCancel:
                     {
@@ -149,13 +149,13 @@ namespace SyncView
         /// Blocks in ShowDialog until a button handler closes the window, then returns that
         /// button's result.
         /// </summary>
-        public static MessageBoxResult Show(Window ower, string title, string infomation, MessageBoxButton mbb)
+        public static MessageBoxResult Show(Window owner, string title, string information, MessageBoxButton buttons)
         {
             CustomerMessageBoxWindow cMSWin = new CustomerMessageBoxWindow();
-            cMSWin.Owner = ower;
+            cMSWin.Owner = owner;
             cMSWin.MSTitle.Text = title;
-            cMSWin.MSLine.Text = infomation;
-            switch (mbb)
+            cMSWin.MSLine.Text = information;
+            switch (buttons)
             {
                 case MessageBoxButton.OKCancel:
                     {
