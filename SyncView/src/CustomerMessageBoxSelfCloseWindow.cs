@@ -38,7 +38,7 @@ namespace SyncView
                     return;
                 }
                 closeTimer.Stop();
-                cMSWin.mbr = TimeOutResult(buttons);
+                cMSWin.result = TimeOutResult(buttons);
                 cMSWin.Close();
             };
             // The countdown starts once the box is shown, and a button press stops it.
@@ -52,7 +52,7 @@ namespace SyncView
             };
 
             cMSWin.ShowDialog();
-            return cMSWin.mbr;
+            return cMSWin.result;
         }
 
         /// <summary>

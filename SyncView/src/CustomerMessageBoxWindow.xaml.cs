@@ -16,7 +16,7 @@ namespace SyncView
         /// Result of the button that closed the window. If the window is closed any other way, it
         /// stays MessageBoxResult.None, the enum default.
         /// </summary>
-        public MessageBoxResult mbr;
+        public MessageBoxResult result;
 
         private double rateSizeW = 1;
         private double rateSizeH = 1;
@@ -105,7 +105,7 @@ namespace SyncView
 
 
         /// <summary>
-        /// Builds the window without showing it, so the caller shows it and reads mbr afterwards.
+        /// Builds the window without showing it, so the caller shows it and reads result afterwards.
         /// Any button value not listed falls to the default case and shows OK only.
         /// </summary>
         public static CustomerMessageBoxWindow Create(Window owner, string title, string information, MessageBoxButton buttons)
@@ -183,32 +183,32 @@ namespace SyncView
                     } break;
             }
             cMSWin.ShowDialog();
-            return cMSWin.mbr;
+            return cMSWin.result;
         }
 
       
 
         private void OkBtn_Click(object sender, RoutedEventArgs e)
         {
-            mbr = MessageBoxResult.OK;
+            result = MessageBoxResult.OK;
             this.Close();
         }
 
         private void CancelBtn_Click(object sender, RoutedEventArgs e)
         {
-            mbr = MessageBoxResult.Cancel;
+            result = MessageBoxResult.Cancel;
             this.Close();
         }
 
         private void YesBtn_Click(object sender, RoutedEventArgs e)
         {
-            mbr = MessageBoxResult.Yes;
+            result = MessageBoxResult.Yes;
             this.Close();
         }
 
         private void NoBtn_Click(object sender, RoutedEventArgs e)
         {
-            mbr = MessageBoxResult.No;
+            result = MessageBoxResult.No;
             this.Close();
         }
 

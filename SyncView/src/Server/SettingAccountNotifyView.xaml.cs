@@ -170,7 +170,7 @@ namespace SyncView.Server
             cMsgBoxWnd.ShowDialog();
             // The result is read before the field is cleared. The delete command runs only on OK
             // and receives the clicked row's DataContext.
-            var idlmr = cMsgBoxWnd.mbr;
+            var idlmr = cMsgBoxWnd.result;
             cMsgBoxWnd = null;
             if (idlmr == MessageBoxResult.OK)
             {
