@@ -76,16 +76,16 @@ namespace SyncView.Client
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            StartAnimal();
+            StartAnimation();
         }
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            StopAnimal();
+            StopAnimation();
         }
 
         Storyboard imageRotateStoryboard;
-        private void StartAnimal()
+        private void StartAnimation()
         {
             imageRotateStoryboard = new Storyboard();
             // One full turn every two seconds, repeated forever.
@@ -95,11 +95,11 @@ namespace SyncView.Client
             Storyboard.SetTargetProperty(imageRotateAnimation, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(RotateTransform.Angle)"));
             imageRotateStoryboard.RepeatBehavior = RepeatBehavior.Forever;
             imageRotateStoryboard.Children.Add(imageRotateAnimation);
-            // Started as controllable so that Remove in StopAnimal can stop it.
+            // Started as controllable so that Remove in StopAnimation can stop it.
             RotateImg.BeginStoryboard(imageRotateStoryboard, HandoffBehavior.SnapshotAndReplace, true);
         }
 
-        private void StopAnimal()
+        private void StopAnimation()
         {
             if (imageRotateStoryboard != null)
             {

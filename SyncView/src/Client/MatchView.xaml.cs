@@ -217,17 +217,17 @@ namespace SyncView.Client
             var vv = sender as Grid;
             if (vv.IsVisible)
             {
-                StartAnimal();
+                StartAnimation();
             }
             else
             {
                 // ConnectingView starts collapsed and the event fires only on a change, so a start
                 // comes before the first stop.
-                StopAnimal();
+                StopAnimation();
             }
         }
 
-        private void StartAnimal()
+        private void StartAnimation()
         {
             imageRotateStoryboard = new Storyboard();
 
@@ -242,7 +242,7 @@ namespace SyncView.Client
             // be true or the later Remove call has no effect.
             waitGrid.BeginStoryboard(imageRotateStoryboard, HandoffBehavior.SnapshotAndReplace, true);
         }
-        private void StopAnimal()
+        private void StopAnimation()
         {
             // Remove clears the animated value, so the angle falls back to the 0 set in the
             // markup.

@@ -90,17 +90,17 @@ namespace SyncView.Client
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
-            StartAnimal();
+            StartAnimation();
         }
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            StopAnimal();
+            StopAnimation();
         }
 
         private Storyboard imageRotateStoryboard = null;
 
-        private void StartAnimal()
+        private void StartAnimation()
         {
             imageRotateStoryboard = new Storyboard();
             DoubleAnimation da = new DoubleAnimation(0, 360, new Duration(TimeSpan.FromSeconds(2)));
@@ -109,7 +109,7 @@ namespace SyncView.Client
             Storyboard.SetTargetProperty(da, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(RotateTransform.Angle)"));
             imageRotateStoryboard.RepeatBehavior = RepeatBehavior.Forever;
             imageRotateStoryboard.Children.Add(da);
-            // Controllable (true) so that StopAnimal can Remove it; SnapshotAndReplace drops any
+            // Controllable (true) so that StopAnimation can Remove it; SnapshotAndReplace drops any
             // earlier spin.
             RotateImg.BeginStoryboard(imageRotateStoryboard, HandoffBehavior.SnapshotAndReplace, true);
         }
@@ -117,7 +117,7 @@ namespace SyncView.Client
         /// <summary>
         /// 停止動畫
         /// </summary>
-        private void StopAnimal()
+        private void StopAnimation()
         {
             // The null check covers a window closed before Loaded started the animation.
             if (imageRotateStoryboard != null)

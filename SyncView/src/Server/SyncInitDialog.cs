@@ -107,14 +107,14 @@ public partial class SyncInitDialog : System.Windows.Window {
 	
 	private void Window_Loaded(object sender, System.Windows.RoutedEventArgs e)
 	{
-		this.StartAnimal();
+		this.StartAnimation();
 	}
 	private void Window_Closed(object sender, System.EventArgs e)
 	{
-		this.StopAnimal();
+		this.StopAnimation();
 	}
 	
-	private void StartAnimal()
+	private void StartAnimation()
 	{
 		imageRotateStoryboard = new System.Windows.Media.Animation.Storyboard();
 		
@@ -135,12 +135,12 @@ public partial class SyncInitDialog : System.Windows.Window {
 		imageRotateStoryboard.RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever;
 		imageRotateStoryboard.Children.Add(animation);
 		
-		// The storyboard must be controllable (true) so that Remove in StopAnimal can stop it.
+		// The storyboard must be controllable (true) so that Remove in StopAnimation can stop it.
 		// SnapshotAndReplace replaces any rotation already running.
 		this.RotateImg.BeginStoryboard(imageRotateStoryboard, System.Windows.Media.Animation.HandoffBehavior.SnapshotAndReplace, true);
 	}
 	
-	private void StopAnimal()
+	private void StopAnimation()
 	{
 		if (imageRotateStoryboard != null) {
 			imageRotateStoryboard.Remove(this.RotateImg);
