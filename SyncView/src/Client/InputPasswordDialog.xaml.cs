@@ -20,7 +20,7 @@ namespace SyncView.Client
             InitializeComponent();
             rateSizeW = SystemParameters.WorkArea.Width / 1920;
             rateSizeH = SystemParameters.WorkArea.Height / 1080;
-            MutiLanguageLab();
+            MultiLanguageLab();
             
             RefreshUI();
             SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
@@ -67,7 +67,7 @@ namespace SyncView.Client
         /// <summary>
         /// 更改語言
         /// </summary>
-        private void MutiLanguageLab()
+        private void MultiLanguageLab()
         {
             
             PasswordTBK.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.InputSyncPassword);

@@ -35,7 +35,7 @@ namespace SyncView.Client
         public MainPageView()
         {
             this.InitializeComponent();
-            MuliLanguageLab();
+            MultiLanguageLab();
             Application.Current.Exit += new ExitEventHandler(Current_Exit);
             this.Loaded += new RoutedEventHandler(MainPageView_Loaded);
             RefreshUI();
@@ -114,7 +114,7 @@ namespace SyncView.Client
             }
             catch { }
         }
-        private void MuliLanguageLab()
+        private void MultiLanguageLab()
         {
             RemoveBindBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.RemoveBindingAndExit);
             CalendarBtn.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Calendar);

@@ -22,7 +22,7 @@ namespace SyncView.Client
         public SettingView()
         {
             InitializeComponent();
-            MultiLanguage();
+            MultiLanguageLab();
             syncDeviceDirectery.IsShowAllChangeBtn(false);
             //柔性按钮是否禁用显示假设按下状态
             curBtn = this.syncDirectryBtn;
@@ -67,7 +67,7 @@ namespace SyncView.Client
             }
         }
 
-        private void MultiLanguage()
+        private void MultiLanguageLab()
         {
 
             this.txSyncFolderTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.SyncFolders);
