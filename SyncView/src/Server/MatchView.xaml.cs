@@ -124,19 +124,19 @@ namespace SyncView.Server
         {
             // TextBlock.FontSizeProperty is inherited, so setting it on a container sizes every
             // descendant text element that has no local size of its own.
-            this.InputPinCodeView.SetValue(TextBlock.FontSizeProperty, (double)(20 * rateSizeW));
+            this.InputPinCodeView.SetValue(TextBlock.FontSizeProperty, 20 * rateSizeW);
             // A local value on the title takes precedence over the size it would inherit from its
             // grid.
             this.InputPinCodeTitle.FontSize = 30 * rateSizeW;
 
-            this.InputGroupView.SetValue(TextBlock.FontSizeProperty, (double)(20 * rateSizeW));
+            this.InputGroupView.SetValue(TextBlock.FontSizeProperty, 20 * rateSizeW);
             this.GroupTitle.FontSize = 30 * rateSizeW;
-            this.MatchSettingView.SetValue(TextBlock.FontSizeProperty, (double)(20 * rateSizeW));
-            this.MatchSettingTitle.SetValue(TextBlock.FontSizeProperty, (double)(30 * rateSizeW));
-            this.MatchCompleteViewTitle.SetValue(TextBlock.FontSizeProperty, (double)(30 * rateSizeW));
-            this.MatchCompleteView.SetValue(TextBlock.FontSizeProperty, (double)(20 * rateSizeW));
+            this.MatchSettingView.SetValue(TextBlock.FontSizeProperty, 20 * rateSizeW);
+            this.MatchSettingTitle.SetValue(TextBlock.FontSizeProperty, 30 * rateSizeW);
+            this.MatchCompleteViewTitle.SetValue(TextBlock.FontSizeProperty, 30 * rateSizeW);
+            this.MatchCompleteView.SetValue(TextBlock.FontSizeProperty, 20 * rateSizeW);
 
-            this.PinCodeInput.SetValue(TextBlock.FontSizeProperty, (double)(60 * rateSizeW));
+            this.PinCodeInput.SetValue(TextBlock.FontSizeProperty, 60 * rateSizeW);
 
             // Language codes are matched exactly and case-sensitively, and other languages keep
             // the inherited sizes. These local values shrink labels whose translations run longer.

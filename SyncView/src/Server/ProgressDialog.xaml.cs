@@ -46,7 +46,7 @@ namespace SyncView.Server
             rateSizeH = rateSizeW;
             this.Width = 640 * rateSizeW;
             this.Height = this.Width * windowHWRate;
-            this.MSTitle.SetValue(TextBlock.FontSizeProperty, (double)(30 * rateSizeW));
+            this.MSTitle.SetValue(TextBlock.FontSizeProperty, 30 * rateSizeW);
         }
 
         /// <summary>
