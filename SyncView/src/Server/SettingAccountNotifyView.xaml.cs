@@ -14,8 +14,8 @@ namespace SyncView.Server
         /// These fields hold a dialog only while it is shown modally, so viewmodel_OnPrepareSync
         /// can close it. Each is reset to null once ShowDialog returns.
         /// </summary>
-        ChangePsWordDialog cpswd;
-        CustomerMessageBoxWindow cMsgBoxWnd;
+        ChangePsWordDialog changePasswordDialog;
+        CustomerMessageBoxWindow messageBox;
 
         SyncViewModel.Server.GroupViewModel viewmodel;
         /// <summary>
@@ -119,7 +119,7 @@ namespace SyncView.Server
         /// </summary>
         void viewmodel_OnPrepareSync()
         {
-            if (cpswd == null && cMsgBoxWnd == null)
+            if (changePasswordDialog == null && messageBox == null)
             {
                 return;
             }
@@ -128,13 +128,13 @@ namespace SyncView.Server
             {
                 this.Dispatcher.Invoke(new Action(() =>
                 {
-                    if (cpswd != null)
+                    if (changePasswordDialog != null)
                     {
-                        cpswd.Cancel();
+                        changePasswordDialog.Cancel();
                     }
-                    if (cMsgBoxWnd != null)
+                    if (messageBox != null)
                     {
-                        cMsgBoxWnd.Close();
+                        messageBox.Close();
                     }
                 }));
             }
@@ -165,14 +165,14 @@ namespace SyncView.Server
         {
             var button = sender as Button;
 
-            var ppsk = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.DeleteDevice);
-            cMsgBoxWnd = CustomerMessageBoxWindow.Create(App.Current.MainWindow, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Sync), ppsk, MessageBoxButton.OKCancel);
-            cMsgBoxWnd.ShowDialog();
+            var message = MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.DeleteDevice);
+            messageBox = CustomerMessageBoxWindow.Create(App.Current.MainWindow, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.Sync), message, MessageBoxButton.OKCancel);
+            messageBox.ShowDialog();
             // The result is read before the field is cleared. The delete command runs only on OK
             // and receives the clicked row's DataContext.
-            var idlmr = cMsgBoxWnd.result;
-            cMsgBoxWnd = null;
-            if (idlmr == MessageBoxResult.OK)
+            var result = messageBox.result;
+            messageBox = null;
+            if (result == MessageBoxResult.OK)
             {
                 DelDeviceCmdBtn.Command.Execute(button.DataContext);
             }
@@ -203,30 +203,30 @@ namespace SyncView.Server
 
         private void ChangePsWordBtn_Click(object sender, RoutedEventArgs e)
         {
-            cpswd = new ChangePsWordDialog(false)
+            changePasswordDialog = new ChangePsWordDialog(false)
                 {
                     DataContext = (sender as Button).DataContext
                 };
-            cpswd.Owner = App.Current.MainWindow;
-            cpswd.ShowDialog();
-            cpswd = null;
+            changePasswordDialog.Owner = App.Current.MainWindow;
+            changePasswordDialog.ShowDialog();
+            changePasswordDialog = null;
         }
 
         /// <summary>
-        /// Checking opens the dialog in enable mode, and cpswd_OnCancel reverts the checkbox if it
-        /// is cancelled. Unchecking clears the group password at once.
+        /// Checking opens the dialog in enable mode, and changePasswordDialog_OnCancel reverts the
+        /// checkbox if it is cancelled. Unchecking clears the group password at once.
         /// </summary>
         private void isUsePsCB_Click(object sender, RoutedEventArgs e)
         {
             bool? value = isUsePsCB.IsChecked;
             if (value == true && value != null)
             {
-                cpswd = new ChangePsWordDialog(true);
-                cpswd.DataContext = isUsePsCB.DataContext;
-                cpswd.OnCancel += cpswd_OnCancel;
-                cpswd.Owner = App.Current.MainWindow;
-                cpswd.ShowDialog();
-                cpswd = null;
+                changePasswordDialog = new ChangePsWordDialog(true);
+                changePasswordDialog.DataContext = isUsePsCB.DataContext;
+                changePasswordDialog.OnCancel += changePasswordDialog_OnCancel;
+                changePasswordDialog.Owner = App.Current.MainWindow;
+                changePasswordDialog.ShowDialog();
+                changePasswordDialog = null;
             }
             else
             {
@@ -239,7 +239,7 @@ namespace SyncView.Server
         /// Only a cancel flagged true reverts the checkbox and the group's UsePassWord; a false
         /// flag keeps both.
         /// </summary>
-        void cpswd_OnCancel(bool bDisplayDefaultPassword)
+        void changePasswordDialog_OnCancel(bool bDisplayDefaultPassword)
         {
             try
             {
