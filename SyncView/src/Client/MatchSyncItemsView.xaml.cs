@@ -104,11 +104,11 @@ namespace SyncView.Client
 
 			// The WPF window's HWND becomes the owner, so the WinForms folder dialog is modal to
 			// it.
-			HwndSource hWin32Window = PresentationSource.FromVisual(this) as HwndSource;
-			System.Windows.Forms.IWin32Window my_win32_Window = new OldWindow(hWin32Window.Handle);
+			HwndSource hwndSource = PresentationSource.FromVisual(this) as HwndSource;
+			System.Windows.Forms.IWin32Window win = new OldWindow(hwndSource.Handle);
 
-			var dialogFlag = dialog.ShowDialog(my_win32_Window);
-			if (dialogFlag == System.Windows.Forms.DialogResult.OK)
+			var result = dialog.ShowDialog(win);
+			if (result == System.Windows.Forms.DialogResult.OK)
 			{
 				var button = sender as System.Windows.Controls.Button;
 				// The button's visual parent is the template's root Grid, which holds the path

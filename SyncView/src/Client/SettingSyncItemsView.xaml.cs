@@ -82,13 +82,13 @@ namespace SyncView.Client
 
         private void ChangePathBtn_Click(object sender, RoutedEventArgs e)
         {
-            System.Windows.Forms.FolderBrowserDialog FolderBrowser = new System.Windows.Forms.FolderBrowserDialog();
-            FolderBrowser.ShowNewFolderButton = false;
+            System.Windows.Forms.FolderBrowserDialog folderBrowser = new System.Windows.Forms.FolderBrowserDialog();
+            folderBrowser.ShowNewFolderButton = false;
             // FolderBrowserDialog is a Windows Forms dialog and needs an IWin32Window owner.
             // Wrapping this WPF window's HWND makes the dialog modal to it.
-            System.Windows.Interop.HwndSource wpfWindow = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
-            System.Windows.Forms.IWin32Window win = new OldWindow(wpfWindow.Handle);
-            System.Windows.Forms.DialogResult result = FolderBrowser.ShowDialog(win);
+            System.Windows.Interop.HwndSource hwndSource = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
+            System.Windows.Forms.IWin32Window win = new OldWindow(hwndSource.Handle);
+            System.Windows.Forms.DialogResult result = folderBrowser.ShowDialog(win);
             if (result == System.Windows.Forms.DialogResult.OK)
             {
                 Button btn = sender as Button;
@@ -108,8 +108,8 @@ namespace SyncView.Client
                 // form, so only a chosen root itself matches. The listed system folders are
                 // refused, but not their subfolders. A leading backslash refuses UNC network
                 // paths.
-                if (drives.Contains(FolderBrowser.SelectedPath) || specialPath.Contains(FolderBrowser.SelectedPath)
-                    || FolderBrowser.SelectedPath.StartsWith("\\"))
+                if (drives.Contains(folderBrowser.SelectedPath) || specialPath.Contains(folderBrowser.SelectedPath)
+                    || folderBrowser.SelectedPath.StartsWith("\\"))
                 {
                     // Returning here leaves the path shown before unchanged.
                     CustomerMessageBoxWindow.Show(Application.Current.MainWindow, string.Empty, "Invalid path!", MessageBoxButton.OK);
@@ -118,8 +118,8 @@ namespace SyncView.Client
 
                 // Child index 3 is the path TextBlock in Grid.Column 3. Each folder template must
                 // keep its order: label, button, rectangle, path text.
-                TextBlock SettingPathTB = VisualTreeHelper.GetChild(parent, 3) as TextBlock;
-                SettingPathTB.Text = FolderBrowser.SelectedPath;
+                TextBlock pathTextBlock = VisualTreeHelper.GetChild(parent, 3) as TextBlock;
+                pathTextBlock.Text = folderBrowser.SelectedPath;
             }
         }
 

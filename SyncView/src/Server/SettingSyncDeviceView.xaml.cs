@@ -173,12 +173,12 @@ namespace SyncView.Server
         {
             var source = e.Source as CustomerButton;
 
-            System.Windows.Forms.FolderBrowserDialog colorDialog = new System.Windows.Forms.FolderBrowserDialog();
-            colorDialog.ShowNewFolderButton = false;
-            System.Windows.Interop.HwndSource source1 = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
+            System.Windows.Forms.FolderBrowserDialog folderDialog = new System.Windows.Forms.FolderBrowserDialog();
+            folderDialog.ShowNewFolderButton = false;
+            System.Windows.Interop.HwndSource hwndSource = PresentationSource.FromVisual(this) as System.Windows.Interop.HwndSource;
             // Wrapping the WPF window handle makes the folder dialog modal to this window.
-            System.Windows.Forms.IWin32Window win = new OldWindow(source1.Handle);
-            System.Windows.Forms.DialogResult result = colorDialog.ShowDialog(win);
+            System.Windows.Forms.IWin32Window win = new OldWindow(hwndSource.Handle);
+            System.Windows.Forms.DialogResult result = folderDialog.ShowDialog(win);
             if (result == System.Windows.Forms.DialogResult.OK)
             {
                 //设置环境变量路径，防止用户选择到C盘
@@ -199,12 +199,12 @@ namespace SyncView.Server
                     Environment.GetFolderPath(Environment.SpecialFolder.Programs),//开始》程序》中的目录，(C:\Documents and Settings\username\「开始」菜单\程序) 不存在
                 };
 
-                var logicalDrivers = Environment.GetLogicalDrives();//磁盘根目录
+                var logicalDrives = Environment.GetLogicalDrives();//磁盘根目录
 
                 // Refused picks: an exact drive root, an exact folder from the list above, or any
                 // path starting with a backslash (network paths). Subfolders of the listed folders
                 // are not refused by this check.
-                if (logicalDrivers.Contains(colorDialog.SelectedPath) || specialDirs.Contains(colorDialog.SelectedPath) || colorDialog.SelectedPath.StartsWith("\\"))
+                if (logicalDrives.Contains(folderDialog.SelectedPath) || specialDirs.Contains(folderDialog.SelectedPath) || folderDialog.SelectedPath.StartsWith("\\"))
                 {
                     CustomerMessageBoxWindow.Show(App.Current.MainWindow, string.Empty, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.InvalidPath), MessageBoxButton.OK);
                     return;
@@ -218,7 +218,7 @@ namespace SyncView.Server
 
                     // A pick is also refused when it overlaps another type's current path or its
                     // subfolders cannot be listed.
-                    if (CheckPathExist(type, colorDialog.SelectedPath) || CheckInvalidPath(colorDialog.SelectedPath))
+                    if (CheckPathExist(type, folderDialog.SelectedPath) || CheckInvalidPath(folderDialog.SelectedPath))
                     {
                         CustomerMessageBoxWindow.Show(App.Current.MainWindow, string.Empty, MultiLanguage.DataProvider.GetTranslatedStr(MultiLanguage.DataProvider.QueryData.InvalidPath), MessageBoxButton.OK);
                         return;
@@ -227,7 +227,7 @@ namespace SyncView.Server
 
                 //更新界面UI                     
                 TextBlock tb = VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(parent, 1), 1), 0) as TextBlock;
-                tb.Text = colorDialog.SelectedPath;
+                tb.Text = folderDialog.SelectedPath;
             }
         }
 
