@@ -118,9 +118,9 @@ namespace SyncView.Client
         {
             // Moves from -523*rate to 0 over 40 s, repeating forever. Calling it again replaces
             // the running animation.
-            ThicknessAnimation abc = new ThicknessAnimation(new Thickness(-523 * rateSizeW, 0, 0, 0), new Thickness(0, 0, 0, 0), new Duration(TimeSpan.FromSeconds(40)));
-            abc.RepeatBehavior = RepeatBehavior.Forever;
-            rectProgressBar.BeginAnimation(MarginProperty, abc);
+            ThicknessAnimation animation = new ThicknessAnimation(new Thickness(-523 * rateSizeW, 0, 0, 0), new Thickness(0, 0, 0, 0), new Duration(TimeSpan.FromSeconds(40)));
+            animation.RepeatBehavior = RepeatBehavior.Forever;
+            rectProgressBar.BeginAnimation(MarginProperty, animation);
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)

@@ -214,8 +214,8 @@ namespace SyncView.Client
         }
         private void ConnectingView_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            var vv = sender as Grid;
-            if (vv.IsVisible)
+            var connectingView = sender as Grid;
+            if (connectingView.IsVisible)
             {
                 StartAnimation();
             }

@@ -190,7 +190,7 @@ namespace SyncView.Server
 
         private void DeviceView_Loaded(object sender, RoutedEventArgs e)
         {
-            ImageBrush TmpBackGroundBrush = this.TryFindResource("RightPanelBg") as ImageBrush;
+            ImageBrush backgroundBrush = this.TryFindResource("RightPanelBg") as ImageBrush;
 
             // The row is the root of the ItemTemplate, so its parent is the row's container.
             int index = DevItemsControl.ItemContainerGenerator.IndexFromContainer(VisualTreeHelper.GetParent(sender as UserControl));
@@ -204,7 +204,7 @@ namespace SyncView.Server
 
             if (index == 1)
             {
-                (sender as UserControl).Background = TmpBackGroundBrush;
+                (sender as UserControl).Background = backgroundBrush;
                 MiddleLine.Visibility = System.Windows.Visibility.Visible;
             }
         }

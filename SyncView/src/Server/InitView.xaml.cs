@@ -116,11 +116,11 @@ namespace SyncView.Server
 
         private void ApplyAnimation()
         {
-            ThicknessAnimation mva = new ThicknessAnimation(new Thickness(-523 * rateSizeW, 0, 0, 0),
+            ThicknessAnimation animation = new ThicknessAnimation(new Thickness(-523 * rateSizeW, 0, 0, 0),
               new Thickness(0, 0, 0, 0),
               new Duration(TimeSpan.FromSeconds(40.0)));
-            mva.RepeatBehavior = RepeatBehavior.Forever;
-            rectProgressBar.BeginAnimation(FrameworkElement.MarginProperty, mva);
+            animation.RepeatBehavior = RepeatBehavior.Forever;
+            rectProgressBar.BeginAnimation(FrameworkElement.MarginProperty, animation);
         }
 
 

@@ -372,8 +372,8 @@ namespace SyncView.Server
                     // This walks the TabControl's visual tree by fixed child indices (five first
                     // children, then the second) to reach its ScrollContentPresenter. Any change
                     // to the TabControl template or its nesting makes the cast or GetChild fail.
-                    ScrollContentPresenter gtSp = (ScrollContentPresenter)((Visual)VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(this.GroupTab, 0), 0), 0), 0), 0), 1));
-                    gtSp.IsEnabled = true;
+                    ScrollContentPresenter presenter = (ScrollContentPresenter)((Visual)VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(VisualTreeHelper.GetChild(this.GroupTab, 0), 0), 0), 0), 0), 1));
+                    presenter.IsEnabled = true;
                 }
             }
         }

@@ -97,10 +97,10 @@ public partial class SyncInitDialog : System.Windows.Window {
 		}
 		#endregion		
 		private void Grid_Loaded(object sender, System.Windows.RoutedEventArgs e) {
-			var zoomer = sender as System.Windows.Controls.Grid;
+			var grid = sender as System.Windows.Controls.Grid;
 			// The size is set once on the grid and inherited by every TextBlock inside it, so it
 			// is 20 at a 1920 width and does not follow later RefreshUI calls.
-			zoomer.SetValue(System.Windows.Controls.TextBlock.FontSizeProperty, 20 * rateSizeW);
+			grid.SetValue(System.Windows.Controls.TextBlock.FontSizeProperty, 20 * rateSizeW);
 		}
         
     #endregion

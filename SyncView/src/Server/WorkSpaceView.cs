@@ -63,8 +63,8 @@ namespace SyncView.Server
                         // This expects the template's first visual child to be a Border. The equal
                         // top and negative bottom margins move it down 30 scaled pixels without
                         // changing its layout height.
-                        var zoomer = System.Windows.Media.VisualTreeHelper.GetChild(initViewGrid, 0) as System.Windows.Controls.Border;
-                        zoomer.Margin = new System.Windows.Thickness(0, 30 * rateSizeH, 0, -30 * rateSizeH);
+                        var border = System.Windows.Media.VisualTreeHelper.GetChild(initViewGrid, 0) as System.Windows.Controls.Border;
+                        border.Margin = new System.Windows.Thickness(0, 30 * rateSizeH, 0, -30 * rateSizeH);
                     }
                     this.Width = 640 * rateSizeW;
                     this.Height = (340) * rateSizeH;
@@ -134,10 +134,10 @@ namespace SyncView.Server
         private void InitView_Loaded(object sender, System.Windows.RoutedEventArgs e)
         {
             this.CurState = ViewState.InitView;
-            var zoomer = sender as System.Windows.Controls.Grid;
-            this.initViewGrid = zoomer;
-            var zoomer2 = System.Windows.Media.VisualTreeHelper.GetChild(zoomer, 0) as System.Windows.Controls.Border;
-            zoomer2.Margin = new System.Windows.Thickness(0, 30 * rateSizeH, 0, -30 * rateSizeH);
+            var grid = sender as System.Windows.Controls.Grid;
+            this.initViewGrid = grid;
+            var border = System.Windows.Media.VisualTreeHelper.GetChild(grid, 0) as System.Windows.Controls.Border;
+            border.Margin = new System.Windows.Thickness(0, 30 * rateSizeH, 0, -30 * rateSizeH);
             this.Width = 640 * rateSizeW;
             this.Height = (340) * rateSizeH;
             this.Left = (System.Windows.SystemParameters.WorkArea.Width - this.Width) / 2;
