@@ -55,14 +55,14 @@ namespace SyncView.Client
         {
             // Height follows width to keep the 1142x845 shape. At 1920 px of work-area width the
             // rate is 1, giving 1142x845; at 1280 px it is about 0.667, giving about 761x563.
-            double defalutRate = 845 / 1142.0; // 預設視窗寬高比
+            double defaultRate = 845 / 1142.0; // 預設視窗寬高比
             rateSizeW = SystemParameters.WorkArea.Width / 1920.0;
             // The same rate is used on both axes so proportions do not stretch on non-16:9 work
             // areas.
             rateSizeH = rateSizeW;
 
             Width = 1142 * rateSizeW;
-            Height = Width * defalutRate;
+            Height = Width * defaultRate;
 
             Tx20pt.Height = 60 * rateSizeH;
 
@@ -114,10 +114,10 @@ namespace SyncView.Client
             }
             else if (((bool)e.OldValue == false && (bool)e.NewValue == true) && firstDeleteTableEnable == true)
             {
-                Server.DeleteTableDialog wind = new Server.DeleteTableDialog();
-                wind.DataContext = this.DataContext;
-                wind.Owner = this;
-                wind.ShowDialog();
+                Server.DeleteTableDialog deleteTableDialog = new Server.DeleteTableDialog();
+                deleteTableDialog.DataContext = this.DataContext;
+                deleteTableDialog.Owner = this;
+                deleteTableDialog.ShowDialog();
             }
         }
 

@@ -77,7 +77,7 @@ namespace SyncView.Client
         {
             // The animation's start margin is fixed at creation, so it is rebuilt only when the
             // scale really changed.
-            double OldrateSizeW = rateSizeW;
+            double oldRateSizeW = rateSizeW;
             double RatioSize = 63.0 / 523;
             rateSizeW = SystemParameters.WorkArea.Width / 1920;
             rateSizeH = rateSizeW;
@@ -92,7 +92,7 @@ namespace SyncView.Client
             rectProgressBar.Height = 60 * rateSizeH;
 
             // Before Loaded, UserControl_Loaded starts the animation itself.
-            if (isLoaded && OldrateSizeW != rateSizeW)
+            if (isLoaded && oldRateSizeW != rateSizeW)
                 ApplyAnimation();
         }
 

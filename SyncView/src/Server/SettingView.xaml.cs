@@ -39,11 +39,11 @@ namespace SyncView.Server
         {
             // Font sizes scale to a 1920-wide work area. For example, at 1280 the factor is about
             // 0.667, giving 28 → 18.7 for headings and 20 → 13.3 for the description.
-            double callibration = SystemParameters.WorkArea.Width / 1920;
-            txSyncFolder.FontSize = 28 * callibration;
-            txAccount.FontSize = 28 * callibration;
-            txClientManagement.FontSize = 28 * callibration;
-            txCMDescription.FontSize = 20 * callibration;
+            double calibration = SystemParameters.WorkArea.Width / 1920;
+            txSyncFolder.FontSize = 28 * calibration;
+            txAccount.FontSize = 28 * calibration;
+            txClientManagement.FontSize = 28 * calibration;
+            txCMDescription.FontSize = 20 * calibration;
         }
 
         void MultiLanguageLab()
