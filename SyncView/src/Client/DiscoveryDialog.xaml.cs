@@ -69,9 +69,8 @@ namespace SyncView.Client
         Grid gdPanel;
         private void Grid_Loaded(object sender, RoutedEventArgs e)
         {
-            Grid tempgd = sender as Grid;
-            gdPanel=tempgd;
-            tempgd.SetValue(TextBlock.FontSizeProperty, 20 * rateSizeW);
+            gdPanel = sender as Grid;
+            gdPanel.SetValue(TextBlock.FontSizeProperty, 20 * rateSizeW);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)

@@ -419,26 +419,22 @@ namespace SyncView.Client
 
 		private void VideoFolderPathTb_Loaded(object sender, RoutedEventArgs e)
 		{
-			TextBlock tb = sender as TextBlock;
-			VideoPathTbk = tb;
+			VideoPathTbk = sender as TextBlock;
 		}
 
 		private void PhotoFolderPathTb_Loaded(object sender, RoutedEventArgs e)
 		{
-			TextBlock tb = sender as TextBlock;
-			PhotoPathTbk = tb;
+			PhotoPathTbk = sender as TextBlock;
 		}
 
 		private void FolderPathTb_Loaded(object sender, RoutedEventArgs e)
 		{
-			TextBlock tb = sender as TextBlock;
-			MusicPathTbk = tb;
+			MusicPathTbk = sender as TextBlock;
 		}
 
 		private void SyncFileFolderPathTb_Loaded(object sender, RoutedEventArgs e)
 		{
-			TextBlock tb = sender as TextBlock;
-			SyncFilePathTbk = tb;
+			SyncFilePathTbk = sender as TextBlock;
 		}
 
 		/// <summary>
