@@ -33,20 +33,20 @@ namespace SyncView
     private DateTime _lastRender;
 
     /// <summary>
-    /// The press, move and release handlers are hooked here only when bselfDone is true. Otherwise
-    /// the caller must route them. Leave and wheel are hooked whenever a ScrollViewer exists.
+    /// The press, move and release handlers are hooked here only when attachDragHandlers is true.
+    /// Otherwise the caller must route them. Leave and wheel are hooked whenever a ScrollViewer exists.
     /// </summary>
-    public SliderListBox(FrameworkElement listbox, bool bselfDone)
+    public SliderListBox(FrameworkElement listbox, bool attachDragHandlers)
     {
       _currentListBox = listbox;
 
       this.animationTimer = new DispatcherTimer();
-      this.animationTimer.Tick += new EventHandler(this.dispatcherTimer_Tick);
+      this.animationTimer.Tick += new EventHandler(this.animationTimer_Tick);
       // Both timers tick every 100 ms, and the decay factors below apply per tick.
       this.animationTimer.Interval = TimeSpan.Parse("0:0:0.1"); // 0.1초 간격으로 Timer를 실행시킵니다.
 
       this.wallTimer = new DispatcherTimer();
-      this.wallTimer.Tick += new EventHandler(this.dispatcherTimer_Wall);
+      this.wallTimer.Tick += new EventHandler(this.wallTimer_Tick);
       this.wallTimer.Interval = TimeSpan.Parse("0:0:0.1"); // 0.1초 간격으로 Timer를 실행시킵니다.
 
       this._currentScroller = FindVisualChild<ScrollViewer>(listbox);
@@ -55,7 +55,7 @@ namespace SyncView
         this._currentScroller.MouseLeave += OnMouseLeave;
         this._currentScroller.PreviewMouseWheel += OnPreviewMouseWheel;
       }
-      if (bselfDone && _currentScroller != null)
+      if (attachDragHandlers && _currentScroller != null)
       {
         this._currentScroller.PreviewMouseLeftButtonDown += ScrollViewerOnPreviewMouseLeftButtonDown;
         this._currentScroller.PreviewMouseMove += ScrollViewerOnPreviewMouseMove;
@@ -180,7 +180,7 @@ namespace SyncView
     /// Momentum keeps 70% of the velocity each tick. Example: 100 falls below 1 after 13 ticks, and
     /// that last tick still scrolls.
     /// </summary>
-    void dispatcherTimer_Tick(object sender, EventArgs e)
+    void animationTimer_Tick(object sender, EventArgs e)
     {
       this._distance = this._distance * 0.7;
       if (System.Math.Abs(this._distance) < 1)
@@ -188,11 +188,11 @@ namespace SyncView
         this.animationTimer.Stop();
       }
 
-      var _currentY = this._currentScroller.VerticalOffset - this._distance;
+      var currentY = this._currentScroller.VerticalOffset - this._distance;
       // The scroll is skipped on a tick where the bounce has taken over.
       if (!this.EnableWallAnimation())
       {
-        this._currentScroller.ScrollToVerticalOffset(_currentY);
+        this._currentScroller.ScrollToVerticalOffset(currentY);
       }
     }
 
@@ -200,7 +200,7 @@ namespace SyncView
     /// Alternates between a point _distance inside the edge and the edge itself, halving _distance
     /// every tick. Starting at 100, the timer stops on the eighth tick.
     /// </summary>
-    private void  dispatcherTimer_Wall(object sender, EventArgs e)
+    private void  wallTimer_Tick(object sender, EventArgs e)
       {
       if (_topWall == false)
       {
@@ -310,15 +310,15 @@ namespace SyncView
 
       if (delta > 0)
       {
-        double sc = _currentScroller.VerticalOffset;
-        sc -= (delta) * 1;
-        _currentScroller.ScrollToVerticalOffset(sc);
+        double offset = _currentScroller.VerticalOffset;
+        offset -= (delta) * 1;
+        _currentScroller.ScrollToVerticalOffset(offset);
       }
       else
       {
-              double sc = _currentScroller.VerticalOffset;
-              sc += (Math.Abs(delta)) * 1;
-              _currentScroller.ScrollToVerticalOffset(sc);
+              double offset = _currentScroller.VerticalOffset;
+              offset += (Math.Abs(delta)) * 1;
+              _currentScroller.ScrollToVerticalOffset(offset);
       }
     }
 
