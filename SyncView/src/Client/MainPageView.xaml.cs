@@ -617,7 +617,7 @@ namespace SyncView.Client
             if (mainVM != null)
             {
                 mainVM.OnDiscoveryServerTimeout += new MainPageViewModel.dlg_DiscoveryServerTimeOut(viewmodel_OnDiscoveryServerTimeout);
-                mainVM.OnRemoveBindServer += new MainPageViewModel.dlg_RemoveBindServer(viewmodel_OnRemoveBindServerEvnt);
+                mainVM.OnRemoveBindServer += new MainPageViewModel.dlg_RemoveBindServer(viewmodel_OnRemoveBindServer);
                 mainVM.DiscoveryServerCMD.Execute(null);
             }
         }
@@ -629,7 +629,7 @@ namespace SyncView.Client
                 // Removing through new delegate instances works because delegate equality compares
                 // target and method.
                 mainVM.OnDiscoveryServerTimeout -= new MainPageViewModel.dlg_DiscoveryServerTimeOut(viewmodel_OnDiscoveryServerTimeout);
-                mainVM.OnRemoveBindServer -= new MainPageViewModel.dlg_RemoveBindServer(viewmodel_OnRemoveBindServerEvnt);
+                mainVM.OnRemoveBindServer -= new MainPageViewModel.dlg_RemoveBindServer(viewmodel_OnRemoveBindServer);
                 mainVM.StopDiscoveryServerCMD.Execute(null);
             }
         }
@@ -669,7 +669,7 @@ namespace SyncView.Client
         {
             StopDiscovery();
         }
-        public void viewmodel_OnRemoveBindServerEvnt()
+        public void viewmodel_OnRemoveBindServer()
         {
             this.Dispatcher.Invoke(new Action(() =>
             {

@@ -41,7 +41,7 @@ namespace SyncView.Tutorial
     {
       VwController.Initialize();
       // Page switches requested by the controller replace the grid content.
-      VwController.OnViewSwitch += ViewProv_OnViewSwitch;
+      VwController.OnViewSwitch += VwController_OnViewSwitch;
 
       UpdateView(VwController.GetInitView());
     }
@@ -78,7 +78,7 @@ namespace SyncView.Tutorial
       }
     }
 
-    void ViewProv_OnViewSwitch(IView view)
+    void VwController_OnViewSwitch(IView view)
     {
       if (view != null)
         this.UpdateView(view);
