@@ -29,8 +29,8 @@ namespace SyncView.Client
     {
         static TutorialWindow TutorialWindow;
         DispatcherTimer TutorialTimer;
-        private InputPasswordDialog ipd;
-        private SyncInitDialog sid;
+        private InputPasswordDialog passwordDialog;
+        private SyncInitDialog syncInitDialog;
         #region 动态界面
         public MainPageView()
         {
@@ -189,7 +189,7 @@ namespace SyncView.Client
             }
             if ((bool)e.OldValue && !(bool)e.NewValue && firstOffLine)
             {
-                if (ipd == null)
+                if (passwordDialog == null)
                 {
                     MessageBoxResult messageBoxResult = CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.Disconnected), DataProvider.GetTranslatedStr(DataProvider.QueryData.Connection), MessageBoxButton.YesNo);
                     if (messageBoxResult == MessageBoxResult.Yes)
@@ -203,7 +203,7 @@ namespace SyncView.Client
                 }
                 else
                 {
-                    ipd.Close();
+                    passwordDialog.Close();
                     MessageBoxResult messageBoxResult = CustomerMessageBoxWindow.Show(Application.Current.MainWindow, DataProvider.GetTranslatedStr(DataProvider.QueryData.Disconnected), DataProvider.GetTranslatedStr(DataProvider.QueryData.PasswordError), MessageBoxButton.OK);
                     if (messageBoxResult == MessageBoxResult.OK)
                     {
@@ -245,10 +245,10 @@ namespace SyncView.Client
             }
             if (!(bool)e.OldValue && (bool)e.NewValue && firstEnabled)
             {
-                if (ipd != null)
-                    ipd.Close();
-                if (sid != null)
-                    sid.Close();
+                if (passwordDialog != null)
+                    passwordDialog.Close();
+                if (syncInitDialog != null)
+                    syncInitDialog.Close();
                 // The error box is shown only after both dialogs are closed and the main window is
                 // restored. OK resets the sync state to None.
                 Application.Current.MainWindow.WindowState = WindowState.Normal;
@@ -281,32 +281,32 @@ namespace SyncView.Client
             }
             if (!(bool)e.OldValue && (bool)e.NewValue && firstPasswordEnable)
             {
-                if (ipd != null)
-                    ipd.Close();
-                if (sid != null)
-                    sid.Hide();
+                if (passwordDialog != null)
+                    passwordDialog.Close();
+                if (syncInitDialog != null)
+                    syncInitDialog.Hide();
                 // Any earlier dialog was closed just above, so only one password dialog exists at
-                // a time. ipd stays non-null until the disable change, and
+                // a time. passwordDialog stays non-null until the disable change, and
                 // TextBlock_IsEnabledChanged uses that to choose its message.
-                ipd = new InputPasswordDialog();
-                ipd.DataContext = this.DataContext;
-                ipd.Owner = Application.Current.MainWindow;
+                passwordDialog = new InputPasswordDialog();
+                passwordDialog.DataContext = this.DataContext;
+                passwordDialog.Owner = Application.Current.MainWindow;
                 UpdateUI_SyncPopupWndStatus(PopupWndState.Password, true);
 
-                if (ipd != null)
+                if (passwordDialog != null)
                 {
-                    ipd.Show();
-                    if (sid != null)
-                        sid.Activate();
+                    passwordDialog.Show();
+                    if (syncInitDialog != null)
+                        syncInitDialog.Activate();
                     Application.Current.MainWindow.WindowState = WindowState.Normal;
                 }
             }
             if ((bool)e.OldValue && !(bool)e.NewValue && firstPasswordEnable)
             {
-                if (ipd != null)
+                if (passwordDialog != null)
                 {
-                    ipd.Close();
-                    ipd = null;
+                    passwordDialog.Close();
+                    passwordDialog = null;
                 }
                 UpdateUI_SyncPopupWndStatus(PopupWndState.Password, false);
             }
@@ -349,18 +349,18 @@ namespace SyncView.Client
             }
             if (!(bool)e.OldValue && (bool)e.NewValue && firstSyncInitEnable)
             {
-                if (sid != null)
-                    sid.Close();
-                sid = new SyncInitDialog();
-                sid.Owner = Application.Current.MainWindow;
-                sid.DataContext = this.DataContext;
+                if (syncInitDialog != null)
+                    syncInitDialog.Close();
+                syncInitDialog = new SyncInitDialog();
+                syncInitDialog.Owner = Application.Current.MainWindow;
+                syncInitDialog.DataContext = this.DataContext;
                 UpdateUI_SyncPopupWndStatus(PopupWndState.SyncInit, true);
                 // While a password dialog is open, the sync-init dialog is created and recorded
                 // but not shown.
-                if (sid != null && ipd == null)
+                if (syncInitDialog != null && passwordDialog == null)
                 {
-                    sid.OnCancel += new SyncInitDialog.dlg_OnCancel(sid_OnCancel);
-                    sid.Show();
+                    syncInitDialog.OnCancel += new SyncInitDialog.dlg_OnCancel(syncInitDialog_OnCancel);
+                    syncInitDialog.Show();
                     // If the main window was minimized, it is restored and minimized again right
                     // after the dialog is shown, so it ends up minimized as before.
                     if (Application.Current.MainWindow.WindowState == WindowState.Minimized)
@@ -372,10 +372,10 @@ namespace SyncView.Client
             }
             if ((bool)e.OldValue && !(bool)e.NewValue && firstSyncInitEnable)
             {
-                if (sid != null)
+                if (syncInitDialog != null)
                 {
-                    sid.Close();
-                    sid = null;
+                    syncInitDialog.Close();
+                    syncInitDialog = null;
                 }
 
                 UpdateUI_SyncPopupWndStatus(PopupWndState.SyncInit, false);
@@ -394,32 +394,32 @@ namespace SyncView.Client
             // matching disable change.
             if (!(bool)e.OldValue && (bool)e.NewValue && firstConflictEnable)
             {
-                ctd = new ConflictTableDialog();
-                ctd.DataContext = this.DataContext;
-                ctd.Owner = Application.Current.MainWindow;
+                conflictDialog = new ConflictTableDialog();
+                conflictDialog.DataContext = this.DataContext;
+                conflictDialog.Owner = Application.Current.MainWindow;
 
                 UpdateUI_SyncPopupWndStatus(PopupWndState.ConflictTable, true);
 
-                if (ctd != null)
+                if (conflictDialog != null)
                 {
-                    ctd.Show();
+                    conflictDialog.Show();
                     Application.Current.MainWindow.WindowState = WindowState.Normal;
                 }
             }
             if ((bool)e.OldValue && !(bool)e.NewValue && firstConflictEnable)
             {
-                if (ctd != null)
+                if (conflictDialog != null)
                 {
-                    ctd.Close();
-                    ctd = null;
+                    conflictDialog.Close();
+                    conflictDialog = null;
                 }
 
                 UpdateUI_SyncPopupWndStatus(PopupWndState.ConflictTable, false);
             }
         }
-        private ConflictTableDialog ctd;
+        private ConflictTableDialog conflictDialog;
         private bool firstShowProgressDialog;
-        private ProgressDialog pd;
+        private ProgressDialog progressDialog;
         private void ShowProgressDialog_IsEnabledChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
             Console.WriteLine("showProgressDialog Old Value " + e.OldValue + " new Value " + e.NewValue + " Value " + e.Property);
@@ -431,14 +431,14 @@ namespace SyncView.Client
             // Any earlier progress dialog is closed first, so only one is shown at a time.
             if (!(bool)e.OldValue && (bool)e.NewValue && firstShowProgressDialog)
             {
-                if (pd != null)
-                    pd.Close();
-                pd = new ProgressDialog();
-                pd.Owner = Application.Current.MainWindow;
-                pd.DataContext = this.DataContext;
+                if (progressDialog != null)
+                    progressDialog.Close();
+                progressDialog = new ProgressDialog();
+                progressDialog.Owner = Application.Current.MainWindow;
+                progressDialog.DataContext = this.DataContext;
 
                 UpdateUI_SyncPopupWndStatus(PopupWndState.Progress, true);
-                pd.Show();
+                progressDialog.Show();
                 if (Application.Current.MainWindow.WindowState == WindowState.Minimized)
                 {
                     Application.Current.MainWindow.WindowState = WindowState.Normal;
@@ -447,8 +447,8 @@ namespace SyncView.Client
             }
             if ((bool)e.OldValue && !(bool)e.NewValue && firstShowProgressDialog)
             {
-                if (pd != null)
-                    pd.Close();
+                if (progressDialog != null)
+                    progressDialog.Close();
 
                 UpdateUI_SyncPopupWndStatus(PopupWndState.Progress, false);
             }
@@ -821,7 +821,7 @@ namespace SyncView.Client
         /// Cancelling the init dialog drops the deferred sync: the flag is cleared and the monitor
         /// stops before it can execute SyncCMDBtn.
         /// </summary>
-        void sid_OnCancel()
+        void syncInitDialog_OnCancel()
         {
             if (MainViewModel != null)
             {

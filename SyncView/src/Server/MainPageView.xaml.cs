@@ -18,8 +18,8 @@ namespace SyncView.Server
     /// </summary>
     public partial class MainPageView : UserControl
     {
-        private InputPasswordDialog ipd;
-        private SyncInitDialog sid;
+        private InputPasswordDialog passwordDialog;
+        private SyncInitDialog syncInitDialog;
         private static TutorialWindow TutorialWindow;
         private System.Windows.Threading.DispatcherTimer TutorialTimer;
         public MainPageView()
@@ -110,14 +110,14 @@ namespace SyncView.Server
             // sit behind them. The fields keep their references.
             if (((bool)e.OldValue) == false && ((bool)e.NewValue) == true && firstEnabled == true)
             {
-                if (this.sid != null)
+                if (this.syncInitDialog != null)
                 {
-                    this.sid.Close();
+                    this.syncInitDialog.Close();
                 }
 
-                if (this.pd != null)
+                if (this.progressDialog != null)
                 {
-                    this.pd.Close();
+                    this.progressDialog.Close();
                 }
 
                 System.Windows.Application.Current.MainWindow.WindowState = WindowState.Normal;
@@ -150,32 +150,32 @@ namespace SyncView.Server
                 return;
             }
 
-            // Any existing dialog is closed first, so at most one password dialog is held in ipd.
-            // The new one shares this view's DataContext.
+            // Any existing dialog is closed first, so at most one password dialog is held in
+            // passwordDialog. The new one shares this view's DataContext.
             if (((bool)e.OldValue) == false && ((bool)e.NewValue) == true && firstPasswordEnable == true)
             {
-                if (this.ipd != null)
+                if (this.passwordDialog != null)
                 {
-                    this.ipd.Close();
+                    this.passwordDialog.Close();
                 }
 
-                this.ipd = new InputPasswordDialog();
-                this.ipd.DataContext = this.DataContext;
-                this.ipd.Owner = System.Windows.Application.Current.MainWindow;
-                if (this.ipd != null)
+                this.passwordDialog = new InputPasswordDialog();
+                this.passwordDialog.DataContext = this.DataContext;
+                this.passwordDialog.Owner = System.Windows.Application.Current.MainWindow;
+                if (this.passwordDialog != null)
                 {
-                    this.ipd.Show();
+                    this.passwordDialog.Show();
                 }
             }
 
-            // Closing also clears ipd, so the next enable starts from a fresh dialog.
+            // Closing also clears passwordDialog, so the next enable starts from a fresh dialog.
             if (((bool)e.OldValue) == true && ((bool)e.NewValue) == false && firstPasswordEnable == true)
             {
                 //關閉對話方塊
-                if (this.ipd != null)
+                if (this.passwordDialog != null)
                 {
-                    this.ipd.Close();
-                    this.ipd = null;
+                    this.passwordDialog.Close();
+                    this.passwordDialog = null;
                 }
             }
         }
@@ -209,20 +209,20 @@ namespace SyncView.Server
 
             if (((bool)e.OldValue) == false && ((bool)e.NewValue) == true && firstSyncInitEnable == true)
             {
-                if (this.sid != null)
+                if (this.syncInitDialog != null)
                 {
-                    this.sid.Close();
+                    this.syncInitDialog.Close();
                 }
 
-                this.sid = new SyncInitDialog();
-                this.sid.Owner = System.Windows.Application.Current.MainWindow;
-                this.sid.DataContext = this.DataContext;
-                if (this.sid != null)
+                this.syncInitDialog = new SyncInitDialog();
+                this.syncInitDialog.Owner = System.Windows.Application.Current.MainWindow;
+                this.syncInitDialog.DataContext = this.DataContext;
+                if (this.syncInitDialog != null)
                 {
                     // Cancelling the first-sync dialog stops the view model's update monitor
-                    // through sid_OnCancel.
-                    this.sid.OnCancel += sid_OnCancel;
-                    this.sid.Show();
+                    // through syncInitDialog_OnCancel.
+                    this.syncInitDialog.OnCancel += syncInitDialog_OnCancel;
+                    this.syncInitDialog.Show();
 
                     // The order is Show, then Normal, then Minimized. The new owned dialog is
                     // shown before the owner's minimized state is applied again.
@@ -237,15 +237,15 @@ namespace SyncView.Server
             if (((bool)e.OldValue) == true && ((bool)e.NewValue) == false && firstSyncInitEnable == true)
             {
                 //關閉對話方塊
-                if (this.sid != null)
+                if (this.syncInitDialog != null)
                 {
-                    this.sid.Close();
-                    this.sid = null;
+                    this.syncInitDialog.Close();
+                    this.syncInitDialog = null;
                 }
             }
         }
 
-        private void sid_OnCancel()
+        private void syncInitDialog_OnCancel()
         {
             try
             {
@@ -272,24 +272,24 @@ namespace SyncView.Server
 
             if (((bool)e.OldValue) == false && ((bool)e.NewValue) == true && firstConflictEnable == true)
             {
-                // Unlike the other dialogs, an earlier ctd is not closed here. It is only replaced
-                // in the field.
-                this.ctd = new ConflictTableDialog();
-                this.ctd.DataContext = this.DataContext;
-                this.ctd.Owner = System.Windows.Application.Current.MainWindow;
-                if (this.ctd != null)
+                // Unlike the other dialogs, an earlier conflictDialog is not closed here. It is only
+                // replaced in the field.
+                this.conflictDialog = new ConflictTableDialog();
+                this.conflictDialog.DataContext = this.DataContext;
+                this.conflictDialog.Owner = System.Windows.Application.Current.MainWindow;
+                if (this.conflictDialog != null)
                 {
-                    this.ctd.Show();
+                    this.conflictDialog.Show();
                 }
             }
 
             if (((bool)e.OldValue) == true && ((bool)e.NewValue) == false && firstConflictEnable == true)
             {
                 //關閉對話方塊
-                if (this.ctd != null)
+                if (this.conflictDialog != null)
                 {
-                    this.ctd.Close();
-                    this.ctd = null;
+                    this.conflictDialog.Close();
+                    this.conflictDialog = null;
                 }
             }
         }
@@ -307,17 +307,17 @@ namespace SyncView.Server
             // The progress dialog follows the same one-instance rule as the first-sync dialog.
             if (((bool)e.OldValue) == false && ((bool)e.NewValue) == true && firstShowProgressDialog == true)
             {
-                if (this.pd != null)
+                if (this.progressDialog != null)
                 {
-                    this.pd.Close();
+                    this.progressDialog.Close();
                 }
 
-                this.pd = new ProgressDialog();
-                this.pd.Owner = System.Windows.Application.Current.MainWindow;
-                this.pd.DataContext = this.DataContext;
-                if (this.pd != null)
+                this.progressDialog = new ProgressDialog();
+                this.progressDialog.Owner = System.Windows.Application.Current.MainWindow;
+                this.progressDialog.DataContext = this.DataContext;
+                if (this.progressDialog != null)
                 {
-                    this.pd.Show();
+                    this.progressDialog.Show();
 
                     if (Application.Current.MainWindow.WindowState == WindowState.Minimized)
                     {
@@ -330,16 +330,16 @@ namespace SyncView.Server
             if (((bool)e.OldValue) == true && ((bool)e.NewValue) == false && firstShowProgressDialog == true)
             {
                 //關閉對話方塊
-                if (this.pd != null)
+                if (this.progressDialog != null)
                 {
-                    this.pd.Close();
-                    this.pd = null;
+                    this.progressDialog.Close();
+                    this.progressDialog = null;
                 }
             }
         }
 
-        private ConflictTableDialog ctd;
-        private ProgressDialog pd;
+        private ConflictTableDialog conflictDialog;
+        private ProgressDialog progressDialog;
 
         private void Close_Executed(object sender, ExecutedRoutedEventArgs e)
         {
