@@ -18,25 +18,25 @@ public partial class SyncInitDialog : System.Windows.Window {
 		add
 		{
 			dlg_OnCancel previous = this.dlg_OnCancelEvent;
-			dlg_OnCancel dlgVariable= this.dlg_OnCancelEvent;
+			dlg_OnCancel current= this.dlg_OnCancelEvent;
 			do{
-				previous= dlgVariable;
-				dlg_OnCancel value2 = ((dlg_OnCancel)(System.Delegate.Combine(previous, value)));
-				dlgVariable = System.Threading.Interlocked.CompareExchange<dlg_OnCancel>(
-					ref this.dlg_OnCancelEvent, value2, previous);
-			}while(dlgVariable != previous);
+				previous= current;
+				dlg_OnCancel updated = ((dlg_OnCancel)(System.Delegate.Combine(previous, value)));
+				current = System.Threading.Interlocked.CompareExchange<dlg_OnCancel>(
+					ref this.dlg_OnCancelEvent, updated, previous);
+			}while(current != previous);
 		}
 		remove{
 			dlg_OnCancel previous = this.dlg_OnCancelEvent;
-			dlg_OnCancel dlgVariable = this.dlg_OnCancelEvent;
+			dlg_OnCancel current = this.dlg_OnCancelEvent;
 			do
 			{
-				previous = dlgVariable;
-				dlg_OnCancel value2 = ((dlg_OnCancel)(System.Delegate.Remove(previous, value)));
-				dlgVariable = System.Threading.Interlocked.CompareExchange<dlg_OnCancel>(
+				previous = current;
+				dlg_OnCancel updated = ((dlg_OnCancel)(System.Delegate.Remove(previous, value)));
+				current = System.Threading.Interlocked.CompareExchange<dlg_OnCancel>(
 					ref this.dlg_OnCancelEvent,
-					value2, previous);
-			}while(dlgVariable != previous);
+					updated, previous);
+			}while(current != previous);
 		}
 	}
 	
