@@ -13,7 +13,7 @@ namespace SyncMetaData.Metadata
         public MetaDataBase mdBase = new MetaDataBase();
         public Dictionary<Int32, DateTime> otherKnowledge { get { return mdBase.otherKnowledge; } set { mdBase.otherKnowledge = value; } }//其他设备的知识，用来确定最后同步时间
         public Int32 _deviceShortID { get; set; }
-        private Dictionary<Int32, DateTime> Knowleage { get; set; } //当前item的知识
+        private Dictionary<Int32, DateTime> localKnowledge { get; set; } //当前item的知识
         public DateTime m_lastSyncTime;
         public System.DateTime maxTick { get { return mdBase.maxTick; } set { mdBase.maxTick = value; } }
         public DateTime m_lastSyncTimeMax;
@@ -38,8 +38,8 @@ namespace SyncMetaData.Metadata
             {
                 // Collects each distinct replica id found in the item metadata. Each id is then
                 // mapped to the highest tick among the items it last changed.
-                var tempReplicaLst = from n in mdBase._MetaDataStore.Values select n.replicaId;
-                foreach (var replicaId in tempReplicaLst)
+                var replicaIds = from n in mdBase._MetaDataStore.Values select n.replicaId;
+                foreach (var replicaId in replicaIds)
                 {
                     if (!deviceIDs.Contains(replicaId))
                     {
@@ -59,8 +59,8 @@ namespace SyncMetaData.Metadata
                 // Peer ticks recorded by the Update methods are merged in entry by entry, keeping
                 // the later tick. Example: items give {1: 500} and otherKnowledge holds {1: 700,
                 // 3: 200}, so the result is {1: 700, 3: 200}.
-                var tempOhterID = otherKnowledge.Keys.ToList();
-                foreach (var otherId in tempOhterID)
+                var otherIds = otherKnowledge.Keys.ToList();
+                foreach (var otherId in otherIds)
                 {
                     if (values != null)
                     {
@@ -90,14 +90,14 @@ namespace SyncMetaData.Metadata
         public ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage)
         {
             //return update table depand on otherKnowledge
-            Knowleage = GetKnowledge();
+            localKnowledge = GetKnowledge();
             ObservableCollection<MergeDataEntry> mergeTable = new ObservableCollection<MergeDataEntry>();
-            foreach (var replicaID in Knowleage.Keys)
+            foreach (var replicaID in localKnowledge.Keys)
             {
                 List<ulong> idLst = new List<ulong>();
                 if (otherKnowleage.Keys.Contains(replicaID))
                 {
-                    if (otherKnowleage[replicaID] < Knowleage[replicaID])
+                    if (otherKnowleage[replicaID] < localKnowledge[replicaID])
                     {
                         idLst = (from item in mdBase._MetaDataStore
                                  where item.Value.replicaId == replicaID &&
@@ -132,16 +132,16 @@ namespace SyncMetaData.Metadata
         public ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage, ref Knowledge newKnowleage)
         {
             //return update table depand on otherKnowledge
-            Knowleage = GetKnowledge();
+            localKnowledge = GetKnowledge();
             ObservableCollection<MergeDataEntry> mergeTable = new ObservableCollection<MergeDataEntry>();
-            foreach (var replicaID in Knowleage.Keys)
+            foreach (var replicaID in localKnowledge.Keys)
             {
 
                 if (otherKnowleage.Keys.Contains(replicaID))
                 {
-                    if (otherKnowleage[replicaID] < Knowleage[replicaID])
+                    if (otherKnowleage[replicaID] < localKnowledge[replicaID])
                     {
-                        newKnowleage.Add(replicaID, Knowleage[replicaID]);
+                        newKnowleage.Add(replicaID, localKnowledge[replicaID]);
 
                         // Only this replica's items past the peer's tick for it, so each item is
                         // added once, under the replica that last changed it.
@@ -162,7 +162,7 @@ namespace SyncMetaData.Metadata
                 }
                 else
                 {
-                    newKnowleage.Add(replicaID, Knowleage[replicaID]);
+                    newKnowleage.Add(replicaID, localKnowledge[replicaID]);
                     var metalist = from t in mdBase._MetaDataStore.Values where t.replicaId == replicaID select t;
                     foreach (var m in metalist)
                     {
@@ -183,56 +183,56 @@ namespace SyncMetaData.Metadata
         {
             while (updateTables.Count > 1)
             {
-                ObservableCollection<MergeDataEntry> sipTable = GetMergeTable(updateTables[0], updateTables[1], ref DiffTable);
+                ObservableCollection<MergeDataEntry> mergedTable = GetMergeTable(updateTables[0], updateTables[1], ref DiffTable);
                 updateTables.Remove(updateTables[0]);
                 updateTables.Remove(updateTables[0]);
-                updateTables.Add(sipTable);
+                updateTables.Add(mergedTable);
             }
             return updateTables[0];
         }
         /// <summary>
         /// Items found in both tables by guid, or by path ignoring case, are moved into DiffTable
         /// as conflicts instead of the union. DiffTable is replaced with the result of
-        /// AddinConfilctTable, which is why it is passed by ref.
+        /// AddToConflictTable, which is why it is passed by ref.
         /// </summary>
         public static ObservableCollection<MergeDataEntry> GetMergeTable(ObservableCollection<MergeDataEntry> localUpdateTable, ObservableCollection<MergeDataEntry> remoteUpdateTable, ref ObservableCollection<ObservableCollection<MergeDataEntry>> DiffTable)
         {
             ObservableCollection<MergeDataEntry> unionTable = new ObservableCollection<MergeDataEntry>();
-            foreach (var localDate in localUpdateTable)
+            foreach (var localItem in localUpdateTable)
             {
-                unionTable.Add(localDate);
+                unionTable.Add(localItem);
             }
 
             // These LINQ queries are lazy. They read localUpdateTable again on each use, so they
             // see the removals made further down.
-            var localtemppath = from p in localUpdateTable select p.itemPath.ToLowerInvariant();
-            var localguids = from n in localUpdateTable select n.guid;
+            var localPaths = from p in localUpdateTable select p.itemPath.ToLowerInvariant();
+            var localGuids = from n in localUpdateTable select n.guid;
             if (DiffTable.Count != 0)
             {
-                // The conflict groups are copied first because AddinConfilctTable changes
+                // The conflict groups are copied first because AddToConflictTable changes
                 // DiffTable during the loop. Enumerating DiffTable directly would throw.
                 ObservableCollection<ObservableCollection<MergeDataEntry>> tempDiffTable = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
                 {
 
-                    foreach (var tempForrelex in DiffTable)
+                    foreach (var conflictGroup in DiffTable)
                     {
-                        tempDiffTable.Add(tempForrelex);
+                        tempDiffTable.Add(conflictGroup);
                     }
                 }
-                foreach (var tempForrelex in tempDiffTable)
+                foreach (var conflictGroup in tempDiffTable)
                 {
-                    foreach (var mergeData in tempForrelex)
+                    foreach (var mergeData in conflictGroup)
                     {
 
                         // A local item that matches an existing conflict group is taken out of the
                         // local table and joined to that group. The loop then moves to the next
                         // group.
-                        if (localguids.Contains(mergeData.guid) || localtemppath.Contains(mergeData.itemPath.ToLowerInvariant()))
+                        if (localGuids.Contains(mergeData.guid) || localPaths.Contains(mergeData.itemPath.ToLowerInvariant()))
                         {
                             MergeDataEntry temp = (from item in localUpdateTable where (item.guid == mergeData.guid || String.Equals(item.itemPath, mergeData.itemPath, StringComparison.InvariantCultureIgnoreCase)) select item).ElementAt(0);
                             localUpdateTable.Remove(temp);
 
-                            DiffTable = AddinConfilctTable(temp, DiffTable);
+                            DiffTable = AddToConflictTable(temp, DiffTable);
                             break;
                         }
                     }
@@ -252,13 +252,13 @@ namespace SyncMetaData.Metadata
                     {
                         // When both sides hold the same guid, both versions go into one conflict
                         // group and the local one leaves the union.
-                        if (localguids.Contains(g))
+                        if (localGuids.Contains(g))
                         {
                             MergeDataEntry tempL = (from lv in localUpdateTable where lv.guid == g select lv).ElementAt(0);
                             unionTable.Remove(tempL);
                             MergeDataEntry tempR = (from rv in remoteUpdateTable where rv.guid == g select rv).ElementAt(0);
-                            DiffTable = AddinConfilctTable(tempL, DiffTable);
-                            DiffTable = AddinConfilctTable(tempR, DiffTable);
+                            DiffTable = AddToConflictTable(tempL, DiffTable);
+                            DiffTable = AddToConflictTable(tempR, DiffTable);
                         }
                         else
                         {
@@ -266,13 +266,13 @@ namespace SyncMetaData.Metadata
                             string tempPath = (from n in remoteUpdateTable where n.guid == g select n.itemPath).ElementAt(0);
                             // Different guids but the same path, ignoring case, are also treated
                             // as a conflict, because both would write the same file.
-                            if (localtemppath.Contains(tempPath.ToLowerInvariant()))
+                            if (localPaths.Contains(tempPath.ToLowerInvariant()))
                             {
                                 MergeDataEntry tempL = (from lv in localUpdateTable where string.Equals(lv.itemPath, tempPath, StringComparison.InvariantCultureIgnoreCase) select lv).ElementAt(0);
                                 unionTable.Remove(tempL);
                                 MergeDataEntry tempR = (from rv in remoteUpdateTable where string.Equals(rv.itemPath, tempPath, StringComparison.InvariantCultureIgnoreCase) select rv).ElementAt(0);
-                                DiffTable = AddinConfilctTable(tempL, DiffTable);
-                                DiffTable = AddinConfilctTable(tempR, DiffTable); ;
+                                DiffTable = AddToConflictTable(tempL, DiffTable);
+                                DiffTable = AddToConflictTable(tempR, DiffTable); ;
                             }
                             else
                             {
@@ -301,15 +301,15 @@ namespace SyncMetaData.Metadata
                     }
                 }
 
-                foreach (ObservableCollection<MergeDataEntry> diffTableForSingle in DiffTable)
+                foreach (ObservableCollection<MergeDataEntry> conflictGroup in DiffTable)
                 {
-                    var guids = from g in diffTableForSingle select g.guid;
-                    var paths = from p in diffTableForSingle select p.itemPath.ToLowerInvariant();
-                    foreach (var mergeTable in tempUnionTable)
+                    var guids = from g in conflictGroup select g.guid;
+                    var paths = from p in conflictGroup select p.itemPath.ToLowerInvariant();
+                    foreach (var entry in tempUnionTable)
                     {
-                        if (guids.Contains(mergeTable.guid) || paths.Contains(mergeTable.itemPath.ToLowerInvariant()))
+                        if (guids.Contains(entry.guid) || paths.Contains(entry.itemPath.ToLowerInvariant()))
                         {
-                            unionTable.Remove(mergeTable);
+                            unionTable.Remove(entry);
 
                         }
                     }
@@ -326,10 +326,10 @@ namespace SyncMetaData.Metadata
         {
             while (updateCollection.Count > 1)
             {
-                ObservableCollection<MergeDataEntry> sipTable = GetLocalUpdateTable(updateCollection[0], updateCollection[1]);
+                ObservableCollection<MergeDataEntry> mergedTable = GetLocalUpdateTable(updateCollection[0], updateCollection[1]);
                 updateCollection.Remove(updateCollection[0]);
                 updateCollection.Remove(updateCollection[0]);
-                updateCollection.Add(sipTable);
+                updateCollection.Add(mergedTable);
             }
             return updateCollection[0];
         }
@@ -365,55 +365,55 @@ namespace SyncMetaData.Metadata
         /// case. If no group holds one, a new single-entry group is created. The group is rebuilt
         /// and placed at the end, and the same collection instance is returned.
         /// </summary>
-        private static ObservableCollection<ObservableCollection<MergeDataEntry>> AddinConfilctTable(MergeDataEntry mergeData, ObservableCollection<ObservableCollection<MergeDataEntry>> oldConfTable)
+        private static ObservableCollection<ObservableCollection<MergeDataEntry>> AddToConflictTable(MergeDataEntry mergeData, ObservableCollection<ObservableCollection<MergeDataEntry>> oldConfTable)
         {
 
             ObservableCollection<ObservableCollection<MergeDataEntry>> newTable = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
             if (oldConfTable.Count != 0)
             {
-                foreach (var oldConfTable_row in oldConfTable)
+                foreach (var conflictGroup in oldConfTable)
                 {
-                    newTable.Add(oldConfTable_row);
+                    newTable.Add(conflictGroup);
                 }
 
 
                 // newTable is a copy, so oldConfTable can be changed here. The method returns at
                 // once after the first change, so the loop never goes on over altered data.
-                foreach (var forSingleConfTable in newTable)
+                foreach (var conflictGroup in newTable)
                 {
-                    foreach (var oldConfRowTaple in forSingleConfTable)
+                    foreach (var entry in conflictGroup)
                     {
-                        if (oldConfRowTaple.guid == mergeData.guid || String.Equals(oldConfRowTaple.itemPath, mergeData.itemPath, StringComparison.InvariantCultureIgnoreCase))
+                        if (entry.guid == mergeData.guid || String.Equals(entry.itemPath, mergeData.itemPath, StringComparison.InvariantCultureIgnoreCase))
                         {
-                            var tempOldList = (from n in oldConfTable where n.Contains(oldConfRowTaple) select n).ElementAt(0);
-                            oldConfTable.Remove(tempOldList);
+                            var oldGroup = (from n in oldConfTable where n.Contains(entry) select n).ElementAt(0);
+                            oldConfTable.Remove(oldGroup);
 
-                            ObservableCollection<MergeDataEntry> tempInTableRow = new ObservableCollection<MergeDataEntry>();
+                            ObservableCollection<MergeDataEntry> extendedGroup = new ObservableCollection<MergeDataEntry>();
 
                             {
-                                foreach (var t in forSingleConfTable)
+                                foreach (var t in conflictGroup)
                                 {
-                                    tempInTableRow.Add(t);
+                                    extendedGroup.Add(t);
                                 }
                             }
 
-                            tempInTableRow.Add(mergeData);
-                            oldConfTable.Add(tempInTableRow);
+                            extendedGroup.Add(mergeData);
+                            oldConfTable.Add(extendedGroup);
                             return oldConfTable;
                         }
                     }
                 }
-                ObservableCollection<MergeDataEntry> tempForSingConTableRow = new ObservableCollection<MergeDataEntry>();
-                tempForSingConTableRow.Add(mergeData);
-                oldConfTable.Add(tempForSingConTableRow);
+                ObservableCollection<MergeDataEntry> newGroup = new ObservableCollection<MergeDataEntry>();
+                newGroup.Add(mergeData);
+                oldConfTable.Add(newGroup);
                 return oldConfTable;
 
             }
             else
             {
-                ObservableCollection<MergeDataEntry> tempForSingConTableRow = new ObservableCollection<MergeDataEntry>();
-                tempForSingConTableRow.Add(mergeData);
-                oldConfTable.Add(tempForSingConTableRow);
+                ObservableCollection<MergeDataEntry> newGroup = new ObservableCollection<MergeDataEntry>();
+                newGroup.Add(mergeData);
+                oldConfTable.Add(newGroup);
 
                 return oldConfTable;
             }
@@ -441,19 +441,19 @@ namespace SyncMetaData.Metadata
 
         public PhysicDataEntry PhysicalDiffList(PhysicDataEntry item)
         {
-            var count = from n in mdBase._PhysicDataStore.Values where string.Equals(n._itemPath, item._itemPath, StringComparison.InvariantCultureIgnoreCase) select n;
+            var matches = from n in mdBase._PhysicDataStore.Values where string.Equals(n._itemPath, item._itemPath, StringComparison.InvariantCultureIgnoreCase) select n;
             // Throws when no stored entry has this path, so this should be called only after
             // ContainItem returns true.
-            return (count.ElementAt(0));
+            return (matches.ElementAt(0));
         }
         public MetaItemEntry MetaDiffList(PhysicDataEntry item)
         {
-            var count = from n in mdBase._PhysicDataStore.Values where string.Equals(n._itemPath, item._itemPath, StringComparison.InvariantCultureIgnoreCase) select n;
-            var temp = count.ElementAt(0);
+            var matches = from n in mdBase._PhysicDataStore.Values where string.Equals(n._itemPath, item._itemPath, StringComparison.InvariantCultureIgnoreCase) select n;
+            var temp = matches.ElementAt(0);
             // Finds the index by matching the reference of the physical entry, then returns the
             // metadata at that same index. Both stores use the same keys.
-            var count2 = from k in mdBase._PhysicDataStore where k.Value == temp select k.Key;
-            var key = count2.ElementAt(0);
+            var keys = from k in mdBase._PhysicDataStore where k.Value == temp select k.Key;
+            var key = keys.ElementAt(0);
             return mdBase._MetaDataStore[key];
 
         }
@@ -740,8 +740,8 @@ namespace SyncMetaData.Metadata
             // Both the check and the lookup below ignore case, as the path index does.
             if (tempPaths.Contains(oldRelativePath, StringComparer.InvariantCultureIgnoreCase))
             {
-                var count2 = from n in mdBase._PhysicDataStore where string.Equals(n.Value._itemPath, oldRelativePath, StringComparison.InvariantCultureIgnoreCase) select n.Key;
-                var key = count2.ElementAt(0);
+                var keys = from n in mdBase._PhysicDataStore where string.Equals(n.Value._itemPath, oldRelativePath, StringComparison.InvariantCultureIgnoreCase) select n.Key;
+                var key = keys.ElementAt(0);
                 return Update(value, key);
             }
 
