@@ -146,19 +146,19 @@ namespace SyncMetaData.OutlookData
                 outlookFolder = outlookDefaultFo;
                 // Each appointment is compared with every update entry by EntryID, so the work
                 // grows with appointments times entries.
-                foreach (AppointmentItem CItem in outlookDefaultFo.Items)
+                foreach (AppointmentItem appointment in outlookDefaultFo.Items)
                 {
-                    foreach (MergeDataEntry Mdata in updateInfo)
+                    foreach (MergeDataEntry entry in updateInfo)
                     {
-                        if (Mdata.itemPath == CItem.EntryID)
+                        if (entry.itemPath == appointment.EntryID)
                         {
-                            if (Mdata.FileChangedFlage == WatcherChangeTypes.Deleted)
+                            if (entry.FileChangedFlage == WatcherChangeTypes.Deleted)
                             {
-                                Mdata.detail = "Item deleted!";//将要用于显示在界面的信息字符串
+                                entry.detail = "Item deleted!";//将要用于显示在界面的信息字符串
                             }
                             else
                             {
-                                Mdata.detail = CItem.Subject + Environment.NewLine + CItem.StartInStartTimeZone.ToString() + Environment.NewLine + CItem.EndInEndTimeZone.ToString() + Environment.NewLine;   
+                                entry.detail = appointment.Subject + Environment.NewLine + appointment.StartInStartTimeZone.ToString() + Environment.NewLine + appointment.EndInEndTimeZone.ToString() + Environment.NewLine;   
                             }
                             index++;
                             if (info != null)
@@ -170,8 +170,8 @@ namespace SyncMetaData.OutlookData
                             // The plain file goes to the temporary folder and only the encrypted
                             // copy to the transfer folder. Both are named after the EntryID, which
                             // the importing side uses as itemPath.
-                            CItem.SaveAs(_tempCalendarPath + @"\" + CItem.EntryID + ".vcs", OlSaveAsType.olVCal);
-                            SyncNetWork.SymmetricMethod.EncryptData(_tempCalendarPath + @"\" + CItem.EntryID + ".vcs", _calendarFTPPath + @"\" + CItem.EntryID + ".vcs");
+                            appointment.SaveAs(_tempCalendarPath + @"\" + appointment.EntryID + ".vcs", OlSaveAsType.olVCal);
+                            SyncNetWork.SymmetricMethod.EncryptData(_tempCalendarPath + @"\" + appointment.EntryID + ".vcs", _calendarFTPPath + @"\" + appointment.EntryID + ".vcs");
                         }
                         // Cancellation is checked after every entry comparison, not only after a
                         // file is written.
@@ -239,15 +239,15 @@ namespace SyncMetaData.OutlookData
             if (mergeData.deviceShortID!=data._deviceShortID)
             {
                 //查找是否存在
-                Dictionary<ulong, MetaItemEntry> metaS = data.mdBase._MetaDataStore;
+                Dictionary<ulong, MetaItemEntry> metaStore = data.mdBase._MetaDataStore;
                 // The match is by guid. The stored itemPath is the local EntryID of that
                 // appointment.
-                var metaKeyList = metaS.Where(ID => ID.Value._guid == mergeData.guid).Select(ID => ID.Key);
+                var metaKeyList = metaStore.Where(ID => ID.Value._guid == mergeData.guid).Select(ID => ID.Key);
                 if (metaKeyList.Count() != 0)
                 {
-                    ulong _id = metaKeyList.ElementAt(0);
+                    ulong id = metaKeyList.ElementAt(0);
 
-                    string _itemPath = data.mdBase._PhysicDataStore[_id]._itemPath;
+                    string itemPath = data.mdBase._PhysicDataStore[id]._itemPath;
 
                     // Both paths must resolve inside their folders, so an itemPath holding ".."
                     // cannot read or write elsewhere.
@@ -262,19 +262,19 @@ namespace SyncMetaData.OutlookData
                             outlookFolder = outlookDefaultFo;
                             // A change is applied as reimport plus delete. The reimported item
                             // gets a new EntryID, so the old metadata is removed and a new entry
-                            // is written with Aitem.EntryID. The old item is deleted only after
+                            // is written with importedItem.EntryID. The old item is deleted only after
                             // the import, so a failed import keeps it.
-                            AppointmentItem CItem = (AppointmentItem)outlookDefaultFo.Application.Session.GetItemFromID(_itemPath, outlookDefaultFo.StoreID);
+                            AppointmentItem localItem = (AppointmentItem)outlookDefaultFo.Application.Session.GetItemFromID(itemPath, outlookDefaultFo.StoreID);
                             SyncNetWork.SymmetricMethod.DecryptData(ftpPath, path);
-                            AppointmentItem Aitem = outlookDefaultFo.Application.Session.OpenSharedItem(path) as AppointmentItem;
-                            Aitem.Save();
-                            CItem.Delete();
-                            data.mdBase._MetaDataStore.Remove(_id);
-                            data.mdBase._PhysicDataStore.Remove(_id);
+                            AppointmentItem importedItem = outlookDefaultFo.Application.Session.OpenSharedItem(path) as AppointmentItem;
+                            importedItem.Save();
+                            localItem.Delete();
+                            data.mdBase._MetaDataStore.Remove(id);
+                            data.mdBase._PhysicDataStore.Remove(id);
                             // Keeps the sender's guid and version counters, but pairs them with
                             // the local EntryID and Outlook's modification time.
-                            MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, Aitem.EntryID, mergeData.FileChangedFlage, Aitem.LastModificationTime, mergeData.deviceShortID);
-                            data.OutlookUpdate(_mergeData);
+                            MergeDataEntry localEntry = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, importedItem.EntryID, mergeData.FileChangedFlage, importedItem.LastModificationTime, mergeData.deviceShortID);
+                            data.OutlookUpdate(localEntry);
                             data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
                         }
                         catch (System.Exception ex)
@@ -299,10 +299,10 @@ namespace SyncMetaData.OutlookData
                             //根据类型选择Folder
                             MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
                             outlookFolder = outlookDefaultFo;
-                            AppointmentItem CItem = (AppointmentItem)outlookDefaultFo.Application.Session.GetItemFromID(_itemPath, outlookDefaultFo.StoreID);
-                            CItem.Delete();
-                            MergeDataEntry _mergeData = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, _itemPath, mergeData.FileChangedFlage, DateTime.Now, mergeData.deviceShortID);
-                            data.OutlookUpdate(_mergeData);
+                            AppointmentItem localItem = (AppointmentItem)outlookDefaultFo.Application.Session.GetItemFromID(itemPath, outlookDefaultFo.StoreID);
+                            localItem.Delete();
+                            MergeDataEntry localEntry = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, itemPath, mergeData.FileChangedFlage, DateTime.Now, mergeData.deviceShortID);
+                            data.OutlookUpdate(localEntry);
                             data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
                         }
                         catch (System.Exception ex)
@@ -318,13 +318,13 @@ namespace SyncMetaData.OutlookData
                     {
                         // Any other change kind for a known guid is imported as a new item; the
                         // old local item is left in place.
-                        ImportContacts(ftpPath, path, mergeData);
+                        ImportAppointment(ftpPath, path, mergeData);
                     }
                 }
                 else
                 {
                     // An unknown guid is always imported as a new appointment.
-                    ImportContacts(ftpPath, path, mergeData);
+                    ImportAppointment(ftpPath, path, mergeData);
                 }
             }
             else
@@ -367,7 +367,7 @@ namespace SyncMetaData.OutlookData
         /// Decrypts a transfer file into the temporary folder, opens it in Outlook, saves it to the
         /// calendar and records its new EntryID. Any failure only sets error 98.
         /// </summary>
-        private void ImportContacts(string path,string tempPath,MergeDataEntry oldMergeData)
+        private void ImportAppointment(string path,string tempPath,MergeDataEntry oldMergeData)
         {          
             if (File.Exists(path) && IsInsideFolder(_calendarFTPPath, path) && IsInsideFolder(_tempCalendarPath, tempPath))
             {
@@ -381,10 +381,10 @@ namespace SyncMetaData.OutlookData
                     MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
                     outlookFolder = outlookDefaultFo;
                     SyncNetWork.SymmetricMethod.DecryptData(path, tempPath);
-                    AppointmentItem Aitem = outlookDefaultFo.Application.Session.OpenSharedItem(tempPath) as AppointmentItem;
-                    Aitem.Save();
-                    MergeDataEntry _mergeData = new MergeDataEntry(oldMergeData.guid, oldMergeData.replicaTickes, oldMergeData.replicaId, oldMergeData.createTickes, oldMergeData.createId, Aitem.EntryID, oldMergeData.FileChangedFlage, Aitem.LastModificationTime, oldMergeData.deviceShortID);
-                    data.OutlookUpdate(_mergeData);
+                    AppointmentItem importedItem = outlookDefaultFo.Application.Session.OpenSharedItem(tempPath) as AppointmentItem;
+                    importedItem.Save();
+                    MergeDataEntry localEntry = new MergeDataEntry(oldMergeData.guid, oldMergeData.replicaTickes, oldMergeData.replicaId, oldMergeData.createTickes, oldMergeData.createId, importedItem.EntryID, oldMergeData.FileChangedFlage, importedItem.LastModificationTime, oldMergeData.deviceShortID);
+                    data.OutlookUpdate(localEntry);
                     data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
                 }
                 catch (System.Exception)
@@ -417,8 +417,8 @@ namespace SyncMetaData.OutlookData
         /// </summary>
         private void CheckMetadata()
         {
-                 string istorePath = _direcotryPath + "\\" + storeName + ".MetaData";
-                 if (File.Exists(istorePath))
+                 string storePath = _direcotryPath + "\\" + storeName + ".MetaData";
+                 if (File.Exists(storePath))
                  {
                      ASyncUpdate();
                  }
@@ -440,11 +440,11 @@ namespace SyncMetaData.OutlookData
             //根据类型选择Folder
             MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
             outlookFolder = outlookDefaultFo;
-            foreach (AppointmentItem contact in outlookDefaultFo.Items)
+            foreach (AppointmentItem appointment in outlookDefaultFo.Items)
             {                
-                if (contact != null)
+                if (appointment != null)
                 {
-                    PhysicDataEntry p = new PhysicDataEntry(contact.EntryID, WatcherChangeTypes.Created, contact.LastModificationTime);
+                    PhysicDataEntry p = new PhysicDataEntry(appointment.EntryID, WatcherChangeTypes.Created, appointment.LastModificationTime);
                     data.CreateItem(p);
                 }
             }
@@ -457,8 +457,8 @@ namespace SyncMetaData.OutlookData
         /// </summary>
         private void ASyncUpdate()
         {
-            Dictionary<string, DateTime> mdData = new Dictionary<string, DateTime>();
-            Dictionary<string, DateTime> outlookContacts = new Dictionary<string, DateTime>();
+            Dictionary<string, DateTime> storedItems = new Dictionary<string, DateTime>();
+            Dictionary<string, DateTime> outlookAppointments = new Dictionary<string, DateTime>();
             try
             {
             data.mdBase = MetaDataBase.ReadStoreFromFile(_direcotryPath, storeName);
@@ -479,7 +479,7 @@ namespace SyncMetaData.OutlookData
             foreach (PhysicDataEntry p in data.mdBase._PhysicDataStore.Values)
             {
                 // Add throws if two stored entries share an itemPath.
-                mdData.Add(p._itemPath, p._lastModifyTime);
+                storedItems.Add(p._itemPath, p._lastModifyTime);
             }
             //设置敞口资源
             Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
@@ -487,16 +487,16 @@ namespace SyncMetaData.OutlookData
             //根据类型选择Folder
             MAPIFolder outlookDefaultFo = outlookNs.GetDefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderCalendar);
             outlookFolder = outlookDefaultFo;
-            foreach (AppointmentItem contact in outlookDefaultFo.Items)
+            foreach (AppointmentItem appointment in outlookDefaultFo.Items)
             {
-                outlookContacts.Add(contact.EntryID, contact.LastModificationTime);
+                outlookAppointments.Add(appointment.EntryID, appointment.LastModificationTime);
             }
             // Stored but gone from Outlook is Deleted. Equal times mean unchanged. Different times
-            // mean Changed, with Outlook's time. Matched IDs are removed from outlookContacts, so
+            // mean Changed, with Outlook's time. Matched IDs are removed from outlookAppointments, so
             // what remains afterwards is new.
-            foreach (string ID in mdData.Keys)
+            foreach (string ID in storedItems.Keys)
             {
-                if (!outlookContacts.ContainsKey(ID))
+                if (!outlookAppointments.ContainsKey(ID))
                 {
                     // An existing Deleted mark is left as is, so its original time and owner are kept.
                     if (data.mdBase._PhysicDataStore.Values.First(n => n._itemPath == ID).FileChangedFlage != WatcherChangeTypes.Deleted)
@@ -505,20 +505,20 @@ namespace SyncMetaData.OutlookData
                         data.Update(p);
                     }
                 }
-                else if (outlookContacts[ID] == mdData[ID])
+                else if (outlookAppointments[ID] == storedItems[ID])
                 {
-                    outlookContacts.Remove(ID);
+                    outlookAppointments.Remove(ID);
                 }
                 else
                 {
-                    PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Changed, outlookContacts[ID]);
+                    PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Changed, outlookAppointments[ID]);
                     data.Update(p);
-                    outlookContacts.Remove(ID);
+                    outlookAppointments.Remove(ID);
                 }
             }
             // Appointments never matched to stored entries are recorded as Created.
-            foreach(string ID in outlookContacts.Keys){              
-                    PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Created, outlookContacts[ID]);
+            foreach(string ID in outlookAppointments.Keys){              
+                    PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Created, outlookAppointments[ID]);
                     data.Update(p);
             }
             data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
