@@ -327,12 +327,12 @@ namespace SyncMetaData.OutlookData
             {
                 // A local match is looked up by guid. The stored item path is the local EntryID,
                 // which can differ from the sender's.
-                var Items = data.mdBase._MetaDataStore.Where(ID => ID.Value._guid == mergeData.guid).Select(ID => ID.Key);
+                var keys = data.mdBase._MetaDataStore.Where(entry => entry.Value._guid == mergeData.guid).Select(entry => entry.Key);
 
-                if (Items.Count() != 0)
+                if (keys.Count() != 0)
                 {
-                    ulong ID = Items.ElementAt(0);
-                    string itemPath = data.mdBase._PhysicDataStore[ID]._itemPath;
+                    ulong id = keys.ElementAt(0);
+                    string itemPath = data.mdBase._PhysicDataStore[id]._itemPath;
 
                     if (mergeData.FileChangedFlage == WatcherChangeTypes.Changed)
                     {
@@ -361,8 +361,8 @@ namespace SyncMetaData.OutlookData
 
                                     // Removing the old key from both stores lets OutlookUpdate
                                     // record the guid again under the new EntryID.
-                                    data.mdBase._MetaDataStore.Remove(ID);
-                                    data.mdBase._PhysicDataStore.Remove(ID);
+                                    data.mdBase._MetaDataStore.Remove(id);
+                                    data.mdBase._PhysicDataStore.Remove(id);
 
 
 
@@ -584,8 +584,8 @@ namespace SyncMetaData.OutlookData
                 {
                     // Assumes exactly one physic entry for the path. An existing Deleted mark is
                     // left as is, so its original time is kept.
-                    var ID = data.mdBase._PhysicDataStore.Where(n => n.Value._itemPath == i).Select(n => n.Value.FileChangedFlage).ElementAt(0);
-                    if (ID != WatcherChangeTypes.Deleted)
+                    var storedFlag = data.mdBase._PhysicDataStore.Where(n => n.Value._itemPath == i).Select(n => n.Value.FileChangedFlage).ElementAt(0);
+                    if (storedFlag != WatcherChangeTypes.Deleted)
                     {
                         Metadata.PhysicDataEntry pItem = new Metadata.PhysicDataEntry(i, WatcherChangeTypes.Deleted, DateTime.Now);
                         data.Update(pItem);
