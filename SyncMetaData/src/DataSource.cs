@@ -24,7 +24,7 @@ namespace SyncMetaData
         /// <summary>
         /// 元数据存储路径
         /// </summary>
-        private string _metadatStorepath { get; set; }
+        private string _metadataStorePath { get; set; }
         #endregion 属性
 
         #region 字段
@@ -55,14 +55,14 @@ namespace SyncMetaData
             data.m_lastSyncTimeMax = latSyncTimeMax;
             this.watchType = storeName;
             this._directoryPath = watchPath;
-            this._metadatStorepath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL//DataSync//MetaData", groupName); ;
+            this._metadataStorePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL//DataSync//MetaData", groupName); ;
             //检查是否存元数据存储文件夹
-            if (!Directory.Exists(this._metadatStorepath))
+            if (!Directory.Exists(this._metadataStorePath))
             {
-                Directory.CreateDirectory(_metadatStorepath);
+                Directory.CreateDirectory(_metadataStorePath);
             }
             CheckMetadata();
-            watcher = new Watcher(watchPath, data, _metadatStorepath, storeName);
+            watcher = new Watcher(watchPath, data, _metadataStorePath, storeName);
             this.watcherThread = new Thread(this.watcher.Start);
             this.watcherThread.Start();
 
@@ -84,7 +84,7 @@ namespace SyncMetaData
         /// </summary>
         public void CheckMetadata()
         {
-            string metadataPath = this._metadatStorepath + @"\" + this.watchType.ToString() + ".MetaData";
+            string metadataPath = this._metadataStorePath + @"\" + this.watchType.ToString() + ".MetaData";
             if (File.Exists(metadataPath))
             {
                 this.ASyncUpdate();
@@ -109,14 +109,14 @@ namespace SyncMetaData
             Dictionary<string, DateTime> newStorePath = new Dictionary<string, DateTime>();
             try
             {
-                this.data.mdBase = MetaDataBase.ReadStoreFromFile(_metadatStorepath, this.watchType.ToString());
+                this.data.mdBase = MetaDataBase.ReadStoreFromFile(_metadataStorePath, this.watchType.ToString());
             }
             catch
             {
                 Console.WriteLine("MetaData corrupted ! Here creates new MetaData !");
-                if (Directory.Exists(_metadatStorepath + "\\" + this.watchType.ToString() + ".MetaData"))
+                if (Directory.Exists(_metadataStorePath + "\\" + this.watchType.ToString() + ".MetaData"))
                 {
-                    Directory.Delete(_metadatStorepath + "\\" + this.watchType.ToString() + ".MetaData", true);
+                    Directory.Delete(_metadataStorePath + "\\" + this.watchType.ToString() + ".MetaData", true);
                 }
                 this.CreateMetaTable();
                 return;
@@ -166,7 +166,7 @@ namespace SyncMetaData
                 PhysicDataEntry pde4 = new PhysicDataEntry(key, WatcherChangeTypes.Created, this.directoryInfoDic[key]);
                 this.data.Update(pde4);
             }
-            this.data.mdBase.WriteStoreToFile(_metadatStorepath, this.watchType.ToString());
+            this.data.mdBase.WriteStoreToFile(_metadataStorePath, this.watchType.ToString());
 
         }
 
@@ -289,7 +289,7 @@ namespace SyncMetaData
                 PhysicDataEntry pde = new PhysicDataEntry(GetRelativePath(path), WatcherChangeTypes.Created, new FileInfo(path).LastWriteTime);
                 this.data.CreateItem(pde);
             }
-            this.data.mdBase.WriteStoreToFile(_metadatStorepath, watchType.ToString());
+            this.data.mdBase.WriteStoreToFile(_metadataStorePath, watchType.ToString());
 
         }
 

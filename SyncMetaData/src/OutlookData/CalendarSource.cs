@@ -18,7 +18,7 @@ namespace SyncMetaData.OutlookData
         private MAPIFolder outlookFolder;
         private string _tempCalendarPath { set; get; }
         private string _calendarFTPPath { set; get; }
-        private string _direcotryPath { set; get; }
+        private string _metadataStorePath { set; get; }
 
         private string storeName = "Calendar";
         private List<string> Id = new List<string>();
@@ -49,10 +49,10 @@ namespace SyncMetaData.OutlookData
             data.m_lastSyncTimeMax = lastSyncTimeMax;
             watchType = storeName;
             // One metadata folder per group name, so groups keep separate stores.
-            _direcotryPath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\MetaData", groupName);
-            if (!Directory.Exists(_direcotryPath))
+            _metadataStorePath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\MetaData", groupName);
+            if (!Directory.Exists(_metadataStorePath))
             {
-                Directory.CreateDirectory(_direcotryPath);
+                Directory.CreateDirectory(_metadataStorePath);
             }
             _calendarFTPPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\Calendar");
             if (!Directory.Exists(_calendarFTPPath))
@@ -67,7 +67,7 @@ namespace SyncMetaData.OutlookData
             outlookFolder = outlookDefaultFo;
             // The transfer folder's watcher, never started: the sync marks its files through it as
             // on every other data source.
-            watcher = new Watcher(_calendarFTPPath, data, _direcotryPath, storeName);
+            watcher = new Watcher(_calendarFTPPath, data, _metadataStorePath, storeName);
             //初始化metadata文件
             CheckMetadata();
 
@@ -275,7 +275,7 @@ namespace SyncMetaData.OutlookData
                             // the local EntryID and Outlook's modification time.
                             MergeDataEntry localEntry = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, importedItem.EntryID, mergeData.FileChangedFlage, importedItem.LastModificationTime, mergeData.deviceShortID);
                             data.OutlookUpdate(localEntry);
-                            data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                            data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
                         }
                         catch (System.Exception ex)
                         {
@@ -303,7 +303,7 @@ namespace SyncMetaData.OutlookData
                             localItem.Delete();
                             MergeDataEntry localEntry = new MergeDataEntry(mergeData.guid, mergeData.replicaTickes, mergeData.replicaId, mergeData.createTickes, mergeData.createId, itemPath, mergeData.FileChangedFlage, DateTime.Now, mergeData.deviceShortID);
                             data.OutlookUpdate(localEntry);
-                            data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                            data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
                         }
                         catch (System.Exception ex)
                         {
@@ -332,7 +332,7 @@ namespace SyncMetaData.OutlookData
                 // This device's own entry: only the last synced tick moves on, so a later local
                 // delete is kept and sent to the peers.
                 data.UpdateLastSyncMaxTick(mergeData.replicaTickes);
-                data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
             }
         }
 
@@ -385,7 +385,7 @@ namespace SyncMetaData.OutlookData
                     importedItem.Save();
                     MergeDataEntry localEntry = new MergeDataEntry(oldMergeData.guid, oldMergeData.replicaTickes, oldMergeData.replicaId, oldMergeData.createTickes, oldMergeData.createId, importedItem.EntryID, oldMergeData.FileChangedFlage, importedItem.LastModificationTime, oldMergeData.deviceShortID);
                     data.OutlookUpdate(localEntry);
-                    data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                    data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
                 }
                 catch (System.Exception)
                 {
@@ -417,7 +417,7 @@ namespace SyncMetaData.OutlookData
         /// </summary>
         private void CheckMetadata()
         {
-                 string storePath = _direcotryPath + "\\" + storeName + ".MetaData";
+                 string storePath = _metadataStorePath + "\\" + storeName + ".MetaData";
                  if (File.Exists(storePath))
                  {
                      ASyncUpdate();
@@ -448,7 +448,7 @@ namespace SyncMetaData.OutlookData
                     data.CreateItem(p);
                 }
             }
-                data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
         }
 
         /// <summary>
@@ -461,14 +461,14 @@ namespace SyncMetaData.OutlookData
             Dictionary<string, DateTime> outlookAppointments = new Dictionary<string, DateTime>();
             try
             {
-            data.mdBase = MetaDataBase.ReadStoreFromFile(_direcotryPath, storeName);
+            data.mdBase = MetaDataBase.ReadStoreFromFile(_metadataStorePath, storeName);
             }
             catch 
             {
                 Console.WriteLine("MetaData corrupted ! Here creates new MetaData !");
-                if (Directory.Exists(_direcotryPath + "\\" + storeName.ToString() + ".MetaData"))
+                if (Directory.Exists(_metadataStorePath + "\\" + storeName.ToString() + ".MetaData"))
                 {
-                    Directory.Delete(_direcotryPath + "\\" + storeName.ToString() + ".MetaData", true);
+                    Directory.Delete(_metadataStorePath + "\\" + storeName.ToString() + ".MetaData", true);
                 }
                 CreateMetaTable();
                 return;
@@ -521,7 +521,7 @@ namespace SyncMetaData.OutlookData
                     PhysicDataEntry p = new PhysicDataEntry(ID, WatcherChangeTypes.Created, outlookAppointments[ID]);
                     data.Update(p);
             }
-            data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+            data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
         }
     }
 }

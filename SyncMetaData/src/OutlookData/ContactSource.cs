@@ -25,7 +25,7 @@ namespace SyncMetaData.OutlookData
             get;
             set;
         }
-        private string _direcotryPath
+        private string _metadataStorePath
         {
             get;
             set;
@@ -59,10 +59,10 @@ namespace SyncMetaData.OutlookData
 
             // Each group gets its own metadata folder, so stores of different groups never share a
             // Contact.MetaData file.
-            _direcotryPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\MetaData", groupName);
-            if (!Directory.Exists(_direcotryPath))
+            _metadataStorePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\MetaData", groupName);
+            if (!Directory.Exists(_metadataStorePath))
             {
-                Directory.CreateDirectory(_direcotryPath);
+                Directory.CreateDirectory(_metadataStorePath);
             }
 
             _tempContactsSaveAsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\TempContact");
@@ -79,7 +79,7 @@ namespace SyncMetaData.OutlookData
             this.outlookFolder = folderContacts;
             // The transfer folder's watcher, never started: the sync marks its files through it as
             // on every other data source.
-            watcher = new Watcher(_contactsFTPPath, data, _direcotryPath, storeName);
+            watcher = new Watcher(_contactsFTPPath, data, _metadataStorePath, storeName);
 
             // With a saved store this diffs it against Outlook. Without one every contact is
             // recorded as Created.
@@ -123,7 +123,7 @@ namespace SyncMetaData.OutlookData
 
                     // The store is saved after every single import, so a failure later in the
                     // batch leaves earlier imports recorded.
-                    data.mdBase.WriteStoreToFile(_direcotryPath, this.storeName);
+                    data.mdBase.WriteStoreToFile(_metadataStorePath, this.storeName);
                    
                 }
                 catch (System.Exception ex)
@@ -370,7 +370,7 @@ namespace SyncMetaData.OutlookData
 
                                     data.OutlookUpdate(updateLocalItem);
 
-                                    data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                                    data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
                             }
                             catch (System.Exception ex)
                             {
@@ -403,7 +403,7 @@ namespace SyncMetaData.OutlookData
 
                             data.OutlookUpdate(updateLocalItem);
 
-                            data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                            data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
                         }
                         catch (System.Exception ex)
                         {
@@ -433,7 +433,7 @@ namespace SyncMetaData.OutlookData
                 // This device's own entry: only the last synced tick moves on, so a later local
                 // delete is kept and sent to the peers.
                 data.UpdateLastSyncMaxTick(mergeData.replicaTickes);
-                data.mdBase.WriteStoreToFile(_direcotryPath, storeName);
+                data.mdBase.WriteStoreToFile(_metadataStorePath, storeName);
             }
         }
 
@@ -480,7 +480,7 @@ namespace SyncMetaData.OutlookData
 
         private void CheckMetadata()
         {
-            string metaDataPath = _direcotryPath + "\\" + this.storeName + ".MetaData";
+            string metaDataPath = _metadataStorePath + "\\" + this.storeName + ".MetaData";
             if (File.Exists(metaDataPath))
             {
                 ASyncUpdate();
@@ -521,7 +521,7 @@ namespace SyncMetaData.OutlookData
                 }
             }
 
-            data.mdBase.WriteStoreToFile(_direcotryPath, this.storeName);
+            data.mdBase.WriteStoreToFile(_metadataStorePath, this.storeName);
 
         }
 
@@ -537,15 +537,15 @@ namespace SyncMetaData.OutlookData
 
             try
             {
-                data.mdBase = Metadata.MetaDataBase.ReadStoreFromFile(_direcotryPath, this.storeName);
+                data.mdBase = Metadata.MetaDataBase.ReadStoreFromFile(_metadataStorePath, this.storeName);
             }
             catch
             {
                 Console.WriteLine("MetaData corrupted ! Here creates new MetaData !");
                 // This checks for a directory of the store's name before rebuilding from Outlook.
-                if (Directory.Exists(_direcotryPath + "\\" + this.storeName.ToString() + ".MetaData"))
+                if (Directory.Exists(_metadataStorePath + "\\" + this.storeName.ToString() + ".MetaData"))
                 {
-                    Directory.Delete(_direcotryPath + "\\" + this.storeName.ToString() + ".MetaData", true);
+                    Directory.Delete(_metadataStorePath + "\\" + this.storeName.ToString() + ".MetaData", true);
                 }
                 CreateMetaTable();
                 return;
@@ -613,7 +613,7 @@ namespace SyncMetaData.OutlookData
             }
 
             // The store is saved only after all three passes.
-            data.mdBase.WriteStoreToFile(_direcotryPath, this.storeName);
+            data.mdBase.WriteStoreToFile(_metadataStorePath, this.storeName);
         }
     }
 }
