@@ -47,12 +47,12 @@ namespace SyncMetaData
         /// <param name="storeName"></param>
         /// <param name="deviceId"></param>
         /// <param name="lastSyncTime"></param>
-        public DataSource(string watchPath, string groupName, WatcherType storeName, int deviceId, DateTime lastSyncTime, DateTime latSyncTimeMax)
+        public DataSource(string watchPath, string groupName, WatcherType storeName, int deviceId, DateTime lastSyncTime, DateTime lastSyncTimeMax)
         {
             this.data = new PELRAVELMetaDataStore();
             data._deviceShortID = deviceId;
             data.m_lastSyncTime = lastSyncTime;
-            data.m_lastSyncTimeMax = latSyncTimeMax;
+            data.m_lastSyncTimeMax = lastSyncTimeMax;
             this.watchType = storeName;
             this._directoryPath = watchPath;
             this._metadataStorePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL//DataSync//MetaData", groupName); ;
@@ -106,7 +106,7 @@ namespace SyncMetaData
         public void ASyncUpdate()
         {
 
-            Dictionary<string, DateTime> newStorePath = new Dictionary<string, DateTime>();
+            Dictionary<string, DateTime> storedItems = new Dictionary<string, DateTime>();
             try
             {
                 this.data.mdBase = MetaDataBase.ReadStoreFromFile(_metadataStorePath, this.watchType.ToString());
@@ -123,15 +123,15 @@ namespace SyncMetaData
             }
             //元数据根据时间检查自身一致性
             this.MetaSelfCheck(ref this.data);
-            this.NewDirecotry(this._directoryPath);
+            this.ReadDirectoryInfo(this._directoryPath);
 
             foreach (PhysicDataEntry p in data.mdBase._PhysicDataStore.Values)
             {
-                newStorePath.Add(p._itemPath, p._lastModifyTime);
+                storedItems.Add(p._itemPath, p._lastModifyTime);
             }
 
             //检查新储存的数据
-            foreach (string key in newStorePath.Keys)
+            foreach (string key in storedItems.Keys)
             {
                 //删除文件
                 if (!this.directoryInfoDic.ContainsKey(key))
@@ -142,29 +142,29 @@ namespace SyncMetaData
                         WatcherChangeTypes type = data.mdBase._PhysicDataStore[data.mdBase._PhysicDataMap[key.ToLowerInvariant()]].FileChangedFlage;
                         if (type != WatcherChangeTypes.Deleted)
                         {
-                            PhysicDataEntry pde = new PhysicDataEntry(key, WatcherChangeTypes.Deleted, DateTime.Now);
-                            this.data.Update(pde);
+                            PhysicDataEntry deletedEntry = new PhysicDataEntry(key, WatcherChangeTypes.Deleted, DateTime.Now);
+                            this.data.Update(deletedEntry);
                         }
                     }
                     continue;
                 }
                 //本地文件没有修改直接移除
-                if (this.directoryInfoDic[key] == newStorePath[key])
+                if (this.directoryInfoDic[key] == storedItems[key])
                 {
                     this.directoryInfoDic.Remove(key);
                     continue;
                 }
                 //修改文件
-                PhysicDataEntry pde3 = new PhysicDataEntry(key, WatcherChangeTypes.Changed, this.directoryInfoDic[key]);
-                this.data.Update(pde3);
+                PhysicDataEntry changedEntry = new PhysicDataEntry(key, WatcherChangeTypes.Changed, this.directoryInfoDic[key]);
+                this.data.Update(changedEntry);
                 this.directoryInfoDic.Remove(key);
             }
 
             //对于剩下的原本是不存元数据里的文件都是新增文件
             foreach (string key in this.directoryInfoDic.Keys)
             {
-                PhysicDataEntry pde4 = new PhysicDataEntry(key, WatcherChangeTypes.Created, this.directoryInfoDic[key]);
-                this.data.Update(pde4);
+                PhysicDataEntry createdEntry = new PhysicDataEntry(key, WatcherChangeTypes.Created, this.directoryInfoDic[key]);
+                this.data.Update(createdEntry);
             }
             this.data.mdBase.WriteStoreToFile(_metadataStorePath, this.watchType.ToString());
 
@@ -281,7 +281,7 @@ namespace SyncMetaData
         private void CreateMetaTable()
         {
             //获取文件夹下所有文件信息
-            NewDirecotry(_directoryPath);
+            ReadDirectoryInfo(_directoryPath);
 
             foreach (var path in this.files)
             {
@@ -296,10 +296,10 @@ namespace SyncMetaData
         /// <summary>
         /// 获取对应目录文件字典
         /// </summary>
-        /// <param name="_direcotryPath"></param>
-        private void NewDirecotry(string _direcotryPath)
+        /// <param name="directoryPath"></param>
+        private void ReadDirectoryInfo(string directoryPath)
         {
-            GetFiles(_direcotryPath);
+            GetFiles(directoryPath);
             foreach (string path in this.files)
             {
                 FileInfo fi = new FileInfo(path);
