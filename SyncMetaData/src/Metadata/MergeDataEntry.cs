@@ -10,10 +10,10 @@ namespace SyncMetaData.Metadata
     {
 
         #region 构造函数
-        public MergeDataEntry(Guid _guid, DateTime replicaTickes, int replicaId, DateTime createTickes, int createId, string _itemPath, WatcherChangeTypes FileChangedFlage, DateTime _lastModifyTime, int deviceShortID)
+        public MergeDataEntry(Guid guid, DateTime replicaTickes, int replicaId, DateTime createTickes, int createId, string itemPath, WatcherChangeTypes changeFlag, DateTime lastModifyTime, int deviceShortID)
         {
-            metaItem = new MetaItemEntry(_guid, replicaTickes, replicaId, createTickes, createId);
-            physciaData = new PhysicDataEntry(_itemPath, FileChangedFlage, _lastModifyTime);
+            metaItem = new MetaItemEntry(guid, replicaTickes, replicaId, createTickes, createId);
+            physicData = new PhysicDataEntry(itemPath, changeFlag, lastModifyTime);
 
             this.deviceShortID = deviceShortID;
         }
@@ -36,7 +36,7 @@ namespace SyncMetaData.Metadata
                     //拆解出同步数据
                     this.deviceShortID = Convert.ToInt32(split[0]);
                     this.metaItem = new MetaItemEntry(split[1]);
-                    this.physciaData = new PhysicDataEntry(split[2]);
+                    this.physicData = new PhysicDataEntry(split[2]);
                 }
             }
         }
@@ -73,17 +73,17 @@ namespace SyncMetaData.Metadata
         /// <summary>
         /// 项目路径
         /// </summary>
-        public string itemPath { get { return physciaData._itemPath; } }
+        public string itemPath { get { return physicData._itemPath; } }
 
         /// <summary>
         /// 文件修改状态
         /// </summary>
-        public WatcherChangeTypes FileChangedFlage { get { return physciaData.FileChangedFlage; } }
+        public WatcherChangeTypes FileChangedFlage { get { return physicData.FileChangedFlage; } }
 
         /// <summary>
         /// 最后修改时间
         /// </summary>
-        public DateTime lastModifyTime { get { return physciaData._lastModifyTime; } }
+        public DateTime lastModifyTime { get { return physicData._lastModifyTime; } }
 
 
         #endregion
@@ -102,7 +102,7 @@ namespace SyncMetaData.Metadata
             metaDataStr.Append("*");
             metaDataStr.Append(this.metaItem.ToString());
             metaDataStr.Append("*");
-            metaDataStr.Append(this.physciaData.ToString());
+            metaDataStr.Append(this.physicData.ToString());
             return metaDataStr.ToString();
         }
 
@@ -152,12 +152,12 @@ namespace SyncMetaData.Metadata
         #endregion
 
         #region 冲突文件详情
-        public string detail { get { return this.physciaData.detail; } set { this.physciaData.detail = value; } }
+        public string detail { get { return this.physicData.detail; } set { this.physicData.detail = value; } }
         //文件详情
 
         #endregion 冲突文件详情
         private MetaItemEntry metaItem;
-        private PhysicDataEntry physciaData;
+        private PhysicDataEntry physicData;
         public int deviceShortID;
 
     }

@@ -30,18 +30,18 @@ namespace SyncMetaData.Metadata
         /// <summary>
         /// 用已经存在的数据新建一个实体
         /// </summary>
-        /// <param name="_guid"></param>
+        /// <param name="guid"></param>
         /// <param name="replicaTickes"></param>
         /// <param name="replicaId"></param>
         /// <param name="createTickes"></param>
         /// <param name="createId"></param>
-        public MetaItemEntry(Guid _guid, DateTime replicaTickes, int replicaId, DateTime createTickes, int createId)
+        public MetaItemEntry(Guid guid, DateTime replicaTickes, int replicaId, DateTime createTickes, int createId)
         {
             this.replicaTickes = replicaTickes;
             this.replicaId = replicaId;
             this.createTickes = createTickes;
             this.createId = createId;
-            this._guid = _guid;
+            this._guid = guid;
         }
 
         public MetaItemEntry(string metaString)

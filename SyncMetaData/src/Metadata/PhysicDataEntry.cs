@@ -33,11 +33,11 @@ namespace SyncMetaData.Metadata
         /// Builds an entry from an item identifier, its change kind and its last modification time;
         /// the detail text starts empty.
         /// </summary>
-        public PhysicDataEntry(string _itemPath, WatcherChangeTypes FileChangedFlage, DateTime _lastModifyTime)
+        public PhysicDataEntry(string itemPath, WatcherChangeTypes changeFlag, DateTime lastModifyTime)
         {
-            this._itemPath = _itemPath;
-            this.FileChangedFlage = FileChangedFlage;
-            this._lastModifyTime = _lastModifyTime;
+            this._itemPath = itemPath;
+            this.FileChangedFlage = changeFlag;
+            this._lastModifyTime = lastModifyTime;
         }
 
         /// <summary>
