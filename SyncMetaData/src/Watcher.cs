@@ -33,7 +33,7 @@ namespace SyncMetaData
         public Watcher(string filePath, PELRAVELMetaDataStore data, string metaStorePath, WatcherType watcherType)
         {
             // The worker thread starts before the fields below are set. Run only blocks on
-            // mResetEvnt, which field initializers create first, and no events are queued until
+            // messageSignal, which field initializers create first, and no events are queued until
             // Start enables raising.
             StartThread();
 
@@ -44,7 +44,7 @@ namespace SyncMetaData
 
             // The lock file is held open with FileShare.None for the watcher's lifetime. fs is
             // null if another handle already holds it.
-            fs = fileOpen();
+            fs = OpenLockFile();
 
             _watcher = new FileSystemWatcher();
             _watcher.IncludeSubdirectories = true;
@@ -170,7 +170,7 @@ namespace SyncMetaData
         }
 
         //获取锁定文件句柄
-        private FileStream fileOpen()
+        private FileStream OpenLockFile()
         {
             // The lock file is "Temp<watcherType>.MetaData" in the watched folder. Because it is
             // hidden and ends in "MetaData", GetFiles and the create/change handlers skip it.
@@ -256,7 +256,7 @@ namespace SyncMetaData
             // alive. The watcher is closed after that, and the lock file is closed last.
             IsTrdRunning = false;
 
-            mResetEvnt.Dispose();
+            messageSignal.Dispose();
             CloseThread();
             CloseWatcher();
 
@@ -308,9 +308,9 @@ namespace SyncMetaData
         {
             try
             {
-                // Events can still arrive after Dispose has released mResetEvnt and before the
+                // Events can still arrive after Dispose has released messageSignal and before the
                 // watcher is closed, so any failure to signal is swallowed.
-                mResetEvnt.Set();
+                messageSignal.Set();
             }
             catch (ObjectDisposedException)
             {
@@ -332,7 +332,7 @@ namespace SyncMetaData
                 while (IsTrdRunning)
                 {
                     // 阻塞直接收到消息
-                    mResetEvnt.WaitOne();
+                    messageSignal.WaitOne();
 
                     while (MessageQueue.Count > 0)
                     {
@@ -542,13 +542,13 @@ namespace SyncMetaData
             }
             else
             {
-                var relaPath = GetRelativePath(msg.FilePath).ToLowerInvariant();
+                var relativePath = GetRelativePath(msg.FilePath).ToLowerInvariant();
                 // A folder delete interrupts only if the folder still held tracked items not yet
                 // marked deleted.
-                var IEfiles = from n in _data.mdBase._PhysicDataStore.Values
-                              where IsParentFolder(n._itemPath, relaPath) && (n.FileChangedFlage != WatcherChangeTypes.Deleted)
+                var trackedPaths = from n in _data.mdBase._PhysicDataStore.Values
+                              where IsParentFolder(n._itemPath, relativePath) && (n.FileChangedFlage != WatcherChangeTypes.Deleted)
                               select n._itemPath;
-                var files = IEfiles.ToList();
+                var files = trackedPaths.ToList();
                 if (files.Count > 0) { return true; }
             }
             return false;
@@ -682,11 +682,11 @@ namespace SyncMetaData
             }
             else
             {//删除文件夹
-                var relaPath = GetRelativePath(msg.FilePath).ToLowerInvariant();
-                var IEfiles = from n in _data.mdBase._PhysicDataStore.Values
-                              where IsParentFolder(n._itemPath, relaPath) && (n.FileChangedFlage != WatcherChangeTypes.Deleted)
+                var relativePath = GetRelativePath(msg.FilePath).ToLowerInvariant();
+                var trackedPaths = from n in _data.mdBase._PhysicDataStore.Values
+                              where IsParentFolder(n._itemPath, relativePath) && (n.FileChangedFlage != WatcherChangeTypes.Deleted)
                               select n._itemPath;
-                var files = IEfiles.ToList();
+                var files = trackedPaths.ToList();
                 foreach (var f in files)
                 {
                     PhysicDataEntry ent = new PhysicDataEntry(f, WatcherChangeTypes.Deleted, DateTime.Now);
@@ -973,7 +973,7 @@ namespace SyncMetaData
         /// <summary>
         /// 主线程阻塞信号
         /// </summary>
-        private AutoResetEvent mResetEvnt = new AutoResetEvent(false);
+        private AutoResetEvent messageSignal = new AutoResetEvent(false);
         private object LockObj = new object();
         private Queue<WatcherMessage> MessageQueue = new Queue<WatcherMessage>();
         private List<string> files = new List<string>();
