@@ -27,7 +27,7 @@ namespace SyncMetaData
         }
 
         //progress is between 0 to 100
-        private EventHandler<System.ComponentModel.ProgressChangedEventArgs> ck;
+        private EventHandler<System.ComponentModel.ProgressChangedEventArgs> createReported;
         /// <summary>
         /// Each report carries one source's share of 100 as its progress value, not a running
         /// total, plus the path or name of the source being set up.
@@ -38,16 +38,16 @@ namespace SyncMetaData
             {
                 EventHandler<System.ComponentModel.ProgressChangedEventArgs> checkprogress;
                 EventHandler<System.ComponentModel.ProgressChangedEventArgs> assumedvalue;
-                checkprogress = this.ck;
+                checkprogress = this.createReported;
 
                 do
                 {
                     assumedvalue = checkprogress;
 
-                    // Lock-free subscribe: the combined delegate is swapped in only if ck still
+                    // Lock-free subscribe: the combined delegate is swapped in only if createReported still
                     // holds the value read, otherwise the loop retries with the newer value, so
                     // concurrent adds are not lost.
-                    checkprogress = Interlocked.CompareExchange(ref this.ck, assumedvalue + value, assumedvalue);
+                    checkprogress = Interlocked.CompareExchange(ref this.createReported, assumedvalue + value, assumedvalue);
                 } while (checkprogress != assumedvalue);
 
                 assumedvalue = null;
@@ -56,7 +56,7 @@ namespace SyncMetaData
             {
                 EventHandler<System.ComponentModel.ProgressChangedEventArgs> checkprogress;
                 EventHandler<System.ComponentModel.ProgressChangedEventArgs> assumedvalue;
-                checkprogress = this.ck;
+                checkprogress = this.createReported;
 
                 do
                 {
@@ -64,7 +64,7 @@ namespace SyncMetaData
 
                     // Same compare-and-swap retry as add, so a concurrent add or remove cannot
                     // overwrite this removal.
-                    checkprogress = Interlocked.CompareExchange(ref this.ck, assumedvalue - value, assumedvalue);
+                    checkprogress = Interlocked.CompareExchange(ref this.createReported, assumedvalue - value, assumedvalue);
                 } while (checkprogress != assumedvalue);
 
                 assumedvalue = null;
@@ -338,10 +338,10 @@ namespace SyncMetaData
         /// <summary>
         /// Does nothing while no handler is subscribed.
         /// </summary>
-        private void Reported(int precent, string state)
+        private void Reported(int percent, string state)
         {
-            if (null != ck)
-                ck(this, new System.ComponentModel.ProgressChangedEventArgs(precent, state));
+            if (null != createReported)
+                createReported(this, new System.ComponentModel.ProgressChangedEventArgs(percent, state));
         }
     }
 }
