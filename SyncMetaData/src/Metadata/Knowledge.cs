@@ -15,12 +15,12 @@ namespace SyncMetaData.Metadata
         {
             string byteArrayStr = System.Text.Encoding.Default.GetString(byteArray);
             string[] strArray = byteArrayStr.Split('*');
-            foreach (string splitChar in strArray)
+            foreach (string entry in strArray)
             {
-                if (splitChar != string.Empty)
+                if (entry != string.Empty)
                 {
-                    int deviceShortId = Convert.ToInt32(splitChar.Split(':')[0]);
-                    this.Add(deviceShortId, DateTime.FromBinary(Convert.ToInt64(splitChar.Split(':')[1])));
+                    int deviceShortId = Convert.ToInt32(entry.Split(':')[0]);
+                    this.Add(deviceShortId, DateTime.FromBinary(Convert.ToInt64(entry.Split(':')[1])));
                 }
             }
         }
