@@ -44,7 +44,7 @@ namespace SyncMetaData.Metadata
         /// <param name="storeName"></param>
         public void DeleteStore(string folderPath, string storeName)
         {
-            string fileName = folderPath + @"\" + storeName.ToString() + ".MetaData";
+            string fileName = folderPath + @"\" + storeName + ".MetaData";
 
             if (File.Exists(fileName))
             {
@@ -66,7 +66,7 @@ namespace SyncMetaData.Metadata
         /// <param name="storeName"></param>
         public void WriteStoreToFile(string folderPath, string storeName)
         {
-            string StorageFileName = folderPath + @"\" + storeName.ToString() + ".MetaData";
+            string StorageFileName = folderPath + @"\" + storeName + ".MetaData";
 
             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
             try
@@ -93,7 +93,7 @@ namespace SyncMetaData.Metadata
         public static MetaDataBase ReadStoreFromFile(string folderPath, string storeName)
         {
             MetaDataBase result;
-            string StorageFileName = folderPath + @"\" + storeName.ToString() + ".MetaData";
+            string StorageFileName = folderPath + @"\" + storeName + ".MetaData";
             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
             formatter.Binder = new MetaDataBinder();
 

@@ -466,9 +466,9 @@ namespace SyncMetaData.OutlookData
             catch 
             {
                 Console.WriteLine("MetaData corrupted ! Here creates new MetaData !");
-                if (Directory.Exists(_metadataStorePath + "\\" + storeName.ToString() + ".MetaData"))
+                if (Directory.Exists(_metadataStorePath + "\\" + storeName + ".MetaData"))
                 {
-                    Directory.Delete(_metadataStorePath + "\\" + storeName.ToString() + ".MetaData", true);
+                    Directory.Delete(_metadataStorePath + "\\" + storeName + ".MetaData", true);
                 }
                 CreateMetaTable();
                 return;

@@ -543,9 +543,9 @@ namespace SyncMetaData.OutlookData
             {
                 Console.WriteLine("MetaData corrupted ! Here creates new MetaData !");
                 // This checks for a directory of the store's name before rebuilding from Outlook.
-                if (Directory.Exists(_metadataStorePath + "\\" + this.storeName.ToString() + ".MetaData"))
+                if (Directory.Exists(_metadataStorePath + "\\" + this.storeName + ".MetaData"))
                 {
-                    Directory.Delete(_metadataStorePath + "\\" + this.storeName.ToString() + ".MetaData", true);
+                    Directory.Delete(_metadataStorePath + "\\" + this.storeName + ".MetaData", true);
                 }
                 CreateMetaTable();
                 return;
