@@ -324,7 +324,7 @@ namespace SyncMetaData
                         FileAttributes attributes = new FileInfo(path).Attributes;
 
                         //过滤掉元数据文件与隐藏文件
-                        if (!path.EndsWith("MetaData") && (new FileInfo(path).Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
+                        if (!path.EndsWith("MetaData") && (attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
                         {
 
                             files.Add(path);
@@ -378,7 +378,7 @@ namespace SyncMetaData
                     try
                     {
                         FileAttributes attributes = new FileInfo(file).Attributes;
-                        if (!file.EndsWith("MetaData") && (new FileInfo(file).Attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
+                        if (!file.EndsWith("MetaData") && (attributes & FileAttributes.Hidden) != FileAttributes.Hidden)
                         {
                             files.Add(file);
                         }

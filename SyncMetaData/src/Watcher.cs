@@ -825,10 +825,10 @@ namespace SyncMetaData
             //过滤掉SyncFolder中的Temp文件，Temp文件都是隐藏文件
             foreach (string filepath in scrFiles)
             {
-                FileAttributes tem = (new FileInfo(filepath)).Attributes;
+                FileAttributes attributes = (new FileInfo(filepath)).Attributes;
                 // This skips any path ending in "MetaData" (case-sensitive) and any hidden file. A
                 // path is dropped if either test is true.
-                if (!(filepath.EndsWith("MetaData") || (((new FileInfo(filepath)).Attributes & FileAttributes.Hidden) == FileAttributes.Hidden)))
+                if (!(filepath.EndsWith("MetaData") || ((attributes & FileAttributes.Hidden) == FileAttributes.Hidden)))
                 {
                     files.Add(filepath);
                 }
@@ -859,8 +859,8 @@ namespace SyncMetaData
             //过滤掉SyncFolder中的Temp文件，Temp文件都是隐藏文件
             foreach (string filepath in scrFiles)
             {
-                FileAttributes tem = (new FileInfo(filepath)).Attributes;
-                if (!(filepath.EndsWith("MetaData") || (((new FileInfo(filepath)).Attributes & FileAttributes.Hidden) == FileAttributes.Hidden)))
+                FileAttributes attributes = (new FileInfo(filepath)).Attributes;
+                if (!(filepath.EndsWith("MetaData") || ((attributes & FileAttributes.Hidden) == FileAttributes.Hidden)))
                 {
                     files.Add(GetRelativePath(filepath));
                 }
