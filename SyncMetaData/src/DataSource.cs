@@ -44,16 +44,16 @@ namespace SyncMetaData
         /// </summary>
         /// <param name="watchPath"></param>
         /// <param name="wType"></param>
-        /// <param name="storeName"></param>
+        /// <param name="watcherType"></param>
         /// <param name="deviceId"></param>
         /// <param name="lastSyncTime"></param>
-        public DataSource(string watchPath, string groupName, WatcherType storeName, int deviceId, DateTime lastSyncTime, DateTime lastSyncTimeMax)
+        public DataSource(string watchPath, string groupName, WatcherType watcherType, int deviceId, DateTime lastSyncTime, DateTime lastSyncTimeMax)
         {
             this.data = new PELRAVELMetaDataStore();
             data._deviceShortID = deviceId;
             data.m_lastSyncTime = lastSyncTime;
             data.m_lastSyncTimeMax = lastSyncTimeMax;
-            this.watchType = storeName;
+            this.watchType = watcherType;
             this._directoryPath = watchPath;
             this._metadataStorePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL//DataSync//MetaData", groupName); ;
             //检查是否存元数据存储文件夹
@@ -62,7 +62,7 @@ namespace SyncMetaData
                 Directory.CreateDirectory(_metadataStorePath);
             }
             CheckMetadata();
-            watcher = new Watcher(watchPath, data, _metadataStorePath, storeName);
+            watcher = new Watcher(watchPath, data, _metadataStorePath, watcherType);
             this.watcherThread = new Thread(this.watcher.Start);
             this.watcherThread.Start();
 

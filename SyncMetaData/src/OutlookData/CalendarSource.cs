@@ -35,7 +35,7 @@ namespace SyncMetaData.OutlookData
         /// Prepares the metadata, transfer and temporary calendar folders, then builds or refreshes
         /// the metadata before the export worker is set up.
         /// </summary>
-        public CalendarSource(string groupName, WatcherType storeName, int deviceId, DateTime lastSyncTime,DateTime lastSyncTimeMax)
+        public CalendarSource(string groupName, WatcherType watcherType, int deviceId, DateTime lastSyncTime,DateTime lastSyncTimeMax)
         { 
             //设置敞口资源
             Microsoft.Office.Interop.Outlook.Application outlookApp = new Microsoft.Office.Interop.Outlook.Application();
@@ -47,7 +47,7 @@ namespace SyncMetaData.OutlookData
             data._deviceShortID = deviceId;
             data.m_lastSyncTime = lastSyncTime;
             data.m_lastSyncTimeMax = lastSyncTimeMax;
-            watchType = storeName;
+            watchType = watcherType;
             // One metadata folder per group name, so groups keep separate stores.
             _metadataStorePath = Path.Combine(System.Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments), @"PELRAVEL\DataSync\MetaData", groupName);
             if (!Directory.Exists(_metadataStorePath))
@@ -67,7 +67,7 @@ namespace SyncMetaData.OutlookData
             outlookFolder = outlookDefaultFo;
             // The transfer folder's watcher, never started: the sync marks its files through it as
             // on every other data source.
-            watcher = new Watcher(_calendarFTPPath, data, _metadataStorePath, storeName);
+            watcher = new Watcher(_calendarFTPPath, data, _metadataStorePath, watcherType);
             //初始化metadata文件
             CheckMetadata();
 

@@ -45,7 +45,7 @@ namespace SyncMetaData.OutlookData
         /// are created up front, and CheckMetadata runs before the worker is wired, so the store is
         /// loaded or rebuilt before any export is requested.
         /// </summary>
-        public ContactSource(string groupName, WatcherType storeName, int deviceId, DateTime lastSyncTime, DateTime lastSyncTimeMax)
+        public ContactSource(string groupName, WatcherType watcherType, int deviceId, DateTime lastSyncTime, DateTime lastSyncTimeMax)
         {
             Application appOutlook = new Application();
             NameSpace outlookNamespace = appOutlook.GetNamespace("MAPI");
@@ -55,7 +55,7 @@ namespace SyncMetaData.OutlookData
             data._deviceShortID = deviceId;
             data.m_lastSyncTime = lastSyncTime;
             data.m_lastSyncTimeMax = lastSyncTimeMax;
-            this.watchType = storeName;
+            this.watchType = watcherType;
 
             // Each group gets its own metadata folder, so stores of different groups never share a
             // Contact.MetaData file.
@@ -79,7 +79,7 @@ namespace SyncMetaData.OutlookData
             this.outlookFolder = folderContacts;
             // The transfer folder's watcher, never started: the sync marks its files through it as
             // on every other data source.
-            watcher = new Watcher(_contactsFTPPath, data, _metadataStorePath, storeName);
+            watcher = new Watcher(_contactsFTPPath, data, _metadataStorePath, watcherType);
 
             // With a saved store this diffs it against Outlook. Without one every contact is
             // recorded as Created.
