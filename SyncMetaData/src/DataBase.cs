@@ -36,17 +36,17 @@ namespace SyncMetaData
         /// <summary>
         /// 获取要更新的文件集合
         /// </summary>
-        /// <param name="otherKnowleage"></param>
+        /// <param name="peerKnowledge"></param>
         /// <returns></returns>
-        public abstract ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage);
+        public abstract ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge peerKnowledge);
 
         /// <summary>
         /// 获取要更新的文件集合并返回更新后要更新的域
         /// </summary>
-        /// <param name="otherKnowleage"></param>
-        /// <param name="newKnowleage"></param>
+        /// <param name="peerKnowledge"></param>
+        /// <param name="newKnowledge"></param>
         /// <returns></returns>
-        public abstract ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage, ref Knowledge newKnowleage);
+        public abstract ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge peerKnowledge, ref Knowledge newKnowledge);
 
         /// <summary>
         /// 获取知识

@@ -197,14 +197,14 @@ namespace SyncMetaData
             this.data.Update(mergeData, _directoryPath);
         }
 
-        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage)
+        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge peerKnowledge)
         {
-            return this.data.GetUpdateItems(otherKnowleage);
+            return this.data.GetUpdateItems(peerKnowledge);
         }
 
-        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage, ref Knowledge newKnowleage)
+        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge peerKnowledge, ref Knowledge newKnowledge)
         {
-            return this.data.GetUpdateItems(otherKnowleage, ref newKnowleage);
+            return this.data.GetUpdateItems(peerKnowledge, ref newKnowledge);
         }
 
         public override Knowledge GetKnowledge()

@@ -87,7 +87,7 @@ namespace SyncMetaData.Metadata
         /// tick is later than the tick the peer knows for that replica. When the peer is already at
         /// or past our tick for a replica, nothing is sent for it.
         /// </summary>
-        public ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage)
+        public ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge peerKnowledge)
         {
             //return update table depand on otherKnowledge
             localKnowledge = GetKnowledge();
@@ -95,13 +95,13 @@ namespace SyncMetaData.Metadata
             foreach (var replicaID in localKnowledge.Keys)
             {
                 List<ulong> idLst = new List<ulong>();
-                if (otherKnowleage.Keys.Contains(replicaID))
+                if (peerKnowledge.Keys.Contains(replicaID))
                 {
-                    if (otherKnowleage[replicaID] < localKnowledge[replicaID])
+                    if (peerKnowledge[replicaID] < localKnowledge[replicaID])
                     {
                         idLst = (from item in mdBase._MetaDataStore
                                  where item.Value.replicaId == replicaID &&
-                                 item.Value.replicaTickes > otherKnowleage[replicaID]
+                                 item.Value.replicaTickes > peerKnowledge[replicaID]
                                  select item.Key).ToList();
                     }
                 }
@@ -126,10 +126,10 @@ namespace SyncMetaData.Metadata
             return mergeTable;
         }
         /// <summary>
-        /// newKnowleage receives, for each replica we know, the later of our tick and the peer's
+        /// newKnowledge receives, for each replica we know, the later of our tick and the peer's
         /// tick. It must not already hold those keys, because Add throws on a duplicate key.
         /// </summary>
-        public ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage, ref Knowledge newKnowleage)
+        public ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge peerKnowledge, ref Knowledge newKnowledge)
         {
             //return update table depand on otherKnowledge
             localKnowledge = GetKnowledge();
@@ -137,15 +137,15 @@ namespace SyncMetaData.Metadata
             foreach (var replicaID in localKnowledge.Keys)
             {
 
-                if (otherKnowleage.Keys.Contains(replicaID))
+                if (peerKnowledge.Keys.Contains(replicaID))
                 {
-                    if (otherKnowleage[replicaID] < localKnowledge[replicaID])
+                    if (peerKnowledge[replicaID] < localKnowledge[replicaID])
                     {
-                        newKnowleage.Add(replicaID, localKnowledge[replicaID]);
+                        newKnowledge.Add(replicaID, localKnowledge[replicaID]);
 
                         // Only this replica's items past the peer's tick for it, so each item is
                         // added once, under the replica that last changed it.
-                        var metalist = from t in mdBase._MetaDataStore.Values where t.replicaId == replicaID && t.replicaTickes > otherKnowleage[replicaID] select t;
+                        var metalist = from t in mdBase._MetaDataStore.Values where t.replicaId == replicaID && t.replicaTickes > peerKnowledge[replicaID] select t;
                         foreach (var m in metalist)
                         {
                             // Looks the key up again by matching the reference of the metadata
@@ -157,12 +157,12 @@ namespace SyncMetaData.Metadata
                     }
                     else
                     {
-                        newKnowleage.Add(replicaID, otherKnowleage[replicaID]);
+                        newKnowledge.Add(replicaID, peerKnowledge[replicaID]);
                     }
                 }
                 else
                 {
-                    newKnowleage.Add(replicaID, localKnowledge[replicaID]);
+                    newKnowledge.Add(replicaID, localKnowledge[replicaID]);
                     var metalist = from t in mdBase._MetaDataStore.Values where t.replicaId == replicaID select t;
                     foreach (var m in metalist)
                     {

@@ -79,9 +79,9 @@ namespace SyncMetaData.OutlookData
         /// <summary>
         /// 重载GetUpdateItems方法
         /// </summary>
-        /// <param name="otherKnowleage"></param>
+        /// <param name="peerKnowledge"></param>
         /// <returns></returns>
-        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage)
+        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge peerKnowledge)
         {
             isError = false;
             errorMessage = string.Empty;
@@ -120,7 +120,7 @@ namespace SyncMetaData.OutlookData
                     Console.WriteLine("Calendar folder delete Fail !");
                 }
             }
-            return data.GetUpdateItems(otherKnowleage);
+            return data.GetUpdateItems(peerKnowledge);
         }
 
         /// <summary>
@@ -197,12 +197,12 @@ namespace SyncMetaData.OutlookData
         /// <summary>
         /// 重载GetUpdateItems方法
         /// </summary>
-        /// <param name="otherKnowleage"></param>
-        /// <param name="newKnowleage"></param>
+        /// <param name="peerKnowledge"></param>
+        /// <param name="newKnowledge"></param>
         /// <returns></returns>
-        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge otherKnowleage,ref Knowledge newKnowleage)
+        public override ObservableCollection<MergeDataEntry> GetUpdateItems(Knowledge peerKnowledge,ref Knowledge newKnowledge)
         {
-            return data.GetUpdateItems(otherKnowleage, ref newKnowleage);
+            return data.GetUpdateItems(peerKnowledge, ref newKnowledge);
         }
 
         /// <summary>

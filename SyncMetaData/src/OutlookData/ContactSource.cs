@@ -142,7 +142,7 @@ namespace SyncMetaData.OutlookData
         /// Both transfer folders are emptied under the lock before the change list is built. Files
         /// from an earlier round cannot mix with this one.
         /// </summary>
-        public override ObservableCollection<Metadata.MergeDataEntry> GetUpdateItems(Metadata.Knowledge otherKnowleage)
+        public override ObservableCollection<Metadata.MergeDataEntry> GetUpdateItems(Metadata.Knowledge peerKnowledge)
         {
             this.isError = false;
             this.errorMessage = string.Empty;
@@ -186,7 +186,7 @@ namespace SyncMetaData.OutlookData
             }
 
             // The list is computed outside the lock, after the folders are reset.
-            var result = data.GetUpdateItems(otherKnowleage);
+            var result = data.GetUpdateItems(peerKnowledge);
 
             return result;
         }
@@ -278,9 +278,9 @@ namespace SyncMetaData.OutlookData
             }
         }
 
-        public override ObservableCollection<Metadata.MergeDataEntry> GetUpdateItems(Metadata.Knowledge otherKnowleage, ref Metadata.Knowledge newKnowleage)
+        public override ObservableCollection<Metadata.MergeDataEntry> GetUpdateItems(Metadata.Knowledge peerKnowledge, ref Metadata.Knowledge newKnowledge)
         {
-            return data.GetUpdateItems(otherKnowleage, ref newKnowleage);
+            return data.GetUpdateItems(peerKnowledge, ref newKnowledge);
         }
 
         /// <summary>
