@@ -193,8 +193,7 @@ namespace SyncMetaData
 
             try
             {
-                FileStream fs = File.Open(LockFilepath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
-                return fs;
+                return File.Open(LockFilepath, FileMode.Open, FileAccess.ReadWrite, FileShare.None);
             }
             catch (Exception)
             {

@@ -52,8 +52,7 @@ namespace SyncMetaData.Metadata
                 foreach (var id in deviceIDs)
                 {
                     IEnumerable<DateTime> tempDateLst = from n in mdBase._MetaDataStore.Values where n.replicaId == id select n.replicaTickes;
-                    DateTime tempMaxDateTime = tempDateLst.Max();
-                    values.Add(id, tempMaxDateTime);
+                    values.Add(id, tempDateLst.Max());
                 }
 
                 // Peer ticks recorded by the Update methods are merged in entry by entry, keeping

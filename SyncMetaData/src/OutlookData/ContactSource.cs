@@ -186,9 +186,7 @@ namespace SyncMetaData.OutlookData
             }
 
             // The list is computed outside the lock, after the folders are reset.
-            var result = data.GetUpdateItems(peerKnowledge);
-
-            return result;
+            return data.GetUpdateItems(peerKnowledge);
         }
 
         /// <summary>
