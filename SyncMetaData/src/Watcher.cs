@@ -54,9 +54,9 @@ namespace SyncMetaData
             _watcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite;
             _watcher.Filter = "*.*";
 
-            _watcher.Changed += new FileSystemEventHandler(fsw_Changed);
-            _watcher.Created += new FileSystemEventHandler(On_Created);
-            _watcher.Deleted += new FileSystemEventHandler(On_Delete);
+            _watcher.Changed += new FileSystemEventHandler(OnChanged);
+            _watcher.Created += new FileSystemEventHandler(OnCreated);
+            _watcher.Deleted += new FileSystemEventHandler(OnDeleted);
             _watcher.Renamed += new RenamedEventHandler(OnRenamed);
         }
 
@@ -576,7 +576,7 @@ namespace SyncMetaData
         /// <summary>
         /// 监视目录中发生的变更：确认
         /// </summary>
-        private void fsw_Changed(object sender, FileSystemEventArgs e)
+        private void OnChanged(object sender, FileSystemEventArgs e)
         {
             // The sync path, clear time and state are copied into the message on the watcher's
             // event thread. Later calls to SetSyncingFile, ClearSyncingFile or ChangeState
@@ -599,7 +599,7 @@ namespace SyncMetaData
         /// </summary>
         /// <param name="source"></param>
         /// <param name="e"></param>
-        void On_Created(object source, FileSystemEventArgs e)
+        void OnCreated(object source, FileSystemEventArgs e)
         {
             AddMsg(new WatcherMessage(e.FullPath, e.ChangeType, SyncFilePath, LastSyncFileClearTime, State));
         }
@@ -609,7 +609,7 @@ namespace SyncMetaData
         /// </summary>
         /// <param name="source"></param>
         /// <param name="e"></param>
-        void On_Delete(object source, FileSystemEventArgs e)
+        void OnDeleted(object source, FileSystemEventArgs e)
         {
             AddMsg(new WatcherMessage(e.FullPath, e.ChangeType, SyncFilePath, LastSyncFileClearTime, State));
         }
@@ -902,9 +902,9 @@ namespace SyncMetaData
             if (_watcher == null)
                 return;
             // 移除事件处理
-            _watcher.Changed -= new FileSystemEventHandler(fsw_Changed);
-            _watcher.Created -= new FileSystemEventHandler(On_Created);
-            _watcher.Deleted -= new FileSystemEventHandler(On_Delete);
+            _watcher.Changed -= new FileSystemEventHandler(OnChanged);
+            _watcher.Created -= new FileSystemEventHandler(OnCreated);
+            _watcher.Deleted -= new FileSystemEventHandler(OnDeleted);
             _watcher.Renamed -= new RenamedEventHandler(OnRenamed);
 
             // 释放监视器
