@@ -272,7 +272,7 @@ namespace SyncViewModel.Server
                 // browse other client device and server device is match with client
                 if (e.IsServerPaired)
                 {
-                    serverNetWork.SendErrorMessage(e.AuthGuid, 34, "Busy");
+                    serverNetWork.SendErrorMessage(e.AuthGuid, (ushort)ErrorMessageGroup.SERVER_SYNCSPACE_BUSED, "Busy");
                     return;
                 }
 
@@ -294,7 +294,7 @@ namespace SyncViewModel.Server
             }
             else
             {
-                serverNetWork.SendErrorMessage(e.AuthGuid, 34, "Busy");
+                serverNetWork.SendErrorMessage(e.AuthGuid, (ushort)ErrorMessageGroup.SERVER_SYNCSPACE_BUSED, "Busy");
             }
         }
 
