@@ -108,7 +108,7 @@ namespace SyncViewModel
         }
         public void BindingMetaData(SyncGroup sg)
         {
-            bw.DoWork += new DoWorkEventHandler(bw_DoWorkSignGroup);
+            bw.DoWork += new DoWorkEventHandler(bw_DoWorkSingleGroup);
             bw.RunWorkerAsync(sg);
         }
 
@@ -117,9 +117,9 @@ namespace SyncViewModel
             InitFolder = str;
         }
 
-        private void UpdateInitProgress(int precent)
+        private void UpdateInitProgress(int percent)
         {
-            InitProgress = precent;
+            InitProgress = percent;
         }
 
         void bw_DoWork(object sender, DoWorkEventArgs e)
@@ -164,7 +164,7 @@ namespace SyncViewModel
 
         }
 
-        private void bw_DoWorkSignGroup(object sender, DoWorkEventArgs e)
+        private void bw_DoWorkSingleGroup(object sender, DoWorkEventArgs e)
         {
             SyncGroup sg = e.Argument as SyncGroup;
             SyMetaData smd = new SyMetaData(sg.GroupName,sg.shortID);
@@ -193,7 +193,7 @@ namespace SyncViewModel
             // its own.
             bw.DoWork -= new DoWorkEventHandler(bw_DoWork);
             bw.DoWork -= new DoWorkEventHandler(bw_DoWorkClient);
-            bw.DoWork -= new DoWorkEventHandler(bw_DoWorkSignGroup);
+            bw.DoWork -= new DoWorkEventHandler(bw_DoWorkSingleGroup);
             if (ch != null)
                 ch(this, e);
         }

@@ -337,7 +337,7 @@ namespace SyncTests
                 ClientNet.RecieveServerSyncRequesEvent += ClientReceivesS41;
                 ClientNet.RecieveServerConfEvent += (s, e) => ClientView.LocalSyncMetaData = ClientData;
                 ClientView = new ClientPage(Client);
-                ClientView.OnGetMeataData += (out SyMetaData data) => { data = ClientData; };
+                ClientView.OnGetMetaData += (out SyMetaData data) => { data = ClientData; };
 
                 ClientNet.Start();
                 Assert.True(online.WaitOne(Patience), "the client did not come online");

@@ -31,8 +31,8 @@ namespace SyncViewModel.Client
         public delegate void dlg_DiscoveryServerTimeOut();
         public event dlg_DiscoveryServerTimeOut OnDiscoveryServerTimeout;
 
-        public delegate void dlg_GetMeataData(out SyncMetaData.SyMetaData metadata);
-        public event dlg_GetMeataData OnGetMeataData;
+        public delegate void dlg_GetMetaData(out SyncMetaData.SyMetaData metadata);
+        public event dlg_GetMetaData OnGetMetaData;
 
         SyncLauncherLibrary.ServerDiscovery SvrDiscovery = new SyncLauncherLibrary.ServerDiscovery();
 
@@ -492,9 +492,9 @@ namespace SyncViewModel.Client
         public void GetMetaData(out SyncMetaData.SyMetaData metadata)
         {
             metadata = null;
-            if (OnGetMeataData != null)
+            if (OnGetMetaData != null)
             {
-                OnGetMeataData(out metadata);
+                OnGetMetaData(out metadata);
             }
         }
 

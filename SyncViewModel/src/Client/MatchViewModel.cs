@@ -92,7 +92,7 @@ namespace SyncViewModel.Client
         public string PinCode { get; set; }
         
 
-        public event EventHandler MathCompleteEvent;
+        public event EventHandler MatchCompleteEvent;
 
         
         private ICommand _connectCMD;
@@ -202,9 +202,9 @@ namespace SyncViewModel.Client
 
         private void CompleteExecute()
         {
-            if (MathCompleteEvent != null)
+            if (MatchCompleteEvent != null)
             {
-                MathCompleteEvent(this, new EventArgs());
+                MatchCompleteEvent(this, new EventArgs());
             }
         }
                

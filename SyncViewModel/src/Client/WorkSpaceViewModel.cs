@@ -115,7 +115,7 @@ namespace SyncViewModel.Client
             if (clientModel.Server == null)
             {
                 showMainPageViewModel();
-                mainPageViewModel.matchViewModel.MathCompleteEvent += new EventHandler(matchViewModel_MathCompleteEvent);
+                mainPageViewModel.matchViewModel.MatchCompleteEvent += new EventHandler(matchViewModel_MatchCompleteEvent);
             }
             else
             {
@@ -132,7 +132,7 @@ namespace SyncViewModel.Client
         /// Device info and config are saved before init begins, so binding reads the newly paired
         /// server.
         /// </summary>
-        private void matchViewModel_MathCompleteEvent(object sender, EventArgs e)
+        private void matchViewModel_MatchCompleteEvent(object sender, EventArgs e)
         {
             clientModel.SaveDeviceInfo();
             clientModel.SaveConfig();
@@ -238,14 +238,14 @@ namespace SyncViewModel.Client
             if (mainPageViewModel == null)
             {
                 mainPageViewModel = new MainPageViewModel(clientModel);
-                mainPageViewModel.OnGetMeataData += new MainPageViewModel.dlg_GetMeataData(mainPageViewModel_OnGetMeataData);
+                mainPageViewModel.OnGetMetaData += new MainPageViewModel.dlg_GetMetaData(mainPageViewModel_OnGetMetaData);
             }
 
             Workspaces.Add(mainPageViewModel);
             clientNetWork.Start();
         }
 
-        void mainPageViewModel_OnGetMeataData(out SyMetaData symetadata)
+        void mainPageViewModel_OnGetMetaData(out SyMetaData symetadata)
         {
             symetadata = this.metaData;
         }

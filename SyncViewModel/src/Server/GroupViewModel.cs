@@ -135,9 +135,9 @@ namespace SyncViewModel.Server
                
                 // Convert.ToBoolean turns a null parameter into false and reads "True" or "False"
                 // strings; any other string throws FormatException.
-                bool chosedSetting = Convert.ToBoolean(param);
+                bool settingChosen = Convert.ToBoolean(param);
                 if (ChangeToSettingStateHandler != null)
-                    ChangeToSettingStateHandler(chosedSetting, new EventArgs());
+                    ChangeToSettingStateHandler(settingChosen, new EventArgs());
 
         }
 

@@ -76,7 +76,7 @@ namespace SyncViewModel.Server
             WorkSpaceViewModel.serverNetWork.ReceiveGroupInfoEvent += new EventHandler<ReceiveGroupInfoEventArgs>(serverNetWork_ReceiveGroupInfoEvent);
             WorkSpaceViewModel.serverNetWork.TimeOutEvent += new EventHandler<BasicEventArgs>(serverNetWork_TimeOutEvent);
             WorkSpaceViewModel.serverNetWork.RecieveSyncRequestEvent += new EventHandler<RecieveSyncRequestEventArgs>(serverNetWork_RecieveSyncRequestEvent);
-            WorkSpaceViewModel.serverNetWork.RecieveM18Event += new EventHandler<BasicEventArgs>(RecieveDeviceOffLienEventHandler);
+            WorkSpaceViewModel.serverNetWork.RecieveM18Event += new EventHandler<BasicEventArgs>(RecieveDeviceOffLineEventHandler);
             WorkSpaceViewModel.serverNetWork.RecieveM16Event += new EventHandler<SyncNetWork.ErrorEventArgs>(RecieveErrorMsg);
         }
 
@@ -503,7 +503,7 @@ namespace SyncViewModel.Server
         }
 
         #region NetwokEvent
-        private void RecieveDeviceOffLienEventHandler(object sender, BasicEventArgs e)
+        private void RecieveDeviceOffLineEventHandler(object sender, BasicEventArgs e)
         {
             System.Console.WriteLine("VM Recieve " + e.guid + " Off line ");
            

@@ -465,7 +465,7 @@ namespace SyncViewModel.Server
 
                     //---根据改天不同的情况 进行 conflict 重新分组
 
-                    ObservableCollection<ObservableCollection<MergeDataEntry>> conflictNewColleciton = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
+                    ObservableCollection<ObservableCollection<MergeDataEntry>> conflictNewCollection = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
                     // If every entry in a conflict group is a delete, there is no real conflict,
                     // so the first entry is moved to the update table. Any group with at least one
                     // create or change is kept for the user to resolve.
@@ -477,10 +477,10 @@ namespace SyncViewModel.Server
                         }
                         else
                         {
-                            conflictNewColleciton.Add(chan);
+                            conflictNewCollection.Add(chan);
                         }
                     }
-                    FinalConflictTable.Add(dict.Key, conflictNewColleciton);
+                    FinalConflictTable.Add(dict.Key, conflictNewCollection);
                 }
 
                 // Listeners are notified only after both tables are fully rebuilt for every item

@@ -288,7 +288,7 @@ namespace SyncViewModel.Server
                 MsgSender.PostMsgToWindow(ApplicationModel.ApplicationName, (int)MsgSender.CmdType.EnterSyncWizard, 0);
 
                 this.mainPageViewModel.IsSomeClientOnline = true;
-                this.mainPageViewModel.matchViewModel.cancelEvent += new EventHandler(mathViewModel_cancelEvent);
+                this.mainPageViewModel.matchViewModel.cancelEvent += new EventHandler(matchViewModel_cancelEvent);
                 this.mainPageViewModel.CurSyncServerState = SyncState.Match;
                 serverNetWork.SendPinCode(e.AuthGuid, this.mainPageViewModel.matchViewModel.PinCode);
             }
@@ -417,11 +417,11 @@ namespace SyncViewModel.Server
             return;
         }
 
-        private void mathViewModel_cancelEvent(object sender, EventArgs e)  // Timer : command reset state matching to wait connect state
+        private void matchViewModel_cancelEvent(object sender, EventArgs e)  // Timer : command reset state matching to wait connect state
         {
             if (this.mainPageViewModel.CurSyncServerState == SyncState.Match)
             {
-                this.mainPageViewModel.matchViewModel.cancelEvent -= new EventHandler(mathViewModel_cancelEvent);
+                this.mainPageViewModel.matchViewModel.cancelEvent -= new EventHandler(matchViewModel_cancelEvent);
                 this.mainPageViewModel.CurSyncServerState = SyncState.Idle;
             }
         }
