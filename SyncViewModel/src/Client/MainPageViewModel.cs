@@ -1132,12 +1132,12 @@ namespace SyncViewModel.Client
             }
             else
             {
-                String tmpPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDocuments);
+                String debugDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDocuments);
                 // The forward slashes in this literal are kept as written. Windows path APIs
                 // accept both kinds of separator.
-                tmpPath = System.IO.Path.Combine(tmpPath, @"PELRAVEL//DataSync//Debug");
-                if (!Directory.Exists(tmpPath))
-                    Directory.CreateDirectory(tmpPath);
+                debugDir = System.IO.Path.Combine(debugDir, @"PELRAVEL//DataSync//Debug");
+                if (!Directory.Exists(debugDir))
+                    Directory.CreateDirectory(debugDir);
 
                 foreach (DataBase db in LocalDataSourceCol)
                 {
@@ -1147,7 +1147,7 @@ namespace SyncViewModel.Client
                     db.BeginWatcher();
 
                     //print temp file
-                    db.data.PrintData(System.IO.Path.Combine(tmpPath, db.watchType.ToString() + ".txt"));
+                    db.data.PrintData(System.IO.Path.Combine(debugDir, db.watchType.ToString() + ".txt"));
                 }
                 Console.WriteLine("Finish Sync ");
                 CurSyncTaskState = SyncTaskState.SyncComplete;
@@ -2090,17 +2090,17 @@ namespace SyncViewModel.Client
         {
             Console.WriteLine("Finish Sync");
 
-            String tmpPath = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDocuments);
-            tmpPath = System.IO.Path.Combine(tmpPath, @"PELRAVEL//DataSync//Debug");
-            if (!Directory.Exists(tmpPath))
-                Directory.CreateDirectory(tmpPath);
+            String debugDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDocuments);
+            debugDir = System.IO.Path.Combine(debugDir, @"PELRAVEL//DataSync//Debug");
+            if (!Directory.Exists(debugDir))
+                Directory.CreateDirectory(debugDir);
 
             foreach (DataBase db in LocalDataSourceCol)
             {
                 db.watcher.OnSyncInterrupt -= new Watcher.dlg_OnSyncInterrupt(watcher_OnSyncInterrupt);
                 db.BeginWatcher();
                 //print temp file
-                db.data.PrintData(System.IO.Path.Combine(tmpPath, db.watchType.ToString() + ".txt"));
+                db.data.PrintData(System.IO.Path.Combine(debugDir, db.watchType.ToString() + ".txt"));
 
             }
 

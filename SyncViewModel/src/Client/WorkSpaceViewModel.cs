@@ -290,8 +290,8 @@ namespace SyncViewModel.Client
             else if (mainPageViewModel.CurSyncServerState == SyncState.Init || mainPageViewModel.CurSyncServerState == SyncState.Setting)
             {
                 Guid argsGuid = args.AuthGuid;
-                Guid clientGuid = clientModel.Server.DeviceGUID;
-                if (!argsGuid.Equals(clientGuid)) return;
+                Guid serverGuid = clientModel.Server.DeviceGUID;
+                if (!argsGuid.Equals(serverGuid)) return;
                 if (args.AuthGuid.Equals(Guid.Empty)) return;
 
                 // The handler is attached once, however many questions are accepted, and removed
@@ -312,8 +312,8 @@ namespace SyncViewModel.Client
             if (mainPageViewModel.CurSyncServerState == SyncState.Init || mainPageViewModel.CurSyncServerState == SyncState.Setting)
             {
                 Guid argsGuid = e.AuthGuid;
-                Guid clientGuid = clientModel.Server.DeviceGUID;
-                if (!argsGuid.Equals(clientGuid)) return;
+                Guid serverGuid = clientModel.Server.DeviceGUID;
+                if (!argsGuid.Equals(serverGuid)) return;
                 if (e.AuthGuid.Equals(Guid.Empty)) return;
 
                 if (e.AuthSucces)
@@ -514,8 +514,8 @@ namespace SyncViewModel.Client
             if (mainPageViewModel.CurSyncServerState == SyncState.Init || mainPageViewModel.CurSyncServerState == SyncState.Setting)
             {
                 Guid argsGuid = e.guid;
-                Guid clientGuid = clientModel.Server.DeviceGUID;
-                if (!argsGuid.Equals(clientGuid)) return;
+                Guid serverGuid = clientModel.Server.DeviceGUID;
+                if (!argsGuid.Equals(serverGuid)) return;
                 if (e.guid.Equals(Guid.Empty)) return;
 
                 this.mainPageViewModel.ServerRemove = true;

@@ -41,7 +41,7 @@ namespace SyncViewModel.Server
         private readonly ServerModel _serverModel;
         
 
-        private static string regextest = @"^[^\\\\?/*|<>:.]+$";
+        private static string groupNamePattern = @"^[^\\\\?/*|<>:.]+$";
         private static string[] InvalidPathString = { "aux", "com1", "com2", "prn", "con", "nul" };//Windows系统对名称有限制
 
 
@@ -114,8 +114,8 @@ namespace SyncViewModel.Server
         {
             get
             {
-                IEnumerable<String> idList = SyncGroupCol.Where(gvm => gvm.Devices.Count < 2).Select(gvm => gvm.GroupName);
-                return new ObservableCollection<string>(idList);
+                IEnumerable<String> groupNames = SyncGroupCol.Where(gvm => gvm.Devices.Count < 2).Select(gvm => gvm.GroupName);
+                return new ObservableCollection<string>(groupNames);
             }
         }
         #endregion
@@ -643,7 +643,7 @@ namespace SyncViewModel.Server
             }
             else
             {
-                if (Regex.IsMatch(groupStr, regextest) && !InvalidPathString.Contains(groupStr.ToLowerInvariant()))
+                if (Regex.IsMatch(groupStr, groupNamePattern) && !InvalidPathString.Contains(groupStr.ToLowerInvariant()))
                 {
                     return true;
                 }
@@ -811,15 +811,15 @@ namespace SyncViewModel.Server
         private void PsOkCMDExecute(object param)
         {
             List<SyncTaskDeviceServer> list = syncTaskViewModel.syncDeviceCol.ToList<SyncTaskDeviceServer>();
-            bool masterFlag = list.Count > 0;
+            bool allSyncBegun = list.Count > 0;
             foreach (SyncTaskDeviceServer std in list)
             {
                 System.Console.WriteLine("Send S41");
-                masterFlag &= WorkSpaceViewModel.serverNetWork.BeginSync(std.DeviceGUID, true);
+                allSyncBegun &= WorkSpaceViewModel.serverNetWork.BeginSync(std.DeviceGUID, true);
             }
             IsShowPassword = false;
             
-            if (masterFlag)
+            if (allSyncBegun)
             {
                 this.syncTaskViewModel.CurSyncTaskState = SyncTaskState.CollectDestinationData;
             }

@@ -125,16 +125,16 @@ namespace SyncViewModel.Server
             if (!SyGroup.UsePassWord)
             {
                 List<SyncTaskDeviceServer> stdCol = syncDeviceCol.ToList();
-                bool sendM13Success = stdCol.Count > 0;
+                bool allSyncBegun = stdCol.Count > 0;
                 foreach (SyncTaskDeviceServer std in stdCol)
                 {
                     Console.WriteLine("Send S41 " + std.DeviceGUID);
-                    sendM13Success &= WorkSpaceViewModel.serverNetWork.BeginSync(std.DeviceGUID, true);
+                    allSyncBegun &= WorkSpaceViewModel.serverNetWork.BeginSync(std.DeviceGUID, true);
                 }
 
                 // This holds only when every device took the request. One failure is enough for
                 // the error branch, and with no devices it stays false, so the error branch runs.
-                if (sendM13Success)
+                if (allSyncBegun)
                 {
                     CurSyncTaskState = SyncTaskState.CollectDestinationData;
                     
@@ -840,7 +840,7 @@ namespace SyncViewModel.Server
         {
             // A snapshot is taken because the completion handler removes Guids from
             // PreDestSyncDataDevices while this method loops.
-            ObservableCollection<Guid> stdcol = new ObservableCollection<Guid>(PreDestSyncDataDevices.ToList());
+            ObservableCollection<Guid> deviceGuids = new ObservableCollection<Guid>(PreDestSyncDataDevices.ToList());
 
             // Entries that came from this hub are pushed to the devices: a delete notice, or an
             // FTP download of the local file.
@@ -848,7 +848,7 @@ namespace SyncViewModel.Server
             {
                 if (curUpdateItem.FileChangedFlage == WatcherChangeTypes.Deleted)
                 {
-                    foreach (Guid g in stdcol)
+                    foreach (Guid g in deviceGuids)
                     {
                         SyncTaskDeviceServer std = syncDeviceCol.First(c => c.DeviceGUID == g);
                         std.SendUpdateItemDelete();
@@ -858,7 +858,7 @@ namespace SyncViewModel.Server
                 if (curUpdateItem.FileChangedFlage == System.IO.WatcherChangeTypes.Created ||
                     curUpdateItem.FileChangedFlage == System.IO.WatcherChangeTypes.Changed)
                 {
-                    foreach (Guid g in stdcol)
+                    foreach (Guid g in deviceGuids)
                     {
                         SyncTaskDeviceServer std = syncDeviceCol.First(c => c.DeviceGUID == g);
                         std.SendUpdateItemFTPDownload();
@@ -880,7 +880,7 @@ namespace SyncViewModel.Server
                         // path stays inside the item's folder. A missing file is skipped quietly.
                         System.IO.File.Delete(localFile);
                     }
-                    foreach (Guid g in stdcol)
+                    foreach (Guid g in deviceGuids)
                     {
                         SyncTaskDeviceServer std = syncDeviceCol.First(c => c.DeviceGUID == g);
                         std.SendUpdateItemDelete();
@@ -899,7 +899,7 @@ namespace SyncViewModel.Server
                     }
                     catch (Exception)
                     {
-                        foreach (Guid g in stdcol)
+                        foreach (Guid g in deviceGuids)
                         {
                             SyncTaskDeviceServer std = syncDeviceCol.First(c => c.DeviceGUID == g);
                             std.SendUpdateItemFTPDownload();
