@@ -815,7 +815,7 @@ namespace SyncViewModel.Client
                     // GetMergeTable returns the entries that merge cleanly and fills
                     // conflictTableCol with the groups it could not resolve.
                     FinalUpdateTable.Add(ud.Key, PELRAVELMetaDataStore.GetMergeTable(ud.Value, ref conflictTableCol));
-                    ObservableCollection<ObservableCollection<MergeDataEntry>> tmpCol = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
+                    ObservableCollection<ObservableCollection<MergeDataEntry>> unresolvedConflicts = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
                     foreach (ObservableCollection<MergeDataEntry> item in conflictTableCol)
                     {
                         // A group in which every side deleted the item is not a real conflict. The
@@ -828,10 +828,10 @@ namespace SyncViewModel.Client
                         }
                         else
                         {
-                            tmpCol.Add(item);
+                            unresolvedConflicts.Add(item);
                         }
                     }
-                    FinalConflictTable.Add(ud.Key, tmpCol);
+                    FinalConflictTable.Add(ud.Key, unresolvedConflicts);
                 }
                 syncTaskViewModel_conflictTableCompleteEvent(null, null);
 
@@ -1074,18 +1074,18 @@ namespace SyncViewModel.Client
         /// </summary>
         private void makeFinalSyncUpdateDist()
         {
-            Dictionary<SyncTaskItem, ObservableCollection<MergeDataEntry>> tmpUpdateTable =
+            Dictionary<SyncTaskItem, ObservableCollection<MergeDataEntry>> sortedUpdateTable =
                             new Dictionary<SyncTaskItem, ObservableCollection<MergeDataEntry>>();
 
-            foreach (var a in FinalUpdateTable)
+            foreach (var updateTable in FinalUpdateTable)
             {
-                List<MergeDataEntry> tmp = a.Value.OrderBy(c => c.replicaTickes).OrderBy(c => c.replicaId).ToList();
+                List<MergeDataEntry> sortedEntries = updateTable.Value.OrderBy(c => c.replicaTickes).OrderBy(c => c.replicaId).ToList();
 
-                tmpUpdateTable.Add(a.Key, new ObservableCollection<MergeDataEntry>(tmp));
+                sortedUpdateTable.Add(updateTable.Key, new ObservableCollection<MergeDataEntry>(sortedEntries));
             }
             // The dictionary is replaced rather than sorted in place. Any reference held to the
             // old dictionary no longer sees updates.
-            FinalUpdateTable = tmpUpdateTable;
+            FinalUpdateTable = sortedUpdateTable;
         }
 
         int curSyncEachItemIndex;

@@ -465,22 +465,22 @@ namespace SyncViewModel.Server
 
                     //---根据改天不同的情况 进行 conflict 重新分组
 
-                    ObservableCollection<ObservableCollection<MergeDataEntry>> conflictNewCollection = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
+                    ObservableCollection<ObservableCollection<MergeDataEntry>> unresolvedConflicts = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
                     // If every entry in a conflict group is a delete, there is no real conflict,
                     // so the first entry is moved to the update table. Any group with at least one
                     // create or change is kept for the user to resolve.
-                    foreach (var chan in conflictCollection)
+                    foreach (var conflictGroup in conflictCollection)
                     {
-                        if (chan.All(c => c.FileChangedFlage == WatcherChangeTypes.Deleted))
+                        if (conflictGroup.All(c => c.FileChangedFlage == WatcherChangeTypes.Deleted))
                         {
-                            FinalUpdateTable[dict.Key].Add(chan.First());
+                            FinalUpdateTable[dict.Key].Add(conflictGroup.First());
                         }
                         else
                         {
-                            conflictNewCollection.Add(chan);
+                            unresolvedConflicts.Add(conflictGroup);
                         }
                     }
-                    FinalConflictTable.Add(dict.Key, conflictNewCollection);
+                    FinalConflictTable.Add(dict.Key, unresolvedConflicts);
                 }
 
                 // Listeners are notified only after both tables are fully rebuilt for every item
@@ -492,23 +492,23 @@ namespace SyncViewModel.Server
 
         private void makeFinalSyncUpdateDist()
         {
-            Dictionary<SyncTaskItem, ObservableCollection<MergeDataEntry>> FinalSyncUpdateDist =
+            Dictionary<SyncTaskItem, ObservableCollection<MergeDataEntry>> sortedUpdateTable =
                 new Dictionary<SyncTaskItem, ObservableCollection<MergeDataEntry>>();
 
-            foreach (KeyValuePair<SyncTaskItem, ObservableCollection<MergeDataEntry>> chalk in FinalUpdateTable)
+            foreach (KeyValuePair<SyncTaskItem, ObservableCollection<MergeDataEntry>> updateTable in FinalUpdateTable)
             {
                 // The second OrderBy replaces the first ordering instead of refining it. Entries
                 // end up grouped by replicaId, and within each replicaId they keep their
                 // replicaTickes order only because OrderBy is a stable sort. Switching the second
                 // call to ThenBy gives the same result.
-                List<MergeDataEntry> mdeList = chalk.Value.OrderBy(c => c.replicaTickes).OrderBy(c => c.replicaId).ToList();
+                List<MergeDataEntry> sortedEntries = updateTable.Value.OrderBy(c => c.replicaTickes).OrderBy(c => c.replicaId).ToList();
 
-                FinalSyncUpdateDist.Add(chalk.Key, new ObservableCollection<MergeDataEntry>(mdeList));
+                sortedUpdateTable.Add(updateTable.Key, new ObservableCollection<MergeDataEntry>(sortedEntries));
             }
 
             // The table is replaced with a new dictionary rather than re-sorted in place. Anything
             // holding the old FinalUpdateTable reference keeps seeing the old, unsorted order.
-            FinalUpdateTable = FinalSyncUpdateDist;
+            FinalUpdateTable = sortedUpdateTable;
         }
 
 
