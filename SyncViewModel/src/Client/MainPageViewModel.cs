@@ -557,16 +557,16 @@ namespace SyncViewModel.Client
                 Console.WriteLine("syncTaskDevice_CalendarSaveEventHandler : ");
                 // The entries are copied into a new collection so the worker gets its own list
                 // rather than the device's live collection.
-                ObservableCollection<MergeDataEntry> edc = new ObservableCollection<MergeDataEntry>();
+                ObservableCollection<MergeDataEntry> mergeDataEntries = new ObservableCollection<MergeDataEntry>();
                 if (isSource)
                     foreach (MergeDataEntry ms in syncTaskDevice.LocalMergeCol[SyncTaskItem.Calendar])
                     {
-                        edc.Add(ms);
+                        mergeDataEntries.Add(ms);
                     }
                 else
                     foreach (MergeDataEntry ms in syncTaskDevice.DestinationMergeCol[SyncTaskItem.Calendar])
                     {
-                        edc.Add(ms);
+                        mergeDataEntries.Add(ms);
                     }
                 // The M2/M3 handshake flags are reset under the device lock before the worker
                 // starts, so its completion handler sees a clean handshake state.
@@ -588,7 +588,7 @@ namespace SyncViewModel.Client
                     LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(syncTaskDevice.SourceOutLookDataCollCompleted);
                 else
                     LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(syncTaskDevice.DestinationOutLookDataCollCompleted);
-                LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerAsync(edc);
+                LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerAsync(mergeDataEntries);
             }
         }
 
@@ -601,16 +601,16 @@ namespace SyncViewModel.Client
             if (item == SyncTaskItem.Contact)
             {
                 Console.WriteLine("syncTaskDevice_ContactSaveEventHandler : ");
-                ObservableCollection<MergeDataEntry> edc = new ObservableCollection<MergeDataEntry>();
+                ObservableCollection<MergeDataEntry> mergeDataEntries = new ObservableCollection<MergeDataEntry>();
                 if (isSource)
                     foreach (MergeDataEntry ms in syncTaskDevice.LocalMergeCol[SyncTaskItem.Contact])
                     {
-                        edc.Add(ms);
+                        mergeDataEntries.Add(ms);
                     }
                 else
                     foreach (MergeDataEntry ms in syncTaskDevice.DestinationMergeCol[SyncTaskItem.Contact])
                     {
-                        edc.Add(ms);
+                        mergeDataEntries.Add(ms);
                     }
                 lock (syncTaskDevice.lockObj)
                 {
@@ -628,7 +628,7 @@ namespace SyncViewModel.Client
                     LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(syncTaskDevice.SourceOutLookDataCollCompleted);
                 else
                     LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(syncTaskDevice.DestinationOutLookDataCollCompleted);
-                LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerAsync(edc);
+                LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerAsync(mergeDataEntries);
             }
         }
 
@@ -992,16 +992,16 @@ namespace SyncViewModel.Client
                                 // A category's DeleteTable is created on first use, so at most one
                                 // exists per device and category.
                                 if (!ls.Any(c => c.syncTaskItem == updateTable.Key)) deleteTableCol[sid].Add(new DeleteTable(updateTable.Key));
-                                IEnumerable<DeleteTable> tmpTable = deleteTableCol[sid].Where(c => c.syncTaskItem == updateTable.Key);
+                                IEnumerable<DeleteTable> itemTables = deleteTableCol[sid].Where(c => c.syncTaskItem == updateTable.Key);
 
 
                                 // The Count() == 1 guard means entries are added only when exactly
                                 // one table exists for the category. The line above keeps it that
                                 // way.
-                                if (tmpTable.Count() == 1)
+                                if (itemTables.Count() == 1)
                                 {
-                                    tmpTable.ElementAt(0).DeleteItemPathCol.Add(item.itemPath);
-                                    tmpTable.ElementAt(0).DeleteMergeEntryCol.Add(item);
+                                    itemTables.ElementAt(0).DeleteItemPathCol.Add(item.itemPath);
+                                    itemTables.ElementAt(0).DeleteMergeEntryCol.Add(item);
                                 }
                             }
                         }
@@ -1934,7 +1934,7 @@ namespace SyncViewModel.Client
             else m = SyncNetWork.FileOPMode.Upload;
 
             bool ret = false;
-            bool e_rev = false;
+            bool deleteFailed = false;
             // As on the source side, the file is marked as the sync's own, so that the watcher
             // does not take its delete or download for a user change and interrupt the run.
             LocalDataSourceCol.First(c => c.watchType == e.syncTaskItem).watcher.SetSyncingFile(Path.Combine(getLocalPathByTaskItem(e.syncTaskItem), e.mergeDataEntry.itemPath));
@@ -1943,7 +1943,7 @@ namespace SyncViewModel.Client
                 try
                 {
                     // ret is set before the delete, so an already missing file counts as success.
-                    // e_rev marks that the delete threw, which selects the FileChangedForErrorSrc
+                    // deleteFailed marks that the delete threw, which selects the FileChangedForErrorSrc
                     // message.
                     ret = true;
                     if (File.Exists(Path.Combine(getLocalPathByTaskItem(e.syncTaskItem), e.mergeDataEntry.itemPath)))
@@ -1953,7 +1953,7 @@ namespace SyncViewModel.Client
                 }
                 catch (Exception ex)
                 {
-                    e_rev = true;
+                    deleteFailed = true;
                 }
             }
             else if (e.syncTaskItem == SyncTaskItem.Calendar || e.syncTaskItem == SyncTaskItem.Contact)
@@ -1977,7 +1977,7 @@ namespace SyncViewModel.Client
             }
             // The worker result is laid out as [0] transfer success, [1] local delete failure and
             // [2] the event args, so the error text can name the item.
-            eve.Result = new object[] { ret, e_rev, e };
+            eve.Result = new object[] { ret, deleteFailed, e };
         }
 
         private void DestinationFTPExecuteBW_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs eve)
@@ -1989,7 +1989,7 @@ namespace SyncViewModel.Client
 
             object[] obj1 = eve.Result as object[];
             bool result = (bool)obj1[0];
-            bool e_rev = (bool)obj1[1];
+            bool deleteFailed = (bool)obj1[1];
             UpdateMergeEntryEventArgs e = obj1[2] as UpdateMergeEntryEventArgs;
 
             if (result)
@@ -1999,7 +1999,7 @@ namespace SyncViewModel.Client
             else
             {
                 CurSyncTaskState = SyncTaskState.SyncComplete;
-                if (!e_rev)
+                if (!deleteFailed)
                 {
                     WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, (String.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail));
                     return;
@@ -2033,7 +2033,7 @@ namespace SyncViewModel.Client
             else m = SyncNetWork.FileOPMode.Upload;
 
             bool ret = false;
-            bool e_rev = false;
+            bool deleteFailed = false;
             if (m == SyncNetWork.FileOPMode.Delete)
             {
                 try
@@ -2046,7 +2046,7 @@ namespace SyncViewModel.Client
                 }
                 catch (Exception ex)
                 {
-                    e_rev = true;
+                    deleteFailed = true;
                 }
             }
             else if (e.syncTaskItem == SyncTaskItem.Calendar || e.syncTaskItem == SyncTaskItem.Contact)
@@ -2068,7 +2068,7 @@ namespace SyncViewModel.Client
             else
             {
                 CurSyncTaskState = SyncTaskState.SyncComplete;
-                if (!e_rev)
+                if (!deleteFailed)
                 {
                     WorkSpaceViewModel.clientNetWork.SendErrorMessage(serverDevice.DeviceGUID, (ushort)MultiLanguage.DataProvider.QueryData.ClientFileChangedSyncInterrupted, (String.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail));
                     return;

@@ -1008,10 +1008,10 @@ namespace SyncViewModel.Server
            
             if(this.syncTaskViewModel.LocalDataSourceCol != null)
             {
-                foreach (DataBase synPart in syncTaskViewModel.LocalDataSourceCol)
+                foreach (DataBase dataSource in syncTaskViewModel.LocalDataSourceCol)
                 {
-                    synPart.watcher.OnSyncInterrupt -= new Watcher.dlg_OnSyncInterrupt(syncTaskViewModel.watcher_OnSyncInterrupt);
-                    synPart.BeginWatcher();
+                    dataSource.watcher.OnSyncInterrupt -= new Watcher.dlg_OnSyncInterrupt(syncTaskViewModel.watcher_OnSyncInterrupt);
+                    dataSource.BeginWatcher();
                 }
 
             }
@@ -1062,11 +1062,11 @@ namespace SyncViewModel.Server
                                     deleteTable[i].Add(new DeleteTable(updateTable.Key));
                                 }
                                 
-                                IEnumerable<DeleteTable> d_c = deleteTable[i].Where(c => c.syncTaskItem == updateTable.Key);
-                                if (d_c.Count() == 1)
+                                IEnumerable<DeleteTable> itemTables = deleteTable[i].Where(c => c.syncTaskItem == updateTable.Key);
+                                if (itemTables.Count() == 1)
                                 {
-                                    d_c.ElementAt(0).DeleteItemPathCol.Add(mde.itemPath);
-                                    d_c.ElementAt(0).DeleteMergeEntryCol.Add(mde);
+                                    itemTables.ElementAt(0).DeleteItemPathCol.Add(mde.itemPath);
+                                    itemTables.ElementAt(0).DeleteMergeEntryCol.Add(mde);
                                 }
                             }
                         }

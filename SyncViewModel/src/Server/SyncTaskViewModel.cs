@@ -176,12 +176,12 @@ namespace SyncViewModel.Server
 
                 if (ContactNeedSaveCount == stdCol.Count && sti == SyncTaskItem.Contact) 
                 {
-                    ObservableCollection<MergeDataEntry> ColchalkMergeDataEntries = new ObservableCollection<MergeDataEntry>();
+                    ObservableCollection<MergeDataEntry> mergeDataEntries = new ObservableCollection<MergeDataEntry>();
                     if (isSource)
                     {
                         foreach (MergeDataEntry m in stdCol[0].LocalMergeCol[SyncTaskItem.Contact])
                         {
-                            ColchalkMergeDataEntries.Add(m);
+                            mergeDataEntries.Add(m);
                         }
                         // At most two devices are merged here. Entries from the second device are
                         // added only when their itemPath is not already present, so when both
@@ -190,9 +190,9 @@ namespace SyncViewModel.Server
                         {
                             foreach (MergeDataEntry m in stdCol[1].LocalMergeCol[SyncTaskItem.Contact])
                             {
-                                if (ColchalkMergeDataEntries.All(c => c.itemPath != m.itemPath))
+                                if (mergeDataEntries.All(c => c.itemPath != m.itemPath))
                                 {
-                                    ColchalkMergeDataEntries.Add(m);
+                                    mergeDataEntries.Add(m);
                                 }
                             }
                         }
@@ -201,7 +201,7 @@ namespace SyncViewModel.Server
                     {
                         foreach (MergeDataEntry m in stdCol[0].DestinationMergeCol[SyncTaskItem.Contact])
                         {
-                            ColchalkMergeDataEntries.Add(m);
+                            mergeDataEntries.Add(m);
                         }
                     }
                     // The flags are reset only on the device that raised the last event, not on
@@ -225,7 +225,7 @@ namespace SyncViewModel.Server
                         LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(std.DestinationOutLookDataCollCompleted);
                     // RunWorkerAsync throws InvalidOperationException if the worker is still busy
                     // from an earlier run.
-                    LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerAsync(ColchalkMergeDataEntries);
+                    LocalSyncMetaData.ContactDataSource.localUpdateDataCollWorker.RunWorkerAsync(mergeDataEntries);
                 }
             }
         }
@@ -252,20 +252,20 @@ namespace SyncViewModel.Server
 
                 if (CalendarNeedSaveCount == stdCol.Count && sti == SyncTaskItem.Calendar)
                 {
-                    ObservableCollection<MergeDataEntry> ColchalkMergeDataEntries = new ObservableCollection<MergeDataEntry>();
+                    ObservableCollection<MergeDataEntry> mergeDataEntries = new ObservableCollection<MergeDataEntry>();
                     if (isSource)
                     {
                         foreach (MergeDataEntry m in stdCol[0].LocalMergeCol[SyncTaskItem.Calendar])
                         {
-                            ColchalkMergeDataEntries.Add(m);
+                            mergeDataEntries.Add(m);
                         }
                         if (stdCol.Count == 2)
                         {
                             foreach (MergeDataEntry m in stdCol[1].LocalMergeCol[SyncTaskItem.Calendar])
                             {
-                                if (ColchalkMergeDataEntries.All(c => c.itemPath != m.itemPath))
+                                if (mergeDataEntries.All(c => c.itemPath != m.itemPath))
                                 {
-                                    ColchalkMergeDataEntries.Add(m);
+                                    mergeDataEntries.Add(m);
                                 }
                             }
                         }
@@ -274,7 +274,7 @@ namespace SyncViewModel.Server
                     {
                         foreach (MergeDataEntry m in stdCol[0].DestinationMergeCol[SyncTaskItem.Calendar])
                         {
-                            ColchalkMergeDataEntries.Add(m);
+                            mergeDataEntries.Add(m);
                         }
                     }
                     lock (std.lockObj)
@@ -292,7 +292,7 @@ namespace SyncViewModel.Server
                         LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(std.SourceOutLookDataCollCompleted);
                     else
                         LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerCompleted += new System.ComponentModel.RunWorkerCompletedEventHandler(std.DestinationOutLookDataCollCompleted);
-                    LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerAsync(ColchalkMergeDataEntries);
+                    LocalSyncMetaData.CalendarDataSource.localUpdateDataCollWorker.RunWorkerAsync(mergeDataEntries);
                 }
                 
             }
@@ -808,32 +808,32 @@ namespace SyncViewModel.Server
             }
 
             // 获取第一个同步时间最晚的同步设备所在的时间
-            DateTime dtTmp = DateTime.MaxValue;
-            foreach (SyncDevice sd2 in SyGroup.GetDevices())
+            DateTime earliestSyncTime = DateTime.MaxValue;
+            foreach (SyncDevice device in SyGroup.GetDevices())
             {
-                DateTime dtTmp2 = sd2.GetSyncTimeBySyncTaskItem((int)sti);
-                if (dtTmp2 != DateTime.MinValue)
-                    dtTmp = dtTmp > dtTmp2 ? dtTmp2 : dtTmp;
+                DateTime deviceSyncTime = device.GetSyncTimeBySyncTaskItem((int)sti);
+                if (deviceSyncTime != DateTime.MinValue)
+                    earliestSyncTime = earliestSyncTime > deviceSyncTime ? deviceSyncTime : earliestSyncTime;
             }
 
             // If no device has a sync time, MinValue is stored rather than MaxValue.
-            dtTmp = dtTmp == DateTime.MaxValue ? DateTime.MinValue : dtTmp;
+            earliestSyncTime = earliestSyncTime == DateTime.MaxValue ? DateTime.MinValue : earliestSyncTime;
 
-            DateTime dtMax = DateTime.MinValue;
-            foreach (SyncDevice sd2 in SyGroup.GetDevices())
+            DateTime latestSyncTime = DateTime.MinValue;
+            foreach (SyncDevice device in SyGroup.GetDevices())
             {
-                DateTime dtTmp2 = sd2.GetSyncTimeBySyncTaskItem((int)sti);
-                if (dtTmp2 != DateTime.MinValue)
-                    dtMax = dtMax < dtTmp2 ? dtTmp2 : dtMax;
+                DateTime deviceSyncTime = device.GetSyncTimeBySyncTaskItem((int)sti);
+                if (deviceSyncTime != DateTime.MinValue)
+                    latestSyncTime = latestSyncTime < deviceSyncTime ? deviceSyncTime : latestSyncTime;
             }
 
             // The latest non-empty device time is stored separately as the group maximum. For
             // example, with device times 10:00 and 12:00, the group time is 10:00 and the maximum
             // is 12:00.
-            SyGroup.UpdateSyncTimeMax((int)sti, dtMax);
+            SyGroup.UpdateSyncTimeMax((int)sti, latestSyncTime);
 
-            Console.WriteLine(sti.ToString() + " Write Last Sync Time : " + dtTmp);
-            SyGroup.UpdateSyncTime((int)sti, dtTmp);
+            Console.WriteLine(sti.ToString() + " Write Last Sync Time : " + earliestSyncTime);
+            SyGroup.UpdateSyncTime((int)sti, earliestSyncTime);
         }
 
         private void ExecuteCurUpdateItem()
@@ -1211,7 +1211,7 @@ namespace SyncViewModel.Server
             {
                 this.CurSyncTaskState = SyncTaskState.SyncEachItem;
             }
-            SyncTaskDeviceServer std1 = sender as SyncTaskDeviceServer;
+            SyncTaskDeviceServer std = sender as SyncTaskDeviceServer;
             // Before a remote create or change, any existing local file is moved to the temp
             // folder. RestoreFromTempFile can then bring it back if the transfer fails.
             if(e.mergeDataEntry.deviceShortID != LocalSyncMetaData._deviceShortID)
@@ -1227,15 +1227,15 @@ namespace SyncViewModel.Server
                     // device instead of overwriting the file.
                     if (!MoveUpdateItemToTmpFile(getLocalPathByTaskItem(e.syncTaskItem), e.mergeDataEntry.itemPath))
                     {
-                        WorkSpaceViewModel.serverNetWork.SendErrorMessage(std1.DeviceGUID, (ushort)DataProvider.QueryData.ServerFileChangedSyncInterrupted, ", " + (string.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail) + DataProvider.GetTranslatedStr(DataProvider.QueryData.A0000091_TempFile_Fail));
+                        WorkSpaceViewModel.serverNetWork.SendErrorMessage(std.DeviceGUID, (ushort)DataProvider.QueryData.ServerFileChangedSyncInterrupted, ", " + (string.IsNullOrEmpty(e.mergeDataEntry.detail) ? e.mergeDataEntry.itemPath : e.mergeDataEntry.detail) + DataProvider.GetTranslatedStr(DataProvider.QueryData.A0000091_TempFile_Fail));
                         CurSyncTaskState = SyncTaskState.SyncComplete;
                         return;
                     }
                 }
             }
-            Console.WriteLine("Send M34 " + std1.DeviceGUID);
+            Console.WriteLine("Send M34 " + std.DeviceGUID);
             // The reply is sent whether or not a backup was needed.
-            WorkSpaceViewModel.serverNetWork.SendM34Message(std1.DeviceGUID);
+            WorkSpaceViewModel.serverNetWork.SendM34Message(std.DeviceGUID);
         }
         public void RecieveRemoteDeleteFileRequestEventHandler(object sender, UpdateMergeEntryEventArgs e)
         {
@@ -1278,17 +1278,17 @@ namespace SyncViewModel.Server
                     }
                 }
             }
-            SyncTaskDeviceServer std1 = sender as SyncTaskDeviceServer;
+            SyncTaskDeviceServer std = sender as SyncTaskDeviceServer;
             if (DeleteSucceed)
             {
                 DataBase db = LocalDataSourceCol.First(c => c.watchType == e.syncTaskItem);
                 db.UpdateMetadata(e.mergeDataEntry);
-                Console.WriteLine("Send M32 " + std1.DeviceGUID);
-                WorkSpaceViewModel.serverNetWork.SendM32Message(std1.DeviceGUID);
+                Console.WriteLine("Send M32 " + std.DeviceGUID);
+                WorkSpaceViewModel.serverNetWork.SendM32Message(std.DeviceGUID);
             }
             else
             {
-                WorkSpaceViewModel.serverNetWork.SendErrorMessage(std1.DeviceGUID, (ushort)DataProvider.QueryData.SyncFileFailed, string.Empty);
+                WorkSpaceViewModel.serverNetWork.SendErrorMessage(std.DeviceGUID, (ushort)DataProvider.QueryData.SyncFileFailed, string.Empty);
                  CurSyncTaskState = SyncTaskState.SyncComplete;
             }     
         }
@@ -1326,16 +1326,16 @@ namespace SyncViewModel.Server
                 DataBase db = LocalDataSourceCol.First(c => c.watchType == e.syncTaskItem);
                 db.UpdateMetadata(e.mergeDataEntry);
             }
-            SyncTaskDeviceServer std1 = sender as SyncTaskDeviceServer;
-            Console.WriteLine("Send M21 " + std1.DeviceGUID);
-            WorkSpaceViewModel.serverNetWork.SendM21Message(std1.DeviceGUID);
+            SyncTaskDeviceServer std = sender as SyncTaskDeviceServer;
+            Console.WriteLine("Send M21 " + std.DeviceGUID);
+            WorkSpaceViewModel.serverNetWork.SendM21Message(std.DeviceGUID);
             this.InitFolder = MultiLanguage.DataProvider.GetTranslatedStr(SyncTaskDevice.GetQueryData(e.syncTaskItem));
             // Progress on the receiving side is the number of entries received out of the count
             // the source announced. A count of zero gives NaN, and Convert.ToInt32 throws on NaN.
-            this.InitProgress = Convert.ToInt32((double)std1.SourceFinalSyncUpdateDict[e.syncTaskItem].Count / (double)std1.curDestFinalSyncUpdateCount * 100);
+            this.InitProgress = Convert.ToInt32((double)std.SourceFinalSyncUpdateDict[e.syncTaskItem].Count / (double)std.curDestFinalSyncUpdateCount * 100);
 
             // The sync time is recorded only once every announced entry has been received.
-            if (std1.SourceFinalSyncUpdateDict[e.syncTaskItem].Count == std1.curDestFinalSyncUpdateCount)
+            if (std.SourceFinalSyncUpdateDict[e.syncTaskItem].Count == std.curDestFinalSyncUpdateCount)
             {
                 UpdateGroupSyncTime(e.syncTaskItem);
             }
@@ -1418,9 +1418,9 @@ namespace SyncViewModel.Server
             // The Guids are copied into a list first. Setting the state to SyncComplete afterwards
             // can lead other code to change syncDeviceCol.
             List<Guid> stdDevices = (from s in syncDeviceCol select s.DeviceGUID).ToList();
-            foreach (Guid dg in stdDevices)
+            foreach (Guid deviceGuid in stdDevices)
             {
-                WorkSpaceViewModel.serverNetWork.SendErrorMessage(dg, (ushort)DataProvider.QueryData.SyncCancleByServer, string.Empty);
+                WorkSpaceViewModel.serverNetWork.SendErrorMessage(deviceGuid, (ushort)DataProvider.QueryData.SyncCancleByServer, string.Empty);
             }
             CurSyncTaskState = SyncTaskState.SyncComplete;
         }
