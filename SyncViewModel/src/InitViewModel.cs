@@ -56,36 +56,36 @@ namespace SyncViewModel
         /// Backing delegate for BindingCompleted. It is only changed through the compare-and-swap
         /// loops below, so concurrent add and remove calls never overwrite each other.
         /// </summary>
-        private EventHandler<RunWorkerCompletedEventArgs> ch;
+        private EventHandler<RunWorkerCompletedEventArgs> bindingCompleted;
         public event EventHandler<RunWorkerCompletedEventArgs> BindingCompleted
         {
             add
             {
-                EventHandler<RunWorkerCompletedEventArgs> evHandler = ch;
-                EventHandler<RunWorkerCompletedEventArgs> nwHanlder;
+                EventHandler<RunWorkerCompletedEventArgs> latest = bindingCompleted;
+                EventHandler<RunWorkerCompletedEventArgs> expected;
                 do
                 {
-                    nwHanlder = evHandler;
-                    EventHandler<RunWorkerCompletedEventArgs> sHandler = (EventHandler<RunWorkerCompletedEventArgs>)Delegate.Combine(nwHanlder, value);
-                    // If another thread replaced ch after it was read, the exchange fails and
+                    expected = latest;
+                    EventHandler<RunWorkerCompletedEventArgs> updated = (EventHandler<RunWorkerCompletedEventArgs>)Delegate.Combine(expected, value);
+                    // If another thread replaced bindingCompleted after it was read, the exchange fails and
                     // returns the newer delegate. The loop then retries against that value.
-                    evHandler = System.Threading.Interlocked.CompareExchange(ref ch,
-                        sHandler,
-                        nwHanlder);
-                } while ((object)evHandler != (object)nwHanlder);
+                    latest = System.Threading.Interlocked.CompareExchange(ref bindingCompleted,
+                        updated,
+                        expected);
+                } while ((object)latest != (object)expected);
             }
             remove
             {
-                EventHandler<RunWorkerCompletedEventArgs> evHandler = ch;
-                EventHandler<RunWorkerCompletedEventArgs> nwHanlder;
+                EventHandler<RunWorkerCompletedEventArgs> latest = bindingCompleted;
+                EventHandler<RunWorkerCompletedEventArgs> expected;
                 do
                 {
-                    nwHanlder = evHandler;
-                    EventHandler<RunWorkerCompletedEventArgs> sHandler = (EventHandler<RunWorkerCompletedEventArgs>)Delegate.Remove(nwHanlder, value);
-                    evHandler = System.Threading.Interlocked.CompareExchange(ref ch,
-                        sHandler,
-                        nwHanlder);
-                } while ((object)evHandler != (object)nwHanlder);
+                    expected = latest;
+                    EventHandler<RunWorkerCompletedEventArgs> updated = (EventHandler<RunWorkerCompletedEventArgs>)Delegate.Remove(expected, value);
+                    latest = System.Threading.Interlocked.CompareExchange(ref bindingCompleted,
+                        updated,
+                        expected);
+                } while ((object)latest != (object)expected);
             }
         }
         /// <summary>
@@ -194,8 +194,8 @@ namespace SyncViewModel
             bw.DoWork -= new DoWorkEventHandler(bw_DoWork);
             bw.DoWork -= new DoWorkEventHandler(bw_DoWorkClient);
             bw.DoWork -= new DoWorkEventHandler(bw_DoWorkSingleGroup);
-            if (ch != null)
-                ch(this, e);
+            if (bindingCompleted != null)
+                bindingCompleted(this, e);
         }
     }
 
