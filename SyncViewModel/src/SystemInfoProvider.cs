@@ -26,8 +26,7 @@ public class SystemInfoProvider
             {
             try
                 {
-                var processID = wmi_HD.GetPropertyValue("Name").ToString();
-                return processID;
+                return wmi_HD.GetPropertyValue("Name").ToString();
                 }
             catch
                 {

@@ -1794,8 +1794,7 @@ namespace SyncViewModel.Client
                 case SyncTaskItem.Calendar:
                     return System.IO.Path.Combine(myDocument, @"PELRAVEL//DataSync//Calendar");
                 case SyncTaskItem.MyFavorite:
-                    String fv1 = System.Environment.GetFolderPath(System.Environment.SpecialFolder.Favorites);
-                    return fv1;
+                    return System.Environment.GetFolderPath(System.Environment.SpecialFolder.Favorites);
 
                 case SyncTaskItem.Music:
                     return clientModel.MusicPath;
