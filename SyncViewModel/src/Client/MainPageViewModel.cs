@@ -362,7 +362,7 @@ namespace SyncViewModel.Client
                 {
                     _syncCMD = new RelayCommand(
                         new Action<object>(this.SyncTask),
-                        parma => this.CurSyncServerState.Equals(SyncState.Idle) && this.serverDevice.IsOnline);
+                        param => this.CurSyncServerState.Equals(SyncState.Idle) && this.serverDevice.IsOnline);
                 }
                 return _syncCMD;
             }
@@ -377,7 +377,7 @@ namespace SyncViewModel.Client
                 {
                     _confValidCMD = new RelayCommand(
                         new Action<object>(param => IsConfVaild()),
-                        parma => this.clientModel.IsValid);
+                        param => this.clientModel.IsValid);
                 }
                 return _confValidCMD;
             }
@@ -434,7 +434,7 @@ namespace SyncViewModel.Client
                 {
                     _removeBindCMD = new RelayCommand(
                         new Action<object>(param => RemoveBindCMDExecute()),
-                        parma => CurSyncServerState == SyncState.Idle || CurSyncServerState == SyncState.Setting);
+                        param => CurSyncServerState == SyncState.Idle || CurSyncServerState == SyncState.Setting);
                 }
                 return _removeBindCMD;
             }
@@ -449,7 +449,7 @@ namespace SyncViewModel.Client
                 {
                     _ConflictSelectOkCMD = new RelayCommand(
                          new Action<object>(param => ConflictSelectOkCMDExecute()),
-                         parma => this.ConflictTableCol.All(c => c.isAllSelected));
+                         param => this.ConflictTableCol.All(c => c.isAllSelected));
                 }
                 return _ConflictSelectOkCMD;
             }

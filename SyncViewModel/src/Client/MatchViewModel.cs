@@ -108,7 +108,7 @@ namespace SyncViewModel.Client
                 {
                     // Connecting is only possible once a server is selected, which GoToConnecting
                     // relies on.
-                    this._connectCMD = new RelayCommand(param => this.GoToConnecting(), parma => this.SelectedServer != null);
+                    this._connectCMD = new RelayCommand(param => this.GoToConnecting(), param => this.SelectedServer != null);
                 }
 
                 return _connectCMD;

@@ -323,7 +323,7 @@ namespace SyncViewModel.Server
                 if (_syncCMD == null)
                 {
                     _syncCMD = new RelayCommand(param => SyncTask(param),
-                                                      parma => CurSyncServerState == SyncState.Idle && CurGroupViewModel != null && CurGroupViewModel.Devices.Where(d => d.IsSelectedForSync == true).ToList().Count > 0);
+                                                      param => CurSyncServerState == SyncState.Idle && CurGroupViewModel != null && CurGroupViewModel.Devices.Where(d => d.IsSelectedForSync == true).ToList().Count > 0);
                 }
                 return _syncCMD;
             }
@@ -375,7 +375,7 @@ namespace SyncViewModel.Server
                 if (_confValidCMD == null)
                 {
                     _confValidCMD = new RelayCommand(param => this.IsConfVaild(),
-                                                     parma => this.CurGroupViewModel != null && CurGroupViewModel.syncGroup.IsValid);
+                                                     param => this.CurGroupViewModel != null && CurGroupViewModel.syncGroup.IsValid);
                 }
                 return _confValidCMD;
             }
@@ -437,7 +437,7 @@ namespace SyncViewModel.Server
                 if (_ConflictSelectOkCMD == null)
                 {
                     _ConflictSelectOkCMD = new RelayCommand(param => this.ConflictSelectOkCMDExecute(),
-                                                            parma => ConflictTableCol.All(c=>c.isAllSelected==true)?true:false);
+                                                            param => ConflictTableCol.All(c=>c.isAllSelected==true)?true:false);
                 }
                 return _ConflictSelectOkCMD;
             }
