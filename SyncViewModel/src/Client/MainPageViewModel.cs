@@ -897,14 +897,14 @@ namespace SyncViewModel.Client
             // identical, or the dictionary lookup by sid fails.
             shortIdList.Add(BitConverter.ToInt32(syncTaskDevice.DeviceGUID.ToByteArray(), 12));
             conflictNameList.Add("Server");
-            foreach (KeyValuePair<SyncTaskItem, ObservableCollection<ObservableCollection<MergeDataEntry>>> fc in FinalConflictTable)
+            foreach (KeyValuePair<SyncTaskItem, ObservableCollection<ObservableCollection<MergeDataEntry>>> conflicts in FinalConflictTable)
             {
-                if (fc.Value.Count != 0)
+                if (conflicts.Value.Count != 0)
                 {
                     ConflictTable ct = new ConflictTable(
                         shortIdList,
-                        fc.Value,
-                        getPolicyByTaskItem(fc.Key), fc.Key
+                        conflicts.Value,
+                        getPolicyByTaskItem(conflicts.Key), conflicts.Key
                     );
                     ConflictTableCol.Add(ct);
                 }
@@ -1472,13 +1472,13 @@ namespace SyncViewModel.Client
             BackgroundWorker worker = ExecuteCurUpdateItemBW;
 
             bool isSuccess = false;
-            UpdateItemFailedReason fr = UpdateItemFailedReason.None;
+            UpdateItemFailedReason reason = UpdateItemFailedReason.None;
             bool isNeedRestore = false;
             // An item path that resolves outside the category's local folder is refused before any
             // file operation.
             if (!IsInsideLocalPath(curSyncEachItem, curUpdateItem.itemPath))
             {
-                e.Result = new object[] { false, fr };
+                e.Result = new object[] { false, reason };
                 return;
             }
             if (curUpdateItem.deviceShortID == LocalSyncMetaData._deviceShortID)
@@ -1550,7 +1550,7 @@ namespace SyncViewModel.Client
                     catch
                     {
                         isSuccess = false;
-                        fr = UpdateItemFailedReason.DeleteLocalFileFailed;
+                        reason = UpdateItemFailedReason.DeleteLocalFileFailed;
                     }
                     finally
                     {
@@ -1586,7 +1586,7 @@ namespace SyncViewModel.Client
                         }
                         else
                         {
-                            fr = UpdateItemFailedReason.MoveUpdateItemFailed;
+                            reason = UpdateItemFailedReason.MoveUpdateItemFailed;
                         }
                     }
                 }
@@ -1607,7 +1607,7 @@ namespace SyncViewModel.Client
                 RemoveTempFile();
             }
 
-            e.Result = new object[] { isSuccess, fr };
+            e.Result = new object[] { isSuccess, reason };
 
             return;
         }

@@ -409,25 +409,25 @@ namespace SyncViewModel.Client
 
             if (mainPageViewModel.CurSyncServerState == SyncState.Match)
             {
-                SyncDevice tSyncDevice = null;
+                SyncDevice offlineDevice = null;
                 foreach (SyncDevice dev in mainPageViewModel.matchViewModel.PreMatchDevices)
                 {
                     if (dev.DeviceGUID == e.guid)
                     {
-                        tSyncDevice = dev;
+                        offlineDevice = dev;
                     }
                 }
 
-                if (tSyncDevice != null)
+                if (offlineDevice != null)
                 {
                     if (mainPageViewModel.matchViewModel.CurMatchState == ClientMatchState.WaitingMatch)
                     {
                         if (mainPageViewModel.matchViewModel.SelectedServer != null &&
-                            mainPageViewModel.matchViewModel.SelectedServer.Equals(tSyncDevice))
+                            mainPageViewModel.matchViewModel.SelectedServer.Equals(offlineDevice))
                         {
                             mainPageViewModel.matchViewModel.SelectedServer = null;
                         }
-                        Dispatcher.FromThread(UIThread).Invoke(new DelegateOneArgs(RemoveMatchDevice), new object[] { tSyncDevice });
+                        Dispatcher.FromThread(UIThread).Invoke(new DelegateOneArgs(RemoveMatchDevice), new object[] { offlineDevice });
                     }
 
                     // When the server vanishes mid-connection or while showing the PIN, the user
