@@ -1570,10 +1570,10 @@ namespace SyncViewModel.Client
                     }
                     else
                     {
-                        DataBase db1 = LocalDataSourceCol.First(c => c.watchType == curSyncEachItem);
-                        if (db1 != null)
+                        DataBase db = LocalDataSourceCol.First(c => c.watchType == curSyncEachItem);
+                        if (db != null)
                         {
-                            db1.watcher.SetSyncingFile(Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath));
+                            db.watcher.SetSyncingFile(Path.Combine(getLocalPathByTaskItem(curSyncEachItem), curUpdateItem.itemPath));
                         }
                         // Set before the move is tried. Even when MoveUpdateItemToTmpFile fails,
                         // the item counts as one that may need restoring.
@@ -1729,10 +1729,10 @@ namespace SyncViewModel.Client
                 {
                     // First throws if no source of this category is in the list. The null check
                     // after it never sees null.
-                    DataBase db0 = LocalDataSourceCol.First(c => c.watchType == curSyncEachItem);
-                    if (db0 != null)
+                    DataBase db = LocalDataSourceCol.First(c => c.watchType == curSyncEachItem);
+                    if (db != null)
                     {
-                        db0.watcher.ClearSyncingFile();
+                        db.watcher.ClearSyncingFile();
                     }
                 }
             }
@@ -1986,10 +1986,10 @@ namespace SyncViewModel.Client
                 return;
             }
 
-            object[] obj1 = eve.Result as object[];
-            bool result = (bool)obj1[0];
-            bool deleteFailed = (bool)obj1[1];
-            UpdateMergeEntryEventArgs e = obj1[2] as UpdateMergeEntryEventArgs;
+            object[] retObject = eve.Result as object[];
+            bool result = (bool)retObject[0];
+            bool deleteFailed = (bool)retObject[1];
+            UpdateMergeEntryEventArgs e = retObject[2] as UpdateMergeEntryEventArgs;
 
             if (result)
             {
