@@ -47,7 +47,7 @@ namespace SyncViewModel.Server
 
             Console.WriteLine("Server GUID : " + temp);
 
-            serverNetWork = new ServerNetWork(Guid.Parse(temp), Convert.ToByte(64), Convert.ToInt16(0));
+            serverNetWork = new ServerNetWork(Guid.Parse(temp), (byte)PlatformType.DoNetServer, 0);
             serverNetWork.serverName = SystemInfoProvider.GetComputerSystemName();
             serverNetWork.OnCheckPairedClient += new ServerNetWork.dlg_CheckServerPaired(CheckPairedClient);
             serverNetWork.ReceiveAnswerEvent += new EventHandler<AuthEventArgs>(serverNetWork_ReceiveAnswerEvent);
