@@ -56,7 +56,7 @@ namespace SyncViewModel.Client
             path = Environment.GetFolderPath(Environment.SpecialFolder.CommonDocuments);
             fullPath = string.Empty;
             LockSaveObj = new object();
-            const short updateDelaySeconds = 1;
+            const short machineType = 1;
             this.clientModel = cm;
             UIThread = Thread.CurrentThread;
 
@@ -99,7 +99,7 @@ namespace SyncViewModel.Client
 
             // The network object must exist before its events are wired below, and before
             // showMainPageViewModel calls Start on it.
-            clientNetWork = new ClientNetWork(Guid.Parse(clientID), (byte)tPlatformType, updateDelaySeconds);
+            clientNetWork = new ClientNetWork(Guid.Parse(clientID), (byte)tPlatformType, machineType);
             // to come here when got auth response from server.
             clientNetWork.ReceiveQuestion += new EventHandler<AuthEventArgs>(clientNetWork_ReceiveQuestion);
 

@@ -37,17 +37,17 @@ namespace SyncViewModel.Server
             this.thread = Thread.CurrentThread;
             this.showInitViewModel();
 
-            string temp = SettingHelper.GetServerID();
+            string serverID = SettingHelper.GetServerID();
 
-            if (string.IsNullOrEmpty(temp))
+            if (string.IsNullOrEmpty(serverID))
             {
-                temp = Guid.NewGuid().ToString();
-                SettingHelper.SetServerID(temp);
+                serverID = Guid.NewGuid().ToString();
+                SettingHelper.SetServerID(serverID);
             }
 
-            Console.WriteLine("Server GUID : " + temp);
+            Console.WriteLine("Server GUID : " + serverID);
 
-            serverNetWork = new ServerNetWork(Guid.Parse(temp), (byte)PlatformType.DoNetServer, 0);
+            serverNetWork = new ServerNetWork(Guid.Parse(serverID), (byte)PlatformType.DoNetServer, 0);
             serverNetWork.serverName = SystemInfoProvider.GetComputerSystemName();
             serverNetWork.OnCheckPairedClient += new ServerNetWork.dlg_CheckServerPaired(CheckPairedClient);
             serverNetWork.ReceiveAnswerEvent += new EventHandler<AuthEventArgs>(serverNetWork_ReceiveAnswerEvent);
@@ -246,14 +246,14 @@ namespace SyncViewModel.Server
 
         private void mainPageViewModel_MatchCompleteEvent(object sender, EventArgs e)
         {
-            SyMetaData tempSyMetaData = sender as SyMetaData;
+            SyMetaData metaData = sender as SyMetaData;
 
             // key is GroupName , value is SyMetaData
             // determine whether there's common element in MetaDataGroup (Key which is GroupName)
-            if (this.MetaDataGroup.Keys.Contains(tempSyMetaData.GroupName) == false)
+            if (this.MetaDataGroup.Keys.Contains(metaData.GroupName) == false)
             {
                 // Case : Add MetaData to Exist Group
-                this.MetaDataGroup.Add(tempSyMetaData.GroupName, tempSyMetaData);            
+                this.MetaDataGroup.Add(metaData.GroupName, metaData);            
             }
 
             if (this._serverModel != null)
@@ -276,14 +276,14 @@ namespace SyncViewModel.Server
                     return;
                 }
 
-                SyncDevice tempDevice = SyncDevice.CreateDevice(e.AuthGuid, (PlatformType)e.VersionNumber);
-                tempDevice.MachineName = e.MachineType.ToString();
-                tempDevice.ComputerName = e.ComputerName;
+                SyncDevice pairingDevice = SyncDevice.CreateDevice(e.AuthGuid, (PlatformType)e.VersionNumber);
+                pairingDevice.MachineName = e.MachineType.ToString();
+                pairingDevice.ComputerName = e.ComputerName;
 
                 this.mainPageViewModel.matchViewModel.CreatePinCode();
-                this.mainPageViewModel.matchViewModel.syncDevice = tempDevice;
+                this.mainPageViewModel.matchViewModel.syncDevice = pairingDevice;
                 this.mainPageViewModel.matchViewModel.CurMatchState = ServerMatchState.InputPinCode;
-                tempDevice.IsOnline = true;
+                pairingDevice.IsOnline = true;
 
                 MsgSender.PostMsgToWindow(ApplicationModel.ApplicationName, (int)MsgSender.CmdType.EnterSyncWizard, 0);
 
