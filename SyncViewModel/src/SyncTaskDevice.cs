@@ -491,7 +491,7 @@ namespace SyncViewModel
                         SendSyncTaskDeviceStateOK();
                         // An empty merge table means no M5 will follow. The item is dropped here
                         // and the next M1 is sent at once, because
-                        // RecieveDestinationMergeDateEntry would never reach its own completion
+                        // RecieveDestinationMergeDataEntry would never reach its own completion
                         // check.
                         if (count == 0)
                         {
@@ -524,7 +524,7 @@ namespace SyncViewModel
         /**
          * 接收 目标端 同步的数据
          **/
-        public void RecieveDestinationMergeDateEntry(MergeDataEntry mde)
+        public void RecieveDestinationMergeDataEntry(MergeDataEntry mde)
         {
             // Entries beyond the count announced in M3 are ignored. Inside this branch the count
             // is at least 1, so the division below cannot divide by zero.
@@ -567,7 +567,7 @@ namespace SyncViewModel
                 && !DestinationKnowledgeCol.Keys.Contains(item))
             {
                 // Blocks this thread until the M5 sending of the previous item has finished.
-                // SendDestinationMergeDateEntry resets the event and SendMergeDataCompleted sets
+                // SendDestinationMergeDataEntry resets the event and SendMergeDataCompleted sets
                 // it again. The event starts signalled, so the first M1 passes straight through.
                 // If the send is cancelled, the completion handler returns early and never sets
                 // the event, so this wait lasts until SyncEndExecute swaps in a fresh event.
@@ -669,7 +669,7 @@ namespace SyncViewModel
         /**
          * 发送合并数据 M5
          **/
-        public void SendDestinationMergeDateEntry()
+        public void SendDestinationMergeDataEntry()
         {
             // Holds back the next M1 in RecieveSourceKnowledge until every M5 of this item has
             // been sent.

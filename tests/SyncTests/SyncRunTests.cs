@@ -360,7 +360,7 @@ namespace SyncTests
                 ServerNet.CreateFtp(FtpFolders());
                 ServerNet.SendFtpAccountAndPW(e.guid);
                 Server.syncTaskViewModel.LocalSyncMetaData = ServerData;
-                Server.syncTaskViewModel.SendSyncKnowledage(e.guid);
+                Server.syncTaskViewModel.SendSyncKnowledge(e.guid);
             }
 
             /// <summary>

@@ -376,7 +376,7 @@ namespace SyncViewModel.Client
                 if (_confValidCMD == null)
                 {
                     _confValidCMD = new RelayCommand(
-                        new Action<object>(param => IsConfVaild()),
+                        new Action<object>(param => IsConfValid()),
                         param => this.clientModel.IsValid);
                 }
                 return _confValidCMD;
@@ -529,7 +529,7 @@ namespace SyncViewModel.Client
             syncTaskDevice.FinishSyncInit = true;
             if (isSource)
             {
-                SendSyncKnowledage(e.guid);
+                SendSyncKnowledge(e.guid);
                 syncTaskDevice.DestUpdateTableStateOKEvent += new EventHandler(std_DestUpdateTableStateOKEvent);
             }
             else
@@ -658,7 +658,7 @@ namespace SyncViewModel.Client
         /// 싱크를 요청받아서 수락하면, Server에서 Knowledge 추출 메세지를 보낸다.
         /// Client(Destination)에서는 추출한 Knowledage를 Server(Source)에 전송한다.
         /// </summary>
-        public void SendSyncKnowledage(Guid g)
+        public void SendSyncKnowledge(Guid g)
         {
             if (LocalSyncMetaData == null)
                 return;
@@ -2232,7 +2232,7 @@ namespace SyncViewModel.Client
             CurSyncServerState = ss;
         }
 
-        void IsConfVaild()
+        void IsConfValid()
         {
         }
 

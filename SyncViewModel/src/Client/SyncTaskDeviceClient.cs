@@ -270,7 +270,7 @@ namespace SyncViewModel.Client {
 			// and in SyncEachItem it marks the update table as accepted. In any other state it is
 			// ignored.
 			if(curSyncTaskState == SyncTaskState.CollectDestinationData && CurSyncTaskCollectDataState == SyncTaskCollectDataState.Collect) {
-				SendDestinationMergeDateEntry();
+				SendDestinationMergeDataEntry();
 			}
 			if(curSyncTaskState == SyncTaskState.MakeSyncTable) {
 				SendDestDeleteEntry();
@@ -283,7 +283,7 @@ namespace SyncViewModel.Client {
 		// 从服务器端接受到M5
 		private void recieveM5(object sender, M5M7M14EventArgs e) {
 			if(DeviceGUID == e.guid) {
-				RecieveDestinationMergeDateEntry(new MergeDataEntry(e.btMergeDataEntry));
+				RecieveDestinationMergeDataEntry(new MergeDataEntry(e.btMergeDataEntry));
 			}
 		}
 

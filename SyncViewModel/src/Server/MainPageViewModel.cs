@@ -374,7 +374,7 @@ namespace SyncViewModel.Server
             {
                 if (_confValidCMD == null)
                 {
-                    _confValidCMD = new RelayCommand(param => this.IsConfVaild(),
+                    _confValidCMD = new RelayCommand(param => this.IsConfValid(),
                                                      param => this.CurGroupViewModel != null && CurGroupViewModel.syncGroup.IsValid);
                 }
                 return _confValidCMD;
@@ -804,7 +804,7 @@ namespace SyncViewModel.Server
             }
         }
 
-        private void IsConfVaild()
+        private void IsConfValid()
         {
         }
 

@@ -244,7 +244,7 @@ namespace SyncViewModel.Server
                 if (curSyncTaskState == SyncTaskState.CollectDestinationData)
                 {
                     if (this.CurSyncTaskCollectDataState == SyncTaskCollectDataState.Collect)
-                        this.SendDestinationMergeDateEntry();                    
+                        this.SendDestinationMergeDataEntry();                    
                 }
 
                 if (curSyncTaskState == SyncTaskState.MakeSyncTable)
@@ -265,7 +265,7 @@ namespace SyncViewModel.Server
             {
                 // The entry is rebuilt from bytes before it is handed to the base class. This
                 // mirrors sendM5 and sendM14, which serialize with ToByteArray.
-                this.RecieveDestinationMergeDateEntry(new MergeDataEntry(e.btMergeDataEntry));
+                this.RecieveDestinationMergeDataEntry(new MergeDataEntry(e.btMergeDataEntry));
             }
         }
 

@@ -346,7 +346,7 @@ namespace SyncViewModel.Server
         /// SendKnowledageHandler
         /// </summary>
         /// <param name="g"></param>
-        public void SendSyncKnowledage(Guid g)
+        public void SendSyncKnowledge(Guid g)
         {
             if (LocalSyncMetaData == null)
                 return;

@@ -324,7 +324,7 @@ namespace SyncViewModel.Server
                     if (syMetaData != null)
                     {
                         this.mainPageViewModel.syncTaskViewModel.LocalSyncMetaData = syMetaData;
-                        this.mainPageViewModel.syncTaskViewModel.SendSyncKnowledage(e.guid);
+                        this.mainPageViewModel.syncTaskViewModel.SendSyncKnowledge(e.guid);
                     }     
                 }
             }
