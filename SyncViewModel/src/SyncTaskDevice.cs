@@ -146,7 +146,7 @@ namespace SyncViewModel
         /// Starts signalled. It is reset while M5 entries are being sent and guards the start of
         /// the next item.
         /// </summary>
-        private ManualResetEvent mre = new ManualResetEvent(true);
+        private ManualResetEvent mergeDataSent = new ManualResetEvent(true);
         public bool isRecieveM3 = false;
         public bool isSendM3 = true;
 
@@ -307,7 +307,7 @@ namespace SyncViewModel
             // A new signalled event replaces the old one. A cancelled M5 send can leave the old
             // event reset, and the next session would then block forever in
             // RecieveSourceKnowledge.
-            mre = new ManualResetEvent(true);
+            mergeDataSent = new ManualResetEvent(true);
             if (mergeDataSendWorker.IsBusy)
             {
                 mergeDataSendWorker.CancelAsync();
@@ -571,7 +571,7 @@ namespace SyncViewModel
                 // it again. The event starts signalled, so the first M1 passes straight through.
                 // If the send is cancelled, the completion handler returns early and never sets
                 // the event, so this wait lasts until SyncEndExecute swaps in a fresh event.
-                mre.WaitOne();
+                mergeDataSent.WaitOne();
                 curSyncTaskState = SyncTaskState.CollectDestinationData;
                 CurSyncTaskCollectDataState = SyncTaskCollectDataState.Collect;
                 curPreSyncTaskItem = item;
@@ -673,7 +673,7 @@ namespace SyncViewModel
         {
             // Holds back the next M1 in RecieveSourceKnowledge until every M5 of this item has
             // been sent.
-            mre.Reset();
+            mergeDataSent.Reset();
             // RunWorkerAsync throws InvalidOperationException if the worker is still busy from an
             // earlier call.
             mergeDataSendWorker.RunWorkerAsync();
@@ -700,7 +700,7 @@ namespace SyncViewModel
                 SourceFinalSyncUpdateDict.Clear();
             }
             curPreSyncTaskItem = SyncTaskItem.None;
-            mre.Set();
+            mergeDataSent.Set();
 
         }
         private void SendMergeData(object sender, DoWorkEventArgs e)

@@ -796,15 +796,15 @@ namespace SyncViewModel.Client
                 foreach (DataBase data in LocalDataSourceCol)  //분류별 Source와 Dest의 업데이트 테이블을 합침
                 {
                     SyncTaskItem item = data.watchType;
-                    ObservableCollection<ObservableCollection<MergeDataEntry>> tmpTableCol = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
+                    ObservableCollection<ObservableCollection<MergeDataEntry>> mergeTables = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
 
                     // A category may have a local table, a destination table, both or neither.
                     // With neither, an empty table list is still added for it.
                     if (syncTaskDevice.LocalMergeCol.Keys.Contains(item))
-                        tmpTableCol.Add(syncTaskDevice.LocalMergeCol[item]);
+                        mergeTables.Add(syncTaskDevice.LocalMergeCol[item]);
                     if (syncTaskDevice.DestinationMergeCol.Keys.Contains(item))
-                        tmpTableCol.Add(syncTaskDevice.DestinationMergeCol[item]);
-                    updateItemDic.Add(item, tmpTableCol);
+                        mergeTables.Add(syncTaskDevice.DestinationMergeCol[item]);
+                    updateItemDic.Add(item, mergeTables);
                 }
                 // Both tables are rebuilt from scratch on each run. Nothing carries over from a
                 // previous run.

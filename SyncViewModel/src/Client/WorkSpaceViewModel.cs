@@ -73,15 +73,15 @@ namespace SyncViewModel.Client
             // reported to the server. Desktop, and any chassis type without a case, keeps the
             // default NotebookPBDui.
             ChassisTypes types = SystemInfoProvider.GetSystemEnclosureChassisTypes();
-            PlatformType tPlatformType = PlatformType.NotebookPBDui;
+            PlatformType platformType = PlatformType.NotebookPBDui;
             if (SystemInfoProvider.CheckBiosInfo())
             {
                 switch (types)
                 {
-                    case ChassisTypes.Desktop: tPlatformType = PlatformType.NotebookPBDui; break;
-                    case ChassisTypes.Notebook: tPlatformType = PlatformType.NotebookTouch; break;
-                    case ChassisTypes.Portable: tPlatformType = PlatformType.AIOTouch; break;
-                    case ChassisTypes.All_in_one: tPlatformType = PlatformType.AIOTouchDuo; break;
+                    case ChassisTypes.Desktop: platformType = PlatformType.NotebookPBDui; break;
+                    case ChassisTypes.Notebook: platformType = PlatformType.NotebookTouch; break;
+                    case ChassisTypes.Portable: platformType = PlatformType.AIOTouch; break;
+                    case ChassisTypes.All_in_one: platformType = PlatformType.AIOTouchDuo; break;
                     default: break;
                 }
             }
@@ -89,17 +89,17 @@ namespace SyncViewModel.Client
             {
                 switch (types)
                 {
-                    case ChassisTypes.Desktop: tPlatformType = PlatformType.NotebookPBDui; break;
-                    case ChassisTypes.Notebook: tPlatformType = PlatformType.NotebookPBD; break;
-                    case ChassisTypes.Portable: tPlatformType = PlatformType.Notebook; break;
-                    case ChassisTypes.All_in_one: tPlatformType = PlatformType.NotebookPBDuiNoWIFI; break;
+                    case ChassisTypes.Desktop: platformType = PlatformType.NotebookPBDui; break;
+                    case ChassisTypes.Notebook: platformType = PlatformType.NotebookPBD; break;
+                    case ChassisTypes.Portable: platformType = PlatformType.Notebook; break;
+                    case ChassisTypes.All_in_one: platformType = PlatformType.NotebookPBDuiNoWIFI; break;
                     default: break;
                 }
             }
 
             // The network object must exist before its events are wired below, and before
             // showMainPageViewModel calls Start on it.
-            clientNetWork = new ClientNetWork(Guid.Parse(clientID), (byte)tPlatformType, machineType);
+            clientNetWork = new ClientNetWork(Guid.Parse(clientID), (byte)platformType, machineType);
             // to come here when got auth response from server.
             clientNetWork.ReceiveQuestion += new EventHandler<AuthEventArgs>(clientNetWork_ReceiveQuestion);
 

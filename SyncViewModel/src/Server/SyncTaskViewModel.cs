@@ -422,18 +422,18 @@ namespace SyncViewModel.Server
                 foreach (DataBase db in LocalDataSourceCol)
                 {
                     SyncTaskItem sti = db.watchType;
-                    ObservableCollection<ObservableCollection<MergeDataEntry>> obsdMergeDataEntryCol = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
+                    ObservableCollection<ObservableCollection<MergeDataEntry>> localMergeCols = new ObservableCollection<ObservableCollection<MergeDataEntry>>();
 
                     foreach (SyncTaskDeviceServer std in syncDeviceCol)
                     {
                         if (std.LocalMergeCol.Keys.Contains(sti))
                         {
-                            obsdMergeDataEntryCol.Add(std.LocalMergeCol[sti]);
+                            localMergeCols.Add(std.LocalMergeCol[sti]);
                         }
                     }
                     // There is one entry per local data source. Each holds the LocalMergeCol lists
                     // from the devices that have that item type.
-                    sourceMergeCol.Add(sti, obsdMergeDataEntryCol);
+                    sourceMergeCol.Add(sti, localMergeCols);
                 }
 
                 Dictionary<SyncTaskItem, ObservableCollection<ObservableCollection<MergeDataEntry>>> destinationMergeCol = new Dictionary<SyncTaskItem, ObservableCollection<ObservableCollection<MergeDataEntry>>>();
