@@ -16,7 +16,7 @@ namespace SyncViewModel.Client {
 		/// <summary>
 		/// Count of M7 entries received since the last M6 was sent or received.
 		/// </summary>
-		private int indexofCount;
+		private int updateEntryIndex;
 
 		public SyncTaskDeviceClient(SyncDevice sd) : base(sd) {
 
@@ -186,15 +186,15 @@ namespace SyncViewModel.Client {
 		// 向服务器发送M6
 		public override void sendM6(SyncTaskItem item, uint count) {
 			Console.WriteLine("sendM6 " + DeviceGUID + " Type " + item + " Count " + count);
-			// indexofCount only feeds the log lines for M7 and M12; it is reset here when a new
+			// updateEntryIndex only feeds the log lines for M7 and M12; it is reset here when a new
 			// update table is announced.
-			indexofCount = 0;
+			updateEntryIndex = 0;
 			WorkSpaceViewModel.clientNetWork.SendM6Message(DeviceGUID, item, count);
 		}
 
 		// 向服务器发送M7
 		public override void sendM7(MergeDataEntry mde) {
-			Console.WriteLine("sendM7 " + DeviceGUID + " Index : " + indexofCount + " FileName " + mde.itemPath + " FileFlag " + mde.FileChangedFlage);
+			Console.WriteLine("sendM7 " + DeviceGUID + " Index : " + updateEntryIndex + " FileName " + mde.itemPath + " FileFlag " + mde.FileChangedFlage);
 			WorkSpaceViewModel.clientNetWork.SendM7Message(DeviceGUID, mde.ToByteArray());
 		}
 
@@ -206,7 +206,7 @@ namespace SyncViewModel.Client {
 
 		// 向服务器发送M12
 		public override void sendM12() {
-			Console.WriteLine("sendM12 " + DeviceGUID + " Index : " + indexofCount);
+			Console.WriteLine("sendM12 " + DeviceGUID + " Index : " + updateEntryIndex);
 			WorkSpaceViewModel.clientNetWork.SendM12Message(DeviceGUID);
 		}
 
@@ -324,7 +324,7 @@ namespace SyncViewModel.Client {
 				// A new incoming update table resets the counter, so the index logged on each M7
 				// is the zero-based position of that entry in the current table, e.g. after M6
 				// with Count 3 the M7 messages log 0, 1 and 2, and M12 then logs 3.
-				indexofCount = 0;
+				updateEntryIndex = 0;
 				RecieveSourceUpdateTableCount(e.Type, e.Count);
 			}
 		}
@@ -332,15 +332,15 @@ namespace SyncViewModel.Client {
 		// 从服务器端接受到M7
 		private void recieveM7(object sender, M5M7M14EventArgs e) {
 			if(DeviceGUID == e.guid) {
-				Console.WriteLine("recieveM7 " + e.guid + " Index : " + indexofCount);
-				indexofCount++;
+				Console.WriteLine("recieveM7 " + e.guid + " Index : " + updateEntryIndex);
+				updateEntryIndex++;
 				RecieveSourceUpdateTableItem(new MergeDataEntry(e.btMergeDataEntry));
 			}
 		}
 
 		private void recieveM12(object sender, BasicEventArgs e) {
 			if(DeviceGUID == e.guid) {
-				Console.WriteLine("recieveM12" + e.guid + " Index : " + indexofCount);
+				Console.WriteLine("recieveM12" + e.guid + " Index : " + updateEntryIndex);
 				RecieveSourceUpdateTableItemComplete();
 			}
 		}

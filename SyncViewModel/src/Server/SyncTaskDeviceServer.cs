@@ -18,7 +18,7 @@ namespace SyncViewModel.Server
         /// Counts M7 entries sent or received in the current update table. It is used only in log
         /// output and is reset whenever an M6 count is sent or received.
         /// </summary>
-        private int indexofCount = 0;
+        private int updateEntryIndex = 0;
 
         public SyncTaskDeviceServer(SyncModel.SyncDevice sd): base(sd)
         {
@@ -146,40 +146,40 @@ namespace SyncViewModel.Server
             Console.WriteLine("sendM6 " + DeviceGUID + " Item " + item + " Count " + count);
             // A new update table starts here, so the M7 counter restarts from zero before the
             // count is sent.
-            this.indexofCount = 0;
+            this.updateEntryIndex = 0;
             WorkSpaceViewModel.serverNetWork.SendM6Message(DeviceGUID, item, count);
         }
 
         public override void sendM7(MergeDataEntry mde)
         {
-            Console.WriteLine("sendM7 " + DeviceGUID + " Index : " + indexofCount + " FileName " + mde.itemPath + " FileFlag " + mde.FileChangedFlage);
+            Console.WriteLine("sendM7 " + DeviceGUID + " Index : " + updateEntryIndex + " FileName " + mde.itemPath + " FileFlag " + mde.FileChangedFlage);
             // The counter is incremented before the send. The logged index is the zero-based
             // position of this entry.
-            indexofCount++;
+            updateEntryIndex++;
             WorkSpaceViewModel.serverNetWork.SendM7Message(DeviceGUID, mde.ToByteArray());
         }
 
         public override void sendM8()
         {
-            Console.WriteLine("sendM8 " + DeviceGUID + " Index : " + indexofCount);
+            Console.WriteLine("sendM8 " + DeviceGUID + " Index : " + updateEntryIndex);
             WorkSpaceViewModel.serverNetWork.SendM8Message(DeviceGUID);
         }
 
         public override void sendM9()
         {
-            Console.WriteLine("sendM9 " + DeviceGUID + " Index : " + indexofCount);
+            Console.WriteLine("sendM9 " + DeviceGUID + " Index : " + updateEntryIndex);
             WorkSpaceViewModel.serverNetWork.SendM9Message(DeviceGUID);
         }
 
         public override void sendM10()
         {
-            Console.WriteLine("sendM10 " + DeviceGUID + " Index : " + indexofCount);
+            Console.WriteLine("sendM10 " + DeviceGUID + " Index : " + updateEntryIndex);
             WorkSpaceViewModel.serverNetWork.SendM10Message(DeviceGUID);
         }
 
         public override void sendM12()
         {
-            Console.WriteLine("sendM12 " + DeviceGUID + " Index : " + indexofCount);
+            Console.WriteLine("sendM12 " + DeviceGUID + " Index : " + updateEntryIndex);
             WorkSpaceViewModel.serverNetWork.SendM12Message(DeviceGUID);
         }
 
@@ -313,7 +313,7 @@ namespace SyncViewModel.Server
                 Console.WriteLine("recieveM6 " + e.guid + "  Count " + e.Count);
                 // An incoming update table count starts a new table, so the M7 counter restarts
                 // here as it does in sendM6.
-                this.indexofCount = 0;
+                this.updateEntryIndex = 0;
                 this.RecieveSourceUpdateTableCount(e.Type, e.Count);
 
             }
@@ -323,10 +323,10 @@ namespace SyncViewModel.Server
         {
             if (DeviceGUID == e.guid)
             {
-                Console.WriteLine("recieveM7 " + e.guid + " Index : " + indexofCount);
+                Console.WriteLine("recieveM7 " + e.guid + " Index : " + updateEntryIndex);
                 // Counts the received entries of the current update table, in step with the
                 // sender's counter. It is used for logging only.
-                indexofCount++;
+                updateEntryIndex++;
                 this.RecieveSourceUpdateTableItem(new MergeDataEntry(e.btMergeDataEntry));
             }
         }
@@ -344,7 +344,7 @@ namespace SyncViewModel.Server
         {
             if (DeviceGUID == e.guid)
             {
-                Console.WriteLine("recieveM12 " + e.guid + " Index : " + indexofCount);
+                Console.WriteLine("recieveM12 " + e.guid + " Index : " + updateEntryIndex);
                 this.RecieveSourceUpdateTableItemComplete();
             }
         }
