@@ -68,8 +68,8 @@ namespace SyncViewModel.Client
                 matchViewModel = new MatchViewModel();
                 CurSyncServerState = SyncState.Match;
             }
-            // These network subscriptions are made once per instance and are never removed in the
-            // shown code. Each new instance adds another handler set to the shared clientNetWork.
+            // These network subscriptions are made once per instance and are never removed.
+            // Each new instance adds another handler set to the shared clientNetWork.
             WorkSpaceViewModel.clientNetWork.ReceiveGroupInfoEvent += new EventHandler<SyncNetWork.ReceiveGroupInfoEventArgs>(clientNetWork_ReceiveGroupInfoEvent);
             WorkSpaceViewModel.clientNetWork.RecieveServerConfEvent += new EventHandler<SyncNetWork.MachineStateEventArgs>(clientNetWork_RecieveServerConfEvent);
             WorkSpaceViewModel.clientNetWork.RecieveS31Event += new EventHandler<SyncNetWork.BasicEventArgs>(recieveS31);
@@ -1133,7 +1133,7 @@ namespace SyncViewModel.Client
             else
             {
                 String debugDir = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonDocuments);
-                // The forward slashes in this literal are kept as written. Windows path APIs
+                // The forward slashes in this literal work: Windows path APIs
                 // accept both kinds of separator.
                 debugDir = System.IO.Path.Combine(debugDir, @"PELRAVEL//DataSync//Debug");
                 if (!Directory.Exists(debugDir))
