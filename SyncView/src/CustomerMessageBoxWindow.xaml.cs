@@ -59,9 +59,7 @@ namespace SyncView
 
                 }
             };
-            SystemEvents.UserPreferenceChanged += onPreferenceChanged;
-            // The static event would keep the closed window alive, so the handler is removed on close.
-            Closed += delegate { SystemEvents.UserPreferenceChanged -= onPreferenceChanged; };
+            UserPreferenceSubscription.AttachUntilClosed(this, onPreferenceChanged);
         }
 
         /// <summary>

@@ -33,9 +33,7 @@ namespace SyncView.Client
             }
 
             RefreshUI();
-            SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
-            // The static event would keep the closed window alive, so the handler is removed on close.
-            Closed += delegate { SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachUntilClosed(this, SystemEvents_UserPreferenceChanged);
         }
         void SystemEvents_UserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e)
         {

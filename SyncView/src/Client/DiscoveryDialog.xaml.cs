@@ -39,9 +39,7 @@ namespace SyncView.Client
                 catch
                 { }
             };
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += onPreferenceChanged;
-            // The static event would keep the closed window alive, so the handler is removed on close.
-            Closed += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= onPreferenceChanged; };
+            UserPreferenceSubscription.AttachUntilClosed(this, onPreferenceChanged);
         }
 
         private void RefreshUI()

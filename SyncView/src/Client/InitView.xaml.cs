@@ -29,10 +29,7 @@ namespace SyncView.Client
             InitializeComponent();
             lastProgressValue = min_progressValue;
             RefreshUI_Init();
-            // The static event would keep this view alive after it leaves the tree, so the handler is
-            // attached only while the view is loaded.
-            Loaded += delegate { SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; };
-            Unloaded += delegate { SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachWhileLoaded(this, SystemEvents_UserPreferenceChanged);
         }
 
         private void SystemEvents_UserPreferenceChanged(object sender, UserPreferenceChangedEventArgs e)

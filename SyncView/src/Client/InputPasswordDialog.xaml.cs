@@ -23,9 +23,7 @@ namespace SyncView.Client
             MultiLanguageLab();
             
             RefreshUI();
-            SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
-            // The static event would keep the closed window alive, so the handler is removed on close.
-            Closed += delegate { SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachUntilClosed(this, SystemEvents_UserPreferenceChanged);
             PsBox.Focus(); //To show Chinesse IME automatically
         }
 

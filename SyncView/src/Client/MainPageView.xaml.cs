@@ -39,10 +39,7 @@ namespace SyncView.Client
             Application.Current.Exit += new ExitEventHandler(Current_Exit);
             this.Loaded += new RoutedEventHandler(MainPageView_Loaded);
             RefreshUI();
-            // The static event would keep this view alive after it leaves the tree, so the handler is
-            // attached only while the view is loaded.
-            Loaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; };
-            Unloaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachWhileLoaded(this, SystemEvents_UserPreferenceChanged);
 
             // The flag is stored before the timer fires, so the tutorial is scheduled at most once
             // across runs.

@@ -28,10 +28,7 @@ namespace SyncView.Client
             RefreshUI();
             // Re-runs the scaling when desktop or display preferences change, since the work-area
             // width may then differ.
-            // The static event would keep this view alive after it leaves the tree, so the handler is
-            // attached only while the view is loaded.
-            Loaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; };
-            Unloaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachWhileLoaded(this, SystemEvents_UserPreferenceChanged);
         }
         private void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)
         {

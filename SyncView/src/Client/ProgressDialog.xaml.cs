@@ -18,9 +18,7 @@ namespace SyncView.Client
             MSTitle.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Syncing);
             CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.CancleSync);
             RefreshUI();
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
-            // The static event would keep the closed window alive, so the handler is removed on close.
-            Closed += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachUntilClosed(this, SystemEvents_UserPreferenceChanged);
         }
         void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)
         {

@@ -28,9 +28,7 @@ namespace SyncView.Client
             MSLine.Text = DataProvider.GetTranslatedStr(DataProvider.QueryData.Connecting);
             CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Cancle);
             RefreshUI();
-            SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
-            // The static event would keep the closed window alive, so the handler is removed on close.
-            Closed += delegate { SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachUntilClosed(this, SystemEvents_UserPreferenceChanged);
         }
 
         /// <summary>

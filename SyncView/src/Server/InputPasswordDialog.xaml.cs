@@ -28,9 +28,7 @@ namespace SyncView.Server
                 FontFamily = new FontFamily("Microsoft JhengHei");
             }
             RefreshUI();
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += new Microsoft.Win32.UserPreferenceChangedEventHandler(SystemEvents_UserPreferenceChanged);
-            // The static event would keep the closed window alive, so the handler is removed on close.
-            Closed += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachUntilClosed(this, SystemEvents_UserPreferenceChanged);
         }
 
         void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)

@@ -37,10 +37,7 @@ namespace SyncView.Server
             //視窗大小改變
             this.RefreshUI     ();
             //系統解析度改變
-            // The static event would keep this view alive after it leaves the tree, so the handler is
-            // attached only while the view is loaded.
-            Loaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; };
-            Unloaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachWhileLoaded(this, SystemEvents_UserPreferenceChanged);
             //系統退出事件
             System.Windows.Application.Current.Exit += new ExitEventHandler(Current_Exit);
 

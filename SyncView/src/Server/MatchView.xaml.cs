@@ -83,10 +83,7 @@ namespace SyncView.Server
             this.RefreshUI();
             // This event may be raised on a thread other than the UI thread, so the handler
             // marshals the resize onto the dispatcher.
-            // The static event would keep this view alive after it leaves the tree, so the handler is
-            // attached only while the view is loaded.
-            Loaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; };
-            Unloaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachWhileLoaded(this, SystemEvents_UserPreferenceChanged);
 
 
             // Starts on the first step, with step1Btn disabled and settingSyncDevice shown.

@@ -19,9 +19,7 @@ namespace SyncView.Server
             this.CancelBtn.Content = DataProvider.GetTranslatedStr(DataProvider.QueryData.Background_Operation);
 
             RefreshUI();
-            Microsoft.Win32.SystemEvents.UserPreferenceChanged += new Microsoft.Win32.UserPreferenceChangedEventHandler(SystemEvents_UserPreferenceChanged);
-            // The static event would keep the closed window alive, so the handler is removed on close.
-            Closed += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            UserPreferenceSubscription.AttachUntilClosed(this, SystemEvents_UserPreferenceChanged);
         }
 
         private void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)

@@ -56,9 +56,7 @@ public partial class SyncInitDialog : System.Windows.Window {
 			if (MultiLanguage.DataProvider.isChinesseLanguage)
 				this.FontFamily = new System.Windows.Media.FontFamily("Microsoft JhengHei");
 			RefreshUI();
-			Microsoft.Win32.SystemEvents.UserPreferenceChanged+=SystemEvents_UserPreferenceChanged;
-			// The static event would keep the closed window alive, so the handler is removed on close.
-			Closed += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+			UserPreferenceSubscription.AttachUntilClosed(this, SystemEvents_UserPreferenceChanged);
 		}
 		// Applied after resizing
 		private void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e) {

@@ -23,11 +23,10 @@ namespace SyncView.Server
             InitializeComponent();
             ApplyMultiLanguage();
             RefreshUI();
-            // The static event would keep this page alive after it leaves the tree, so the handler is
-            // attached only while the page is loaded. The tutorial keeps its pages and shows them
-            // again, so a change made while another page was shown is applied on Loaded.
-            Loaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged; RefreshUI(); };
-            Unloaded += delegate { Microsoft.Win32.SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+            // The tutorial keeps its pages and shows them again, so a change made while another page
+            // was shown is applied on Loaded.
+            UserPreferenceSubscription.AttachWhileLoaded(this, SystemEvents_UserPreferenceChanged);
+            Loaded += delegate { RefreshUI(); };
         }
         // Applied after resizing
         private void SystemEvents_UserPreferenceChanged(object sender, Microsoft.Win32.UserPreferenceChangedEventArgs e)

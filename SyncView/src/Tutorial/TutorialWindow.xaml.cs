@@ -19,9 +19,7 @@ namespace SyncView.Tutorial
       InitializeComponent();
       Initialize();
       RefreshUI();
-      SystemEvents.UserPreferenceChanged += SystemEvents_UserPreferenceChanged;
-      // The static event would keep the closed window alive, so the handler is removed on close.
-      Closed += delegate { SystemEvents.UserPreferenceChanged -= SystemEvents_UserPreferenceChanged; };
+      UserPreferenceSubscription.AttachUntilClosed(this, SystemEvents_UserPreferenceChanged);
     }
 
     /// <summary>
